@@ -1,0 +1,8 @@
+using Sdcb.SimdOnnx.Kernels;
+
+namespace Sdcb.SimdOnnx.Decoding;
+
+/// <summary>
+/// One kept CTC token: its class, score and <c>Start</c>/<c>End</c> time steps along T.
+/// </summary>
+internal readonly record struct CtcToken(int Class, float Score, int Start, int End);
