@@ -13,10 +13,6 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private string DataDirectory
-        {
-            get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PanAssistant"); }
-        }
 
         private string InitializeUpstreamLoginSession(string server, System.Net.CookieContainer cookies)
         {

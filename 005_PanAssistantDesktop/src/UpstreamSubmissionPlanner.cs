@@ -82,6 +82,12 @@ namespace PanAssistantDesktop
         }
     }
 
+    public sealed class UpstreamSubmissionPreview
+    {
+        public string CreatedAt, OrderId, RouteLine, RouteName, Provider, UpstreamAccount, Game, Issue, Selection, State, Message, IdempotencyKey;
+        public decimal Stake;
+    }
+
     public sealed class UpstreamSubmissionResult
     {
         public string IdempotencyKey;

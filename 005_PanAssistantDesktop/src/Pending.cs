@@ -1,0 +1,2 @@
+namespace PanAssistantDesktop { public sealed class RoomBridgeClient { } }
+namespace PanAssistant.Services { class _x {} }
