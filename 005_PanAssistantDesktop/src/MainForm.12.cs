@@ -23,7 +23,7 @@ namespace PanAssistantDesktop
 
             internal AssistantRoute vs()
             {
-                return new AssistantRoute { RouteLine = routeLine, Provider = profile.Provider, Note = profile.Note, Account = accountLoggedIn ? sessionUsername : user.Text.Trim(), Connected = ux.IsAssistantRouteConnected(routeLine) };
+                return new AssistantRoute { RouteLine = routeLine, Provider = profile.Provider, Note = profile.Note, Account = accountLoggedIn ? sessionUsername : user.Text.Trim(), Connected = ux.IsAssistantRouteConnected(routeLine), Page = page, Tabs = gameTabs, TargetBaseUrl = loginBaseUrl };
             }
 
             internal UpstreamSubmissionResult vt(RoomOrder roomOrder)

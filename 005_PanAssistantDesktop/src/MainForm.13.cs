@@ -7,6 +7,8 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
+        private sealed partial class ao
+        {
         /// <summary>
         /// Switches an already signed-in session to the backup address in the given grid row by
         /// reusing its cookies. The old route stays in place unless that reuse succeeds.
@@ -135,6 +137,7 @@ namespace PanAssistantDesktop
                 manualRouteSwitchInProgress = false;
                 monitoring = false;
                 if (!page.IsDisposed) refreshServerEditor();
+            }
             }
         }
     }

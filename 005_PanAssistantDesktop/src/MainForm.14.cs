@@ -10,7 +10,7 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class PlatformPage
+        private sealed partial class ao
         {
             /// <summary>
             /// Runs one health check of the selected line. The method is async void, so callers

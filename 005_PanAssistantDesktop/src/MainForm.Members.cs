@@ -102,54 +102,61 @@ namespace PanAssistantDesktop
 
         private void BuildMemberPage(TabPage page, AssistantLineProfile profile)
         {
-            string routeLine = profile.Id;
-            string platform = profile.Provider;
-            bool accountLoggedIn = false;
-            string loginBaseUrl = null;
-            Func<bool, Task<bool>> loadLoginCaptcha = null;
-            string savedAccount, preferredServer, savedPassword, autoLoginTime;
-            bool autoLoginEnabled;
-            LoadMemberProfile(
-                routeLine, out savedAccount, out preferredServer, out savedPassword,
-                out autoLoginEnabled, out autoLoginTime);
+            new ao { ux = this, page = page, profile = profile }.BuildMemberPage();
+        }
 
-            Panel container = new Panel { Dock = DockStyle.Fill, BackColor = chrome };
+        private sealed partial class ao
+        {
+        internal void BuildMemberPage()
+        {
+            routeLine = profile.Id;
+            platform = profile.Provider;
+            accountLoggedIn = false;
+            loginBaseUrl = null;
+            loadLoginCaptcha = null;
+            string savedAccount, savedPassword, savedAutoLoginTime;
+            bool autoLoginEnabled;
+            ux.LoadMemberProfile(
+                routeLine, out savedAccount, out preferredServer, out savedPassword,
+                out autoLoginEnabled, out savedAutoLoginTime);
+
+            Panel container = new Panel { Dock = DockStyle.Fill, BackColor = ux.chrome };
             page.Controls.Add(container);
 
             TableLayoutPanel top = new TableLayoutPanel
             {
                 Dock = DockStyle.Top, Height = 210, ColumnCount = 3, RowCount = 1,
-                BackColor = chrome
+                BackColor = ux.chrome
             };
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 27));
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36.5F));
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36.5F));
             container.Controls.Add(top);
 
-            GroupBox account = Group("账号信息");
+            GroupBox account = ux.Group("账号信息");
             top.Controls.Add(account, 0, 0);
-            Label accountUserValue = AddInfoPair(account, "用户名：", "", 14, 30);
-            Label accountTurnoverValue = AddInfoPair(account, "流　水：", "0", 14, 58);
-            Label accountBalanceValue = AddInfoPair(account, "余　额：", "", 14, 86);
-            Label accountBetValue = AddInfoPair(account, Is166Platform(platform) ? "未结金额：" : "下注金额：", "0", 165, 30);
-            Label accountWinValue = AddInfoPair(account, "输赢金额：", "0", 165, 58);
-            Label accountCountValue = AddInfoPair(account, "注单笔数：", "0", 165, 86);
+            accountUserValue = ux.AddInfoPair(account, "用户名：", "", 14, 30);
+            Label accountTurnoverValue = ux.AddInfoPair(account, "流　水：", "0", 14, 58);
+            Label accountBalanceValue = ux.AddInfoPair(account, "余　额：", "", 14, 86);
+            Label accountBetValue = ux.AddInfoPair(account, Is166Platform(platform) ? "未结金额：" : "下注金额：", "0", 165, 30);
+            Label accountWinValue = ux.AddInfoPair(account, "输赢金额：", "0", 165, 58);
+            Label accountCountValue = ux.AddInfoPair(account, "注单笔数：", "0", 165, 86);
             // On 166 routes these fields start as "-" until the upstream report fills them. Their
             // tooltips note that they cover the whole account for today.
             if (Is166Platform(platform))
             {
                 accountTurnoverValue.Text = accountBetValue.Text = accountWinValue.Text
                     = accountCountValue.Text = "-";
-                settingsCapabilityTips.SetToolTip(accountTurnoverValue,
+                ux.settingsCapabilityTips.SetToolTip(accountTurnoverValue,
                     "今日投注总金额，读取上游账户报表；包含该账户所有彩种");
-                settingsCapabilityTips.SetToolTip(accountBetValue,
+                ux.settingsCapabilityTips.SetToolTip(accountBetValue,
                     "当前未结算投注金额，结算后减少或归零");
-                settingsCapabilityTips.SetToolTip(accountWinValue,
+                ux.settingsCapabilityTips.SetToolTip(accountWinValue,
                     "上游账户今日已结算输赢");
-                settingsCapabilityTips.SetToolTip(accountCountValue,
+                ux.settingsCapabilityTips.SetToolTip(accountCountValue,
                     "上游账户报表今日注单总笔数，不是房间接收批次数");
             }
-            Label accountStatus = new Label
+            accountStatus = new Label
             {
                 Text = "未登录", AutoSize = true, Location = new Point(14, 120),
                 ForeColor = UiWarning, Visible = false
@@ -171,7 +178,7 @@ namespace PanAssistantDesktop
                 CultureInfo.InvariantCulture, out int result) ? (int?)result : null;
             Func<decimal, string> formatAccountDecimal = value => value.ToString(
                 "0.####", CultureInfo.InvariantCulture);
-            Action<AccountSnapshot> applyAccountSnapshot = snapshot =>
+            applyAccountSnapshot = snapshot =>
             {
                 if (snapshot == null) return;
                 // A snapshot marked authoritative, or one arriving after the optimistic window has
@@ -210,9 +217,9 @@ namespace PanAssistantDesktop
                 Visible = false
             };
             account.Controls.Add(orderStatus);
-            assistantRouteOrderStatus[routeLine] = orderStatus;
+            ux.assistantRouteOrderStatus[routeLine] = orderStatus;
 
-            AssistantBlueTabs gameTabs = new AssistantBlueTabs
+            gameTabs = new AssistantBlueTabs
             {
                 Dock = DockStyle.Fill, Appearance = TabAppearance.Normal,
                 Padding = new Point(22, 5),
@@ -221,15 +228,15 @@ namespace PanAssistantDesktop
             };
             container.Controls.Add(gameTabs);
             gameTabs.BringToFront();
-            assistantRouteGameTabs[routeLine] = gameTabs;
+            ux.assistantRouteGameTabs[routeLine] = gameTabs;
 
-            GroupBox servers = Group("盘口服务器地址 · 未登录");
+            servers = ux.Group("盘口服务器地址 · 未登录");
             // The order status line moves down to 150 while the account status is visible, and
             // sits at 120 otherwise.
             accountStatus.TextChanged += (s, e) => orderStatus.Location = new Point(
                 14, accountStatus.Visible ? 150 : 120);
             top.Controls.Add(servers, 1, 0);
-            DataGridView serverGrid = new DataGridView
+            serverGrid = new DataGridView
             {
                 Visible = false, Size = new Size(1, 1), AllowUserToAddRows = false,
                 RowHeadersVisible = false, ReadOnly = true,
@@ -273,47 +280,47 @@ namespace PanAssistantDesktop
             servers.Controls.Add(serverGrid);
             Panel serverPanel = new Panel
             {
-                Dock = DockStyle.Fill, AutoScroll = true, BackColor = panelBlue
+                Dock = DockStyle.Fill, AutoScroll = true, BackColor = ux.panelBlue
             };
             TableLayoutPanel serverEditor = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
                 ColumnCount = 3, RowCount = 51,
-                Padding = new Padding(5, 1, 5, 0), BackColor = panelBlue,
+                Padding = new Padding(5, 1, 5, 0), BackColor = ux.panelBlue,
                 Height = 142
             };
             serverEditor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
             serverEditor.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 95));
             serverEditor.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, 62));
-            var serverAddressEditors = new List<TextBox>();
-            var serverStateLabels = new List<Label>();
+            serverAddressEditors = new List<TextBox>();
+            serverStateLabels = new List<Label>();
             var serverSwitchButtons = new List<Button>();
-            Func<int, Task> switchServerAddress = null;
-            bool manualRouteSwitchInProgress = false;
+            switchServerAddress = null;
+            manualRouteSwitchInProgress = false;
             // The slot arrays are sized 51 to match the 51 editor rows built below. Only the first
             // 5 rows start visible, at 28px each.
-            var serverAddressDirty = new bool[51];
-            var serverAddressInvalid = new bool[51];
-            var serverAddressError = new string[51];
-            bool refreshingServerEditor = false;
-            bool forceRefreshServerEditor = false;
-            ToolTip serverAddressTips = new ToolTip
+            serverAddressDirty = new bool[51];
+            serverAddressInvalid = new bool[51];
+            serverAddressError = new string[51];
+            refreshingServerEditor = false;
+            forceRefreshServerEditor = false;
+            serverAddressTips = new ToolTip
             {
                 AutoPopDelay = 12000,
                 InitialDelay = 350,
                 ReshowDelay = 100
             };
-            Action<int> clearServerAddress = null;
-            Func<int, bool> commitServerAddress = null;
-            Func<Task> pasteServerAddresses = null;
-            bool switchingRoute = false;
+            clearServerAddress = null;
+            commitServerAddress = null;
+            pasteServerAddresses = null;
+            switchingRoute = false;
             Action refreshServerTable = null;
-            bool accountRefreshInProgress = false;
-            Func<string> selectedServer = null;
-            Button speedButton = null, pasteAddressButton = null;
+            accountRefreshInProgress = false;
+            selectedServer = null;
+            speedButton = null; pasteAddressButton = null;
             // refreshingServerEditor suppresses re-entry from the TextChanged handlers while the
             // editors are rewritten. The finally block clears it even if a slot update throws.
-            Action refreshServerEditor = () =>
+            refreshServerEditor = () =>
             {
                 refreshingServerEditor = true;
                 try
@@ -429,7 +436,7 @@ namespace PanAssistantDesktop
                     refreshingServerEditor = false;
                 }
             };
-            Action resetServerAddressEditorMarkers = null;
+            resetServerAddressEditorMarkers = null;
             for (int index = 0; index < 51; index++)
             {
                 // The loop variable is copied so that each closure captures its own slot number.
@@ -439,21 +446,21 @@ namespace PanAssistantDesktop
                 TextBox addressBox = new TextBox
                 {
                     Dock = DockStyle.Fill, Margin = new Padding(1, 2, 3, 2),
-                    Font = new Font(Font.FontFamily, 8.5F), BorderStyle = BorderStyle.FixedSingle,
+                    Font = new Font(ux.Font.FontFamily, 8.5F), BorderStyle = BorderStyle.FixedSingle,
                     ShortcutsEnabled = true, Tag = slotIndex
                 };
                 Label stateLabel = new Label
                 {
                     Dock = DockStyle.Fill, Margin = new Padding(0, 2, 1, 2),
                     TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true,
-                    Font = new Font(Font.FontFamily, 8F)
+                    Font = new Font(ux.Font.FontFamily, 8F)
                 };
                 Button switchButton = new Button
                 {
                     Text = "切换", Dock = DockStyle.Fill,
                     Margin = new Padding(1, 1, 1, 1), FlatStyle = FlatStyle.Flat,
                     BackColor = Color.FromArgb(227, 240, 252), ForeColor = UiText,
-                    Font = new Font(Font.FontFamily, 8F),
+                    Font = new Font(ux.Font.FontFamily, 8F),
                     Tag = "server-switch-" + slotIndex,
                     AccessibleName = "切换服务器 " + (slotIndex + 1)
                 };
@@ -511,7 +518,7 @@ namespace PanAssistantDesktop
             {
                 Dock = DockStyle.Bottom,
                 Height = 31,
-                BackColor = panelBlue
+                BackColor = ux.panelBlue
             };
             speedButton = new Button { Text = "测速", Size = new Size(50, 26), Location = new Point(5, 2) };
             Button refreshServerButton = new Button { Text = "获取网址", Size = new Size(82, 26), Location = new Point(60, 2) };
@@ -526,13 +533,13 @@ namespace PanAssistantDesktop
                 Text = "删除", ForeColor = UiDanger,
                 Size = new Size(50, 26), Location = new Point(230, 2)
             };
-            Label onlineSignal = new Label
+            onlineSignal = new Label
             {
                 Name = "routeOnlineSignal", Text = "● 待检测", AutoSize = true,
                 Location = new Point(287, 8), ForeColor = UiWarning,
-                Font = new Font(Font, FontStyle.Bold)
+                Font = new Font(ux.Font, FontStyle.Bold)
             };
-            bool monitoring = false, loginInProgress = false, captchaLoading = false,
+            monitoring = false; loginInProgress = false; captchaLoading = false;
                  speedTesting = false;
             serverTableToolbar.Controls.Add(speedButton);
             serverTableToolbar.Controls.Add(refreshServerButton);
@@ -563,17 +570,17 @@ namespace PanAssistantDesktop
                     ? UiWarning : Color.FromArgb(15, 157, 88);
                 if (refreshServerEditor != null) refreshServerEditor();
             };
-            clockTimer.Tick += refreshActiveServer;
+            ux.clockTimer.Tick += refreshActiveServer;
             page.Disposed += (sender, e) =>
             {
-                clockTimer.Tick -= refreshActiveServer;
+                ux.clockTimer.Tick -= refreshActiveServer;
             };
             refreshServerEditor();
 
-            GroupBox login = Group("登录");
+            GroupBox login = ux.Group("登录");
             top.Controls.Add(login, 2, 0);
-            login.Controls.Add(FieldLabel("站点选择：", 12, 28));
-            ComboBox site = new ComboBox
+            login.Controls.Add(ux.FieldLabel("站点选择：", 12, 28));
+            site = new ComboBox
             {
                 Location = new Point(82, 24), Width = 190,
                 DropDownStyle = ComboBoxStyle.DropDownList
@@ -582,7 +589,7 @@ namespace PanAssistantDesktop
             site.SelectedIndex = 0;
             login.Controls.Add(site);
             login.Controls.Add(SmallButton("导航识别", 280, 23,
-                (s, e) => BeginInvoke((Action)(() =>
+                (s, e) => ux.BeginInvoke((Action)(() =>
                     StartSiteObservation(site.SelectedIndex, false)))));
             refreshServerButton.Click += (sender, e) =>
             {
@@ -618,34 +625,34 @@ namespace PanAssistantDesktop
                     speedButton.Text = "测速"; speedButton.Enabled = true;
                 }
             };
-            login.Controls.Add(FieldLabel("用 户 名：", 12, 57));
-            TextBox user = TextField(string.IsNullOrWhiteSpace(savedAccount)
+            login.Controls.Add(ux.FieldLabel("用 户 名：", 12, 57));
+            user = ux.TextField(string.IsNullOrWhiteSpace(savedAccount)
                 ? (Is166Platform(platform) ? "member01" : "") : savedAccount, 82, 53, 275, false); login.Controls.Add(user);
-            login.Controls.Add(FieldLabel("密　　码：", 12, 86));
+            login.Controls.Add(ux.FieldLabel("密　　码：", 12, 86));
             // A one-time password from the environment is used only when none is saved. The
             // variable is then cleared, so later pages do not read it again.
-            TextBox password = TextField(string.IsNullOrEmpty(savedPassword)
+            password = ux.TextField(string.IsNullOrEmpty(savedPassword)
                 ? (Environment.GetEnvironmentVariable("PAN_ASSISTANT_ONCE_PASSWORD") ?? "")
                 : savedPassword, 82, 82, 275, true);
             Environment.SetEnvironmentVariable("PAN_ASSISTANT_ONCE_PASSWORD", null);
             login.Controls.Add(password);
-            login.Controls.Add(FieldLabel("自动登录：", 12, 116));
-            CheckBox autoLogin = new CheckBox
+            login.Controls.Add(ux.FieldLabel("自动登录：", 12, 116));
+            autoLogin = new CheckBox
             { Text = "启用", AutoSize = true, Location = new Point(82, 117), Checked = autoLoginEnabled };
             login.Controls.Add(autoLogin);
-            DateTimePicker autoLoginTimePicker = new DateTimePicker
+            autoLoginTime = new DateTimePicker
             {
                 Format = DateTimePickerFormat.Custom,
                 CustomFormat = "HH:mm", ShowUpDown = true,
                 Width = 68, Location = new Point(139, 114),
                 Value = DateTime.Today.Add(ParseTimeOfDay(
-                    autoLoginTime, new TimeSpan(7, 0, 0)))
+                    savedAutoLoginTime, new TimeSpan(7, 0, 0)))
             };
-            login.Controls.Add(autoLoginTimePicker);
-            login.Controls.Add(FieldLabel("二次码：", 12, 154));
-            TextBox mfaCode = TextField("", 82, 150, 86, false); login.Controls.Add(mfaCode);
+            login.Controls.Add(autoLoginTime);
+            login.Controls.Add(ux.FieldLabel("二次码：", 12, 154));
+            mfaCode = ux.TextField("", 82, 150, 86, false); login.Controls.Add(mfaCode);
             DateTime lastCredentialEditUtc = DateTime.MinValue;
-            System.Windows.Forms.Timer monitorTimer = null;
+            monitorTimer = null;
             // Editing credentials restarts the monitor timer, but only while no account refresh is
             // running and a server is active.
             EventHandler markCredentialEdited = (s, e) =>
@@ -657,90 +664,74 @@ namespace PanAssistantDesktop
             user.TextChanged += markCredentialEdited;
             password.TextChanged += markCredentialEdited;
             mfaCode.TextChanged += markCredentialEdited;
-            CookieContainer loginCookies = new CookieContainer();
-            object sharedSessionBrowser = null;
-            string loginCaptchaCode = "";
-            string sessionUsername = "";
-            string sessionPassword = savedPassword;
-            bool authWatchdogInProgress = false,
-                 authWatchdogNetworkUncertain = false, autoReconnectPending = false,
+            loginCookies = new CookieContainer();
+            sharedSessionBrowser = null;
+            loginCaptchaCode = "";
+            sessionUsername = "";
+            sessionPassword = savedPassword;
+            authWatchdogInProgress = false;
+                 authWatchdogNetworkUncertain = false; autoReconnectPending = false;
                  reconnectEnabled = false;
-            var accountLease = new UpstreamAccountLease();
-            var reconnectPolicy = new UpstreamReconnectPolicy();
-            DateTime scheduledLoginDay = DateTime.MinValue;
-            int submissionRefreshGeneration = 0;
-            int consecutiveProbeFailures = 0, consecutiveAuthMisses = 0;
-            bool? lastProbeConnected = null;
-            bool lastAuthCheckFailed = false;
-            bool lastAuthCheckIndeterminate = false;
-            DateTime? routeFailureStartedAt = null;
-            DateTime? failoverStartedAt = null;
-            DateTime lastNoRouteEventAt = DateTime.MinValue;
-            string routeFailureReason = "", routeFailureHost = "";
-            bool routeOutageConfirmed = false;
-            DateTime? authFailureStartedAt = null;
-            string authFailureReason = "";
-            bool authOutageConfirmed = false;
+            accountLease = new UpstreamAccountLease();
+            reconnectPolicy = new UpstreamReconnectPolicy();
+            scheduledLoginDay = DateTime.MinValue;
+            submissionRefreshGeneration = 0;
+            consecutiveProbeFailures = 0; consecutiveAuthMisses = 0;
+            lastProbeConnected = null;
+            lastAuthCheckFailed = false;
+            lastAuthCheckIndeterminate = false;
+            routeFailureStartedAt = null;
+            failoverStartedAt = null;
+            lastNoRouteEventAt = DateTime.MinValue;
+            routeFailureReason = ""; routeFailureHost = "";
+            routeOutageConfirmed = false;
+            authFailureStartedAt = null;
+            authFailureReason = "";
+            authOutageConfirmed = false;
             // Diagnostics and outage logging swallow every exception, so logging can never break
             // the page.
-            Action<string, string> recordDiagnostic = (eventType, detail) =>
+            diagnostics = new Diagnostics(ux.DataDirectory, routeLine);
+            recordDiagnostic = (eventType, detail) =>
             {
                 try
                 {
-                    Directory.CreateDirectory(DataDirectory);
-                    Diagnostics.Record(Path.Combine(DataDirectory, "diagnostics"),
-                        eventType, page.Text, detail);
+                    Directory.CreateDirectory(ux.DataDirectory);
+                    Diagnostics.Record(ux.DataDirectory,
+                        eventType, routeLine, detail);
                 }
                 catch { }
             };
-            Action<string, string> recordOutage = (scopeSuffix, detail) =>
-            {
-                try
-                {
-                    Directory.CreateDirectory(DataDirectory);
-                    var lines = DataStore.GetOutageLines(page.Text).ToList();
-                    // Tabs are replaced so that each outage entry stays on one tab-free line.
-                    lines.Add((DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss") + " " + detail)
-                              .Replace("\t", " "));
-                    DataStore.SetOutageLines(page.Text + "_" + scopeSuffix, lines);
-                }
-                catch { }
-            };
+            recordOutage = vr;
             recordDiagnostic("page-start",
                 "savedPassword=" + (!string.IsNullOrEmpty(savedPassword)) +
                 "; autoLogin=" + autoLoginEnabled +
                 "; serverCount=" + serverGrid.Rows.Count);
-            var lotteryCatalog = new Dictionary<string, string>(
+            lotteryCatalog = new Dictionary<string, string>(
                 StringComparer.OrdinalIgnoreCase);
             // SGWIN and 166 each own an independent ledger. No 166
             // order ever reaches the 138 account and no 138 order reaches 166.
-            var upstream138Submitter = IsSgwinProvider(profile.Provider)
+            upstream138Submitter = IsSgwinProvider(profile.Provider)
                 ? new Upstream138Submitter(Path.Combine(
-                    DataDirectory, "upstream-submissions-" +
+                    ux.DataDirectory, "upstream-submissions-" +
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
-            var upstream166Submitter = Is166Platform(profile.Provider)
+            upstream166Submitter = Is166Platform(profile.Provider)
                 ? new Upstream166Submitter(Path.Combine(
-                    DataDirectory, "upstream-166-submissions-" +
+                    ux.DataDirectory, "upstream-166-submissions-" +
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
             SetAssistantRouteConnectionState(routeLine, false);
-            assistantRoutes[routeLine] = () => new AssistantRoute
-            {
-                RouteLine = routeLine, Page = page, Tabs = gameTabs,
-                Connected = IsAssistantRouteConnected(routeLine),
-                TargetBaseUrl = loginBaseUrl
-            };
+            ux.assistantRoutes[routeLine] = vs;
             // The single-order submitter passes the larger of the lease generation and the
             // authorization generation. A re-authorization that did not bump the main generation
             // still counts as current for single orders. Batches and settlement polls pass only
             // Generation.
             if (upstream138Submitter != null)
-                assistantRouteSubmitters[routeLine] = order =>
+                ux.assistantRouteSubmitters[routeLine] = order =>
                     SubmitRoomOrderUpstream(order, Math.Max(
                         accountLease.Generation, accountLease.AuthorizationGeneration));
             if (upstream138Submitter != null)
-                assistantRouteBatchSubmitters[routeLine] = orders =>
+                ux.assistantRouteBatchSubmitters[routeLine] = orders =>
                     SubmitRoomOrdersUpstreamBatch(orders,
                         accountLease.Generation);
             // This block runs after the 138 block, so if both submitters exist the 166 delegates
@@ -748,19 +739,19 @@ namespace PanAssistantDesktop
             // named from the sanitized route line.
             if (upstream166Submitter != null)
             {
-                assistantRouteSubmitters[routeLine] = order =>
+                ux.assistantRouteSubmitters[routeLine] = order =>
                     SubmitRoomOrder166Upstream(order, accountLease.Generation);
-                assistantRouteBatchSubmitters[routeLine] = orders =>
+                ux.assistantRouteBatchSubmitters[routeLine] = orders =>
                     SubmitRoomOrders166UpstreamBatch(orders, accountLease.Generation);
             }
             if (upstream138Submitter != null)
-                assistantRouteSettlementPollers[routeLine] = () =>
+                ux.assistantRouteSettlementPollers[routeLine] = () =>
                     PollAssistantUpstreamSettlementsAsync(routeLine, accountLease.Generation);
             // The account is refreshed only after a validated result whose message starts with
             // "138+41 " or "166 ". Any other result returns an already completed task, so callers
             // can always await it.
             if (upstream138Submitter != null || upstream166Submitter != null)
-                assistantRouteAccountRefreshers[routeLine] = result =>
+                ux.assistantRouteAccountRefreshers[routeLine] = result =>
                     result != null && result.State == "validated" &&
                     (result.Message.StartsWith("138+41 ") ||
                      result.Message.StartsWith("166 "))
@@ -770,34 +761,22 @@ namespace PanAssistantDesktop
 
             // Placeholder delegates replace the null defaults, so later calls through them are
             // no-ops instead of null dereferences.
-            selectedServer = () => null;
-            loadLoginCaptcha = (manual) => null;
-            commitServerAddress = slot => false;
-            clearServerAddress = slot => { };
+            selectedServer = wa;
+            loadLoginCaptcha = LoadLoginCaptchaAsync;
+            commitServerAddress = wc;
+            clearServerAddress = wd;
+            resetServerAddressEditorMarkers = ResetServerAddressEditorMarkers;
+            serverGrid.SelectionChanged += we;
             serverGrid.SelectionChanged += (sender, e) =>
             {
                 if (refreshServerEditor != null) refreshServerEditor();
             };
-            pasteServerAddresses = null;
+            pasteServerAddresses = PasteServerAddressesAsync;
             pasteAddressButton.Click += async (sender, e) =>
             {
                 if (pasteServerAddresses != null) await pasteServerAddresses();
             };
-            deleteAddressButton.Click += (sender, e) =>
-            {
-                var selectedIndex = AssistantAccessCatalog.SelectedCachedServerAddressIndex(
-                    serverGrid.Rows.Cast<DataGridViewRow>().Select(row =>
-                        Convert.ToString(row.Cells[2].Value ?? "")),
-                    row => serverGrid.Rows[row].Selected);
-                // Only an index returned by the cached-address selector is deleted. A negative
-                // index means nothing deletable is selected.
-                if (selectedIndex < 0) return;
-                var selected = Convert.ToString(
-                    serverGrid.Rows[selectedIndex].Cells[0].Value ?? "");
-                serverMonitor.DeleteCachedServer(selectedIndex);
-                SaveServerCache(LoadServerCache(routeLine));
-                refreshServerTable();
-            };
+            deleteAddressButton.Click += wh;
             serverGrid.KeyDown += (sender, e) =>
             {
                 if (e.Control && e.KeyCode == Keys.V)
@@ -840,7 +819,7 @@ namespace PanAssistantDesktop
                     }
                 }
             };
-            ContextMenuStrip serverMenu = new ContextMenuStrip();
+            serverMenu = new ContextMenuStrip();
             serverMenu.Items.Add("粘贴网址（Ctrl+V）", null, (s, e) => { if (pasteServerAddresses != null) pasteServerAddresses(); });
             // The read-only 166 capture item is offered only on 166 routes, and only when
             // PAN_ASSISTANT_CAPTURE_166 is "1". The menu is disabled for the duration of the
@@ -862,50 +841,43 @@ namespace PanAssistantDesktop
                 });
             serverGrid.ContextMenuStrip = serverMenu;
             page.Disposed += (sender, e) => serverAddressTips.Dispose();
-            Button loginButton = null;
-            Action schedule166Reconnect = () => ScheduleAccountRefresh(0);
-            Func<bool, Task<bool>> performLogin = _ => ScheduleAccountRefresh(0);
+            loginButton = null;
+            schedule166Reconnect = () => ScheduleAccountRefresh(0);
+            performLogin = _ => ScheduleAccountRefresh(0);
             loginButton = SmallButton("登录", 12, 174, (s, e) => ScheduleAccountRefresh(0));
             // Whenever the button text returns to "登录", an account refresh is queued
             // asynchronously on the UI thread, provided the form handle exists.
             loginButton.TextChanged += (s, e) =>
             {
-                if (loginButton.Text == "登录" && IsHandleCreated)
-                    BeginInvoke((Action)(() => ScheduleAccountRefresh(0)));
+                if (loginButton.Text == "登录" && ux.IsHandleCreated)
+                    ux.BeginInvoke((Action)(() => ScheduleAccountRefresh(0)));
             };
             login.Controls.Add(loginButton);
-            login.Controls.Add(SmallButton("保存设置", 94, 174,
-                (s, e) => SaveMemberSettings(
-                    routeLine, user.Text, password.Text,
-                    serverGrid, mfaCode, lastCredentialEditUtc, out savedAccount, out savedPassword)));
-            login.Controls.Add(SmallButton("网页浏览", 176, 174,
-                (s, e) => BeginInvoke((Action)(() =>
-                    StartSiteObservation(site.SelectedIndex, false)))));
-            switchServerAddress = _ => Task.CompletedTask;
+            loginButton.TextChanged += wr;
+            login.Controls.Add(ux.SmallButton("保存设置", 94, 174, ws));
+            login.Controls.Add(ux.SmallButton("网页浏览", 176, 174, wt));
+            switchServerAddress = SwitchServerRowAsync;
             monitorTimer =
                 new System.Windows.Forms.Timer { Interval = 5000 };
-            System.Windows.Forms.Timer oddsPreparationTimer = new System.Windows.Forms.Timer { Interval = 1000 };
-            System.Windows.Forms.Timer accountRefreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
-            Func<bool, Task> refreshAccountStatus = null;
+            oddsPreparationTimer = new System.Windows.Forms.Timer { Interval = 1000 };
+            accountRefreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
+            refreshAccountStatus = RefreshLoginAccountAsync;
+            monitorTimer.Tick += (sender, e) => MonitorRoute();
+            oddsPreparationTimer.Tick += ww;
             accountRefreshTimer.Tick += (sender, e) =>
             {
                 if (refreshAccountStatus != null)
                     refreshAccountStatus(false)
                         .ContinueWithLogged(diagnostics, "账户刷新");
             };
-            Button manualRefreshButton = new Button
+            manualRefreshButton = new Button
             {
                 Name = "manualAccountRefresh",
                 Text = "手动刷新", Size = new Size(82, 27),
                 Location = new Point(12, 147),
                 AccessibleName = "手动刷新当前线路账户信息"
             };
-            manualRefreshButton.Click += (sender, e) =>
-            {
-                if (refreshAccountStatus != null)
-                    refreshAccountStatus(false)
-                        .ContinueWithLogged(diagnostics, "账户刷新");
-            };
+            manualRefreshButton.Click += wz;
             account.Controls.Add(manualRefreshButton);
             Button assistantHistoryButton = new Button
             {
@@ -916,8 +888,8 @@ namespace PanAssistantDesktop
             assistantHistoryButton.Click += async (sender, e) =>
             {
                 var form = new AssistantHistoryForm(
-                    DataDirectory, AssistantHistoryForm.AccountKeyFor(
-                        AssistantBusinessCalendar.Default(), DataDirectory, profile),
+                    ux.DataDirectory, AssistantHistoryForm.AccountKeyFor(
+                        AssistantBusinessCalendar.Default(), ux.DataDirectory, profile),
                     profile.Id, profile.Provider,
                     async (orderId, ticket) =>
                         await PerformLineTransfer(routeLine, orderId, ticket, true).ConfigureAwait(true),
@@ -930,7 +902,7 @@ namespace PanAssistantDesktop
                 // In design mode, or before the form handle exists, the history window opens
                 // modally. Otherwise, loading starts before Show so the first day's data is
                 // requested while the window appears.
-                if ((Site != null && Site.DesignMode) || !IsHandleCreated) { form.ShowDialog(); return; }
+                if ((ux.Site != null && ux.Site.DesignMode) || !ux.IsHandleCreated) { form.ShowDialog(); return; }
                 var task = form.LoadCurrentDayAsync();
                 form.Show(this);
                 await task.ConfigureAwait(true);
@@ -943,27 +915,30 @@ namespace PanAssistantDesktop
                 Text = "本机统计：北京时间 07:00 至次日 07:00",
                 ForeColor = Color.FromArgb(70, 90, 110)
             });
-            System.Windows.Forms.Timer authWatchdog =
+            authWatchdogTimer =
                 new System.Windows.Forms.Timer { Interval = 15000 };
+            authWatchdogTimer.Tick += (sender, e) => PollSessionWatchdog();
+            page.Disposed += xc;
+            page.Disposed += wm;
             // Every page timer stops when the page is disposed, so ticks do not reach disposed
             // controls.
             page.Disposed += (sender, e) =>
             {
-                clockTimer.Tick -= refreshActiveServer;
+                ux.clockTimer.Tick -= refreshActiveServer;
                 if (monitorTimer != null) monitorTimer.Stop();
                 if (accountRefreshTimer != null) accountRefreshTimer.Stop();
                 oddsPreparationTimer.Stop();
-                if (authWatchdog != null) authWatchdog.Stop();
+                if (authWatchdogTimer != null) authWatchdogTimer.Stop();
             };
             monitorTimer.Start();
             accountRefreshTimer.Start();
             oddsPreparationTimer.Start();
-            authWatchdog.Start();
-            Button importRouteButton = SmallButton("导入线路", 202, 116,
+            authWatchdogTimer.Start();
+            Button importRouteButton = ux.SmallButton("导入线路", 202, 116,
                 (s, e) => { if (pasteServerAddresses != null) pasteServerAddresses(); });
             importRouteButton.Size = new Size(80, 27);
             login.Controls.Add(importRouteButton);
-            LayoutReferenceLogin(login, user, password, site, autoLogin, autoLoginTimePicker, mfaCode);
+            ux.LayoutReferenceLogin(login, user, password, site, autoLogin, autoLoginTime, mfaCode);
             // The reference table is attached last, after every delegate it receives has been
             // assigned. Slot clear requests always report success.
             refreshServerTable = AddReferenceServerTable(
@@ -976,7 +951,8 @@ namespace PanAssistantDesktop
                     return true;
                 });
             refreshServerEditor();
-            UpdateGameTabs(routeLine, gameTabs, new List<string>(), "-");
+            ux.UpdateGameTabs(routeLine, gameTabs, new List<string>(), "-");
+        }
         }
     }
 }

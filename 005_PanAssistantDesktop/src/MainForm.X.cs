@@ -21,7 +21,7 @@ namespace PanAssistantDesktop {
                 // meanwhile.
                 string refreshBaseUrl=loginBaseUrl;
                 string refreshUsername=sessionUsername;
-                Dictionary<string,string> refreshCookies=loginCookies;
+                System.Net.CookieContainer refreshCookies=loginCookies;
                 try {
                     bool is138Platform=IsSgwinPlatform(platform);
                     bool is166Platform=Is166Platform(platform);
@@ -155,7 +155,7 @@ namespace PanAssistantDesktop {
                 if(!Is166Platform(platform) || authWatchdogInProgress || accountRefreshInProgress || monitoring || loginInProgress || !accountLoggedIn || String.IsNullOrWhiteSpace(loginBaseUrl) || page.IsDisposed) return;
                 authWatchdogInProgress=true;
                 string watchdogBaseUrl=loginBaseUrl;
-                Dictionary<string,string> watchdogCookies=loginCookies;
+                System.Net.CookieContainer watchdogCookies=loginCookies;
                 try {
                     SessionWatchdogResult first=await Task.Run(delegate { return ProbeSessionWatchdog(watchdogBaseUrl,watchdogCookies); });
                     if(page.IsDisposed || !accountLoggedIn || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;

@@ -153,7 +153,7 @@ namespace PanAssistantDesktop
     }
 
     public sealed class RoomRule { public string Game; public bool Enabled; public decimal Minimum,Maximum; }
-    public sealed class AssistantRoute { public string RouteLine,Provider,Note,Account;public bool Connected; }
+    public sealed class AssistantRoute { public string Id,RouteLine,Provider,Note,Account,TargetBaseUrl;public bool Connected;public TabPage Page;public TabControl Tabs; }
     public sealed class RoomOrder
     {
         public string Id,LeaseToken,Account,UserId,PlayKey,Game,Issue,Content,RouteLine,RouteName,RatioScope,PolicyActor;
