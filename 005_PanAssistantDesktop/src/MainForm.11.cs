@@ -165,7 +165,7 @@ namespace PanAssistantDesktop
                 // delay, so new settings start in delayed mode.
                 var settings = new AppSettings
                 {
-                    PlatformUrl = "https://agent-portal.example/Agent/pan-room-api.php",
+                    PlatformUrl = RoomConnection.DefaultAddress,
                     AgentId = "",
                     ApiKey = "",
                     SoundEnabled = true, SoundSuccess = true, SoundFailure = true, SoundOffline = true,

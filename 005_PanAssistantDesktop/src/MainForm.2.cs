@@ -381,8 +381,8 @@ public sealed partial class MainForm : Form
                     if (!int.TryParse(root.GetAttribute("version"), out settingsVersion)) settingsVersion = 1;
                     // When server authenticity is required, the stored platform address is ignored
                     // and the fixed address is always used.
-                    appSettings.PlatformUrl = ServerAuthenticity.Required ? "https://panroom.example/Agent/pan-room-api.php" :
-                        ReadElement(root, "PlatformUrl", "https://panroom.example/Agent/pan-room-api.php");
+                    appSettings.PlatformUrl = ServerAuthenticity.Required ? RoomConnection.DefaultAddress :
+                        ReadElement(root, "PlatformUrl", RoomConnection.DefaultAddress);
                     // 房间号只能从房间地址/打盘密码中识别，本地配置不能作为身份来源。
                     appSettings.AgentId = ServerAuthenticity.Required ? "" : ReadElement(root, "AgentId", "");
                     // The room id must be 1 to 10 digits with no leading zero. Anything else, for

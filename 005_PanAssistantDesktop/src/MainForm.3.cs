@@ -326,7 +326,7 @@ namespace PanAssistantDesktop
             // endpoint, overriding whatever the user typed.
             if (ServerAuthenticity.Required)
             {
-                settingsProxyAddress.Text = "https://room.service.example/Agent/pan-room-api.php";
+                settingsProxyAddress.Text = RoomConnection.DefaultAddress;
             }
             if (platformUrl != null)
             {

@@ -263,7 +263,7 @@ namespace PanAssistantDesktop
             AssistantRoute route = !string.IsNullOrWhiteSpace(routeLine) && assistantRoutes.ContainsKey(routeLine) ? assistantRoutes[routeLine]() : null;
             string upstreamAccount = route != null ? route.Account : orders[0].Account;
             IDictionary<string, UpstreamSubmissionResult> results;
-            Func<List<RoomOrder>, IDictionary<string, UpstreamSubmissionResult>> submit;
+            Func<IList<RoomOrder>, IDictionary<string, UpstreamSubmissionResult>> submit;
             // With no batch submitter registered for the line, every order gets a local REJECTED
             // result and nothing is sent upstream. Those results still go through the failure
             // report to the room below.

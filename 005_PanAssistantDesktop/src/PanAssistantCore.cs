@@ -153,7 +153,7 @@ namespace PanAssistantDesktop
     }
 
     public sealed class RoomRule { public string Game; public bool Enabled; public decimal Minimum,Maximum; }
-    public sealed class AssistantRoute { public string RouteLine,Provider,Note,Account;public bool Connected; }
+    public sealed class AssistantRoute { public string Id,RouteLine,Provider,Note,Account;public bool Connected; }
     public sealed class RoomOrder
     {
         public string Id,LeaseToken,Account,UserId,PlayKey,Game,Issue,Content,RouteLine,RouteName,RatioScope,PolicyActor;
@@ -165,6 +165,7 @@ namespace PanAssistantDesktop
         public string RouteLine,Account,UpstreamOrderId,OrderKey,Status;
         public decimal Stake;public decimal? Payout,Refund,NetProfit,Rebate,Commission;
         public DateTime BetAt;public DateTime? SettledAt;public long Revision;
+        public string RequestId,RouteId,ExpectedUpstreamAccount,State,Message,AccountBalance,AccountBetAmount,AccountWinLoss;public decimal Odds;public int AccountOrderDelta;
     }
     public sealed class UpstreamFailureEvent { public string OrderKey,RouteLine,Account,State,Message; }
     public sealed class RoomBridgeException : Exception

@@ -1,2 +1,1 @@
-namespace PanAssistantDesktop { public sealed class RoomBridgeClient { } }
 namespace PanAssistant.Services { class _x {} }

@@ -200,7 +200,7 @@ namespace PanAssistantDesktop
             // Copies the settings-page connection fields into the routing page before the
             // heartbeat check, so verification uses what was just typed.
             connection.Controls.Add(SmallButton("验证", 440, 23, async (sender, evt) => { SyncSettingsConnectionToRouting(); await CheckPlatformHeartbeat(true); }));
-            settingsProxyAddress = TextField("https://room-service.example/Agent/pan-room-api.php", 90, 54, 340, false);
+            settingsProxyAddress = TextField(RoomConnection.DefaultAddress, 90, 54, 340, false);
             // The proxy address is locked whenever ServerAuthenticity.Required is set. It stays
             // hidden either way, but still feeds IsRoomReceiveMode and the capability state.
             settingsProxyAddress.ReadOnly = ServerAuthenticity.Required;

@@ -90,6 +90,7 @@ namespace PanAssistantDesktop
 
     public sealed class UpstreamSubmissionResult
     {
+        public string RequestId;
         public string IdempotencyKey;
         public string State;
         public string Message;
@@ -125,6 +126,7 @@ namespace PanAssistantDesktop
         {
             return new UpstreamSubmissionResult
             {
+                RequestId = RequestId,
                 IdempotencyKey = IdempotencyKey,
                 State = State,
                 Message = Message,
