@@ -62,12 +62,21 @@ namespace PanAssistantDesktop
         /// </summary>
         public void Heartbeat()
         {
-            ready = false;
-            connection.Validate();
-            string challenge = ServerAuthenticity.CreateChallenge();
-            Dictionary<string, object> data = Call("heartbeat", new Dictionary<string, object> { { "challenge", challenge } });
-            string room = RoomConnection.Read(data, "room_id");
-            ServerAuthenticity.VerifyHeartbeat(data, connection.Address, room, challenge);
+            Dictionary<string, object> data;
+            string room;
+            try
+            {
+                connection.Validate();
+                string challenge = ServerAuthenticity.CreateChallenge();
+                data = Call("heartbeat", new Dictionary<string, object> { { "challenge", challenge } });
+                room = RoomConnection.Read(data, "room_id");
+                ServerAuthenticity.VerifyHeartbeat(data, connection.Address, room, challenge);
+            }
+            catch (Exception)
+            {
+                ready = false;
+                throw;
+            }
             List<string> capabilities = Items(data, "capabilities").Select(item => Convert.ToString(item, CultureInfo.InvariantCulture)).ToList();
             VerifiedRoomId = room;
             VerifiedRoomCode = RoomConnection.Read(data, "room_code");
