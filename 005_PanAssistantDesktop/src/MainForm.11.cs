@@ -65,6 +65,8 @@ namespace PanAssistantDesktop
             public string BetAmount { get; set; }
             public string WinLoss { get; set; }
             public string OrderCount { get; set; }
+            public string TodayTurnover { get; set; }
+            public bool BalanceIsAuthoritative { get; set; }
             public string StatisticsStatus { get; set; }
             /// <summary>
             /// StatisticsFresh and StatisticsStatus let the caller tell new figures from stale ones
@@ -165,7 +167,7 @@ namespace PanAssistantDesktop
                 // delay, so new settings start in delayed mode.
                 var settings = new AppSettings
                 {
-                    PlatformUrl = "https://agent-portal.example/Agent/pan-room-api.php",
+                    PlatformUrl = RoomConnection.DefaultAddress,
                     AgentId = "",
                     ApiKey = "",
                     SoundEnabled = true, SoundSuccess = true, SoundFailure = true, SoundOffline = true,

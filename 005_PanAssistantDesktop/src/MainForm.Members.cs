@@ -588,9 +588,9 @@ namespace PanAssistantDesktop
             site.Items.AddRange(new object[] { "站点1", "站点2", "站点3", "站点4" });
             site.SelectedIndex = 0;
             login.Controls.Add(site);
-            login.Controls.Add(SmallButton("导航识别", 280, 23,
+            login.Controls.Add(ux.SmallButton("导航识别", 280, 23,
                 (s, e) => ux.BeginInvoke((Action)(() =>
-                    StartSiteObservation(site.SelectedIndex, false)))));
+                    ux.StartSiteObservation(site.SelectedIndex, false)))));
             refreshServerButton.Click += (sender, e) =>
             {
                 // Only the four site choices are valid. The active URL comes first from the
@@ -605,7 +605,7 @@ namespace PanAssistantDesktop
                     if (string.IsNullOrWhiteSpace(activeUrl))
                         activeUrl = DataStore.GetRouteActiveBaseUrl(routeLine);
                     if (!string.IsNullOrWhiteSpace(activeUrl))
-                        RefreshRouteAccess(routeLine, activeUrl, speedButton,
+                        ux.RefreshRouteAccess(routeLine, activeUrl, speedButton,
                             refreshServerButton, pickIndex,
                             serverGrid, refreshServerTable);
                     else
@@ -720,7 +720,7 @@ namespace PanAssistantDesktop
                     ux.DataDirectory, "upstream-166-submissions-" +
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
-            SetAssistantRouteConnectionState(routeLine, false);
+            ux.SetAssistantRouteConnectionState(routeLine, false);
             ux.assistantRoutes[routeLine] = vs;
             // The single-order submitter passes the larger of the lease generation and the
             // authorization generation. A re-authorization that did not bump the main generation
@@ -844,7 +844,7 @@ namespace PanAssistantDesktop
             loginButton = null;
             schedule166Reconnect = () => ScheduleAccountRefresh(0);
             performLogin = _ => ScheduleAccountRefresh(0);
-            loginButton = SmallButton("登录", 12, 174, (s, e) => ScheduleAccountRefresh(0));
+            loginButton = ux.SmallButton("登录", 12, 174, (s, e) => ScheduleAccountRefresh(0));
             // Whenever the button text returns to "登录", an account refresh is queued
             // asynchronously on the UI thread, provided the form handle exists.
             loginButton.TextChanged += (s, e) =>
@@ -892,19 +892,19 @@ namespace PanAssistantDesktop
                         AssistantBusinessCalendar.Default(), ux.DataDirectory, profile),
                     profile.Id, profile.Provider,
                     async (orderId, ticket) =>
-                        await PerformLineTransfer(routeLine, orderId, ticket, true).ConfigureAwait(true),
+                        await ux.PerformLineTransfer(routeLine, orderId, ticket, true).ConfigureAwait(true),
                     async (pageIndex, pageSize) =>
-                        await FetchLineBetListing(routeLine, pageIndex, pageSize).ConfigureAwait(true),
+                        await ux.FetchLineBetListing(routeLine, pageIndex, pageSize).ConfigureAwait(true),
                     async count =>
-                        await GetLineBetListingPage(routeLine, 1, count).ConfigureAwait(true),
+                        await ux.GetLineBetListingPage(routeLine, 1, count).ConfigureAwait(true),
                     async localId =>
-                        await GetLineBetOrderMessage(routeLine, localId).ConfigureAwait(true));
+                        await ux.GetLineBetOrderMessage(routeLine, localId).ConfigureAwait(true));
                 // In design mode, or before the form handle exists, the history window opens
                 // modally. Otherwise, loading starts before Show so the first day's data is
                 // requested while the window appears.
                 if ((ux.Site != null && ux.Site.DesignMode) || !ux.IsHandleCreated) { form.ShowDialog(); return; }
                 var task = form.LoadCurrentDayAsync();
-                form.Show(this);
+                form.Show(ux);
                 await task.ConfigureAwait(true);
             };
             account.Controls.Add(assistantHistoryButton);
@@ -941,7 +941,7 @@ namespace PanAssistantDesktop
             ux.LayoutReferenceLogin(login, user, password, site, autoLogin, autoLoginTime, mfaCode);
             // The reference table is attached last, after every delegate it receives has been
             // assigned. Slot clear requests always report success.
-            refreshServerTable = AddReferenceServerTable(
+            refreshServerTable = ux.AddReferenceServerTable(
                 servers, serverPanel, serverGrid, serverAddressEditors,
                 serverStateLabels, serverSwitchButtons, commitServerAddress,
                 switchServerAddress, pasteServerAddresses,

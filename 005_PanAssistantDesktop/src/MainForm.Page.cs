@@ -289,7 +289,7 @@ namespace PanAssistantDesktop
         {
             var state = new ServerEditorState { AddressSlots = new SlotView[slotCount], SpeedEnabled = rows.Count > 0 && !manualSwitchInProgress, PasteEnabled = !manualSwitchInProgress };
             state.VisibleRows = Math.Min(slotCount, Math.Max(5, rows.Count + 1));
-            if (routeFailureStartedAt.HasValue) { state.GroupText = "盘口服务器地址 · 线路异常 " + ((int)(now - routeFailureStartedAt.Value).TotalSeconds).ToString(CultureInfo.InvariantCulture) + " 秒"; state.GroupForeColor = UiDanger; }
+            if (routeFailureStartedAt.HasValue) { state.GroupText = "盘口服务器地址 · 线路异常 " + ((int)(now - routeFailureStartedAt.Value).TotalSeconds).ToString(CultureInfo.InvariantCulture) + " 秒"; state.GroupForeColor = Color.Firebrick; }
             for (int index = 0; index < slotCount; index++)
             {
                 var view = new SlotView();
@@ -309,7 +309,7 @@ namespace PanAssistantDesktop
 
         internal static ServerEditorState BuildUnavailableServerState(int slotCount, bool busy, string message)
         {
-            var state = new ServerEditorState { AddressSlots = new SlotView[slotCount], VisibleRows = Math.Min(slotCount, 5), GroupText = "盘口服务器地址 · " + (busy ? "刷新中" : "暂不可用：" + message), GroupForeColor = UiWarning };
+            var state = new ServerEditorState { AddressSlots = new SlotView[slotCount], VisibleRows = Math.Min(slotCount, 5), GroupText = "盘口服务器地址 · " + (busy ? "刷新中" : "暂不可用：" + message), GroupForeColor = Color.DarkOrange };
             for (int index = 0; index < slotCount; index++) state.AddressSlots[index] = new SlotView { Enabled = false, AddressVisible = index < state.VisibleRows };
             return state;
         }

@@ -165,6 +165,7 @@ namespace PanAssistantDesktop
         public string RouteLine,Account,UpstreamOrderId,OrderKey,Status;
         public decimal Stake;public decimal? Payout,Refund,NetProfit,Rebate,Commission;
         public DateTime BetAt;public DateTime? SettledAt;public long Revision;
+        public string RequestId,RouteId,ExpectedUpstreamAccount,State,Message,AccountBalance,AccountBetAmount,AccountWinLoss;public decimal Odds;public int AccountOrderDelta;
     }
     public sealed class UpstreamFailureEvent { public string OrderKey,RouteLine,Account,State,Message; }
     public sealed class RoomBridgeException : Exception

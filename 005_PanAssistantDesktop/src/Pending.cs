@@ -9,11 +9,6 @@ using PanAssistant.Services;
 // replaces it with real behaviour.
 namespace PanAssistantDesktop
 {
-    public sealed class RoomBridgeClient
-    {
-        const string Issue = "Room backend: RoomBridgeClient, presence, order receiving, and a room stand-in";
-    }
-
     public sealed class Upstream138Submitter
     {
         const string Issue = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
