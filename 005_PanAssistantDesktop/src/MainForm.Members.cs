@@ -92,7 +92,7 @@ namespace PanAssistantDesktop
                 RouteName = routeMatch.Success ? (cells[8] ?? "").Substring(0, routeMatch.Index).Trim() : cells[8],
                 Amount = amount,
                 TransferAmount = transferAmount,
-                Outcome = (cells[10] ?? "").Contains("通过") ? "validated" : "rejected",
+                Outcome = (cells[10] ?? "").Contains("通过") && !(cells[10] ?? "").Contains("未通过") ? "validated" : "rejected",
                 Message = cells[10],
                 UpstreamState = ExtractRestoredUpstreamState(cells[10]),
                 UpstreamOrderId = ExtractRestoredUpstreamId(cells[10]),
@@ -190,7 +190,7 @@ namespace PanAssistantDesktop
                 var balance = force || !hasOptimisticBalance
                     ? parseAccountDecimal(snapshot.Balance) : null;
                 var current = force || optimisticBetAmount <= 0
-                    ? parseAccountDecimal(snapshot.Turnover) : null;
+                    ? parseAccountDecimal(snapshot.BetAmount) : null;
                 var turnover = force || optimisticTurnover <= 0
                     ? parseAccountDecimal(snapshot.TodayTurnover) : null;
                 var count = force || optimisticOrderCount <= 0
