@@ -1,0 +1,54 @@
+// Stand-in piece shared by stubs/Upstream138 and stubs/Upstream166: test and admin endpoints the
+// desktop never calls (read a session's captcha, change a balance, drop sessions, add accounts,
+// place and settle bets until the submission endpoints exist).
+using System.Globalization;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Http;
+
+namespace UpstreamStandIn;
+
+static class AdminEndpoints
+{
+    public static void Map(WebApplication app, PlatformState state, string sessionCookie)
+    {
+        // The session is named by ?session= or by the request's own session cookie.
+        app.MapGet("/__admin/captcha", (HttpContext http) =>
+        {
+            Session? session = state.Find(http.Request.Query["session"].FirstOrDefault() ?? http.Request.Cookies[sessionCookie]);
+            return session == null ? Results.NotFound("no session") : Results.Text(session.CaptchaCode);
+        });
+        app.MapPost("/__admin/balance", (string account, decimal balance) =>
+        {
+            lock (state.Gate)
+            {
+                if (!state.Accounts.TryGetValue(account, out Account? target)) return Results.NotFound("no account");
+                target.Balance = balance;
+                return Results.Text(balance.ToString(CultureInfo.InvariantCulture));
+            }
+        });
+        app.MapPost("/__admin/sessions/drop", (string? account) => Results.Text(state.DropSessions(account).ToString(CultureInfo.InvariantCulture)));
+        app.MapPost("/__admin/accounts", (string spec) => Results.Text(state.AddAccount(spec).Name));
+        app.MapPost("/__admin/bet", (string account, string lottery, decimal amount) =>
+        {
+            Account? target;
+            lock (state.Gate) state.Accounts.TryGetValue(account, out target);
+            if (target == null) return Results.NotFound("no account");
+            try { return Results.Text(state.PlaceBet(target, lottery, amount).OrderNo); }
+            catch (InvalidOperationException ex) { return Results.BadRequest(ex.Message); }
+        });
+        app.MapPost("/__admin/settle", (string account, bool win, decimal? odds) =>
+        {
+            Account? target;
+            lock (state.Gate) state.Accounts.TryGetValue(account, out target);
+            return target == null ? Results.NotFound("no account") : Results.Text(state.Settle(target, win, odds ?? 1.98m).ToString(CultureInfo.InvariantCulture));
+        });
+    }
+
+    public static WebApplication Build(PlatformState state)
+    {
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.ConfigureKestrel(options => { foreach (int port in state.Ports) options.Listen(System.Net.IPAddress.Loopback, port); });
+        builder.Logging.ClearProviders();
+        return builder.Build();
+    }
+}
