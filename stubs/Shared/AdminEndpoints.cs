@@ -49,6 +49,8 @@ static class AdminEndpoints
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.ConfigureKestrel(options => { foreach (int port in state.Ports) options.Listen(System.Net.IPAddress.Loopback, port); });
         builder.Logging.ClearProviders();
+        // JSON keeps the C# names as written (State, Msg, Data), as the platforms send them.
+        builder.Services.ConfigureHttpJsonOptions(options => options.SerializerOptions.PropertyNamingPolicy = null);
         return builder.Build();
     }
 }
