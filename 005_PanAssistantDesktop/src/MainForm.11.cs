@@ -85,6 +85,14 @@ namespace PanAssistantDesktop
             public bool LoginRedirectDetected { get; set; }
             public bool AuthenticationRejected { get; set; }
             public bool Authenticated { get; set; }
+            /// <summary>
+            /// True when the balance was read live from the platform's own account data on this
+            /// refresh: the 138 account endpoint, or 166 statistics read fresh.
+            /// </summary>
+            public bool BalanceIsAuthoritative { get { return balanceIsAuthoritative || StatisticsFresh; } set { balanceIsAuthoritative = value; } }
+            private bool balanceIsAuthoritative;
+            /// <summary>Today's total stakes, shown as the turnover (流水) of the account box.</summary>
+            public string TodayTurnover { get { return Turnover; } }
         }
         private sealed class SessionReuseResult
         {

@@ -21,12 +21,12 @@ namespace PanAssistantDesktop {
                 // meanwhile.
                 string refreshBaseUrl=loginBaseUrl;
                 string refreshUsername=sessionUsername;
-                Dictionary<string,string> refreshCookies=loginCookies;
+                System.Net.CookieContainer refreshCookies=loginCookies;
                 try {
                     bool is138Platform=IsSgwinPlatform(platform);
                     bool is166Platform=Is166Platform(platform);
                     AccountSnapshot snapshot=await Task.Run(delegate {
-                        return is138Platform ? GetSg138AccountSnapshot(refreshBaseUrl, refreshUsername, refreshCookies) : GetAccountSnapshot(refreshBaseUrl, refreshUsername, refreshCookies);
+                        return ux.RecognizeAccountInfo(refreshBaseUrl, refreshUsername, "", refreshCookies, is138Platform);
                     });
                     // The await lets a login, logout or server switch run in between, so a
                     // snapshot taken against an older URL or cookie set is dropped rather than
@@ -155,9 +155,9 @@ namespace PanAssistantDesktop {
                 if(!Is166Platform(platform) || authWatchdogInProgress || accountRefreshInProgress || monitoring || loginInProgress || !accountLoggedIn || String.IsNullOrWhiteSpace(loginBaseUrl) || page.IsDisposed) return;
                 authWatchdogInProgress=true;
                 string watchdogBaseUrl=loginBaseUrl;
-                Dictionary<string,string> watchdogCookies=loginCookies;
+                System.Net.CookieContainer watchdogCookies=loginCookies;
                 try {
-                    SessionWatchdogResult first=await Task.Run(delegate { return ProbeSessionWatchdog(watchdogBaseUrl,watchdogCookies); });
+                    SessionWatchdogResult first=await Task.Run(delegate { return ux.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
                     if(page.IsDisposed || !accountLoggedIn || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
                     if(!first.Reachable) {
                         if(!authWatchdogNetworkUncertain) recordDiagnostic("auth-watchdog-indeterminate", "host="+SafeEndpoint(watchdogBaseUrl)+"; evidence="+first.Evidence);
@@ -175,7 +175,7 @@ namespace PanAssistantDesktop {
                     // This also returns if a login started during the delay, so the second probe
                     // does not race it.
                     if(page.IsDisposed || !accountLoggedIn || loginInProgress || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
-                    SessionWatchdogResult second=await Task.Run(delegate { return ProbeSessionWatchdog(watchdogBaseUrl,watchdogCookies); });
+                    SessionWatchdogResult second=await Task.Run(delegate { return ux.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
                     if(page.IsDisposed || !accountLoggedIn || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
                     // If the second probe is unreachable or not rejected, the first result is
                     // treated as a false alarm.
