@@ -16,13 +16,13 @@ static class CaptchaImage
     public static byte[] Draw(string code)
     {
         using var typeface = SKTypeface.FromFamilyName("DejaVu Sans", SKFontStyle.Bold) ?? SKTypeface.Default;
-        using var font = new SKFont(typeface, 28);
+        using var font = new SKFont(typeface, 32);
         using var paint = new SKPaint { Color = SKColors.Black, IsAntialias = true };
-        int width = 20 + code.Length * 22;
-        using var surface = SKSurface.Create(new SKImageInfo(width, 40));
+        int width = 24 + code.Length * 24;
+        using var surface = SKSurface.Create(new SKImageInfo(width, 48));
         surface.Canvas.Clear(SKColors.White);
         for (int i = 0; i < code.Length; i++)
-            surface.Canvas.DrawText(code[i].ToString(), 10 + i * 22, 30 + Random.Shared.Next(-2, 3), font, paint);
+            surface.Canvas.DrawText(code[i].ToString(), 12 + i * 24, 36 + Random.Shared.Next(-2, 3), font, paint);
         using var image = surface.Snapshot();
         using var data = image.Encode(SKEncodedImageFormat.Png, 100);
         return data.ToArray();
