@@ -65,8 +65,6 @@ namespace PanAssistantDesktop
             public string BetAmount { get; set; }
             public string WinLoss { get; set; }
             public string OrderCount { get; set; }
-            public string TodayTurnover { get; set; }
-            public bool BalanceIsAuthoritative { get; set; }
             public string StatisticsStatus { get; set; }
             /// <summary>
             /// StatisticsFresh and StatisticsStatus let the caller tell new figures from stale ones

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Net;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using PanAssistant.Services;
 
 // Placeholders owned by open issues (shared/PLAN.md): each throws with the title of the issue that
 // replaces it with real behaviour.
@@ -43,30 +42,6 @@ namespace PanAssistantDesktop
     }
 }
 
-namespace PanAssistant.Services
-{
-    public sealed class Account166Totals { public decimal? Balance, Unsettled, Profit, Turnover; public int? Count; public bool Fresh; public DateTime ReportAt; }
-
-    public static class Account166Statistics
-    {
-        public static Account166Totals Refresh(string dataDirectory, string baseUrl, string user, string day, DateTime utcNow, Func<string> query, Func<string> accountReport, Func<string, string> pendingReport) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-    }
-
-    public static class Upstream166Protocol
-    {
-        public static string ReadQuery(string baseUrl, CookieContainer cookies, string lottery, string action, Dictionary<string, string> fields, string key) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-        public static string ReadAccountReport(string baseUrl, CookieContainer cookies, string day) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-        public static string ReadPendingReport(string baseUrl, CookieContainer cookies, string start) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-    }
-
-    public static class UpstreamRouteSession
-    {
-        public static Uri Origin(string server) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-        public static CookieContainer CopyForCandidate(string sourceBaseUrl, string candidate, CookieContainer cookies) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-        public static string ReadProtectedPage(string baseUrl, string path, CookieContainer cookies) { throw new NotImplementedException(PanAssistantDesktop.PendingIssues.Upstream); }
-    }
-}
-
 namespace PanAssistantDesktop
 {
     internal static class PendingIssues
@@ -100,22 +75,6 @@ namespace PanAssistantDesktop
 
     public sealed partial class MainForm
     {
-        private static string SafeEndpoint(string url) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string DescribeNetworkFailure(Exception error) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string ProbeFailureText(string error) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static void ConfigureRequest(HttpWebRequest request, CookieContainer cookies) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string HttpGetText(string url, CookieContainer cookies, out string finalUrl) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static int ExtractJsonInt(string json, string name, int fallback) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string ExtractJsonString(string json, string name) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string FirstJsonValue(string json, string[] names, string fallback) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string NormalizeNumber(string value) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static void Apply138AccountEndpoint(AccountSnapshot snapshot, string html) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static decimal? ExtractBetReportTotal(string html) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string ExactLabeledValue(string text, string[] labels, string pattern) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static string ExactGameName(string text) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static List<string> Extract138AvailableGames(string html) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static List<string> ExtractAvailableGames(string text) { throw new NotImplementedException(PendingIssues.Upstream); }
-        private static Dictionary<string, string> Extract138LotteryCatalog(string html) { throw new NotImplementedException(PendingIssues.Upstream); }
         private void ShowAssistantHistory(string routeLine) { throw new NotImplementedException(PendingIssues.History); }
         private Task<string> PerformLineTransfer(string routeLine, string orderId, string ticket, bool manual) { throw new NotImplementedException(PendingIssues.History); }
         private Task<string> FetchLineBetListing(string routeLine, int pageIndex, int pageSize) { throw new NotImplementedException(PendingIssues.History); }
@@ -128,9 +87,6 @@ namespace PanAssistantDesktop
         {
             internal Task<bool> LoadLoginCaptchaAsync(bool manual) { throw new NotImplementedException(PendingIssues.Login); }
             internal Task<bool> ScheduleAccountRefresh(int delay) { throw new NotImplementedException(PendingIssues.Login); }
-            internal AccountSnapshot GetSg138AccountSnapshot(string baseUrl, string username, CookieContainer cookies) { throw new NotImplementedException(PendingIssues.Upstream); }
-            internal AccountSnapshot GetAccountSnapshot(string baseUrl, string username, CookieContainer cookies) { throw new NotImplementedException(PendingIssues.Upstream); }
-            internal SessionWatchdogResult ProbeSessionWatchdog(string baseUrl, CookieContainer cookies) { throw new NotImplementedException(PendingIssues.Upstream); }
             internal SessionReuseResult TryReuseCookiesOnce(string target) { throw new NotImplementedException(PendingIssues.Monitor); }
             internal UpstreamSubmissionResult SubmitRoomOrderUpstream(RoomOrder order, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
             internal IDictionary<string, UpstreamSubmissionResult> SubmitRoomOrdersUpstreamBatch(IList<RoomOrder> orders, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
