@@ -57,7 +57,7 @@ namespace PanAssistantDesktop
                 accountStatus.Text = "正在验证备用网址 · 当前线路继续工作";
                 // The cookie check runs off the UI thread so the current route keeps working while
                 // it runs.
-                var result = await Task.Run(() => TryReuseCookiesOnce(target));
+                var result = await Task.Run(() => ux.TryReuseAuthenticatedSession(target, originalAccount, originalCookies, IsSgwinPlatform(platform), originalBase));
                 // Wait for a pending submission to settle before switching (10s upper bound).
                 var drainDeadline = DateTime.UtcNow.AddSeconds(10);
                 while (result.Success && ux.upstreamSubmissionInProgress &&

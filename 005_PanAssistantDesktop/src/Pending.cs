@@ -48,7 +48,6 @@ namespace PanAssistantDesktop
     {
         internal const string Upstream = "Upstream platforms: sessions, account pages, 166 statistics, and 138/166 stand-ins";
         internal const string Login = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
-        internal const string Monitor = "Member page: route health monitor, failover, switching to a backup address, session reuse";
         internal const string Submission = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
         internal const string History = "History window of a line: AssistantHistoryForm, business calendar, bet listing and retransfer";
         internal const string Browser = "Browser windows (003): SessionBrowserWindow, RuntimeDownloadClient, and joining them to the member page";
@@ -87,7 +86,6 @@ namespace PanAssistantDesktop
         {
             internal Task<bool> LoadLoginCaptchaAsync(bool manual) { throw new NotImplementedException(PendingIssues.Login); }
             internal Task<bool> ScheduleAccountRefresh(int delay) { throw new NotImplementedException(PendingIssues.Login); }
-            internal SessionReuseResult TryReuseCookiesOnce(string target) { throw new NotImplementedException(PendingIssues.Monitor); }
             internal UpstreamSubmissionResult SubmitRoomOrderUpstream(RoomOrder order, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
             internal IDictionary<string, UpstreamSubmissionResult> SubmitRoomOrdersUpstreamBatch(IList<RoomOrder> orders, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
             internal UpstreamSubmissionResult SubmitRoomOrder166Upstream(RoomOrder order, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
@@ -98,26 +96,5 @@ namespace PanAssistantDesktop
         }
 
         private sealed class Capture166Result { public bool Succeeded; public string Message; }
-
-        private sealed class RouteProbe
-        {
-            internal ao Scope;
-            internal string currentServer, probeError, switchFromBase, switchAccount;
-            internal CookieContainer switchFromCookies;
-            internal List<string> candidates;
-            internal string[] candidateErrors;
-            internal int[] speeds;
-            internal int ProbeCurrentServer() { throw new NotImplementedException(PendingIssues.Monitor); }
-            internal int[] ProbeCandidateServers() { throw new NotImplementedException(PendingIssues.Monitor); }
-            internal bool IsReachableCandidate(int position) { throw new NotImplementedException(PendingIssues.Monitor); }
-            internal int CandidateLatency(int position) { throw new NotImplementedException(PendingIssues.Monitor); }
-        }
-
-        private sealed class SessionReuseAttempt
-        {
-            internal RouteProbe Probe;
-            internal int position;
-            internal SessionReuseResult TryReuseSession() { throw new NotImplementedException(PendingIssues.Monitor); }
-        }
     }
 }
