@@ -5,4 +5,4 @@ namespace Sdcb.SimdOnnx.Decoding;
 /// <summary>
 /// One kept CTC token: its class, score and <c>Start</c>/<c>End</c> time steps along T.
 /// </summary>
-internal readonly record struct CtcToken(int Class, float Score, int Start, int End);
+internal record struct CtcToken(int Class, float Score, int Start, int End);

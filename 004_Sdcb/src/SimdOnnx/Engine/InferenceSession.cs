@@ -2,7 +2,6 @@ using System.Diagnostics;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using Sdcb.SimdOnnx.Kernels;
-using Sdcb.SimdOnnx.Kernels.Buffers;
 
 namespace Sdcb.SimdOnnx.Engine;
 
@@ -329,7 +328,7 @@ internal sealed class InferenceSession : IDisposable
             case ExecOp.Concat:
                 {
                     var p = (ConcatP)n.P;
-                    var ins = new Kernels.Buffers.FBuf[n.In.Length];
+                    var ins = new FBuf[n.In.Length];
                     var shapes = new int[n.In.Length][];
                     for (int i = 0; i < n.In.Length; i++)
                     {
@@ -337,8 +336,8 @@ internal sealed class InferenceSession : IDisposable
                         // Inputs may mix arena-backed and array-backed storage, so each one is
                         // wrapped by where it actually lives.
                         ins[i] = v.Buf >= 0
-                            ? new Kernels.Buffers.FBuf(Arena + _offsets[v.Buf], checked((int)v.ElementCount))
-                            : new Kernels.Buffers.FBuf(v.Floats!, 0, checked((int)v.ElementCount));
+                            ? new FBuf(Arena + _offsets[v.Buf], checked((int)v.ElementCount))
+                            : new FBuf(v.Floats!, 0, checked((int)v.ElementCount));
                         shapes[i] = v.PhysShape;
                     }
                     Ops.Concat(ins, shapes, GetSpan(n.Out[0]), vals[n.Out[0]].PhysShape, p.Axis);

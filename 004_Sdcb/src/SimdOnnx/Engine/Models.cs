@@ -75,7 +75,7 @@ internal static class ModelHeads
         var e = Producer(plan, softmax.In[0]);
 
         float[]? bias = null;
-        if (e != null && e.Op == ExecOp.Elementwise && e.P is EwP ea && ea.Op == EwOp.Add && ea.Act == ActKind.None
+        if (e != null && e.Op == ExecOp.Elementwise && e.P is EwP ea && ea.Op == EwOp.Add && ea.Act == ActivationKind.None
             && e.In.Length == 2)
         {
             // This picks the constant operand, preferring the first when both are constant.
@@ -87,7 +87,7 @@ internal static class ModelHeads
         }
 
         // The terminal node must be a Gemm without activation; its weight operand must be an initializer.
-        if (e == null || e.Op != ExecOp.Gemm || e.P is not GemmP gemm || gemm.Act != ActKind.None) return null;
+        if (e == null || e.Op != ExecOp.Gemm || e.P is not GemmP gemm || gemm.Act != ActivationKind.None) return null;
         if (gemm.BiasValue >= 0)
         {
             // A bias from both an Add and the Gemm's C does not fit this shape.

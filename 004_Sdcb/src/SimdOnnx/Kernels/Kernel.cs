@@ -1,0 +1,6 @@
+namespace Sdcb.SimdOnnx.Kernels;
+
+/// <summary>Kernel helpers imported with <c>using static</c> by the NHWC kernels.</summary>
+internal static class Kernel
+{
+}
