@@ -14,6 +14,7 @@ namespace Sdcb.SimdOnnx.Backends.Vulkan
     internal sealed class VkDevice
     {
         public bool ConvDot => throw GpuPlaceholder.Missing();
+        public bool Vec4Eltwise => throw GpuPlaceholder.Missing();
     }
 
     internal readonly struct VkBind;

@@ -1801,6 +1801,7 @@ internal static class GraphCompiler
                 case "MaxPool": EmitPool(n, false); return;
                 case "Relu": EmitUnary(n, ExecOp.Relu); return;
                 case "Sigmoid": EmitUnary(n, ExecOp.Sigmoid); return;
+                case "HardSwish": EmitUnary(n, ExecOp.HardSwish); return;
                 case "Erf": EmitUnary(n, ExecOp.Erf); return;
                 case "LayerNormalization": EmitLayerNorm(n); return;
                 case "Gemm": EmitGemm(n); return;

@@ -77,4 +77,44 @@ internal static class Layout
 
     /// <summary>Debug name: <c>[0,2,3,1]</c> or <c>-</c> (unset).</summary>
     public static string Str(int[]? l) => l is null ? "-" : $"[{string.Join(',', l)}]";
+
+    /// <summary>The layout under which <paramref name="dst"/>, a reshape of <paramref name="src"/> printed
+    /// under <paramref name="l"/>, reads the same bytes in the same order; null when the reshape
+    /// is not such a view. 1-dims keep their declaration slots.</summary>
+    public static int[]? Reshaped(int[] src, int[] l, int[] dst)
+    {
+        var sN = Enumerable.Range(0, src.Length).Where(i => src[i] != 1).ToList();
+        var dN = Enumerable.Range(0, dst.Length).Where(i => dst[i] != 1).ToList();
+        // Split both non-1 dim lists into runs of equal element count: each run of source dims is
+        // merged or split into its run of target dims.
+        var groupOf = new int[src.Length];
+        var groups = new List<(List<int> S, List<int> D)>();
+        int si = 0, di = 0;
+        while (si < sN.Count || di < dN.Count)
+        {
+            if (si == sN.Count || di == dN.Count) return null;
+            var g = (S: new List<int> { sN[si] }, D: new List<int> { dN[di] });
+            long ps = src[sN[si++]], pd = dst[dN[di++]];
+            while (ps != pd)
+            {
+                if (ps < pd) { if (si == sN.Count) return null; g.S.Add(sN[si]); ps *= src[sN[si++]]; }
+                else { if (di == dN.Count) return null; g.D.Add(dN[di]); pd *= dst[dN[di++]]; }
+            }
+            foreach (int s in g.S) groupOf[s] = groups.Count;
+            groups.Add(g);
+        }
+        // The source's non-1 dims in physical order must visit each run whole and in declaration order.
+        var phys = l.Where(d => src[d] != 1).ToList();
+        var order = new List<int>();
+        for (int p = 0; p < phys.Count;)
+        {
+            var g = groups[groupOf[phys[p]]];
+            for (int k = 0; k < g.S.Count; k++, p++)
+                if (p >= phys.Count || phys[p] != g.S[k]) return null;
+            order.AddRange(g.D);
+        }
+        var r = Identity(dst.Length);
+        for (int k = 0; k < dN.Count; k++) r[dN[k]] = order[k];
+        return r;
+    }
 }

@@ -811,4 +811,37 @@ internal static class Avx2Kernels
     /// Only the first four indices are used, since LoadStride2 keeps the lower half.
     /// </summary>
     private static readonly Vector256<int> Evens = Vector256.Create(0, 2, 4, 6, 0, 0, 0, 0);
+
+    /// <summary>
+    /// Output columns [<paramref name="col0"/>, <paramref name="ow"/>) of a 1x1 conv (channels
+    /// [<paramref name="oc0"/>, <paramref name="oc1"/>), weights packed by <see cref="Nhwc.Pack"/>)
+    /// applied to row <c>lerp(y0, y1, wy)</c> of the bilinear resize of <paramref name="sp"/>;
+    /// the resized value is ReLU'd first when <paramref name="preRelu"/> and gets the skip value
+    /// already held in <paramref name="krow"/> added when <paramref name="preSkip"/>.
+    /// </summary>
+    internal static unsafe void ConvRowTile(float* sp, int c, int iw, int y0, int y1, float wy, int[] x0, int[] x1, float[] wx,
+        float* w, float* bias, bool preRelu, bool preSkip, int col0, ActivationKind act, float* krow, int ow, int ldk, int oc0, int oc1)
+    {
+        float* r0 = sp + (long)y0 * iw * c, r1 = sp + (long)y1 * iw * c;
+        float* v = stackalloc float[c];
+        for (int d = col0; d < ow; d++)
+        {
+            float* a0 = r0 + (long)x0[d] * c, a1 = r0 + (long)x1[d] * c, b0 = r1 + (long)x0[d] * c, b1 = r1 + (long)x1[d] * c;
+            float* k = krow + (long)d * ldk;
+            for (int n = 0; n < c; n++)
+            {
+                float ra = a0[n] + (a1[n] - a0[n]) * wx[d], rb = b0[n] + (b1[n] - b0[n]) * wx[d];
+                float t = ra + (rb - ra) * wy;
+                if (preRelu) t = MathF.Max(t, 0f);
+                v[n] = preSkip ? t + k[n] : t;
+            }
+            for (int o = oc0; o < oc1; o++)
+            {
+                float acc = bias[o];
+                float* wo = w + (long)(o / 16) * c * 16 + o % 16;
+                for (int n = 0; n < c; n++) acc += v[n] * wo[n * 16];
+                k[o] = Nhwc.ActS(acc, act);
+            }
+        }
+    }
 }

@@ -173,7 +173,7 @@ internal static class FusedKernels
                 int i = t * chunk, hi2 = Math.Min(n, i + chunk);
                 int vc = Vector<float>.Count;
                 var ve = new Vector<float>(eps);
-                var vlo = new Vector<float>(lo), vhi = new Vector<float>(hi);
+                Vector<float> vlo = new(lo), vhi = new(hi);
                 for (; i + vc <= hi2; i += vc)
                 {
                     // Divisors at or below eps, zero and negatives included, become eps. For
@@ -470,6 +470,57 @@ internal static class FusedKernels
             PackedSimd.Store(tmp, Nhwc.ActP(t0, act));
             float* dst = orow + (long)d * oc;
             for (int o = 0; o < oc; o++) dst[o] = tmp[o];
+        }
+    }
+
+    /// <summary>
+    /// <c>act(W · (relu?(Resize(x)) + relu?(skip)) + bias)</c> over NHWC maps. When the node folded
+    /// its skip conv (<see cref="UpHeadP.SkipConv"/>), <paramref name="skip"/> is that conv's input
+    /// (<paramref name="sh"/>×<paramref name="sw"/>×<paramref name="sc"/>) and the conv runs first.
+    /// </summary>
+    public static unsafe void UpHead(ReadOnlySpan<float> x, int ih, int iw, int c, ReadOnlySpan<float> skip, Span<float> dst,
+        int oh, int ow, float scaleH, float scaleW, UpHeadP p, UpHeadPlan kp, int sh, int sw, int sc)
+    {
+        float[]? conv = null;
+        var mid = System.Buffers.ArrayPool<float>.Shared.Rent(oh * ow * c);
+        try
+        {
+            if (p.SkipConv is { } sk)
+            {
+                conv = System.Buffers.ArrayPool<float>.Shared.Rent(oh * ow * c);
+                Nhwc.Conv(skip, sh, sw, sc, conv.AsSpan(0, oh * ow * c), oh, ow, c, sk, (NhwcConvPlan)sk.KernelPlan!, default);
+                skip = conv.AsSpan(0, oh * ow * c);
+            }
+            var m = mid.AsSpan(0, oh * ow * c);
+            Nhwc.ResizeBilinear(x, ih, iw, c, m, oh, ow, scaleH, scaleW,
+                p.ResizeRelu ? ActivationKind.Relu : ActivationKind.None, skip, p.SkipRelu);
+            int oc = kp.Oc;
+            fixed (float* mp0 = m, dp0 = dst, wp0 = kp.W, bp0 = kp.Bias)
+            {
+                float* mp = mp0, dp = dp0, wp = wp0, bp = bp0;
+                var act = p.Act;
+                Nhwc.For(oh, (long)oh * ow * c * oc, y =>
+                {
+                    float* acc = stackalloc float[8];
+                    for (int d = 0; d < ow; d++)
+                    {
+                        float* v = mp + ((long)y * ow + d) * c;
+                        for (int o = 0; o < 8; o++) acc[o] = bp[o];
+                        for (int n = 0; n < c; n++)
+                        {
+                            float* wn = wp + (long)n * 8;
+                            for (int o = 0; o < oc; o++) acc[o] = MathF.FusedMultiplyAdd(wn[o], v[n], acc[o]);
+                        }
+                        float* orow = dp + ((long)y * ow + d) * oc;
+                        for (int o = 0; o < oc; o++) orow[o] = Nhwc.ActS(acc[o], act);
+                    }
+                });
+            }
+        }
+        finally
+        {
+            System.Buffers.ArrayPool<float>.Shared.Return(mid);
+            if (conv != null) System.Buffers.ArrayPool<float>.Shared.Return(conv);
         }
     }
 }

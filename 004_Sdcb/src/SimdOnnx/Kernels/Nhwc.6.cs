@@ -310,7 +310,7 @@ internal static partial class Nhwc
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
     internal static VF ActSse(VF v, ActivationKind act) => act switch
     {
-        None => v,
+        ActivationKind.None => v,
         Relu => Max(v, VF.Zero),
         HardSwish => Multiply(v, Min(Max(Add(Multiply(v, Create(0.16666667f)), Create(0.5f)),
             VF.Zero), Create(1f))),

@@ -56,6 +56,12 @@ internal static partial class Nhwc
         public readonly int Nb;
         public readonly ActivationKind Act;
         public readonly bool Avx;
+        /// <summary>The packed weights, as the fused row kernels name them.</summary>
+        public float* Wp => W;
+        /// <summary>For a conv over a resized input: ReLU the resized value first.</summary>
+        public bool PreRelu { get; init; }
+        /// <summary>For a conv over a resized input: add the skip row, held in the destination row, first.</summary>
+        public bool PreSkip { get; init; }
 
         public DenseArgs(float* src, float* w, float* bias, float* padVec, int* rm, int* cm, int iw, int ic, int ow, int oc,
             int kh, int kw, int nb, ActivationKind act, bool avx)

@@ -188,7 +188,7 @@ internal static unsafe partial class Nhwc
                 // share the same input rows.
                 int n = t / perImg, rt = t % perImg;
                 int y = rt / nb, blk = rt % nb;
-                var img = args with { Src = args.Src + n * inImg };
+                var img = args.WithSrc(args.Src + n * inImg);
                 // Offsets are long because a whole batch can exceed int range in floats.
                 long o = n * outImg + (long)y * ow * oc;
                 DenseRow(img, y, blk, dp + o, hasAdd ? ap + o : null);

@@ -18,7 +18,11 @@ internal sealed class OnnxModel
     /// <summary>Version of the default ("" or "ai.onnx") operator set; 0 when not declared.</summary>
     public int Opset { get; }
 
-    public static OnnxModel Load(ReadOnlySpan<byte> source) => From(Parse(() => Proto.ModelProto.Parser.ParseFrom(source.ToArray())));
+    public static OnnxModel Load(ReadOnlySpan<byte> source)
+    {
+        byte[] bytes = source.ToArray();
+        return From(Parse(() => Proto.ModelProto.Parser.ParseFrom(bytes)));
+    }
 
     public static OnnxModel Load(Stream source)
     {
@@ -26,7 +30,7 @@ internal sealed class OnnxModel
         using var ms = new MemoryStream();
         source.CopyTo(ms);
         if (ms.Length == 0) throw new InvalidDataException("ONNX model is empty.");
-        return From(Parse(() => Proto.ModelProto.Parser.ParseFrom(ms.GetBuffer().AsSpan(0, (int)ms.Length).ToArray())));
+        return From(Parse(() => Proto.ModelProto.Parser.ParseFrom(ms.ToArray())));
     }
 
     private static Proto.ModelProto Parse(Func<Proto.ModelProto> parse)
