@@ -221,8 +221,23 @@ internal static unsafe class Ops
 
     public static void LayerNorm(ReadOnlySpan<float> x, int[] xs, ReadOnlySpan<float> scale, ReadOnlySpan<float> bias, Span<float> y, float eps)
     {
-        int c = xs[^1];
-        PackedKernels.LayerNorm(x, x.Length / c, c, scale, bias, y, eps);
+        int c = xs[^1], rows = x.Length / c;
+        // The packed kernel is the WebAssembly one; other hosts normalize each row here.
+        if (System.Runtime.Intrinsics.Wasm.PackedSimd.IsSupported) { PackedKernels.LayerNorm(x, rows, c, scale, bias, y, eps); return; }
+        fixed (float* xp0 = x, yp0 = y, sp0 = scale, bp0 = bias)
+        {
+            float* xp = xp0, yp = yp0, sp = sp0, bp = bias.IsEmpty ? null : bp0;
+            Par.For(0, rows, r =>
+            {
+                float* xr = xp + (long)r * c, yr = yp + (long)r * c;
+                double sum = 0, sq = 0;
+                for (int i = 0; i < c; i++) sum += xr[i];
+                double mean = sum / c;
+                for (int i = 0; i < c; i++) { double d = xr[i] - mean; sq += d * d; }
+                float inv = (float)(1.0 / Math.Sqrt(sq / c + eps)), m = (float)mean;
+                for (int i = 0; i < c; i++) yr[i] = (xr[i] - m) * inv * sp[i] + (bp != null ? bp[i] : 0f);
+            });
+        }
     }
 
     // ---- matrix products ----
