@@ -11,12 +11,12 @@ internal static class PooledArrays
     public static void Return<T>(T[] array) => ArrayPool<T>.Shared.Return(array);
 }
 
-/// <summary>Opt-in stage timing of the OCR pipeline (<c>SIMD_OCR_PROFILE=1</c>), summed per stage slot.</summary>
+/// <summary>Opt-in stage timing of the OCR pipeline, summed per stage slot.</summary>
 internal static class PipelineProfiler
 {
     private static readonly long[] s_ticks = new long[64];
 
-    public static bool Enabled { get; set; } = Environment.GetEnvironmentVariable("SIMD_OCR_PROFILE") == "1";
+    public static bool Enabled { get; set; }
 
     public static long Now() => Stopwatch.GetTimestamp();
 

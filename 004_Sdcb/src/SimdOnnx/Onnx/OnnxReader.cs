@@ -71,7 +71,7 @@ internal sealed class OnnxModel
         foreach (var v in pg.Output) g.Outputs.Add(ValueInfo(v));
         foreach (var n in pg.Node)
         {
-            var nd = new OnnxNodeData { OpType = n.OpType, Name = n.Name, Domain = n.Domain };
+            var nd = new OnnxNodeData { OpType = n.OpType, Name = n.Name };
             nd.Inputs.AddRange(n.Input);
             nd.Outputs.AddRange(n.Output);
             foreach (var a in n.Attribute)
@@ -136,7 +136,6 @@ internal sealed class OnnxNodeData
 {
     public string OpType = "";
     public string Name = "";
-    public string Domain = "";
     public List<string> Inputs { get; } = new();
     public List<string> Outputs { get; } = new();
     public List<OnnxAttributeData> Attributes { get; } = new();
