@@ -14,7 +14,7 @@ public class GraphOpsTests
     private static float[] Rand(int n, int seed) => Models.Input([n], seed);
 
     private static TensorProto W(string name, params long[] dims) =>
-        Floats(name, dims, Rand((int)dims.Aggregate(1L, (a, b) => a * b), name.GetHashCode() & 0xffff));
+        Floats(name, dims, Rand((int)dims.Aggregate(1L, (a, b) => a * b), name.Sum(c => c)));
 
     private static (byte[] Model, int[] Shape) Case(string name) => name switch
     {
@@ -72,6 +72,31 @@ public class GraphOpsTests
             ], "x", [1, 3, 6, 8], "y", Int64s("pads", 0, 0, 1, 2, 0, 0, 2, 1), Int64s("st", 1, 0), Int64s("en", 9, 11),
             Int64s("ax", 2, 3), Int64s("sp", 2, 1), Floats("scales", [4], [1, 1, 2, 2])),
             [1, 3, 6, 8]),
+        // Upsample + ReLU'd skip + 1x1 conv + Sigmoid: the fused decoder head.
+        "resize+skip+head" => (Build(
+            [
+                Node("Conv", ["x", "wa"], ["a"], Ints("strides", 2, 2)),
+                Node("Resize", ["a", "", "scales"], ["r"], new AttributeProto { Name = "mode", Type = AttributeProto.Types.AttributeType.String, S = Google.Protobuf.ByteString.CopyFromUtf8("linear") }),
+                Node("Conv", ["x", "ws"], ["s"], Ints("pads", 1, 1, 1, 1)),
+                Node("Relu", ["s"], ["sr"]),
+                Node("Add", ["r", "sr"], ["sum"]),
+                Node("Conv", ["sum", "wh", "bh"], ["h"]),
+                Node("Sigmoid", ["h"], ["y"]),
+            ], "x", [1, 8, 8, 8], "y", W("wa", 8, 8, 1, 1), Floats("scales", [4], [1, 1, 2, 2]), W("ws", 8, 8, 3, 3), W("wh", 2, 8, 1, 1), W("bh", 2)),
+            [1, 8, 8, 8]),
+        // The same head whose skip conv (widening 4 to 8 channels, also read elsewhere) is
+        // recomputed inside the fused operator.
+        "resize+skip conv+head" => (Build(
+            [
+                Node("Conv", ["x", "wa"], ["a"], Ints("strides", 2, 2)),
+                Node("Resize", ["a", "", "scales"], ["r"], new AttributeProto { Name = "mode", Type = AttributeProto.Types.AttributeType.String, S = Google.Protobuf.ByteString.CopyFromUtf8("linear") }),
+                Node("Conv", ["x", "ws", "bs"], ["s"], Ints("pads", 1, 1, 1, 1)),
+                Node("Add", ["r", "s"], ["sum"]),
+                Node("Conv", ["sum", "wh", "bh"], ["h"]),
+                Node("Sigmoid", ["h"], ["p"]),
+                Node("Concat", ["p", "s"], ["y"], Int("axis", 1)),
+            ], "x", [1, 4, 8, 8], "y", W("wa", 8, 4, 1, 1), Floats("scales", [4], [1, 1, 2, 2]), W("ws", 8, 4, 3, 3), W("bs", 8), W("wh", 2, 8, 1, 1), W("bh", 2)),
+            [1, 4, 8, 8]),
         _ => throw new ArgumentOutOfRangeException(nameof(name)),
     };
 
@@ -81,6 +106,8 @@ public class GraphOpsTests
     [InlineData("parallel conv branches")]
     [InlineData("tokens+layernorm+matmul+softmax")]
     [InlineData("pad+slice+concat+resize+avgpool")]
+    [InlineData("resize+skip+head")]
+    [InlineData("resize+skip conv+head")]
     public void OpsMatchReferenceRuntime(string name)
     {
         var (bytes, shape) = Case(name);
@@ -93,9 +120,9 @@ public class GraphOpsTests
             using var session = new CpuSession(cpu);
             session.Reshape(shape);
             input.CopyTo(session.Input);
-            float diff = Models.MaxAbsDiff(session.Run(), expected);
+            float diff = Models.MaxAbsDiff(session.Run(), expected), scale = Math.Max(1f, expected.Max(Math.Abs));
             Assert.Equal(expectedShape, session.OutputShape());
-            Assert.True(diff < 1e-4f, $"{name} nhwc={nhwc}: max diff {diff}");
+            Assert.True(diff < 1e-5f * scale, $"{name} nhwc={nhwc}: max diff {diff} at scale {scale}");
         }
     }
 
