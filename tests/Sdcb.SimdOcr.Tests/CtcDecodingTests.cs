@@ -1,4 +1,5 @@
 using Sdcb.SimdOnnx.Decoding;
+using Sdcb.SimdOnnx.Imaging;
 using Sdcb.SimdPaddleOCR;
 using Sdcb.SimdPaddleOCR.OnnxSharp;
 
@@ -6,6 +7,51 @@ namespace Sdcb.SimdOcr.Tests;
 
 public class CtcDecodingTests
 {
+    // 5x7 dot-matrix digits, rows top to bottom.
+    private static readonly string[] Digits =
+    [
+        "01110,10001,10011,10101,11001,10001,01110", "00100,01100,00100,00100,00100,00100,01110",
+        "01110,10001,00001,00010,00100,01000,11111", "11111,00010,00100,00010,00001,10001,01110",
+        "00010,00110,01010,10010,11111,00010,00010", "11111,10000,11110,00001,00001,10001,01110",
+        "00110,01000,10000,11110,10001,10001,01110", "11111,00001,00010,00100,01000,01000,01000",
+        "01110,10001,10001,01110,10001,10001,01110", "01110,10001,10001,01111,00001,00010,01100",
+    ];
+
+    [Fact]
+    public void GreedyDecodeReadsDigitsDrawnForTheRecognitionModel()
+    {
+        // Black digits, 4 px per dot, on a white 48-px-high Bgr24 line; normalized to [-1, 1].
+        const string text = "93528";
+        int w = text.Length * 24 + 16, h = 48, tw = (w + 7) / 8 * 8;
+        var bgr = Enumerable.Repeat((byte)255, w * h * 3).ToArray();
+        for (int i = 0; i < text.Length; i++)
+        {
+            string[] rows = Digits[text[i] - '0'].Split(',');
+            for (int y = 0; y < 28; y++)
+                for (int x = 0; x < 20; x++)
+                    if (rows[y / 4][x / 4] == '1') bgr.AsSpan(((10 + y) * w + 8 + i * 24 + x) * 3, 3).Clear();
+        }
+        int[] shape = [1, 3, h, tw];
+        var input = new float[3 * h * tw];
+        ImageTensor.FromPixels(bgr, w, h, w * 3, PixelFormat.Bgr24, input, TensorLayout.Nchw,
+            PixelNormalization.MeanStd([0.5, 0.5, 0.5], [0.5, 0.5, 0.5]), tw, h);
+        using var model = Model.Load(File.ReadAllBytes(Models.Path(Models.Rec)));
+        using var compiled = new CompiledModel(model, shape, 2);
+        using var session = new CpuOcrSession(compiled);
+        float[] probs = session.RunInternal(input).ToArray();
+        int steps = session.OutputShape.Dimensions[1], classes = session.OutputShape.Dimensions[2];
+
+        var indices = new int[steps];
+        var scores = new float[steps];
+        for (int i = 0; i < steps; i++) indices[i] = CtcGreedyDecoder.ArgMax(probs.AsSpan(i * classes, classes), out scores[i]);
+        var tokens = new CtcToken[steps];
+        int n = CtcGreedyDecoder.Collapse(indices, scores, tokens);
+        // Class 0 is the blank; class c is line c - 1 of the dictionary.
+        string[] dictionary = File.ReadAllLines(Models.Path(Models.Dict));
+        Assert.Equal(text, string.Concat(tokens[..n].Select(t => dictionary[t.Class - 1])));
+        Assert.All(tokens[..n], t => Assert.True(t.Score > 0.9f));
+    }
+
     [Fact]
     public void GreedyDecodeOfTheRecognitionModelReadsItsOwnArgMax()
     {
