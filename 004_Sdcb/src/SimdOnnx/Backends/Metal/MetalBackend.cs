@@ -37,8 +37,8 @@ internal sealed class MetalBackend : IDisposable
     {
         Dev = MtlDevice.Probe() ?? throw new PlatformNotSupportedException("Metal: no device");
         Device = new GpuDeviceInfo(Dev.Name, 0, true,
-            DeviceLocal: false, WorkgroupX: 32, SubgroupSize: 32,
-            Fp16: true, VramBytes: 0);
+            CooperativeMatrixFp16: false, SubgroupSizeMin: 32, SubgroupSizeMax: 32,
+            UnifiedMemory: true, DeviceLocalBytes: 0);
         if (Environment.GetEnvironmentVariable("GCDRNET_MTL_VERBOSE") == "1")
             Console.Error.WriteLine("[metal] device: " + Dev.Name);
     }
