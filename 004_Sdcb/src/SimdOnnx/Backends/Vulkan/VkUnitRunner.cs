@@ -312,7 +312,7 @@ internal sealed class VkUnitRunner : IDisposable
             Unit un = _units[u];
             ExecPlan p = un.G.Plan;
             // BufOffset is in elements. Es converts it to bytes within the unit's arena slot.
-            ulong inArena = un.ArenaOff + (ulong)p.BufOffset[p.Values[p.InputValue].Buf] * un.G.Es;
+            ulong inArena = un.ArenaOff + (ulong)p.BufOffset[p.Values[p.InputValue].Buf] * (ulong)un.G.Es;
             if (un.G.F16)
                 Convert(cmd, "f32to16", _stIn, un.InOff, (ulong)un.InFloats * 4, _arena, inArena,
                         (ulong)un.InFloats * 2, (uint)un.InFloats);
@@ -367,7 +367,7 @@ internal sealed class VkUnitRunner : IDisposable
         {
             Unit un = _units[u];
             ExecPlan p = un.G.Plan;
-            ulong outArena = un.ArenaOff + (ulong)p.BufOffset[p.Values[p.OutputValue].Buf] * un.G.Es;
+            ulong outArena = un.ArenaOff + (ulong)p.BufOffset[p.Values[p.OutputValue].Buf] * (ulong)un.G.Es;
             if (un.G.F16)
                 Convert(cmd, "f16to32", _arena, outArena, (ulong)un.OutFloats * 2, _stOut, un.OutOff,
                         (ulong)un.OutFloats * 4, (uint)un.OutFloats);
