@@ -54,6 +54,19 @@ sealed class GpuOcrSession : IOcrSession, IBatchedCtcSession {
 
     public TensorShape InputShape => new(_shape);
 
+    /// The full graph's output shape for the current input shape, as the GPU plan compiles it.
+    public TensorShape OutputShape {
+        get {
+            if (_cpu is not null) return _cpu.OutputShape;
+            var options = OptionsFor(Kind.Full, _shape);
+            try {
+                return new((int[])(_metal
+                    ? MetalBackend.Default.OutputShape(_compiled.Model.Onnx, _shape, options)
+                    : VkBackend.Default.OutputShape(_compiled.Model.Onnx, _shape, options)).Clone());
+            } catch (Exception ex) { return Fallback(ex).OutputShape; }
+        }
+    }
+
     /// The CPU session's input once it has taken over; otherwise the host staging buffer.
     public Span<float> InputData => _cpu is not null ? _cpu.InputData : _input.AsSpan(0, _volume);
 
