@@ -8,7 +8,6 @@ namespace Sdcb.SimdOnnx.Backends.Vulkan;
 
 internal enum VkResult
 {
-    Success = 0,
     ErrorDeviceLost = -4,
     ErrorIncompatibleDriver = -9,
 }
