@@ -113,22 +113,14 @@ public sealed class PaddleOcrRecognizer : IDisposable
                 string label = _labels[token.Class];
                 text.Append(label);
                 sum += token.Score;
-                spans[i] = new PaddleOcrCtcSpan(label, token.Start, token.End, token.Score);
+                spans[i] = new PaddleOcrCtcSpan(label, token.Score, token.Start, token.End);
             }
 
             string result = text.ToString();
             if (spaceGapRatio > 0 && format == ImagePixelFormat.Bgr24 && stride == width * 3)
                 result = PPOCRSpaceGap.Apply(result, spans, steps, resized, tensorWidth, source, width, height, spaceGapRatio);
             // The score is the mean probability of the kept characters.
-            return new PaddleOcrRecognitionResult
-            {
-                Text = result,
-                Score = count == 0 ? 0 : sum / count,
-                CtcSpans = spans,
-                TimeSteps = steps,
-                ResizedWidth = resized,
-                TensorWidth = tensorWidth,
-            };
+            return new PaddleOcrRecognitionResult(result, count == 0 ? 0 : sum / count, spans, steps, resized, tensorWidth);
         }
     }
 
