@@ -382,7 +382,7 @@ namespace PanAssistantDesktop
             int currentColumn = orders.CurrentCell == null ? 0 : orders.CurrentCell.ColumnIndex;
             DataGridViewRow[] selectedRows = orders.SelectedRows.Cast<DataGridViewRow>().ToArray();
             int firstDisplayed = orders.FirstDisplayedScrollingRowIndex;
-            DataGridViewRow firstDisplayedRow = firstDisplayed >= 0 ? orders.Rows[firstDisplayed] : null;
+            DataGridViewRow firstDisplayedRow = firstDisplayed >= 0 && firstDisplayed < orders.Rows.Count ? orders.Rows[firstDisplayed] : null;
             int horizontalOffset = orders.HorizontalScrollingOffset;
             bool membershipChanged = false;
             // Only a real row add/remove/reorder invalidates the user's current context.

@@ -844,7 +844,7 @@ namespace PanAssistantDesktop
             loginButton = null;
             schedule166Reconnect = () => ScheduleAccountRefresh(0);
             performLogin = _ => ScheduleAccountRefresh(0);
-            loginButton = ux.SmallButton("登录", 12, 174, (s, e) => ScheduleAccountRefresh(0));
+            loginButton = ux.SmallButton("登录", 12, 174, (s, e) => { loginRequested = true; ScheduleAccountRefresh(0); });
             // Whenever the button text returns to "登录", an account refresh is queued
             // asynchronously on the UI thread, provided the form handle exists.
             loginButton.TextChanged += (s, e) =>

@@ -120,7 +120,7 @@ namespace PanAssistantDesktop
             };
             table.SelectionChanged += (sender, e) =>
             {
-                if (refreshing || table.CurrentCell == null || table.CurrentCell.RowIndex >= serverGrid.Rows.Count) return;
+                if (refreshing || servers.Disposing || servers.IsDisposed || table.CurrentCell == null || table.CurrentCell.RowIndex >= serverGrid.Rows.Count) return;
                 serverGrid.ClearSelection(); serverGrid.Rows[table.CurrentCell.RowIndex].Selected = true;
             };
             table.KeyDown += async (sender, e) =>

@@ -27,19 +27,6 @@ namespace PanAssistantDesktop
         public IDictionary<string, UpstreamSubmissionResult> SubmitBatch(IList<RoomOrder> orders, AssistantRoute route, string baseUrl, CookieContainer cookies, Dictionary<string, string> catalog) { throw new NotImplementedException(Issue); }
         public void RefreshPreparedOdds(AssistantRoute route, string baseUrl, CookieContainer cookies, Dictionary<string, string> catalog) { throw new NotImplementedException(Issue); }
     }
-
-    public sealed class UpstreamAccountLease : IDisposable
-    {
-        public int Generation, AuthorizationGeneration;
-        public void Dispose() { }
-    }
-
-    public sealed class UpstreamReconnectPolicy
-    {
-        const string Issue = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
-        public bool Suspended { get { throw new NotImplementedException(Issue); } }
-        public void SessionLost(DateTime utcNow) { throw new NotImplementedException(Issue); }
-    }
 }
 
 namespace PanAssistantDesktop
@@ -47,7 +34,6 @@ namespace PanAssistantDesktop
     internal static class PendingIssues
     {
         internal const string Upstream = "Upstream platforms: sessions, account pages, 166 statistics, and 138/166 stand-ins";
-        internal const string Login = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
         internal const string Submission = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
         internal const string History = "History window of a line: AssistantHistoryForm, business calendar, bet listing and retransfer";
         internal const string Browser = "Browser windows (003): SessionBrowserWindow, RuntimeDownloadClient, and joining them to the member page";
@@ -84,8 +70,6 @@ namespace PanAssistantDesktop
 
         private sealed partial class ao
         {
-            internal Task<bool> LoadLoginCaptchaAsync(bool manual) { throw new NotImplementedException(PendingIssues.Login); }
-            internal Task<bool> ScheduleAccountRefresh(int delay) { throw new NotImplementedException(PendingIssues.Login); }
             internal UpstreamSubmissionResult SubmitRoomOrderUpstream(RoomOrder order, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
             internal IDictionary<string, UpstreamSubmissionResult> SubmitRoomOrdersUpstreamBatch(IList<RoomOrder> orders, int generation) { throw new NotImplementedException(PendingIssues.Submission); }
             internal UpstreamSubmissionResult SubmitRoomOrder166Upstream(RoomOrder order, int generation) { throw new NotImplementedException(PendingIssues.Submission); }

@@ -1,6 +1,6 @@
 // Stand-in piece shared by stubs/Upstream138 and stubs/Upstream166: test and admin endpoints the
 // desktop never calls (read a session's captcha, change a balance, drop sessions, add accounts,
-// place and settle bets until the submission endpoints exist).
+// place and settle bets until the submission endpoints exist, close and reopen one of the ports).
 using System.Globalization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -11,6 +11,15 @@ static class AdminEndpoints
 {
     public static void Map(WebApplication app, PlatformState state, string sessionCookie)
     {
+        app.Use(async (http, next) =>
+        {
+            bool closed;
+            lock (state.Gate) closed = state.ClosedPorts.Contains(http.Connection.LocalPort);
+            if (closed) { http.Abort(); return; }
+            await next(http);
+        });
+        app.MapPost("/__admin/ports/close", (int port) => { lock (state.Gate) state.ClosedPorts.Add(port); return Results.Text("closed"); });
+        app.MapPost("/__admin/ports/open", (int port) => { lock (state.Gate) state.ClosedPorts.Remove(port); return Results.Text("open"); });
         // The session is named by ?session= or by the request's own session cookie.
         app.MapGet("/__admin/captcha", (HttpContext http) =>
         {

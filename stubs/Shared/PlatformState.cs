@@ -36,6 +36,8 @@ sealed class PlatformState
     public readonly Dictionary<string, string> Lotteries;
     public TimeSpan SessionIdle = TimeSpan.FromMinutes(30);
     public readonly List<int> Ports = new();
+    // Ports closed by /__admin/ports/close: every connection to them is dropped, as by a server that went down.
+    public readonly HashSet<int> ClosedPorts = new();
     long orderSequence;
 
     public PlatformState(Dictionary<string, string> lotteries, string[] args, string defaultAccount)

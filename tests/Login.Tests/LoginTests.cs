@@ -1,0 +1,253 @@
+using System;
+using System.Collections;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using PanAssistantDesktop;
+using Upstream.Tests;
+using Xunit;
+
+namespace Login.Tests
+{
+    [CollectionDefinition("login")]
+    public sealed class LoginCollection : ICollectionFixture<StandIns> { }
+
+    /// <summary>
+    /// A line's member page logging in to the stand-in platforms with the captcha read by the OCR
+    /// worker (copied beside the tests as beside the desktop), on a fresh data folder.
+    /// </summary>
+    [Collection("login")]
+    public sealed class LoginTests : IDisposable
+    {
+        private const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
+        private readonly StandIns standIns;
+        private readonly string dataDirectory = Path.Combine(Path.GetTempPath(), "pan-login-" + Guid.NewGuid().ToString("N"));
+        private readonly MainForm form;
+
+        public LoginTests(StandIns standIns)
+        {
+            this.standIns = standIns;
+            Environment.SetEnvironmentVariable("PAN_ASSISTANT_DATA_DIR", dataDirectory);
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            form = new MainForm();
+            IntPtr handle = form.Handle;
+        }
+
+        public void Dispose()
+        {
+            form.Dispose();
+            try { Directory.Delete(dataDirectory, true); } catch (IOException) { }
+        }
+
+        private static object Get(object target, string name)
+        {
+            Type type = target.GetType();
+            FieldInfo field = type.GetField(name, Any);
+            return field != null ? field.GetValue(target) : type.GetProperty(name, Any).GetValue(target);
+        }
+
+        private static void Set(object target, string name, object value) { target.GetType().GetField(name, Any).SetValue(target, value); }
+
+        private static object Call(object target, string name, params object[] arguments)
+        {
+            return target.GetType().GetMethods(Any).First(m => m.Name == name && m.GetParameters().Length == arguments.Length).Invoke(target, arguments);
+        }
+
+        private static void Pump(Func<bool> done, int seconds = 60)
+        {
+            Stopwatch watch = Stopwatch.StartNew();
+            while (!done() && watch.Elapsed < TimeSpan.FromSeconds(seconds)) { Application.DoEvents(); Thread.Sleep(5); }
+        }
+
+        private static void Await(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
+
+        /// <summary>Opens the line's page with the given addresses and the stand-in's account; returns the page's scope.</summary>
+        private object OpenPage(string routeLine, params string[] servers)
+        {
+            Call(form, "OpenMemberTab", routeLine);
+            object scope = ((Delegate)((IDictionary)Get(form, "assistantRoutes"))[routeLine]).Target;
+            Call(form, "ReplaceServerUrls", routeLine, Get(scope, "serverGrid"), string.Join("\n", servers), true);
+            ((TextBox)Get(scope, "user")).Text = "alpha";
+            ((TextBox)Get(scope, "password")).Text = "secret";
+            return scope;
+        }
+
+        private static void ClickLogin(object scope)
+        {
+            typeof(Control).GetMethod("OnClick", Any).Invoke(Get(scope, "loginButton"), new object[] { EventArgs.Empty });
+            Pump(() => !(bool)Get(scope, "loginInProgress"));
+        }
+
+        private static bool LoggedIn(object scope) { return (bool)Get(scope, "accountLoggedIn"); }
+
+        private static string Status(object scope) { return ((Label)Get(scope, "accountStatus")).Text; }
+
+        private string ConnectionLog(string routeLine)
+        {
+            string path = Path.Combine(dataDirectory, "member-diagnostics-" + routeLine + ".log");
+            return File.Exists(path) ? File.ReadAllText(path) : "";
+        }
+
+        private static int FreePort()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            return port;
+        }
+
+        private static int Port(string baseUrl) { return new Uri(baseUrl).Port; }
+
+        /// <summary>Runs one health pass of the page's monitor, as its timer does.</summary>
+        private static void MonitorPass(object scope)
+        {
+            Pump(() => !(bool)Get(scope, "monitoring"));
+            Call(scope, "MonitorRoute");
+            Pump(() => !(bool)Get(scope, "monitoring") && !(bool)Get(scope, "loginInProgress"));
+        }
+
+        [Theory]
+        [InlineData("desk_138", true)]
+        [InlineData("desk_166", false)]
+        public void PageLogsInReadingTheStandInsCaptcha(string routeLine, bool is138)
+        {
+            string server = is138 ? standIns.Base138[0] : standIns.Base166[0];
+            object scope = OpenPage(routeLine, server);
+
+            ClickLogin(scope);
+
+            Assert.True(LoggedIn(scope), Status(scope) + " | " + ConnectionLog(routeLine));
+            Assert.Equal("alpha", ((Label)Get(scope, "accountUserValue")).Text);
+            Assert.Equal("登出", ((Button)Get(scope, "loginButton")).Text);
+            Assert.Equal(server, (string)Get(scope, "loginBaseUrl"));
+            Assert.True((bool)Call(form, "IsAssistantRouteConnected", routeLine), ConnectionLog(routeLine));
+            Assert.Contains("[login-success] mode=manual", ConnectionLog(routeLine));
+
+            typeof(Control).GetMethod("OnClick", Any).Invoke(Get(scope, "loginButton"), new object[] { EventArgs.Empty });
+            Assert.False(LoggedIn(scope));
+            Assert.Contains("[manual-logout]", ConnectionLog(routeLine));
+        }
+
+        [Fact]
+        public void PageLogsInAgainByItselfAfterTheSessionIsDropped()
+        {
+            object scope = OpenPage("desk_138", standIns.Base138[0]);
+            ((CheckBox)Get(scope, "autoLogin")).Checked = true;
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+            object lease = Get(scope, "accountLease");
+
+            standIns.Admin(standIns.Base138[0], "/__admin/sessions/drop?account=alpha");
+            // Three account checks in a row must miss before the session counts as lost.
+            for (int check = 0; check < 6 && LoggedIn(scope); check++) Await((Task)((Func<bool, Task>)Get(scope, "refreshAccountStatus"))(false));
+            Pump(() => LoggedIn(scope) && !(bool)Get(scope, "loginInProgress"));
+
+            Assert.True(LoggedIn(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
+            Assert.Equal(2, (int)Get(lease, "Generation"));
+            Assert.Contains("[auth-outage-confirmed]", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_138.log")));
+            Assert.True(ConnectionLog("desk_138").Contains("[login-success] mode=auto"), ConnectionLog("desk_138"));
+        }
+
+        [Fact]
+        public void WrongPasswordShowsThePlatformsMessage()
+        {
+            object scope = OpenPage("desk_166", standIns.Base166[0]);
+            ((TextBox)Get(scope, "password")).Text = "wrong";
+
+            ClickLogin(scope);
+
+            Assert.False(LoggedIn(scope));
+            Assert.Equal("账号或密码错误", Status(scope));
+            Assert.Contains("[login-rejected]", ConnectionLog("desk_166"));
+            Assert.Equal("登录", ((Button)Get(scope, "loginButton")).Text);
+        }
+
+        [Fact]
+        public void StoppedWorkerShowsTheComponentFailure()
+        {
+            object scope = OpenPage("desk_138", standIns.Base138[0]);
+            Await((Task<bool>)((Func<bool, Task<bool>>)Get(scope, "loadLoginCaptcha"))(true));
+            object client = ((Lazy<RobotTool.Ocr.Contracts.IRemoteTextRecognizer>)typeof(MainForm).GetField("captchaRecognizer", Any).GetValue(null)).Value;
+            Process worker = (Process)Get(client, "worker");
+            worker.Kill();
+            worker.WaitForExit(5000);
+
+            ClickLogin(scope);
+
+            Assert.False(LoggedIn(scope));
+            Assert.StartsWith("验证码识别组件异常", Status(scope));
+            Assert.Contains("[captcha-component-failed]", ConnectionLog("desk_138"));
+        }
+
+        [Fact]
+        public void HealthMonitorShowsLatencyAndReviewsAFailureBeforeSwitching()
+        {
+            string first = standIns.Base138[0], second = standIns.Base138[1];
+            object scope = OpenPage("desk_138", first, second);
+            ClickLogin(scope);
+            DataGridView grid = (DataGridView)Get(scope, "serverGrid");
+
+            MonitorPass(scope);
+            Assert.EndsWith("ms", Convert.ToString(grid.Rows[0].Cells[1].Value));
+            Assert.Equal("在线", Convert.ToString(grid.Rows[0].Cells[2].Value));
+
+            standIns.Admin(second, "/__admin/ports/close?port=" + Port(first));
+            try
+            {
+                MonitorPass(scope);
+                Assert.Equal("复核中", Convert.ToString(grid.Rows[0].Cells[2].Value));
+                Assert.Equal(first, (string)Get(scope, "loginBaseUrl"));
+                Assert.Contains("[health-failed]", ConnectionLog("desk_138"));
+            }
+            finally { standIns.Admin(second, "/__admin/ports/open?port=" + Port(first)); }
+        }
+
+        [Fact]
+        public void FailoverMovesToTheOtherPortKeepingTheSession()
+        {
+            string first = standIns.Base138[0], second = standIns.Base138[1];
+            object scope = OpenPage("desk_138", first, second);
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+
+            standIns.Admin(second, "/__admin/ports/close?port=" + Port(first));
+            try
+            {
+                for (int pass = 0; pass < 3 && (string)Get(scope, "loginBaseUrl") == first; pass++) MonitorPass(scope);
+            }
+            finally { standIns.Admin(second, "/__admin/ports/open?port=" + Port(first)); }
+
+            Assert.True(LoggedIn(scope), Status(scope));
+            Assert.Equal(second, (string)Get(scope, "loginBaseUrl"));
+            Assert.Equal(1, (int)Get(Get(scope, "accountLease"), "Generation"));
+            Assert.True("线路已切换 · 登录会话继续有效" == Status(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
+            string log = ConnectionLog("desk_138");
+            Assert.Contains("[failover-selected]", log);
+            Assert.Contains("; success=True", log.Substring(log.IndexOf("[session-reuse]", StringComparison.Ordinal)));
+            Assert.Contains("[route-switch-complete]", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_138.log")));
+        }
+
+        [Fact]
+        public void ManualSwitchToADeadAddressKeepsTheRoute()
+        {
+            string first = standIns.Base138[0], dead = "http://127.0.0.1:" + FreePort();
+            object scope = OpenPage("desk_138", first, dead);
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+
+            Await(((Func<int, Task>)Get(scope, "switchServerAddress"))(1));
+
+            Assert.True(LoggedIn(scope));
+            Assert.Equal(first, (string)Get(scope, "loginBaseUrl"));
+            Assert.StartsWith("未切换", Status(scope));
+            Assert.Contains("[manual-route-switch-failed]", ConnectionLog("desk_138"));
+        }
+    }
+}
