@@ -89,7 +89,7 @@ namespace PanAssistantDesktop
                 loginBaseUrl = result.BaseUrl;
                 // Bumping the generation lets submission refreshes started on the old route detect
                 // that they are stale.
-                submissionRefreshGeneration++;
+                submissionRefreshGeneration++; accountLease.Reauthorize();
                 try
                 {
                     switchingRoute = true;

@@ -315,7 +315,7 @@ namespace PanAssistantDesktop
                         loginBaseUrl = reuse.BaseUrl;
                         // Bumping the generation marks submission refreshes started under the old
                         // session as outdated.
-                        submissionRefreshGeneration++;
+                        submissionRefreshGeneration++; accountLease.Reauthorize();
                         accountLoggedIn = true;
                         owner.SetAssistantRouteConnectionState(routeLine, true);
                         AccountSnapshot snapshot = reuse.Snapshot;

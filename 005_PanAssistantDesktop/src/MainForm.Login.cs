@@ -21,6 +21,8 @@ namespace PanAssistantDesktop
         {
             /// <summary>Fresh captchas one login may use when the platform refuses the code read from one.</summary>
             private const int CaptchaAttempts = 3;
+            /// <summary>The wait before logging in again after a lost session.</summary>
+            private const int ReconnectCooldownMilliseconds = 2000;
             internal bool loginRequested;
             internal string captchaBaseUrl;
             internal CookieContainer captchaCookies;
@@ -56,7 +58,9 @@ namespace PanAssistantDesktop
                 if (!requested && !autoReconnectPending) return false;
                 if (loginInProgress || captchaLoading)
                 {
-                    recordDiagnostic("login-duplicate-blocked", "mode=" + (requested ? "manual" : "auto") + "; reason=login-in-progress");
+                    // Several paths ask for the same reconnect; only a click that finds a login
+                    // running is worth a line in the logs.
+                    if (requested) recordDiagnostic("login-duplicate-blocked", "mode=manual; reason=login-in-progress");
                     return false;
                 }
                 bool automatic = !requested;
@@ -67,6 +71,7 @@ namespace PanAssistantDesktop
                     {
                         lossCountedGeneration = accountLease.Generation;
                         wn();
+                        delay = Math.Max(delay, ReconnectCooldownMilliseconds);
                     }
                     if (reconnectPolicy.Suspended) { autoReconnectPending = false; return false; }
                 }
@@ -94,13 +99,13 @@ namespace PanAssistantDesktop
                 if (secret.Length == 0) secret = sessionPassword ?? "";
                 if (account.Length == 0 || secret.Length == 0)
                 {
-                    autoReconnectPending = false;
+                    StopReconnecting();
                     ShowLoginFailure(automatic, "请先填写用户名和密码");
                     return false;
                 }
                 if (!accountLease.TryAcquire(IsSgwinPlatform(platform) ? "138" : "166", account))
                 {
-                    autoReconnectPending = false;
+                    StopReconnecting();
                     recordDiagnostic("login-duplicate-blocked", "mode=" + mode + "; account=" + account + "; reason=account-owned-by-another-window");
                     ShowLoginFailure(automatic, "账号 " + account + " 已在本机另一助手窗口登录");
                     return false;
@@ -121,7 +126,7 @@ namespace PanAssistantDesktop
                     if (failure != null)
                     {
                         // Only an unreachable server is worth the automatic retries of later passes.
-                        if (failure != "source") autoReconnectPending = false;
+                        if (failure != "source") StopReconnecting();
                         accountLease.Release();
                         ShowLoginFailure(automatic, accountStatus.Text);
                         return false;
@@ -142,7 +147,7 @@ namespace PanAssistantDesktop
                     // A refused captcha is most likely a misread: the next try has a fresh one.
                     bool captchaRefused = IsCaptchaRefusal(result.Message);
                     if (captchaRefused && attempt < CaptchaAttempts) continue;
-                    if (!captchaRefused) autoReconnectPending = false;
+                    if (!captchaRefused) StopReconnecting();
                     accountLease.Release();
                     ShowLoginFailure(automatic, result.Message);
                     return false;
@@ -261,6 +266,13 @@ namespace PanAssistantDesktop
                 captchaCookies = cookies;
                 loginCaptchaCode = report.Code;
                 return null;
+            }
+
+            /// <summary>A refusal or a local fault: no automatic login retries it until the user or tomorrow's time does.</summary>
+            private void StopReconnecting()
+            {
+                autoReconnectPending = false;
+                reconnectEnabled = false;
             }
 
             private void SetLoginStatus(string text)

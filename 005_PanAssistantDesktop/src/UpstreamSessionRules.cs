@@ -32,11 +32,19 @@ namespace PanAssistantDesktop
             }
         }
 
-        /// <summary>A new login on the held account.</summary>
-        public int BeginLogin() { return ++Generation; }
+        /// <summary>A new login on the held account; both generations move past every earlier one.</summary>
+        public int BeginLogin()
+        {
+            Generation = AuthorizationGeneration = Math.Max(Generation, AuthorizationGeneration) + 1;
+            return Generation;
+        }
 
-        /// <summary>The live session was authorized again (e.g. carried to another address).</summary>
-        public int Reauthorize() { return ++AuthorizationGeneration; }
+        /// <summary>The live session was authorized again (carried to another address) without a new login.</summary>
+        public int Reauthorize()
+        {
+            AuthorizationGeneration = Math.Max(Generation, AuthorizationGeneration) + 1;
+            return AuthorizationGeneration;
+        }
 
         public void Release()
         {

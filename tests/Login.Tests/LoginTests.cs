@@ -68,11 +68,13 @@ namespace Login.Tests
         private static void Await(Task task) { Pump(() => task.IsCompleted); task.GetAwaiter().GetResult(); }
 
         /// <summary>Opens the line's page with the given addresses and the stand-in's account; returns the page's scope.</summary>
-        private object OpenPage(string routeLine, params string[] servers)
+        private object OpenPage(string routeLine, params string[] servers) { return OpenPage(form, routeLine, servers); }
+
+        private static object OpenPage(MainForm window, string routeLine, params string[] servers)
         {
-            Call(form, "OpenMemberTab", routeLine);
-            object scope = ((Delegate)((IDictionary)Get(form, "assistantRoutes"))[routeLine]).Target;
-            Call(form, "ReplaceServerUrls", routeLine, Get(scope, "serverGrid"), string.Join("\n", servers), true);
+            Call(window, "OpenMemberTab", routeLine);
+            object scope = ((Delegate)((IDictionary)Get(window, "assistantRoutes"))[routeLine]).Target;
+            Call(window, "ReplaceServerUrls", routeLine, Get(scope, "serverGrid"), string.Join("\n", servers), true);
             ((TextBox)Get(scope, "user")).Text = "alpha";
             ((TextBox)Get(scope, "password")).Text = "secret";
             return scope;
@@ -156,6 +158,52 @@ namespace Login.Tests
         }
 
         [Fact]
+        public void AutoLoginLogsInOnTheMonitorsFirstPassAfterItsTime()
+        {
+            object scope = OpenPage("desk_166", standIns.Base166[0]);
+            ((CheckBox)Get(scope, "autoLogin")).Checked = true;
+            ((DateTimePicker)Get(scope, "autoLoginTime")).Value = DateTime.Today;
+
+            MonitorPass(scope);
+
+            Assert.True(LoggedIn(scope), Status(scope));
+            Assert.Equal(DateTime.Today, (DateTime)Get(scope, "scheduledLoginDay"));
+            Assert.Contains("[login-success] mode=auto", ConnectionLog("desk_166"));
+        }
+
+        [Fact]
+        public void SecondWindowCannotLogInAnAccountTheFirstHolds()
+        {
+            object scope = OpenPage("desk_138", standIns.Base138[0]);
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+
+            using (var other = new MainForm())
+            {
+                object second = OpenPage(other, "desk_138", standIns.Base138[1]);
+                ClickLogin(second);
+
+                Assert.False(LoggedIn(second));
+                Assert.Equal("账号 alpha 已在本机另一助手窗口登录", Status(second));
+                Assert.Contains("reason=account-owned-by-another-window", ConnectionLog("desk_138"));
+            }
+        }
+
+        [Fact]
+        public void ReconnectPolicySuspendsAfterThreeLossesWithinTenMinutes()
+        {
+            var policy = new UpstreamReconnectPolicy();
+            DateTime start = new DateTime(2026, 12, 15, 0, 0, 0, DateTimeKind.Utc);
+            policy.SessionLost(start);
+            policy.SessionLost(start.AddMinutes(11));
+            policy.SessionLost(start.AddMinutes(12));
+            Assert.False(policy.Suspended);
+
+            policy.SessionLost(start.AddMinutes(13));
+            Assert.True(policy.Suspended);
+        }
+
+        [Fact]
         public void WrongPasswordShowsThePlatformsMessage()
         {
             object scope = OpenPage("desk_166", standIns.Base166[0]);
@@ -227,6 +275,7 @@ namespace Login.Tests
             Assert.True(LoggedIn(scope), Status(scope));
             Assert.Equal(second, (string)Get(scope, "loginBaseUrl"));
             Assert.Equal(1, (int)Get(Get(scope, "accountLease"), "Generation"));
+            Assert.Equal(2, (int)Get(Get(scope, "accountLease"), "AuthorizationGeneration"));
             Assert.True("线路已切换 · 登录会话继续有效" == Status(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
             string log = ConnectionLog("desk_138");
             Assert.Contains("[failover-selected]", log);
