@@ -49,8 +49,10 @@ namespace PanAssistantDesktop
                 {
                     RouteProbe probe = new RouteProbe();
                     probe.Scope = this;
-                    // With no selected row, row 0 is treated as the current line.
+                    // The row of the live session is the current line; logged out, the selected
+                    // row, or row 0 when none is selected.
                     int currentIndex = serverGrid.SelectedRows.Count > 0 ? serverGrid.SelectedRows[0].Index : 0;
+                    if (accountLoggedIn) foreach (DataGridViewRow row in serverGrid.Rows) if (AssistantOrderPresentation.SameServer(Convert.ToString(row.Cells[0].Value), loginBaseUrl)) currentIndex = row.Index;
                     probe.currentServer = Convert.ToString(serverGrid.Rows[currentIndex].Cells[0].Value);
                     probe.probeError = "";
                     int latency = await Task.Run<int>(probe.ProbeCurrentServer);
@@ -353,8 +355,9 @@ namespace PanAssistantDesktop
                     // cookies.
                     loginBaseUrl = null;
                     loginCookies = new CookieContainer();
+                    // A page that was not logged in, or not reconnecting, only moves to the new line.
+                    autoReconnectPending = accountLoggedIn || autoReconnectPending;
                     accountLoggedIn = false;
-                    autoReconnectPending = true;
                     owner.SetAssistantRouteConnectionState(routeLine, false);
                     site.Enabled = true;
                     serverGrid.Enabled = true;

@@ -105,6 +105,22 @@ namespace Login.Tests
             return port;
         }
 
+        /// <summary>One more 138 stand-in of its own, sharing no session with the fixture's.</summary>
+        private static Process StartLone138(int port)
+        {
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "Upstream138"))) root = Path.GetDirectoryName(root.TrimEnd(Path.DirectorySeparatorChar));
+            string dll = Directory.GetFiles(Path.Combine(root, "stubs", "Upstream138", "bin"), "Upstream138.dll", SearchOption.AllDirectories).OrderByDescending(File.GetLastWriteTimeUtc).First();
+            Process process = Process.Start(new ProcessStartInfo("dotnet", "\"" + dll + "\" " + port + " --account alpha:secret:1000") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true });
+            process.BeginOutputReadLine();
+            process.BeginErrorReadLine();
+            for (int attempt = 0; ; attempt++)
+            {
+                try { using (new TcpClient("127.0.0.1", port)) return process; }
+                catch (SocketException) when (attempt < 100) { Thread.Sleep(200); }
+            }
+        }
+
         private static int Port(string baseUrl) { return new Uri(baseUrl).Port; }
 
         /// <summary>Runs one health pass of the page's monitor, as its timer does.</summary>
@@ -281,6 +297,36 @@ namespace Login.Tests
             Assert.Contains("[failover-selected]", log);
             Assert.Contains("; success=True", log.Substring(log.IndexOf("[session-reuse]", StringComparison.Ordinal)));
             Assert.Contains("[route-switch-complete]", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_138.log")));
+        }
+
+        [Fact]
+        public void FailoverToAnAddressWithoutTheSessionLogsInAgain()
+        {
+            int port = FreePort();
+            string first = standIns.Base138[0], lone = "http://127.0.0.1:" + port;
+            using (Process other = StartLone138(port))
+            {
+                try
+                {
+                    object scope = OpenPage("desk_138", first, lone);
+                    ClickLogin(scope);
+                    Assert.True(LoggedIn(scope), Status(scope));
+
+                    standIns.Admin(standIns.Base138[1], "/__admin/ports/close?port=" + Port(first));
+                    try
+                    {
+                        for (int pass = 0; pass < 3 && (string)Get(scope, "loginBaseUrl") != lone; pass++) MonitorPass(scope);
+                    }
+                    finally { standIns.Admin(standIns.Base138[1], "/__admin/ports/open?port=" + Port(first)); }
+
+                    Assert.True(LoggedIn(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
+                    Assert.Equal(lone, (string)Get(scope, "loginBaseUrl"));
+                    Assert.Equal(2, (int)Get(Get(scope, "accountLease"), "Generation"));
+                    Assert.Contains("sessionReuse=False", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_138.log")));
+                    Assert.Contains("[login-success] mode=auto", ConnectionLog("desk_138"));
+                }
+                finally { other.Kill(); other.WaitForExit(5000); }
+            }
         }
 
         [Fact]
