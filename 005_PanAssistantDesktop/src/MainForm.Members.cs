@@ -590,7 +590,7 @@ namespace PanAssistantDesktop
             login.Controls.Add(site);
             login.Controls.Add(ux.SmallButton("导航识别", 280, 23,
                 (s, e) => ux.BeginInvoke((Action)(() =>
-                    ux.StartSiteObservation(site.SelectedIndex, false)))));
+                    StartSiteObservation(site.SelectedIndex, false)))));
             refreshServerButton.Click += (sender, e) =>
             {
                 // Only the four site choices are valid. The active URL comes first from the
@@ -605,7 +605,7 @@ namespace PanAssistantDesktop
                     if (string.IsNullOrWhiteSpace(activeUrl))
                         activeUrl = DataStore.GetRouteActiveBaseUrl(routeLine);
                     if (!string.IsNullOrWhiteSpace(activeUrl))
-                        ux.RefreshRouteAccess(routeLine, activeUrl, speedButton,
+                        RefreshRouteAccess(routeLine, activeUrl, speedButton,
                             refreshServerButton, pickIndex,
                             serverGrid, refreshServerTable);
                     else

@@ -156,7 +156,7 @@ namespace PanAssistantDesktop
             internal string GetRouteActiveBaseUrl(string route) { return ActiveBaseUrl ?? preferredServer; }
             internal List<string> LoadServerCache(string route) { return ux.LoadServerCache(route); }
             internal void SaveServerCache(IEnumerable<string> servers) { ux.SaveServerCache(routeLine, servers); }
-            internal void RefreshSiteAccess(int siteIndex) { ux.StartSiteObservation(siteIndex, true); }
+            internal void RefreshSiteAccess(int siteIndex) { StartSiteObservation(siteIndex, true); }
 
             internal void ResetServerAddressEditorMarkers()
             {

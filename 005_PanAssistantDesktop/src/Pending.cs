@@ -50,7 +50,6 @@ namespace PanAssistantDesktop
         internal const string Login = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
         internal const string Submission = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
         internal const string History = "History window of a line: AssistantHistoryForm, business calendar, bet listing and retransfer";
-        internal const string Browser = "Browser windows (003): SessionBrowserWindow, RuntimeDownloadClient, and joining them to the member page";
     }
 
     public sealed class UpstreamProtocolCaptureResult { public string Folder; }
@@ -79,8 +78,6 @@ namespace PanAssistantDesktop
         private Task<string> FetchLineBetListing(string routeLine, int pageIndex, int pageSize) { throw new NotImplementedException(PendingIssues.History); }
         private Task<string> GetLineBetListingPage(string routeLine, int pageIndex, int count) { throw new NotImplementedException(PendingIssues.History); }
         private Task<string> GetLineBetOrderMessage(string routeLine, string localId) { throw new NotImplementedException(PendingIssues.History); }
-        private void StartSiteObservation(int siteIndex, bool refresh) { throw new NotImplementedException(PendingIssues.Browser); }
-        private void RefreshRouteAccess(string routeLine, string activeUrl, Button speedButton, Button refreshButton, int siteIndex, DataGridView serverGrid, Action refreshServerTable) { throw new NotImplementedException(PendingIssues.Browser); }
 
         private sealed partial class ao
         {
