@@ -43,8 +43,8 @@ namespace PanAssistantDesktop
                     // Start time plus executable path make sure the process id was not reused by
                     // an unrelated process.
                     DateTime startUtc = parent.StartTime.ToUniversalTime();
-                    if (startUtc.Ticks != ticket.ParentStartUtcTicks
-                        || !string.Equals(parent.MainModule.FileName, ticket.ApplicationPath, StringComparison.OrdinalIgnoreCase))
+                    if (Math.Abs(startUtc.Ticks - ticket.ParentStartUtcTicks) > AssistantUpdateProtocol.StartTimeTolerance
+                        || !string.Equals(AssistantUpdateProtocol.ProgramPath(parent), ticket.ApplicationPath, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("原应用进程不匹配，更新已停止");
                     if (!parent.WaitForExit(120000))
                         throw new InvalidOperationException("应用尚未退出，更新已停止。请关闭应用后重试。");

@@ -2,8 +2,10 @@ using System;
 using System.Diagnostics;
 using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Cache;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -43,8 +45,13 @@ namespace PanAssistantDesktop
 
     public static class AssistantUpdateProtocol
     {
-        public const string ManifestUrl = "https://updates.example/downloads/pan-assistant/latest.php";
-        public const string PackagePrefix = "https://updates.example/downloads/pan-assistant/packages/";
+        /// <summary>
+        /// PAN_ASSISTANT_UPDATE_BASE, when set, replaces the base address of both the manifest and
+        /// the packages (e.g. http://127.0.0.1:8765/downloads/pan-assistant/).
+        /// </summary>
+        static readonly string UpdateBase = (Environment.GetEnvironmentVariable("PAN_ASSISTANT_UPDATE_BASE") ?? "https://updates.example/downloads/pan-assistant").TrimEnd('/') + "/";
+        public static readonly string ManifestUrl = UpdateBase + "latest.php";
+        public static readonly string PackagePrefix = UpdateBase + "packages/";
         /// <summary>
         /// Upper bound for a manifest's declared installer size: 1024 * 1024 * 1024 = 1 GiB.
         /// </summary>
@@ -193,14 +200,58 @@ namespace PanAssistantDesktop
             }
         }
 
+        static readonly bool OnMono = Type.GetType("Mono.Runtime") != null;
+        /// <summary>
+        /// Mono derives another process's start time from the system uptime, so two readings of
+        /// one process differ by milliseconds; elsewhere the start time must match exactly.
+        /// </summary>
+        public static readonly long StartTimeTolerance = OnMono ? TimeSpan.TicksPerSecond : 0;
+
+        [DllImport("libc", SetLastError = true)]
+        static extern int readlink(string path, byte[] buffer, int size);
+
+        static string ReadLink(string path)
+        {
+            var buffer = new byte[4096];
+            int length = readlink(path, buffer, buffer.Length);
+            return length > 0 ? Encoding.UTF8.GetString(buffer, 0, length) : "";
+        }
+
+        /// <summary>
+        /// The program file a process runs. Under Mono the main module of a managed program is the
+        /// runtime, so for a process of the same runtime it is the first argument after the
+        /// runtime's options, resolved against that process's working directory.
+        /// </summary>
+        public static string ProgramPath(Process process)
+        {
+            if (!OnMono)
+                return process.MainModule.FileName;
+            string proc = "/proc/" + process.Id.ToString(CultureInfo.InvariantCulture) + "/";
+            string runtime = ReadLink(proc + "exe");
+            if (runtime != ReadLink("/proc/self/exe"))
+                return runtime;
+            try
+            {
+                foreach (string argument in File.ReadAllText(proc + "cmdline").Split('\0').Skip(1))
+                    if (!argument.StartsWith("-", StringComparison.Ordinal))
+                        return Path.GetFullPath(Path.Combine(ReadLink(proc + "cwd"), argument));
+            }
+            catch (IOException)
+            {
+                // The process exited while its command line was read.
+            }
+            return "";
+        }
+
         /// <summary>
         /// Matches by process name and then by full executable path, so a same-named program in
-        /// another folder does not count.
+        /// another folder does not count. Under Mono every managed program is named after the
+        /// runtime, so all processes are looked at.
         /// </summary>
         public static bool AnotherApplicationIsRunning(string applicationPath, int ignoredProcessId)
         {
             string processName = Path.GetFileNameWithoutExtension(applicationPath);
-            foreach (Process process in Process.GetProcessesByName(processName))
+            foreach (Process process in OnMono ? Process.GetProcesses() : Process.GetProcessesByName(processName))
             {
                 using (process)
                 {
@@ -208,7 +259,7 @@ namespace PanAssistantDesktop
                         continue;
                     try
                     {
-                        if (!process.HasExited && string.Equals(process.MainModule.FileName, applicationPath, StringComparison.OrdinalIgnoreCase))
+                        if (!process.HasExited && string.Equals(ProgramPath(process), applicationPath, StringComparison.OrdinalIgnoreCase))
                             return true;
                     }
                     catch (InvalidOperationException)
