@@ -46,7 +46,7 @@ namespace PanAssistantDesktop
                     if (Math.Abs(startUtc.Ticks - ticket.ParentStartUtcTicks) > AssistantUpdateProtocol.StartTimeTolerance
                         || !string.Equals(AssistantUpdateProtocol.ProgramPath(parent), ticket.ApplicationPath, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("原应用进程不匹配，更新已停止");
-                    if (!parent.WaitForExit(120000))
+                    if (!AssistantUpdateProtocol.WaitForExit(parent, 120000))
                         throw new InvalidOperationException("应用尚未退出，更新已停止。请关闭应用后重试。");
                 }
             }

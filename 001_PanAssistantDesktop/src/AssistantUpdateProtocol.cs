@@ -244,6 +244,24 @@ namespace PanAssistantDesktop
         }
 
         /// <summary>
+        /// Process.WaitForExit. Mono returns from it at once for a process it did not start, so
+        /// there the exit is polled.
+        /// </summary>
+        public static bool WaitForExit(Process process, int milliseconds)
+        {
+            if (!OnMono)
+                return process.WaitForExit(milliseconds);
+            DateTime until = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            while (!process.HasExited)
+            {
+                if (DateTime.UtcNow >= until)
+                    return false;
+                Thread.Sleep(100);
+            }
+            return true;
+        }
+
+        /// <summary>
         /// Matches by process name and then by full executable path, so a same-named program in
         /// another folder does not count. Under Mono every managed program is named after the
         /// runtime, so all processes are looked at.
