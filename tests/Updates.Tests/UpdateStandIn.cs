@@ -71,15 +71,15 @@ namespace PanAssistant.Updates.Tests
         }
 
         /// <summary>Puts FlyingPanAssistant-V-Setup.exe (the installer stand-in, of the version it
-        /// was built with, carrying a new PanAssistant.exe of that version) and notes.txt into the
-        /// release folder; returns V.</summary>
-        public string PublishRelease(string notes)
+        /// was built with, carrying a new PanAssistant.exe of that version unless another is given)
+        /// and notes.txt into the release folder; returns V.</summary>
+        public string PublishRelease(string notes, string carriedVersion = null)
         {
             string installer = Here("PanAssistantSetupStandIn.exe");
             FileVersionInfo info = FileVersionInfo.GetVersionInfo(installer);
             string version = info.FileMajorPart + "." + info.FileMinorPart + "." + info.FileBuildPart;
             string build = Path.Combine(Root, "new", "PanAssistant.exe");
-            BuildApplication(build, version);
+            BuildApplication(build, carriedVersion ?? version);
             using (Process pack = Process.Start(new ProcessStartInfo(installer, "--pack \"" + build + "\" \"" + PackagePath(version) + "\"") { UseShellExecute = false }))
                 pack.WaitForExit();
             File.WriteAllText(Path.Combine(Release, "notes.txt"), notes, new UTF8Encoding(false));
