@@ -150,12 +150,13 @@ namespace PanAssistant.Updates.Tests
     }
 
     /// <summary>
-    /// Runs code that shows message boxes on an STA thread and answers each box, recording its
-    /// text. It reads Mono's message box window (the tests run under Mono and Xvfb).
+    /// Runs code that shows message boxes on an STA thread and answers each box with what answer
+    /// returns for its text, recording the texts. It reads Mono's message box window (the tests
+    /// run under Mono and Xvfb).
     /// </summary>
     static class MessageBoxes
     {
-        public static List<string> Answer(DialogResult answer, Action action, int timeoutMilliseconds = 60000)
+        public static List<string> Answer(Func<string, DialogResult> answer, Action action, int timeoutMilliseconds = 60000)
         {
             var texts = new List<string>();
             Exception failure = null;
@@ -173,8 +174,10 @@ namespace PanAssistant.Updates.Tests
                 foreach (Form box in forms.Where(form => form.GetType().Name == "MessageBoxForm" && form.IsHandleCreated && !answered.Contains(form)))
                 {
                     answered.Add(box);
-                    texts.Add((string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box));
-                    box.BeginInvoke(new Action(() => { box.DialogResult = answer; box.Close(); }));
+                    string text = (string)box.GetType().GetField("msgbox_text", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(box);
+                    texts.Add(text);
+                    DialogResult result = answer(text);
+                    box.BeginInvoke(new Action(() => { box.DialogResult = result; box.Close(); }));
                 }
             }
             if (failure != null) throw new TargetInvocationException(failure);

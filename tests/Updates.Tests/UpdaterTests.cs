@@ -66,7 +66,7 @@ namespace PanAssistant.Updates.Tests
         static (int exitCode, List<string> messages) RunUpdater(params string[] args)
         {
             int exitCode = -1;
-            List<string> messages = MessageBoxes.Answer(DialogResult.OK,
+            List<string> messages = MessageBoxes.Answer(text => DialogResult.OK,
                 () => exitCode = (int)typeof(AssistantUpdateInstaller).Assembly.EntryPoint.Invoke(null, new object[] { args }));
             return (exitCode, messages);
         }
