@@ -31,7 +31,7 @@ namespace PanAssistant.Updates.Tests
                     await (Task)typeof(MainForm).GetMethod("CheckAssistantUpdates", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { true });
                     form.Close();
                 };
-                Application.Run(form);
+                form.ShowDialog();
             });
         }
 

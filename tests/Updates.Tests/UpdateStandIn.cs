@@ -150,22 +150,47 @@ namespace PanAssistant.Updates.Tests
     }
 
     /// <summary>
-    /// Runs code that shows message boxes on an STA thread and answers each box with what answer
-    /// returns for its text, recording the texts. It reads Mono's message box window (the tests
-    /// run under Mono and Xvfb).
+    /// Runs code that shows message boxes on the tests' UI thread and answers each box with what
+    /// answer returns for its text, recording the texts. It reads Mono's message box window (the
+    /// tests run under Mono and Xvfb).
     /// </summary>
     static class MessageBoxes
     {
+        // Mono's Windows Forms posts async continuations to the first thread that ran a message
+        // loop, so all the tests' windows live on one UI thread.
+        static readonly Control Invoker = StartUiThread();
+
+        static Control StartUiThread()
+        {
+            Control invoker = null;
+            var ready = new ManualResetEventSlim();
+            var thread = new Thread(() =>
+            {
+                invoker = new Control();
+                IntPtr handle = invoker.Handle;
+                ready.Set();
+                System.Windows.Forms.Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return invoker;
+        }
+
         public static List<string> Answer(Func<string, DialogResult> answer, Action action, int timeoutMilliseconds = 60000)
         {
             var texts = new List<string>();
             Exception failure = null;
-            var thread = new Thread(() => { try { action(); } catch (Exception exception) { failure = exception; } });
-            thread.SetApartmentState(ApartmentState.STA);
-            thread.Start();
+            var done = new ManualResetEventSlim();
+            Invoker.BeginInvoke(new Action(() =>
+            {
+                try { action(); }
+                catch (Exception exception) { failure = exception; }
+                finally { done.Set(); }
+            }));
             var answered = new HashSet<Form>();
             DateTime until = DateTime.UtcNow.AddMilliseconds(timeoutMilliseconds);
-            while (!thread.Join(50))
+            while (!done.Wait(50))
             {
                 if (DateTime.UtcNow > until) throw new TimeoutException("no answer after " + timeoutMilliseconds + " ms; boxes: " + string.Join(" | ", texts));
                 Form[] forms;
