@@ -118,10 +118,10 @@ namespace PanAssistantDesktop
                 // The edit goes through the slot's commit; the table is rebuilt after the edit ends.
                 table.BeginInvoke((Action)(() => { commit(e.RowIndex); refresh(); }));
             };
-            table.SelectionChanged += (sender, e) =>
+            table.CellClick += (sender, e) =>
             {
-                if (refreshing || table.CurrentCell == null || table.CurrentCell.RowIndex >= serverGrid.Rows.Count) return;
-                serverGrid.ClearSelection(); serverGrid.Rows[table.CurrentCell.RowIndex].Selected = true;
+                if (e.RowIndex < 0 || e.RowIndex >= serverGrid.Rows.Count) return;
+                serverGrid.ClearSelection(); serverGrid.Rows[e.RowIndex].Selected = true;
             };
             table.KeyDown += async (sender, e) =>
             {
