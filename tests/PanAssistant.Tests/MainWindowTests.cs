@@ -94,6 +94,26 @@ namespace PanAssistant.Tests
         }
 
         [Fact]
+        public void RibbonWindowsOpenAndTheConnectionLogsWindowReadsTheLineLogs()
+        {
+            File.WriteAllText(Path.Combine(dataDirectory, "member-diagnostics-desk_138.log"),
+                DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [health-failed] host=http://127.0.0.1:7001; reason=timeout" + Environment.NewLine);
+            using (var form = new MainForm())
+            {
+                form.Show();
+                Call(form, "ShowRoomRecordsWindow");
+                Call(form, "ShowDailyFailuresWindow");
+                Call(form, "ShowConnectionLogsWindow");
+                DataGridView logs = Field<DataGridView>(form, "connectionLogsGrid");
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                while (logs.Rows.Count == 0 && watch.Elapsed < TimeSpan.FromSeconds(20)) { Application.DoEvents(); System.Threading.Thread.Sleep(5); }
+                Assert.True(Field<Form>(form, "roomRecordsWindow").Visible);
+                Assert.True(Field<Form>(form, "dailyFailuresWindow").Visible);
+                Assert.Contains(logs.Rows.Cast<DataGridViewRow>(), row => row.Cells.Cast<DataGridViewCell>().Any(cell => Convert.ToString(cell.Value).Contains("127.0.0.1:7001")));
+            }
+        }
+
+        [Fact]
         public void ExportLogsWritesTheLogBoxToAFile()
         {
             using (var form = new MainForm())
