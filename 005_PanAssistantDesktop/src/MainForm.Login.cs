@@ -26,6 +26,7 @@ namespace PanAssistantDesktop
             internal bool loginRequested;
             internal string captchaBaseUrl;
             internal CookieContainer captchaCookies;
+            internal DateTime captchaReadAtUtc;
             internal int lossCountedGeneration;
 
             /// <summary>
@@ -120,7 +121,9 @@ namespace PanAssistantDesktop
                 while (result == null || !result.Success)
                 {
                     attempt++;
-                    string failure = await PrepareCaptchaAsync();
+                    // A captcha read in the last minute on the selected server (loadLoginCaptcha) is used first.
+                    bool ready = attempt == 1 && loginCaptchaCode.Length > 0 && DateTime.UtcNow - captchaReadAtUtc < TimeSpan.FromMinutes(1) && AssistantOrderPresentation.SameServer(captchaBaseUrl, selectedServer());
+                    string failure = ready ? null : await PrepareCaptchaAsync();
                     if (page.IsDisposed) { accountLease.Release(); return false; }
                     if (failure == "unread" && attempt < CaptchaAttempts) continue;
                     if (failure != null)
@@ -133,6 +136,7 @@ namespace PanAssistantDesktop
                     }
                     baseUrl = captchaBaseUrl; cookies = captchaCookies;
                     string code = loginCaptchaCode, mfa = mfaCode.Text.Trim(), server = baseUrl;
+                    loginCaptchaCode = "";
                     try { result = await Task.Run(() => ux.LoginUpstream(platform, server, account, secret, code, mfa, cookies)); }
                     catch (Exception ex)
                     {
@@ -164,7 +168,6 @@ namespace PanAssistantDesktop
                 accountLoggedIn = true;
                 sessionUsername = account;
                 sessionPassword = secret;
-                loginCaptchaCode = "";
                 autoReconnectPending = false;
                 reconnectEnabled = true;
                 consecutiveAuthMisses = 0;
@@ -265,6 +268,7 @@ namespace PanAssistantDesktop
                 captchaBaseUrl = baseUrl;
                 captchaCookies = cookies;
                 loginCaptchaCode = report.Code;
+                captchaReadAtUtc = DateTime.UtcNow;
                 return null;
             }
 

@@ -154,6 +154,23 @@ namespace Login.Tests
         }
 
         [Fact]
+        public void CaptchaOfTheSelectedServerIsReadByTheWorkerAndUsedByTheLogin()
+        {
+            string server = standIns.Base138[0];
+            object scope = OpenPage("desk_138", server);
+
+            Task<bool> load = ((Func<bool, Task<bool>>)Get(scope, "loadLoginCaptcha"))(true);
+            Await(load);
+            Assert.True(load.Result, Status(scope));
+            string session = ((CookieContainer)Get(scope, "captchaCookies")).GetCookies(new Uri(server))["ssid1"].Value;
+            using (var web = new WebClient()) Assert.Equal(web.DownloadString(server + "/__admin/captcha?session=" + session), (string)Get(scope, "loginCaptchaCode"));
+
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+            Assert.Contains("attempts=1", ConnectionLog("desk_138"));
+        }
+
+        [Fact]
         public void PageLogsInAgainByItselfAfterTheSessionIsDropped()
         {
             object scope = OpenPage("desk_138", standIns.Base138[0]);
@@ -237,8 +254,8 @@ namespace Login.Tests
         public void StoppedWorkerShowsTheComponentFailure()
         {
             object scope = OpenPage("desk_138", standIns.Base138[0]);
-            Await((Task<bool>)((Func<bool, Task<bool>>)Get(scope, "loadLoginCaptcha"))(true));
-            object client = ((Lazy<RobotTool.Ocr.Contracts.IRemoteTextRecognizer>)typeof(MainForm).GetField("captchaRecognizer", Any).GetValue(null)).Value;
+            var client = ((Lazy<RobotTool.Ocr.Contracts.IRemoteTextRecognizer>)typeof(MainForm).GetField("captchaRecognizer", Any).GetValue(null)).Value;
+            client.Recognize(new byte[0], 0, true);
             Process worker = (Process)Get(client, "worker");
             worker.Kill();
             worker.WaitForExit(5000);
