@@ -6,6 +6,8 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
+using System.Security.Cryptography;
+using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
@@ -248,6 +250,27 @@ namespace Login.Tests
             Assert.Equal("账号或密码错误", Status(scope));
             Assert.Contains("[login-rejected]", ConnectionLog("desk_166"));
             Assert.Equal("登录", ((Button)Get(scope, "loginButton")).Text);
+        }
+
+        [Fact]
+        public void MfaAccountAsksForItsCodeAndLogsInWithIt()
+        {
+            string server = standIns.Base166[0];
+            standIns.Admin(server, "/__admin/accounts?spec=mfa1:pw1:100:SEED");
+            object scope = OpenPage("desk_166", server);
+            ((TextBox)Get(scope, "user")).Text = "mfa1";
+            ((TextBox)Get(scope, "password")).Text = "pw1";
+
+            ClickLogin(scope);
+            Assert.False(LoggedIn(scope));
+            Assert.Equal("请输入MFA动态验证码", Status(scope));
+
+            // The stand-in's time-based code: HMAC-SHA1 of the 30-second step under the secret.
+            long step = DateTimeOffset.UtcNow.ToUnixTimeSeconds() / 30;
+            using (var hmac = new HMACSHA1(Encoding.UTF8.GetBytes("SEED")))
+                ((TextBox)Get(scope, "mfaCode")).Text = (BitConverter.ToUInt32(hmac.ComputeHash(BitConverter.GetBytes(step)), 0) % 1000000).ToString("D6");
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
         }
 
         [Fact]
