@@ -169,7 +169,8 @@ namespace PanAssistantDesktop
                 sessionUsername = account;
                 sessionPassword = secret;
                 autoReconnectPending = false;
-                reconnectEnabled = true;
+                // With the auto-login switch on, this session is logged in again when it is lost.
+                reconnectEnabled = autoLogin.Checked;
                 consecutiveAuthMisses = 0;
                 lastAuthCheckFailed = lastAuthCheckIndeterminate = authWatchdogNetworkUncertain = false;
                 if (authFailureStartedAt.HasValue)

@@ -225,6 +225,24 @@ namespace Login.Tests
         }
 
         [Fact]
+        public void Page166LogsInAgainAfterItsWatchdogConfirmsTheLoss()
+        {
+            object scope = OpenPage("desk_166", standIns.Base166[0]);
+            ((CheckBox)Get(scope, "autoLogin")).Checked = true;
+            ClickLogin(scope);
+            Assert.True(LoggedIn(scope), Status(scope));
+
+            standIns.Admin(standIns.Base166[0], "/__admin/sessions/drop?account=alpha");
+            Pump(() => !(bool)Get(scope, "authWatchdogInProgress") && !(bool)Get(scope, "accountRefreshInProgress"));
+            Call(scope, "PollSessionWatchdog");
+            Pump(() => (int)Get(Get(scope, "accountLease"), "Generation") == 2 && !(bool)Get(scope, "loginInProgress"));
+
+            Assert.True(LoggedIn(scope), Status(scope) + " | " + ConnectionLog("desk_166"));
+            Assert.Contains("reason=166-login-page-confirmed-by-watchdog", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_166.log")));
+            Assert.Contains("[login-success] mode=auto", ConnectionLog("desk_166"));
+        }
+
+        [Fact]
         public void ReconnectPolicySuspendsAfterThreeLossesWithinTenMinutes()
         {
             var policy = new UpstreamReconnectPolicy();
