@@ -201,7 +201,11 @@ namespace PanAssistantDesktop
                 ux.SetAssistantRouteConnectionState(routeLine, true);
                 recordDiagnostic("login-success", "mode=" + mode + "; host=" + SafeEndpoint(baseUrl) + "; account=" + account + "; attempts=" + attempt.ToString(CultureInfo.InvariantCulture) + "; generation=" + generation.ToString(CultureInfo.InvariantCulture));
                 ux.Log(profile.Note + " 登录成功：" + account + " · " + SafeEndpoint(baseUrl));
-                accountRefreshTimer.Start();
+                // The refresh and the watchdog were started in step with the route monitor, whose
+                // pass makes them skip every tick they share with it; restarted here they run off
+                // its beat (the watchdog first, so it keeps the ticks it shares with the refresh).
+                authWatchdogTimer.Stop(); authWatchdogTimer.Start();
+                accountRefreshTimer.Stop(); accountRefreshTimer.Start();
                 return true;
             }
 

@@ -182,9 +182,8 @@ namespace Login.Tests
             object lease = Get(scope, "accountLease");
 
             standIns.Admin(standIns.Base138[0], "/__admin/sessions/drop?account=alpha");
-            // Three account checks in a row must miss before the session counts as lost.
-            for (int check = 0; check < 6 && LoggedIn(scope); check++) Await((Task)((Func<bool, Task>)Get(scope, "refreshAccountStatus"))(false));
-            Pump(() => LoggedIn(scope) && !(bool)Get(scope, "loginInProgress"));
+            // The page's own timers: three account checks 5 s apart miss, then it logs in again.
+            Pump(() => (int)Get(lease, "Generation") == 2 && !(bool)Get(scope, "loginInProgress"), 40);
 
             Assert.True(LoggedIn(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
             Assert.Equal(2, (int)Get(lease, "Generation"));
