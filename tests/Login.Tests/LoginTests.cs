@@ -1,5 +1,6 @@
 using System;
 using System.Collections;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -98,6 +99,13 @@ namespace Login.Tests
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 
+        /// <summary>The events of the line that the connection logs window shows for today.</summary>
+        private List<string> ConnectionEvents(string routeLine)
+        {
+            object logs = MainForm.ReadConnectionLogs(dataDirectory, DateTime.Today);
+            return ((IEnumerable)Get(logs, "Entries")).Cast<object>().Where(entry => (string)Get(entry, "Route") == routeLine).Select(entry => (string)Get(entry, "Event")).ToList();
+        }
+
         private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
@@ -149,6 +157,7 @@ namespace Login.Tests
             Assert.Equal(server, (string)Get(scope, "loginBaseUrl"));
             Assert.True((bool)Call(form, "IsAssistantRouteConnected", routeLine), ConnectionLog(routeLine));
             Assert.Contains("[login-success] mode=manual", ConnectionLog(routeLine));
+            Assert.Contains("login-start", ConnectionEvents(routeLine));
 
             typeof(Control).GetMethod("OnClick", Any).Invoke(Get(scope, "loginButton"), new object[] { EventArgs.Empty });
             Assert.False(LoggedIn(scope));
@@ -304,7 +313,7 @@ namespace Login.Tests
 
             Assert.False(LoggedIn(scope));
             Assert.StartsWith("验证码识别组件异常", Status(scope));
-            Assert.Contains("[captcha-component-failed]", ConnectionLog("desk_138"));
+            Assert.Contains("captcha-component-failed", ConnectionEvents("desk_138"));
         }
 
         [Fact]
@@ -351,9 +360,10 @@ namespace Login.Tests
             Assert.Equal(2, (int)Get(Get(scope, "accountLease"), "AuthorizationGeneration"));
             Assert.True("线路已切换 · 登录会话继续有效" == Status(scope), Status(scope) + " | " + ConnectionLog("desk_138"));
             string log = ConnectionLog("desk_138");
-            Assert.Contains("[failover-selected]", log);
             Assert.Contains("; success=True", log.Substring(log.IndexOf("[session-reuse]", StringComparison.Ordinal)));
-            Assert.Contains("[route-switch-complete]", File.ReadAllText(Path.Combine(dataDirectory, "member-outages-desk_138.log")));
+            List<string> events = ConnectionEvents("desk_138");
+            foreach (string name in new[] { "health-failed", "route-outage-start", "route-switch-start", "failover-selected", "session-reuse", "route-switch-complete" })
+                Assert.Contains(name, events);
         }
 
         [Fact]
