@@ -39,6 +39,7 @@ namespace Login.Tests
             Environment.SetEnvironmentVariable("PAN_ASSISTANT_DATA_DIR", dataDirectory);
             SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             form = new MainForm();
+            // With its handle the window runs the page's BeginInvoke calls, as when it is shown.
             IntPtr handle = form.Handle;
         }
 
@@ -54,8 +55,6 @@ namespace Login.Tests
             FieldInfo field = type.GetField(name, Any);
             return field != null ? field.GetValue(target) : type.GetProperty(name, Any).GetValue(target);
         }
-
-        private static void Set(object target, string name, object value) { target.GetType().GetField(name, Any).SetValue(target, value); }
 
         private static object Call(object target, string name, params object[] arguments)
         {
@@ -133,9 +132,10 @@ namespace Login.Tests
 
         private static int Port(string baseUrl) { return new Uri(baseUrl).Port; }
 
-        /// <summary>Runs one health pass of the page's monitor, as its timer does.</summary>
+        /// <summary>Runs one health pass of the page's monitor, as its timer does; the timer itself is stopped so only these passes count.</summary>
         private static void MonitorPass(object scope)
         {
+            ((System.Windows.Forms.Timer)Get(scope, "monitorTimer")).Stop();
             Pump(() => !(bool)Get(scope, "monitoring"));
             Call(scope, "MonitorRoute");
             Pump(() => !(bool)Get(scope, "monitoring") && !(bool)Get(scope, "loginInProgress"));
