@@ -278,6 +278,7 @@ namespace PanAssistantDesktop
                 // The route is removed from every shared registry before its timers are disposed,
                 // so other code stops calling into this page.
                 ux.assistantRoutes.Remove(routeLine); ux.assistantRouteSubmitters.Remove(routeLine); ux.assistantRouteBatchSubmitters.Remove(routeLine); ux.assistantRouteAccountRefreshers.Remove(routeLine); ux.assistantRouteSettlementPollers.Remove(routeLine); ux.assistantRouteGameTabs.Remove(routeLine); ux.assistantRouteDetectedGames.Remove(routeLine); ux.assistantRouteOrderStatus.Remove(routeLine); ux.assistantRouteConnectionStates.Remove(routeLine); ux.RequestAssistantPresenceReport();
+                ux.assistantRouteScopes.Remove(routeLine); ux.assistantRouteBetListings.Remove(routeLine);
                 monitorTimer.Stop(); monitorTimer.Dispose(); accountRefreshTimer.Stop(); accountRefreshTimer.Dispose(); oddsPreparationTimer.Stop(); oddsPreparationTimer.Dispose(); authWatchdogTimer.Stop(); authWatchdogTimer.Dispose(); if (sharedSessionBrowser != null && !sharedSessionBrowser.IsDisposed) sharedSessionBrowser.Close(); accountLease.Dispose();
                 // Credentials are wiped and the cookie container replaced so the closed page holds
                 // no usable session.

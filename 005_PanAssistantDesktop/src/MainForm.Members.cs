@@ -722,6 +722,7 @@ namespace PanAssistantDesktop
                 : null;
             ux.SetAssistantRouteConnectionState(routeLine, false);
             ux.assistantRoutes[routeLine] = vs;
+            ux.assistantRouteScopes[routeLine] = this;
             // The single-order submitter passes the larger of the lease generation and the
             // authorization generation. A re-authorization that did not bump the main generation
             // still counts as current for single orders. Batches and settlement polls pass only
@@ -885,28 +886,7 @@ namespace PanAssistantDesktop
                 Size = new Size(82, 27), Location = new Point(104, 147),
                 AccessibleName = "按统计日期查看本机传输报表和明细"
             };
-            assistantHistoryButton.Click += async (sender, e) =>
-            {
-                var form = new AssistantHistoryForm(
-                    ux.DataDirectory, AssistantHistoryForm.AccountKeyFor(
-                        AssistantBusinessCalendar.Default(), ux.DataDirectory, profile),
-                    profile.Id, profile.Provider,
-                    async (orderId, ticket) =>
-                        await ux.PerformLineTransfer(routeLine, orderId, ticket, true).ConfigureAwait(true),
-                    async (pageIndex, pageSize) =>
-                        await ux.FetchLineBetListing(routeLine, pageIndex, pageSize).ConfigureAwait(true),
-                    async count =>
-                        await ux.GetLineBetListingPage(routeLine, 1, count).ConfigureAwait(true),
-                    async localId =>
-                        await ux.GetLineBetOrderMessage(routeLine, localId).ConfigureAwait(true));
-                // In design mode, or before the form handle exists, the history window opens
-                // modally. Otherwise, loading starts before Show so the first day's data is
-                // requested while the window appears.
-                if ((ux.Site != null && ux.Site.DesignMode) || !ux.IsHandleCreated) { form.ShowDialog(); return; }
-                var task = form.LoadCurrentDayAsync();
-                form.Show(ux);
-                await task.ConfigureAwait(true);
-            };
+            assistantHistoryButton.Click += xa;
             account.Controls.Add(assistantHistoryButton);
             account.Controls.Add(new Label
             {

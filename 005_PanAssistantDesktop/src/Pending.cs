@@ -49,7 +49,6 @@ namespace PanAssistantDesktop
         internal const string Upstream = "Upstream platforms: sessions, account pages, 166 statistics, and 138/166 stand-ins";
         internal const string Login = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
         internal const string Submission = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
-        internal const string History = "History window of a line: AssistantHistoryForm, business calendar, bet listing and retransfer";
         internal const string Browser = "Browser windows (003): SessionBrowserWindow, RuntimeDownloadClient, and joining them to the member page";
     }
 
@@ -60,25 +59,8 @@ namespace PanAssistantDesktop
         public static UpstreamProtocolCaptureResult Capture138(string baseUrl, CookieContainer cookies, string folder) { throw new NotImplementedException(PendingIssues.Submission); }
     }
 
-    public sealed class AssistantBusinessCalendar
-    {
-        public static AssistantBusinessCalendar Default() { throw new NotImplementedException(PendingIssues.History); }
-    }
-
-    public sealed class AssistantHistoryForm : Form
-    {
-        public AssistantHistoryForm(string dataDirectory, string accountKey, string lineId, string provider, Func<string, string, Task<string>> transfer, Func<int, int, Task<string>> listing, Func<int, Task<string>> listingPage, Func<string, Task<string>> orderMessage) { throw new NotImplementedException(PendingIssues.History); }
-        public static string AccountKeyFor(AssistantBusinessCalendar calendar, string dataDirectory, AssistantLineProfile profile) { throw new NotImplementedException(PendingIssues.History); }
-        public Task LoadCurrentDayAsync() { throw new NotImplementedException(PendingIssues.History); }
-    }
-
     public sealed partial class MainForm
     {
-        private void ShowAssistantHistory(string routeLine) { throw new NotImplementedException(PendingIssues.History); }
-        private Task<string> PerformLineTransfer(string routeLine, string orderId, string ticket, bool manual) { throw new NotImplementedException(PendingIssues.History); }
-        private Task<string> FetchLineBetListing(string routeLine, int pageIndex, int pageSize) { throw new NotImplementedException(PendingIssues.History); }
-        private Task<string> GetLineBetListingPage(string routeLine, int pageIndex, int count) { throw new NotImplementedException(PendingIssues.History); }
-        private Task<string> GetLineBetOrderMessage(string routeLine, string localId) { throw new NotImplementedException(PendingIssues.History); }
         private void StartSiteObservation(int siteIndex, bool refresh) { throw new NotImplementedException(PendingIssues.Browser); }
         private void RefreshRouteAccess(string routeLine, string activeUrl, Button speedButton, Button refreshButton, int siteIndex, DataGridView serverGrid, Action refreshServerTable) { throw new NotImplementedException(PendingIssues.Browser); }
 
