@@ -78,6 +78,7 @@ namespace PanAssistantDesktop
         private readonly NumericUpDown pageSize;
         private DateTime shownDay;
         private int betsPage = 1, betsPageCount = 1;
+        private bool betsRead;
 
         public AssistantHistoryForm(string dataDirectory, string accountKey, string lineId, string provider,
             Func<string, string, Task<UpstreamSubmissionResult>> transfer, Func<int, int, Task<LineBetListing>> listing,
@@ -90,7 +91,8 @@ namespace PanAssistantDesktop
             StartPosition = FormStartPosition.CenterParent; ShowInTaskbar = false;
 
             FlowLayoutPanel toolbar = new FlowLayoutPanel { Dock = DockStyle.Top, Height = 46, Padding = new Padding(8), WrapContents = false };
-            dayPicker = new DateTimePicker { Name = "historyDay", Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd", Width = 120 };
+            shownDay = calendar.DayOf(DateTimeOffset.UtcNow);
+            dayPicker = new DateTimePicker { Name = "historyDay", Format = DateTimePickerFormat.Custom, CustomFormat = "yyyy-MM-dd", Width = 120, Value = shownDay };
             Button query = new Button { Name = "historyQuery", Text = "查询", Size = new Size(70, 27) };
             query.Click += async (sender, e) => await LoadDayAsync(dayPicker.Value.Date);
             summary = new Label { Name = "historySummary", AutoSize = true, Margin = new Padding(12, 7, 0, 0) };
@@ -116,9 +118,10 @@ namespace PanAssistantDesktop
             previous.Click += async (sender, e) => { if (betsPage > 1) await ShowBetsPageAsync(betsPage - 1); };
             next.Click += async (sender, e) => { if (betsPage < betsPageCount) await ShowBetsPageAsync(betsPage + 1); };
             refresh.Click += async (sender, e) => await ShowBetsPageAsync(1);
-            pageSize = new NumericUpDown { Minimum = 5, Maximum = 200, Value = 20, Width = 60, Margin = new Padding(12, 5, 0, 0) };
-            // A new page size re-cuts the list already read, from its first page.
-            pageSize.ValueChanged += async (sender, e) => await ShowListing(() => listingPage((int)pageSize.Value));
+            pageSize = new NumericUpDown { Name = "historyPageSize", Minimum = 5, Maximum = 200, Value = 20, Width = 60, Margin = new Padding(12, 5, 0, 0) };
+            // A new page size re-cuts the list already read, from its first page; before the first
+            // read there is nothing to cut.
+            pageSize.ValueChanged += async (sender, e) => { if (betsRead) await ShowListing(() => listingPage((int)pageSize.Value)); };
             betsSummary = new Label { Name = "historyBetsSummary", AutoSize = true, Margin = new Padding(12, 8, 0, 0), Text = "点击“读取盘口”查看盘口注单" };
             betActions.Controls.AddRange(new Control[] { refresh, previous, next, new Label { Text = "每页", AutoSize = true, Margin = new Padding(12, 8, 0, 0) }, pageSize, betsSummary });
             betsTab.Controls.Add(betsGrid); betsTab.Controls.Add(betActions);
@@ -214,7 +217,7 @@ namespace PanAssistantDesktop
                 betsGrid.Rows.Clear();
                 foreach (LineBet bet in page.Bets)
                     betsGrid.Rows.Add(bet.OrderNo, bet.Game, bet.Issue, bet.Day, bet.Amount.ToString("0.##", CultureInfo.InvariantCulture), bet.Result);
-                betsPage = page.PageIndex; betsPageCount = page.PageCount;
+                betsPage = page.PageIndex; betsPageCount = page.PageCount; betsRead = true;
                 betsSummary.Text = "第 " + page.PageIndex + " / " + page.PageCount + " 页 · 共 " + page.Total + " 笔 · 金额 " + page.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture);
             }
             catch (Exception exception)
