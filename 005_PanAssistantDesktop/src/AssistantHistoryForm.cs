@@ -53,7 +53,7 @@ namespace PanAssistantDesktop
     /// <summary>A bet as the platform lists it; 166's open-bet report gives only its day and amount.</summary>
     public sealed class LineBet
     {
-        public string OrderNo, Game, Issue, Day, Result;
+        public string OrderNo, Game, Issue, Content, Day, Result;
         public decimal Amount;
     }
 
@@ -111,7 +111,7 @@ namespace PanAssistantDesktop
             detail = new TextBox { Name = "historyDetail", Dock = DockStyle.Bottom, Height = 70, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical };
             transfersTab.Controls.Add(transfersGrid); transfersTab.Controls.Add(detail); transfersTab.Controls.Add(transferActions);
 
-            betsGrid = Grid("historyBets", new[] { "注单号", "彩种", "期号", "日期", "金额", "结果" });
+            betsGrid = Grid("historyBets", new[] { "注单号", "彩种", "期号", "内容", "日期", "金额", "结果" });
             FlowLayoutPanel betActions = new FlowLayoutPanel { Dock = DockStyle.Bottom, Height = 38, WrapContents = false };
             Button previous = new Button { Text = "上一页", Size = new Size(70, 27) }, next = new Button { Text = "下一页", Size = new Size(70, 27) };
             Button refresh = new Button { Name = "historyBetsRefresh", Text = "读取盘口", Size = new Size(86, 27) };
@@ -216,7 +216,7 @@ namespace PanAssistantDesktop
                 if (IsDisposed) return;
                 betsGrid.Rows.Clear();
                 foreach (LineBet bet in page.Bets)
-                    betsGrid.Rows.Add(bet.OrderNo, bet.Game, bet.Issue, bet.Day, bet.Amount.ToString("0.##", CultureInfo.InvariantCulture), bet.Result);
+                    betsGrid.Rows.Add(bet.OrderNo, bet.Game, bet.Issue, bet.Content, bet.Day, bet.Amount.ToString("0.##", CultureInfo.InvariantCulture), bet.Result);
                 betsPage = page.PageIndex; betsPageCount = page.PageCount; betsRead = true;
                 betsSummary.Text = "第 " + page.PageIndex + " / " + page.PageCount + " 页 · 共 " + page.Total + " 笔 · 金额 " + page.TotalAmount.ToString("0.##", CultureInfo.InvariantCulture);
             }
@@ -244,7 +244,7 @@ namespace PanAssistantDesktop
             UpstreamSubmissionResult result;
             try { result = await transfer(orderId, failed == null ? "" : failed.IdempotencyKey); }
             catch (Exception exception) { result = new UpstreamSubmissionResult { OrderId = orderId, State = "FAILED", Message = exception.Message }; }
-            detail.Text = orderId + "：" + (result.Success ? "重新传输成功" : result.Duplicate ? "已拒绝重复传输" : "重新传输未成功") + (string.IsNullOrEmpty(result.Message) ? "" : " · " + result.Message);
+            detail.Text = orderId + "：" + (result.Duplicate ? "已拒绝重复传输" : result.Success ? "重新传输成功" : "重新传输未成功") + (string.IsNullOrEmpty(result.Message) ? "" : " · " + result.Message);
             await LoadDayAsync(shownDay);
             return result;
         }

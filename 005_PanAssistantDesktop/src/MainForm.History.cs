@@ -164,7 +164,7 @@ namespace PanAssistantDesktop
             try { result = await Task.Run(() => submit(order)); }
             catch (Exception exception) { result = refuse(exception.Message); result.State = "FAILED"; }
             finally { upstreamSubmissionInProgress = false; }
-            Log(orderId + "：" + (manual ? "手动" : "") + "重新传输 " + (result.Success ? "成功" : result.Duplicate ? "重复，已拒绝" : "未成功") +
+            Log(orderId + "：" + (manual ? "手动" : "") + "重新传输 " + (result.Duplicate ? "重复，已拒绝" : result.Success ? "成功" : "未成功") +
                 (string.IsNullOrEmpty(result.Message) ? "" : " · " + result.Message));
             ScheduleDailyFailureRefresh();
             return result;
@@ -216,14 +216,18 @@ namespace PanAssistantDesktop
                 Uri final;
                 if (Uri.TryCreate(finalUrl, UriKind.Absolute, out final) && final.AbsolutePath.IndexOf("login", StringComparison.OrdinalIgnoreCase) >= 0)
                     throw new InvalidOperationException("登录已失效，请重新登录后再读取盘口注单");
+                // Columns are found by their headers, so a list with more or fewer columns still reads.
+                List<string> headers = Regex.Matches(html ?? "", @"<th[^>]*>([\s\S]*?)</th>", RegexOptions.IgnoreCase)
+                    .Cast<Match>().Select(cell => PageText(cell.Groups[1].Value)).ToList();
                 foreach (Match row in Regex.Matches(html ?? "", @"<tr[^>]*>([\s\S]*?)</tr>", RegexOptions.IgnoreCase))
                 {
                     List<string> cells = Regex.Matches(row.Groups[1].Value, @"<td[^>]*>([\s\S]*?)</td>", RegexOptions.IgnoreCase)
                         .Cast<Match>().Select(cell => PageText(cell.Groups[1].Value)).ToList();
-                    if (cells.Count < 5 || !Regex.IsMatch(cells[0], "^[0-9]{28}$") || bets.Any(bet => bet.OrderNo == cells[0])) continue;
+                    if (cells.Count == 0 || !Regex.IsMatch(cells[0], "^[0-9]{28}$") || bets.Any(bet => bet.OrderNo == cells[0])) continue;
+                    Func<string, string> column = header => headers.IndexOf(header) >= 0 && headers.IndexOf(header) < cells.Count ? cells[headers.IndexOf(header)] : "";
                     decimal amount;
-                    decimal.TryParse(cells[3].Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
-                    bets.Add(new LineBet { OrderNo = cells[0], Game = cells[1], Issue = cells[2], Day = "", Amount = amount, Result = cells[4] });
+                    decimal.TryParse(column("金额").Replace(",", ""), NumberStyles.Number, CultureInfo.InvariantCulture, out amount);
+                    bets.Add(new LineBet { OrderNo = cells[0], Game = column("彩种"), Issue = column("期号"), Content = column("内容"), Day = "", Amount = amount, Result = column("结果") });
                 }
             }
             return bets;
@@ -237,7 +241,7 @@ namespace PanAssistantDesktop
             for (int index = 1; index <= 50 && (page == null || index <= page.Pages); index++)
             {
                 page = Upstream166Protocol.ReadPendingReport(baseUrl, cookies, index);
-                bets.AddRange(page.DayAmounts.Select(bet => new LineBet { OrderNo = "", Game = "", Issue = "", Day = bet.Key, Amount = bet.Value, Result = "未结算" }));
+                bets.AddRange(page.DayAmounts.Select(bet => new LineBet { OrderNo = "", Game = "", Issue = "", Content = "", Day = bet.Key, Amount = bet.Value, Result = "未结算" }));
             }
             return bets;
         }
