@@ -49,7 +49,6 @@ namespace PanAssistantDesktop
         internal const string Upstream = "Upstream platforms: sessions, account pages, 166 statistics, and 138/166 stand-ins";
         internal const string Login = "Upstream login with the captcha read by the OCR worker; auto-login and reconnect";
         internal const string Submission = "Upstream submission: 138 and 166 submitters, ledgers, settlement polling, odds preparation";
-        internal const string Browser = "Browser windows (003): SessionBrowserWindow, RuntimeDownloadClient, and joining them to the member page";
     }
 
     public sealed class UpstreamProtocolCaptureResult { public string Folder; }
@@ -61,9 +60,6 @@ namespace PanAssistantDesktop
 
     public sealed partial class MainForm
     {
-        private void StartSiteObservation(int siteIndex, bool refresh) { throw new NotImplementedException(PendingIssues.Browser); }
-        private void RefreshRouteAccess(string routeLine, string activeUrl, Button speedButton, Button refreshButton, int siteIndex, DataGridView serverGrid, Action refreshServerTable) { throw new NotImplementedException(PendingIssues.Browser); }
-
         private sealed partial class ao
         {
             internal Task<bool> LoadLoginCaptchaAsync(bool manual) { throw new NotImplementedException(PendingIssues.Login); }
