@@ -747,14 +747,11 @@ namespace PanAssistantDesktop
             if (upstream138Submitter != null)
                 ux.assistantRouteSettlementPollers[routeLine] = () =>
                     PollAssistantUpstreamSettlementsAsync(routeLine, accountLease.Generation);
-            // The account is refreshed only after a validated result whose message starts with
-            // "138+41 " or "166 ". Any other result returns an already completed task, so callers
-            // can always await it.
+            // The account is refreshed only after a successful result. Any other result returns
+            // an already completed task, so callers can always await it.
             if (upstream138Submitter != null || upstream166Submitter != null)
                 ux.assistantRouteAccountRefreshers[routeLine] = result =>
-                    result != null && result.State == "validated" &&
-                    (result.Message.StartsWith("138+41 ") ||
-                     result.Message.StartsWith("166 "))
+                    result != null && result.Success
                         ? RefreshAccountAfterSubmission(
                             accountLease.Generation, accountLease.AuthorizationGeneration)
                         : Task.CompletedTask;

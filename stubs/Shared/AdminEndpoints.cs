@@ -1,6 +1,6 @@
 // Stand-in piece shared by stubs/Upstream138 and stubs/Upstream166: test and admin endpoints the
 // desktop never calls (read a session's captcha, change a balance, drop sessions, add accounts,
-// place and settle bets until the submission endpoints exist).
+// place and settle bets, draw a result).
 using System.Globalization;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Http;
@@ -42,6 +42,10 @@ static class AdminEndpoints
             lock (state.Gate) state.Accounts.TryGetValue(account, out target);
             return target == null ? Results.NotFound("no account") : Results.Text(state.Settle(target, win, odds ?? 1.98m).ToString(CultureInfo.InvariantCulture));
         });
+        // The draw of a lottery's issue (every open issue when none is given): the winners are the
+        // selections that won, separated by '|', e.g. "冠军 1|冠军 大".
+        app.MapPost("/__admin/draw", (string lottery, string? issue, string? winners) =>
+            Results.Text(state.Draw(lottery, issue, (winners ?? "").Split('|', StringSplitOptions.RemoveEmptyEntries).Select(w => w.Trim()).ToHashSet()).ToString(CultureInfo.InvariantCulture)));
     }
 
     public static WebApplication Build(PlatformState state)

@@ -14,11 +14,12 @@ sealed class Account
 
 sealed class Bet
 {
-    public string OrderNo = "", Lottery = "", Issue = "";
-    public decimal Amount;
+    public string OrderNo = "", Lottery = "", Issue = "", Content = "", Key = "";
+    public decimal Amount, Odds;
     public DateTime PlacedAt;
     public decimal? Payout;
     public DateTime? SettledAt;
+    public long Revision;
 }
 
 sealed class Session
@@ -36,7 +37,7 @@ sealed class PlatformState
     public readonly Dictionary<string, string> Lotteries;
     public TimeSpan SessionIdle = TimeSpan.FromMinutes(30);
     public readonly List<int> Ports = new();
-    long orderSequence;
+    long orderSequence, settleSequence;
 
     public PlatformState(Dictionary<string, string> lotteries, string[] args, string defaultAccount)
     {
@@ -114,32 +115,71 @@ sealed class PlatformState
     // One draw every five minutes: 20261215 + slot of the day, e.g. "20261215137".
     public static string CurrentIssue() => BeijingNow.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ((int)(BeijingNow.TimeOfDay.TotalMinutes / 5) + 1).ToString("D3", CultureInfo.InvariantCulture);
 
-    public Bet PlaceBet(Account account, string lottery, decimal amount)
+    // A bet on the open draw. With a key (the client's idempotency key) a second bet with the same
+    // key is refused; with an issue other than the open draw the market is closed or not yet open.
+    public Bet PlaceBet(Account account, string lottery, decimal amount, string? issue = null, string content = "", string key = "")
     {
         lock (Gate)
         {
+            string open = CurrentIssue();
+            if (!string.IsNullOrEmpty(issue) && string.CompareOrdinal(issue, open) < 0) throw new InvalidOperationException("第" + issue + "期现已关盘");
+            if (!string.IsNullOrEmpty(issue) && string.CompareOrdinal(issue, open) > 0) throw new InvalidOperationException("第" + issue + "期当前尚未开盘");
+            decimal? odds = content.Length == 0 ? 0m : OddsOf(content);
+            if (odds == null) throw new InvalidOperationException("玩法不存在：" + content);
+            if (key.Length > 0 && account.Bets.Any(b => b.Key == key)) throw new InvalidOperationException("重复注单，已拒绝");
             if (amount <= 0 || amount > account.Balance) throw new InvalidOperationException("余额不足或金额无效");
             account.Balance -= amount;
-            var bet = new Bet { OrderNo = BeijingNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + (++orderSequence).ToString("D14", CultureInfo.InvariantCulture), Lottery = lottery, Issue = CurrentIssue(), Amount = amount, PlacedAt = DateTime.UtcNow };
+            var bet = new Bet { OrderNo = BeijingNow.ToString("yyyyMMddHHmmss", CultureInfo.InvariantCulture) + (++orderSequence).ToString("D14", CultureInfo.InvariantCulture), Lottery = lottery, Issue = open, Content = content, Key = key, Odds = odds.Value, Amount = amount, PlacedAt = DateTime.UtcNow };
             account.Bets.Add(bet);
             return bet;
         }
     }
 
-    // Settles every open bet of the account: a win pays the stake times the odds, a loss pays 0.
+    // The odds of a selection go by its last word: a two-sided pick (大 小 单 双 龙 虎) pays 1.98,
+    // a number from 0 to 27 pays 9.9; anything else is no play of the platform.
+    public static readonly Dictionary<string, decimal> OddsTable = new[] { "大", "小", "单", "双", "龙", "虎" }.Select(k => new KeyValuePair<string, decimal>(k, 1.98m))
+        .Concat(Enumerable.Range(0, 28).Select(n => new KeyValuePair<string, decimal>(n.ToString(CultureInfo.InvariantCulture), 9.9m))).ToDictionary(p => p.Key, p => p.Value);
+    public static decimal? OddsOf(string content)
+    {
+        string last = content.Trim().Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault() ?? "";
+        return OddsTable.TryGetValue(last.TrimStart('0').Length == 0 ? "0" : last.TrimStart('0'), out decimal odds) ? odds : null;
+    }
+
+    // Settles every open bet of the account: a win pays the stake times the bet's odds (or the
+    // given odds for a bet without its own), a loss pays 0.
     public int Settle(Account account, bool win, decimal odds)
     {
         lock (Gate)
         {
             var open = account.Bets.Where(b => b.Payout == null).ToList();
-            foreach (Bet bet in open)
-            {
-                bet.Payout = win ? Math.Round(bet.Amount * odds, 2) : 0m;
-                bet.SettledAt = DateTime.UtcNow;
-                account.Balance += bet.Payout.Value;
-            }
+            foreach (Bet bet in open) Close(account, bet, win ? (bet.Odds > 0 ? bet.Odds : odds) : 0m);
             return open.Count;
         }
+    }
+
+    // The draw of a lottery: every open bet on it (on the given issue, or on any) settles, won
+    // when its selection is one of the winners.
+    public int Draw(string lottery, string? issue, ICollection<string> winners)
+    {
+        lock (Gate)
+        {
+            int count = 0;
+            foreach (Account account in Accounts.Values)
+                foreach (Bet bet in account.Bets.Where(b => b.Payout == null && b.Lottery == lottery && (string.IsNullOrEmpty(issue) || b.Issue == issue)).ToList())
+                {
+                    Close(account, bet, winners.Contains(bet.Content.Trim()) ? (bet.Odds > 0 ? bet.Odds : 1.98m) : 0m);
+                    count++;
+                }
+            return count;
+        }
+    }
+
+    void Close(Account account, Bet bet, decimal odds)
+    {
+        bet.Payout = Math.Round(bet.Amount * odds, 2);
+        bet.SettledAt = DateTime.UtcNow;
+        bet.Revision = ++settleSequence;
+        account.Balance += bet.Payout.Value;
     }
 
     public List<Bet> Pending(Account account) { lock (Gate) return account.Bets.Where(b => b.Payout == null).ToList(); }

@@ -1,7 +1,9 @@
 // Stand-in for an upstream SGWIN/138 lottery platform, as the desktop reads it (MainForm.6.cs):
 // the login bootstrap with its ssid1/random cookies and redirects, the captcha image (/code),
 // the form login (/login), the member pages (/member/agreement, /member/index), the account
-// endpoint (/member/accounts), the bet lists (/member/bets[?settled=true]) and session expiry.
+// endpoint (/member/accounts), the bet lists (/member/bets[?settled=true]) and session expiry; and
+// the bet, odds and settlement endpoints the desktop's Upstream138Submitter defines
+// (/member/odds, /member/bet, /member/settlements). Draws come from /__admin/draw.
 // Usage: dotnet Upstream138.dll PORT [PORT...] [--account name:password:balance] [--session-minutes N]
 // Every PORT is one address of the platform's server list; all share the same accounts and sessions.
 using System.Globalization;
@@ -126,10 +128,54 @@ app.MapGet("/member/bets", (HttpContext http) =>
     var rows = new StringBuilder();
     foreach (Bet bet in bets)
         rows.Append("<tr><td>").Append(bet.OrderNo).Append("</td><td>").Append(lotteries.GetValueOrDefault(bet.Lottery, bet.Lottery)).Append("</td><td>").Append(bet.Issue)
-            .Append("</td><td>").Append(PlatformState.Money(bet.Amount)).Append("</td><td>").Append(bet.Payout.HasValue ? PlatformState.Money(bet.Payout.Value - bet.Amount) : "未结算").Append("</td></tr>");
-    return Page(settled ? "已结注单" : "未结注单", "<table class=\"bets\"><tr><th>注单号</th><th>彩种</th><th>期号</th><th>金额</th><th>结果</th></tr>" + rows +
+            .Append("</td><td>").Append(PlatformState.Html(bet.Content)).Append("</td><td>").Append(PlatformState.Money(bet.Amount)).Append("</td><td>").Append(bet.Payout.HasValue ? PlatformState.Money(bet.Payout.Value - bet.Amount) : "未结算").Append("</td></tr>");
+    return Page(settled ? "已结注单" : "未结注单", "<table class=\"bets\"><tr><th>注单号</th><th>彩种</th><th>期号</th><th>内容</th><th>金额</th><th>结果</th></tr>" + rows +
         "</table><div class=\"total\">笔数：" + bets.Count + " 下注总额：" + PlatformState.Money(bets.Sum(b => b.Amount)) + "</div>");
+});
+
+// The open draw of a lottery and its odds, by the last word of a selection.
+app.MapGet("/member/odds", (HttpContext http) =>
+{
+    if (state.SignedIn(SessionId(http)) == null) return Results.Redirect("/login");
+    string lottery = http.Request.Query["lottery"].FirstOrDefault() ?? "";
+    if (!lotteries.ContainsKey(lottery)) return Results.Json(new { message = "彩种不存在：" + lottery }, statusCode: 400);
+    return Results.Json(new { lottery, drawNumber = PlatformState.CurrentIssue(), odds = PlatformState.OddsTable });
+});
+
+// Bets on one draw: JSON {lottery, drawNumber, bets:[{key, content, amount}]}. Each bet is taken
+// or refused on its own; the answer gives each its order number and odds, or its reason, and the
+// account after the bets.
+app.MapPost("/member/bet", async (HttpContext http) =>
+{
+    Account? account = state.SignedIn(SessionId(http));
+    if (account == null) return Results.Redirect("/login");
+    var request = await http.Request.ReadFromJsonAsync<BetRequest>();
+    if (request == null || !lotteries.ContainsKey(request.lottery ?? "")) return Results.Json(new { message = "彩种不存在：" + request?.lottery }, statusCode: 400);
+    var answers = new List<object>();
+    foreach (BetLine line in request.bets ?? new List<BetLine>())
+    {
+        try
+        {
+            Bet bet = state.PlaceBet(account, request.lottery!, line.amount, request.drawNumber ?? "", line.content ?? "", line.key ?? "");
+            answers.Add(new { line.key, accepted = true, id = bet.OrderNo, odds = bet.Odds, message = "" });
+        }
+        catch (InvalidOperationException ex) { answers.Add(new { line.key, accepted = false, id = "", odds = 0m, message = ex.Message }); }
+    }
+    lock (state.Gate)
+        return Results.Json(new { bets = answers, account = new { balance = account.Balance, betting = state.Pending(account).Sum(b => b.Amount), result = PlatformState.Profit(state.SettledToday(account)) } });
+});
+
+// Today's settled bets, each with its payout and a settlement revision.
+app.MapGet("/member/settlements", (HttpContext http) =>
+{
+    Account? account = state.SignedIn(SessionId(http));
+    if (account == null) return Results.Redirect("/login");
+    lock (state.Gate)
+        return Results.Json(state.SettledToday(account).Select(b => new { id = b.OrderNo, key = b.Key, lottery = b.Lottery, drawNumber = b.Issue, content = b.Content, amount = b.Amount, odds = b.Odds, payout = b.Payout, settledAt = b.SettledAt!.Value.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture), revision = b.Revision }));
 });
 
 Console.WriteLine("Upstream 138 stand-in on " + string.Join(", ", state.Ports.Select(p => "http://127.0.0.1:" + p)) + "; accounts: " + string.Join(", ", state.Accounts.Keys));
 app.Run();
+
+sealed record BetLine(string? key, string? content, decimal amount);
+sealed record BetRequest(string? lottery, string? drawNumber, List<BetLine>? bets);

@@ -2,8 +2,9 @@
 // PanAssistantServices.cs): the entry page with its session cookie, the captcha image
 // (/Free/VCode), the JSON login (/Member/AjaxLogin, with an MFA step for accounts that have a
 // secret), the member pages (/Home/Index, /Member/Agreement), the statistics read by
-// Upstream166Protocol (/zsp/{lottery}/QueryResult, /Member/AccountReport, /Member/PendingReport)
-// and session expiry.
+// Upstream166Protocol (/zsp/{lottery}/QueryResult, /Member/AccountReport, /Member/PendingReport),
+// session expiry, and the odds and bet calls the desktop's Upstream166Submitter defines
+// (/zsp/{lottery}/GetOdds, /zsp/{lottery}/Bet). Draws come from /__admin/draw.
 // Usage: dotnet Upstream166.dll PORT [PORT...] [--account name:password:balance[:mfa-secret]] [--session-minutes N]
 // Every PORT is one address of the platform's server list; all share the same accounts and sessions.
 using System.Globalization;
@@ -109,13 +110,32 @@ app.MapGet("/Member/Agreement", (HttpContext http) =>
     return Page("用户协议", MemberHeader(account, balance) + "<p>请阅读并同意用户协议。</p><a href=\"/Home/Index\">同意</a>");
 });
 
-// Statistics. Without a live session each answers 401.
+// Statistics (QueryResult), the open draw with its odds (GetOdds) and bets on it (Bet, the form
+// field bets holding JSON [{Key, Content, Amount}]; each bet is taken or refused on its own).
+// Without a live session each answers 401.
 app.MapPost("/{area}/{lottery}/{action}", async (HttpContext http, string area, string lottery, string action) =>
 {
     Account? account = state.SignedIn(SessionId(http));
     if (account == null) return LoginLost();
     var form = await http.Request.ReadFormAsync();
-    if (area != "zsp" || action != "QueryResult" || !lotteries.ContainsKey(lottery) || form["lotteryType"] != lottery) return Json(0, "参数错误");
+    if (area != "zsp" || !lotteries.ContainsKey(lottery) || form["lotteryType"] != lottery) return Json(0, "参数错误");
+    if (action == "GetOdds") return Json(1, "", new { LotteryType = lottery, DrawNumber = PlatformState.CurrentIssue(), Odds = PlatformState.OddsTable });
+    if (action == "Bet")
+    {
+        var answers = new List<object>();
+        foreach (var line in System.Text.Json.JsonSerializer.Deserialize<List<BetLine166>>(form["bets"].ToString()) ?? new List<BetLine166>())
+        {
+            try
+            {
+                Bet bet = state.PlaceBet(account, lottery, line.Amount, form["drawNumber"].ToString(), line.Content ?? "", line.Key ?? "");
+                answers.Add(new { line.Key, State = 1, bet.OrderNo, bet.Odds, Msg = "" });
+            }
+            catch (InvalidOperationException ex) { answers.Add(new { line.Key, State = 0, OrderNo = "", Odds = 0m, Msg = ex.Message }); }
+        }
+        lock (state.Gate)
+            return Json(1, "", new { Balance = account.Balance, Unsettled = state.Pending(account).Sum(b => b.Amount), Bets = answers });
+    }
+    if (action != "QueryResult") return Json(0, "参数错误");
     lock (state.Gate)
         return Json(1, "", new { LotteryType = lottery, Balance = account.Balance, Unsettled = state.Pending(account).Sum(b => b.Amount) });
 });
@@ -157,3 +177,5 @@ app.MapGet("/__admin/mfa", (string account) =>
 
 Console.WriteLine("Upstream 166 stand-in on " + string.Join(", ", state.Ports.Select(p => "http://127.0.0.1:" + p)) + "; accounts: " + string.Join(", ", state.Accounts.Keys));
 app.Run();
+
+sealed record BetLine166(string? Key, string? Content, decimal Amount);
