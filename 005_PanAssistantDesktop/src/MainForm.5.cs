@@ -382,7 +382,8 @@ namespace PanAssistantDesktop
             int currentColumn = orders.CurrentCell == null ? 0 : orders.CurrentCell.ColumnIndex;
             DataGridViewRow[] selectedRows = orders.SelectedRows.Cast<DataGridViewRow>().ToArray();
             int firstDisplayed = orders.FirstDisplayedScrollingRowIndex;
-            DataGridViewRow firstDisplayedRow = firstDisplayed >= 0 ? orders.Rows[firstDisplayed] : null;
+            // Mono reports 0 for an empty grid, so the index is checked against the rows too.
+            DataGridViewRow firstDisplayedRow = firstDisplayed >= 0 && firstDisplayed < orders.Rows.Count ? orders.Rows[firstDisplayed] : null;
             int horizontalOffset = orders.HorizontalScrollingOffset;
             bool membershipChanged = false;
             // Only a real row add/remove/reorder invalidates the user's current context.
