@@ -95,6 +95,9 @@ namespace Submission.Tests
         /// <summary>The open draw of the stand-ins: one every five minutes of Beijing time.</summary>
         protected static string CurrentIssue()
         {
+            // Close to the next draw the order would reach a closed market: wait for that draw.
+            double left = 300 - DateTime.UtcNow.TimeOfDay.TotalSeconds % 300;
+            if (left < 10) Thread.Sleep(TimeSpan.FromSeconds(left + 0.5));
             DateTime beijing = DateTime.UtcNow.AddHours(8);
             return beijing.ToString("yyyyMMdd", CultureInfo.InvariantCulture) + ((int)(beijing.TimeOfDay.TotalMinutes / 5) + 1).ToString("D3", CultureInfo.InvariantCulture);
         }
