@@ -45,7 +45,8 @@ namespace Submission.Tests
             var grid = (DataGridView)MainWindowControls(page).OfType<TabPage>().Single(tab => tab.Tag as string == "极速赛车").Controls[0];
             Assert.Equal("成功", grid.Rows[0].Cells["state"].Value);
             // One bet request for the draw, one comparison line for the batch.
-            Assert.Equal(1, File.ReadAllLines(Path.Combine(DataDirectory, "upstream-submissions-desk_138.jsonl.comparison.jsonl")).Length);
+            string batch = File.ReadAllLines(Path.Combine(DataDirectory, "upstream-submissions-desk_138.jsonl.comparison.jsonl")).Single();
+            Assert.Single(Regex.Matches(batch, "\"phase\":\"bet\"").Cast<Match>());
             Assert.Equal(970m, Balance138(cookies));
             string bets = Http(Platforms.Base138[0] + "/member/bets", cookies);
             Assert.Contains(results[orders[1].Id].UpstreamOrderId, bets);
