@@ -382,6 +382,7 @@ namespace PanAssistantDesktop
             int currentColumn = orders.CurrentCell == null ? 0 : orders.CurrentCell.ColumnIndex;
             DataGridViewRow[] selectedRows = orders.SelectedRows.Cast<DataGridViewRow>().ToArray();
             int firstDisplayed = orders.FirstDisplayedScrollingRowIndex;
+            // Mono reports 0 for an empty grid, so the index is checked against the rows too.
             DataGridViewRow firstDisplayedRow = firstDisplayed >= 0 && firstDisplayed < orders.Rows.Count ? orders.Rows[firstDisplayed] : null;
             int horizontalOffset = orders.HorizontalScrollingOffset;
             bool membershipChanged = false;
