@@ -17,6 +17,13 @@ namespace PanAssistantDesktop
         /// </summary>
         private static readonly Lazy<IRemoteTextRecognizer> captchaRecognizer = new Lazy<IRemoteTextRecognizer>(() => new OcrWorkerClient());
 
+        /// <summary>Closing the window ends the worker; a later captcha starts it again.</summary>
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing && captchaRecognizer.IsValueCreated) ((IDisposable)captchaRecognizer.Value).Dispose();
+            base.Dispose(disposing);
+        }
+
         private sealed partial class ao
         {
             /// <summary>Fresh captchas one login may use when the platform refuses the code read from one.</summary>

@@ -100,7 +100,6 @@ namespace PanAssistant.Tests
                 DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss.fff") + " [health-failed] host=http://127.0.0.1:7001; reason=timeout" + Environment.NewLine);
             using (var form = new MainForm())
             {
-                form.Show();
                 Call(form, "ShowRoomRecordsWindow");
                 Call(form, "ShowDailyFailuresWindow");
                 Call(form, "ShowConnectionLogsWindow");
@@ -110,6 +109,7 @@ namespace PanAssistant.Tests
                 Assert.True(Field<Form>(form, "roomRecordsWindow").Visible);
                 Assert.True(Field<Form>(form, "dailyFailuresWindow").Visible);
                 Assert.Contains(logs.Rows.Cast<DataGridViewRow>(), row => row.Cells.Cast<DataGridViewCell>().Any(cell => Convert.ToString(cell.Value).Contains("127.0.0.1:7001")));
+                Field<Form>(form, "connectionLogsWindow").Dispose();
             }
         }
 

@@ -99,7 +99,7 @@ namespace PanAssistant.Tests
             int port = FreePort();
             listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
             listener.Start();
-            Task.Run(() => { while (listener.IsListening) { try { var context = listener.GetContext(); context.Response.StatusCode = 200; context.Response.Close(); } catch (Exception) { } } });
+            Task.Run(() => { while (listener.IsListening) { try { var context = listener.GetContext(); context.Response.StatusCode = 404; context.Response.Close(); } catch (Exception) { } } });
             try
             {
                 using (var form = new MainForm())
