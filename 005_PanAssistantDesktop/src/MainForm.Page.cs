@@ -234,7 +234,7 @@ namespace PanAssistantDesktop
 
         public static void Record(string directory, string eventType, string routeLine, string detail)
         {
-            Write(Path.Combine(directory, "member-diagnostics-" + System.Text.RegularExpressions.Regex.Replace(routeLine ?? "", "[^A-Za-z0-9._-]", "_") + ".log"), eventType, detail);
+            Write(Path.Combine(directory, "member-diagnostics-" + MainForm.SafeRouteFileName(routeLine) + ".log"), eventType, detail);
         }
 
         /// <summary>One line: "yyyy-MM-dd HH:mm:ss.fff [event] detail", with line breaks folded.</summary>
