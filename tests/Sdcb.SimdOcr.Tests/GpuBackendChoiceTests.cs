@@ -1,3 +1,4 @@
+using System.Reflection;
 using Google.Protobuf;
 using Onnx;
 using Sdcb.SimdOnnx.Backends.Metal;
@@ -26,16 +27,18 @@ public class GpuBackendChoiceTests
         Assert.False(VkBackend.TryGetDefault(out _));
         Assert.Throws<InvalidOperationException>(() => VkBackend.Default);
         Assert.Equal("Metal: no device", Assert.Throws<PlatformNotSupportedException>(() => new MetalBackend()).Message);
-        CompiledModel compiled = Compile();
+        // The recognizer takes its session from the factory with its options' backend.
         foreach (OcrBackend asked in new[] { OcrBackend.Vulkan, OcrBackend.Metal })
         {
-            using IOcrSession session = OcrSessionFactory.Create(compiled, asked);
-            Assert.IsType<CpuOcrSession>(session);
+            using var recognizer = new PaddleOcrRecognizer(Relu(), ["a"], new PaddleOcrRecognizerOptions { Backend = asked });
+            Assert.IsType<CpuOcrSession>(typeof(PaddleOcrRecognizer).GetField("_session", BindingFlags.Instance | BindingFlags.NonPublic)!.GetValue(recognizer));
         }
     }
 
+    private static CompiledModel Compile() => new(Relu(), [1, 3, 4, 4], 1);
+
     // A one-node model (Relu over a 1x3x4x4 input) is enough for the factory to pick a device.
-    private static CompiledModel Compile()
+    private static Model Relu()
     {
         var shape = new TensorShapeProto();
         foreach (int d in new[] { 1, 3, 4, 4 }) shape.Dim.Add(new TensorShapeProto.Types.Dimension { DimValue = d });
@@ -47,6 +50,6 @@ public class GpuBackendChoiceTests
         var graph = new GraphProto { Name = "relu", Input = { Value("x") }, Output = { Value("y") } };
         graph.Node.Add(new NodeProto { OpType = "Relu", Input = { "x" }, Output = { "y" } });
         var model = new ModelProto { IrVersion = 8, Graph = graph, OpsetImport = { new OperatorSetIdProto { Version = 13 } } };
-        return new CompiledModel(Model.Load(model.ToByteArray()), [1, 3, 4, 4], 1);
+        return Model.Load(model.ToByteArray());
     }
 }

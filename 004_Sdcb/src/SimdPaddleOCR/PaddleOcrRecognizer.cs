@@ -7,8 +7,8 @@ namespace Sdcb.SimdPaddleOCR;
 
 /// <summary>
 /// Reads one line of text: the image is scaled to the model's 48-pixel height, normalized to
-/// [-1, 1] in BGR order, run on a CPU session and CTC-decoded with the model's dictionary.
-/// Calls are serialized on one session.
+/// [-1, 1] in BGR order, run on the session OcrSessionFactory picks for the options' Backend and
+/// CTC-decoded with the model's dictionary. Calls are serialized on one session.
 /// </summary>
 public sealed class PaddleOcrRecognizer : IDisposable
 {
@@ -16,7 +16,7 @@ public sealed class PaddleOcrRecognizer : IDisposable
     private static readonly PixelNormalization s_normalization =
         PixelNormalization.MeanStd([0.5, 0.5, 0.5], [0.5, 0.5, 0.5]);
     private readonly CompiledModel _compiled;
-    private readonly CpuOcrSession _session;
+    private readonly IOcrSession _session;
     private readonly string[] _labels;
     private readonly PaddleOcrRecognizerOptions _options;
     private readonly bool _ownsModel;
@@ -43,7 +43,7 @@ public sealed class PaddleOcrRecognizer : IDisposable
             // Class 0 is the CTC blank and the last class a space, as the model was trained.
             _labels = ["", .. labels, " "];
             _compiled = new(model, stackalloc[] { 1, 3, Height, _options.TargetWidth }, Math.Min(Environment.ProcessorCount, 4));
-            _session = new CpuOcrSession(_compiled);
+            _session = OcrSessionFactory.Create(_compiled, _options.Backend);
         }
         catch
         {
