@@ -124,7 +124,8 @@ namespace PanAssistantDesktop
         }
 
         /// <summary>
-        /// Sends a failed order of the line again through the line's registered submitter. The
+        /// Sends a failed order of the line again the way a validated room order goes: through the
+        /// line's batch submitter, into the main window's order row and reported to the room. The
         /// order is rebuilt from its receipt (else from its ledger line) so it keeps the
         /// idempotency key it was first sent with (the ticket, when given). An order whose key is
         /// in the ledger with a success, in-flight or uncertain state is refused as a duplicate.
@@ -144,8 +145,7 @@ namespace PanAssistantDesktop
                     Content = sent.PlayKey, Amount = sent.Stake, TransferAmount = sent.Stake, RouteLine = routeLine, RouteName = routeLine };
             if (order == null) return refuse("本机没有这笔注单的记录");
             if (sent != null) order.PlayKey = sent.PlayKey;
-            Func<RoomOrder, UpstreamSubmissionResult> submit;
-            if (!assistantRoutes.ContainsKey(routeLine) || !assistantRouteSubmitters.TryGetValue(routeLine, out submit))
+            if (!assistantRoutes.ContainsKey(routeLine) || !assistantRouteBatchSubmitters.ContainsKey(routeLine))
                 return refuse("线路未打开或没有可用的上游提交模块；本单未重新传输");
             string key;
             try { key = UpstreamSubmissionPlanner.Create(order, assistantRoutes[routeLine](), true).IdempotencyKey; }
@@ -160,10 +160,8 @@ namespace PanAssistantDesktop
             }
             if (upstreamSubmissionInProgress) return refuse("上游正在提交，请稍后重试");
             UpstreamSubmissionResult result;
-            upstreamSubmissionInProgress = true;
-            try { result = await Task.Run(() => submit(order)); }
+            try { result = await SubmitValidatedRoomOrder(order); }
             catch (Exception exception) { result = refuse(exception.Message); result.State = "FAILED"; }
-            finally { upstreamSubmissionInProgress = false; }
             Log(orderId + "：" + (manual ? "手动" : "") + "重新传输 " + (result.Duplicate ? "重复，已拒绝" : result.Success ? "成功" : "未成功") +
                 (string.IsNullOrEmpty(result.Message) ? "" : " · " + result.Message));
             ScheduleDailyFailureRefresh();

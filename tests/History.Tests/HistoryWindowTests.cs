@@ -169,31 +169,6 @@ namespace History.Tests
             }
         }
 
-        [Fact]
-        public async Task RetransferOfAFailedOrderSucceedsOnceThenIsRefusedAsDuplicate()
-        {
-            Receipt(Order("A1"), "助手校验通过");
-            Ledger(Order("A1"), "failed", "盘口线路超时");
-            int calls = 0;
-            Registry("assistantRoutes")[Line] = (Func<AssistantRoute>)Route;
-            Registry("assistantRouteSubmitters")[Line] = (Func<RoomOrder, UpstreamSubmissionResult>)(order =>
-            {
-                calls++;
-                Assert.Equal(Key(Order("A1")), Key(order));
-                Ledger(order, "success", "138+41 已受理");
-                return new UpstreamSubmissionResult { State = "SUCCESS", IdempotencyKey = Key(order), OrderId = order.Id };
-            });
-            using (AssistantHistoryForm form = Open())
-            {
-                await form.LoadCurrentDayAsync();
-                Assert.True((await form.RetransferAsync("A1")).Success);
-                Assert.Equal(new[] { "成功" }, Column(form, "historyTransfers", 7));
-                UpstreamSubmissionResult again = await form.RetransferAsync("A1");
-                Assert.True(again.Duplicate);
-                Assert.Equal(1, calls);
-            }
-        }
-
         [Theory]
         [InlineData("sending")]
         [InlineData("unknown")]
@@ -203,7 +178,7 @@ namespace History.Tests
             Ledger(Order("A1"), state, "");
             int calls = 0;
             Registry("assistantRoutes")[Line] = (Func<AssistantRoute>)Route;
-            Registry("assistantRouteSubmitters")[Line] = (Func<RoomOrder, UpstreamSubmissionResult>)(order => { calls++; return new UpstreamSubmissionResult { State = "SUCCESS" }; });
+            Registry("assistantRouteBatchSubmitters")[Line] = (Func<IList<RoomOrder>, IDictionary<string, UpstreamSubmissionResult>>)(orders => { calls++; return orders.ToDictionary(order => order.Id, order => new UpstreamSubmissionResult { State = "SUCCESS" }); });
             using (AssistantHistoryForm form = Open())
             {
                 Assert.False((await form.RetransferAsync("A1")).Success);

@@ -97,6 +97,25 @@ namespace Submission.Tests
         }
 
         [Fact]
+        public void ARetransferThePlatformAcceptsReachesTheRoomAndTheMainWindowOnce()
+        {
+            object page = OpenLine("desk_138");
+            LogIn(page, Platforms.Base138[0]);
+            List<RoomOrder> orders = Receive(Order("desk_138", "极速赛车", "冠军 1", 5000m));
+            Assert.Equal("REJECTED", Submit(orders)[orders[0].Id].State);
+            Platforms.Admin(Platforms.Base138[0], "/__admin/balance?account=" + Account + "&balance=10000");
+            var history = (AssistantHistoryForm)Call(Form, "CreateAssistantHistory", "desk_138");
+
+            UpstreamSubmissionResult result = Await<UpstreamSubmissionResult>(history.RetransferAsync(orders[0].Id));
+
+            Assert.Equal("SUCCESS", result.State);
+            Assert.Equal(result.UpstreamOrderId, RoomList("upstream_events").Single(item => (string)item["request_id"] == orders[0].Id)["upstream_order_id"]);
+            Assert.Equal("SUCCESS", Get<Dictionary<string, List<AssistantOrderRecord>>>(Form, "assistantRouteOrders")["desk_138"].Single(item => item.OrderId == orders[0].Id).UpstreamState);
+            history.Dispose();
+            Assert.True(Await<UpstreamSubmissionResult>(Call(Form, "PerformLineTransfer", "desk_138", orders[0].Id, result.IdempotencyKey, true)).Duplicate);
+        }
+
+        [Fact]
         public void ARoomOrderSentAgainWithOtherContentFailsAsADuplicate()
         {
             object page = OpenLine("desk_138");
