@@ -162,6 +162,7 @@ namespace PanAssistantDesktop
                 ForeColor = UiWarning, Visible = false
             };
             account.Controls.Add(accountStatus);
+            accountStatus.TextChanged += (s, e) => accountStatus.Visible = true;
             Label currentGameValue = new Label { Visible = false };
             Label currentIssueValue = new Label { Visible = false };
             account.Controls.Add(currentGameValue);

@@ -96,9 +96,11 @@ namespace PanAssistantDesktop
             table.Columns.Add("status", "状态");
             table.Columns[0].FillWeight = 60; table.Columns[1].ReadOnly = true; table.Columns[2].ReadOnly = true;
             bool refreshing = false;
+            // A cell being edited (and the new row its edit started) is left alone: the edit's end
+            // catches the table up.
             Action refresh = () =>
             {
-                if (table.IsDisposed) return;
+                if (table.IsDisposed || table.IsCurrentCellInEditMode) return;
                 refreshing = true;
                 try
                 {
@@ -114,9 +116,20 @@ namespace PanAssistantDesktop
             table.CellEndEdit += (sender, e) =>
             {
                 if (refreshing || e.ColumnIndex != 0 || e.RowIndex >= editors.Count) return;
-                editors[e.RowIndex].Text = Convert.ToString(table.Rows[e.RowIndex].Cells[0].Value ?? "");
-                // The edit goes through the slot's commit; the table is rebuilt after the edit ends.
-                table.BeginInvoke((Action)(() => { commit(e.RowIndex); refresh(); }));
+                // The edit goes through the slot's commit once the cell holds the typed text (Mono
+                // stores a new row's text after this event); the table is rebuilt after.
+                table.BeginInvoke((Action)(() =>
+                {
+                    if (e.RowIndex >= table.Rows.Count) return;
+                    string text = Convert.ToString(table.Rows[e.RowIndex].Cells[0].Value ?? "");
+                    // An edit that changed nothing commits nothing (the row in use would refuse it).
+                    if (e.RowIndex >= serverGrid.Rows.Count || text != Convert.ToString(serverGrid.Rows[e.RowIndex].Cells[0].Value))
+                    {
+                        editors[e.RowIndex].Text = text;
+                        commit(e.RowIndex);
+                    }
+                    refresh();
+                }));
             };
             table.CellClick += (sender, e) =>
             {

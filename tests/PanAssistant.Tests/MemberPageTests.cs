@@ -92,6 +92,62 @@ namespace PanAssistant.Tests
             Assert.Equal(new[] { "http://127.0.0.1:7003" }, File.ReadAllLines(Path.Combine(dataDirectory, "servers-desk_166.txt")));
         }
 
+        /// <summary>The page shown in its window, its timers stopped so only the test drives it.</summary>
+        private static object ShowPage(MainForm form, string routeLine)
+        {
+            form.Show();
+            object scope = OpenPage(form, routeLine);
+            foreach (string timer in new[] { "monitorTimer", "oddsPreparationTimer", "accountRefreshTimer", "authWatchdogTimer" })
+                Get<System.Windows.Forms.Timer>(scope, timer).Stop();
+            return scope;
+        }
+
+        [Fact]
+        public void AnAddressTypedIntoTheBlankRowIsSavedWhileTheMonitorWritesItsCells()
+        {
+            using (var form = new MainForm())
+            {
+                object scope = ShowPage(form, "desk_138");
+                Commit(scope, 0, "http://127.0.0.1:7001");
+                var table = MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+                table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
+                table.BeginEdit(true);
+                table.EditingControl.Text = "http://127.0.0.1:7002";
+                // The route monitor's pass writes the response and state of the row in use.
+                DataGridViewRow monitored = Get<DataGridView>(scope, "serverGrid").Rows[0];
+                monitored.Cells[1].Value = "12ms"; monitored.Cells[2].Value = "在线";
+                table.EndEdit();
+                var watch = Stopwatch.StartNew();
+                while (Addresses(scope).Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(5); }
+                Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7002" }, Addresses(scope));
+                Assert.Equal("12ms", Convert.ToString(table.Rows[0].Cells[1].Value));
+            }
+            Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7002" }, File.ReadAllLines(Path.Combine(dataDirectory, "servers-desk_138.txt")));
+        }
+
+        [Fact]
+        public void ARefusedDeleteOfTheAddressInUseShowsItsMessageOnThePage()
+        {
+            using (var form = new MainForm())
+            {
+                object scope = ShowPage(form, "desk_138");
+                Commit(scope, 0, "http://127.0.0.1:7001 http://127.0.0.1:7002");
+                scope.GetType().GetField("accountLoggedIn", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(scope, true);
+                scope.GetType().GetField("loginBaseUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(scope, "http://127.0.0.1:7001");
+                Label status = Get<Label>(scope, "accountStatus");
+                // A click on the current row opens its editor; the click on 删除 closes it unchanged.
+                var table = MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+                table.CurrentCell = table.Rows[0].Cells[0];
+                table.BeginEdit(true);
+                table.EndEdit();
+                MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<Button>().Single(button => button.Name == "deleteServerAddress").PerformClick();
+                for (int pass = 0; pass < 20; pass++) { Application.DoEvents(); Thread.Sleep(5); }
+                Assert.Equal("当前正在使用的网址不能删除，请先切换到其他网址", status.Text);
+                Assert.True(status.Visible);
+                Assert.Equal(2, Addresses(scope).Count);
+            }
+        }
+
         [Fact]
         public void SpeedTestMeasuresAnAnsweringAddressAndMarksASilentOneUnavailable()
         {
