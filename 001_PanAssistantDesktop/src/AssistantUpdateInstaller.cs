@@ -29,9 +29,6 @@ namespace PanAssistantDesktop
                 currentVersion.FilePrivatePart);
             if (!AssistantUpdateProtocol.IsNewer(ticket.Release.version, installedVersion))
                 throw new InvalidOperationException("当前程序版本已更新，请重新打开应用检查版本");
-            // Tells the running application the ticket passed and it may now exit.
-            File.WriteAllText(Path.Combine(Path.GetDirectoryName(ticketPath), "updater-ready.txt"), "ready", new UTF8Encoding(false));
-
             Process parent = null;
             try { parent = Process.GetProcessById(ticket.ParentId); }
             catch (ArgumentException) { }
@@ -46,6 +43,9 @@ namespace PanAssistantDesktop
                     if (Math.Abs(startUtc.Ticks - ticket.ParentStartUtcTicks) > AssistantUpdateProtocol.StartTimeTolerance
                         || !string.Equals(AssistantUpdateProtocol.ProgramPath(parent), ticket.ApplicationPath, StringComparison.OrdinalIgnoreCase))
                         throw new InvalidDataException("原应用进程不匹配，更新已停止");
+                    // Tells the running application the ticket and its process passed and it may
+                    // now exit: it is read above while the application still runs.
+                    File.WriteAllText(Path.Combine(Path.GetDirectoryName(ticketPath), "updater-ready.txt"), "ready", new UTF8Encoding(false));
                     if (!AssistantUpdateProtocol.WaitForExit(parent, 120000))
                         throw new InvalidOperationException("应用尚未退出，更新已停止。请关闭应用后重试。");
                 }
