@@ -49,6 +49,12 @@ namespace PanAssistant.Tests
             return Get<DataGridView>(scope, "serverGrid").Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)).ToList();
         }
 
+        /// <summary>The visible address table the page shows the server grid in.</summary>
+        private static DataGridView Table(object scope)
+        {
+            return MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+        }
+
         private static void Commit(object scope, int slot, string text)
         {
             Get<List<TextBox>>(scope, "serverAddressEditors")[slot].Text = text;
@@ -70,7 +76,7 @@ namespace PanAssistant.Tests
                 object scope = OpenPage(form, "desk_138");
                 Commit(scope, 0, "http://127.0.0.1:7001\n127.0.0.2:7002 备用\nnot-an-address");
                 Assert.Equal(new[] { "http://127.0.0.1:7001", "https://127.0.0.2:7002" }, Addresses(scope));
-                var table = MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+                var table = Table(scope);
                 Assert.Equal("http://127.0.0.1:7001", Convert.ToString(table.Rows[0].Cells[0].Value));
             }
             using (var form = new MainForm())
@@ -109,7 +115,7 @@ namespace PanAssistant.Tests
             {
                 object scope = ShowPage(form, "desk_138");
                 Commit(scope, 0, "http://127.0.0.1:7001");
-                var table = MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+                var table = Table(scope);
                 table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
                 table.BeginEdit(true);
                 table.EditingControl.Text = "http://127.0.0.1:7002";
@@ -136,7 +142,7 @@ namespace PanAssistant.Tests
                 scope.GetType().GetField("loginBaseUrl", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(scope, "http://127.0.0.1:7001");
                 Label status = Get<Label>(scope, "accountStatus");
                 // A click on the current row opens its editor; the click on 删除 closes it unchanged.
-                var table = MainWindowTests.All(Get<GroupBox>(scope, "servers")).OfType<DataGridView>().Single(grid => grid.Name == "referenceServerTable");
+                var table = Table(scope);
                 table.CurrentCell = table.Rows[0].Cells[0];
                 table.BeginEdit(true);
                 table.EndEdit();
