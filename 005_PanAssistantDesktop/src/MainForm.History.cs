@@ -128,7 +128,8 @@ namespace PanAssistantDesktop
         /// line's batch submitter, into the main window's order row and reported to the room. The
         /// order is rebuilt from its receipt (else from its ledger line) so it keeps the
         /// idempotency key it was first sent with (the ticket, when given). An order whose key is
-        /// in the ledger with a success, in-flight or uncertain state is refused as a duplicate.
+        /// in the ledger with a success, in-flight or uncertain state is refused as a duplicate, and
+        /// one whose receipt was not validated is refused with the receipt's reason.
         /// </summary>
         private async Task<UpstreamSubmissionResult> PerformLineTransfer(string routeLine, string orderId, string ticket, bool manual)
         {
@@ -139,7 +140,9 @@ namespace PanAssistantDesktop
             List<UpstreamSubmissionResult> ledger = await Task.Run(() => ReadLineLedger(DataDirectory, routeLine));
             UpstreamSubmissionResult sent = string.IsNullOrEmpty(ticket) ? null : ledger.FirstOrDefault(item => item.IdempotencyKey == ticket);
             if (!string.IsNullOrEmpty(ticket) && (sent == null || sent.OrderId != orderId)) return refuse("本线路账本中没有这笔提交");
-            RoomOrder order = await Task.Run(() => ReadReceiptOrder(DataDirectory, routeLine, orderId, out _));
+            string receiptMessage = "";
+            RoomOrder order = await Task.Run(() => ReadReceiptOrder(DataDirectory, routeLine, orderId, out receiptMessage));
+            if (order != null && receiptMessage.StartsWith("助手校验未通过", StringComparison.Ordinal)) return refuse(receiptMessage);
             if (order == null && sent != null)
                 order = new RoomOrder { Id = sent.OrderId, Account = sent.UpstreamAccount, Game = sent.Lottery, Issue = sent.DrawNumber,
                     Content = sent.PlayKey, Amount = sent.Stake, TransferAmount = sent.Stake, RouteLine = routeLine, RouteName = routeLine };

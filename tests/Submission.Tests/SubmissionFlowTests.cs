@@ -116,6 +116,28 @@ namespace Submission.Tests
         }
 
         [Fact]
+        public void ARetransferOfAnOrderTheFollowRulesRejectedIsRefusedWithItsReason()
+        {
+            object page = OpenLine("desk_138");
+            CookieContainer cookies = LogIn(page, Platforms.Base138[0]);
+            Backend.AddOrders(Room, new[] { Order("desk_138", "幸运飞艇", "冠军 5", 10m) });
+            RoomReceipt receipt = Client.ProcessBatch(new List<RoomRule> { new RoomRule { Game = "幸运飞艇", Enabled = false, Minimum = 1m, Maximum = 1000m } }).Single();
+            RoomOrder order = receipt.Order;
+            // The receipt's cells as the room poll saves them.
+            Call(Form, "SaveRoomReceipt", (object)new object[] { "", Room, order.Id, order.Account, order.Game + " / " + order.Issue, order.Content,
+                order.Amount.ToString("0.00"), "", order.RouteName + " (" + order.RouteLine + ")", order.TransferAmount.ToString("0.00"), receipt.Message, "" });
+            var history = (AssistantHistoryForm)Call(Form, "CreateAssistantHistory", "desk_138");
+
+            UpstreamSubmissionResult result = Await<UpstreamSubmissionResult>(history.RetransferAsync(order.Id));
+
+            history.Dispose();
+            Assert.Equal("REJECTED", result.State);
+            Assert.Equal("助手校验未通过：幸运飞艇 未启用跟投", result.Message);
+            Assert.Empty(RoomList("upstream_events"));
+            Assert.DoesNotContain("冠军 5", Http(Platforms.Base138[0] + "/member/bets", cookies));
+        }
+
+        [Fact]
         public void ARoomOrderSentAgainWithOtherContentFailsAsADuplicate()
         {
             object page = OpenLine("desk_138");
