@@ -94,13 +94,14 @@ namespace PanAssistantDesktop
             table.Columns.Add("address", "网址");
             table.Columns.Add("response", "响应");
             table.Columns.Add("status", "状态");
-            table.Columns[0].FillWeight = 60; table.Columns[1].ReadOnly = true; table.Columns[2].ReadOnly = true;
+            table.Columns[0].FillWeight = 200; table.Columns[1].ReadOnly = true; table.Columns[2].ReadOnly = true;
             bool refreshing = false;
             // A cell being edited (and the new row its edit started) is left alone: the edit's end
-            // catches the table up.
+            // catches the table up. A current blank row stays current.
             Action refresh = () =>
             {
                 if (table.IsDisposed || table.IsCurrentCellInEditMode) return;
+                bool blankRowCurrent = table.CurrentRow != null && table.CurrentRow.IsNewRow;
                 refreshing = true;
                 try
                 {
@@ -108,8 +109,9 @@ namespace PanAssistantDesktop
                     foreach (DataGridViewRow row in serverGrid.Rows)
                     {
                         int index = table.Rows.Add(row.Cells[0].Value, row.Cells[1].Value, row.Cells[2].Value);
-                        if (row.Selected) { table.ClearSelection(); table.Rows[index].Selected = true; table.CurrentCell = table.Rows[index].Cells[0]; }
+                        if (row.Selected && !blankRowCurrent) { table.ClearSelection(); table.Rows[index].Selected = true; table.CurrentCell = table.Rows[index].Cells[0]; }
                     }
+                    if (blankRowCurrent) table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
                 }
                 finally { refreshing = false; }
             };

@@ -117,10 +117,12 @@ namespace PanAssistant.Tests
                 Commit(scope, 0, "http://127.0.0.1:7001");
                 var table = Table(scope);
                 table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
+                // The route monitor's passes write the response and state of the row in use, before
+                // and during the edit.
+                DataGridViewRow monitored = Get<DataGridView>(scope, "serverGrid").Rows[0];
+                monitored.Cells[1].Value = "15ms";
                 table.BeginEdit(true);
                 table.EditingControl.Text = "http://127.0.0.1:7002";
-                // The route monitor's pass writes the response and state of the row in use.
-                DataGridViewRow monitored = Get<DataGridView>(scope, "serverGrid").Rows[0];
                 monitored.Cells[1].Value = "12ms"; monitored.Cells[2].Value = "在线";
                 table.EndEdit();
                 var watch = Stopwatch.StartNew();
