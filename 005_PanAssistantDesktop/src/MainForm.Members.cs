@@ -237,9 +237,11 @@ namespace PanAssistantDesktop
             accountStatus.TextChanged += (s, e) => orderStatus.Location = new Point(
                 14, accountStatus.Visible ? 150 : 120);
             top.Controls.Add(servers, 1, 0);
+            // The hidden grid is high enough to hold a row: Mono's grid, made current on a row it
+            // cannot show, fails on any row but the first and the last.
             serverGrid = new DataGridView
             {
-                Visible = false, Size = new Size(1, 1), AllowUserToAddRows = false,
+                Visible = false, Size = new Size(1, 100), AllowUserToAddRows = false,
                 RowHeadersVisible = false, ReadOnly = true,
                 SelectionMode = DataGridViewSelectionMode.FullRowSelect,
                 MultiSelect = false,

@@ -97,11 +97,12 @@ namespace PanAssistantDesktop
             table.Columns[0].FillWeight = 200; table.Columns[1].ReadOnly = true; table.Columns[2].ReadOnly = true;
             bool refreshing = false;
             // A cell being edited (and the new row its edit started) is left alone: the edit's end
-            // catches the table up. A current blank row stays current.
+            // catches the table up. A current blank row stays current, unless it is the only row
+            // (then no one chose it).
             Action refresh = () =>
             {
-                if (table.IsDisposed || table.IsCurrentCellInEditMode) return;
-                bool blankRowCurrent = table.CurrentRow != null && table.CurrentRow.IsNewRow;
+                if (table.IsDisposed || table.IsCurrentCellInEditMode || refreshing) return;
+                bool blankRowCurrent = table.CurrentRow != null && table.CurrentRow.IsNewRow && table.Rows.Count > 1;
                 refreshing = true;
                 try
                 {
@@ -115,28 +116,39 @@ namespace PanAssistantDesktop
                 }
                 finally { refreshing = false; }
             };
+            // The row made current, by mouse or keys, is the page's selected address; the table
+            // already shows it, so the selection change does not rebuild the table.
+            Action choose = () =>
+            {
+                if (refreshing || table.CurrentCell == null || table.CurrentCell.RowIndex >= serverGrid.Rows.Count) return;
+                refreshing = true;
+                try { serverGrid.ClearSelection(); serverGrid.Rows[table.CurrentCell.RowIndex].Selected = true; }
+                finally { refreshing = false; }
+            };
+            table.CurrentCellChanged += (sender, e) => choose();
             table.CellEndEdit += (sender, e) =>
             {
                 if (refreshing || e.ColumnIndex != 0 || e.RowIndex >= editors.Count) return;
                 // The edit goes through the slot's commit once the cell holds the typed text (Mono
-                // stores a new row's text after this event); the table is rebuilt after.
+                // stores a new row's text after this event); the table is rebuilt after. The move
+                // that ended the edit (Return moves down a row) is chosen only if nothing was
+                // committed, so the row's choice does not hold up the commit.
+                refreshing = true;
                 table.BeginInvoke((Action)(() =>
                 {
+                    refreshing = false;
                     if (e.RowIndex >= table.Rows.Count) return;
                     string text = Convert.ToString(table.Rows[e.RowIndex].Cells[0].Value ?? "");
                     // An edit that changed nothing commits nothing (the row in use would refuse it).
                     if (e.RowIndex >= serverGrid.Rows.Count || text != Convert.ToString(serverGrid.Rows[e.RowIndex].Cells[0].Value))
                     {
                         editors[e.RowIndex].Text = text;
-                        commit(e.RowIndex);
+                        // A committed address leaves the blank row: the refresh shows the row the page selected.
+                        if (commit(e.RowIndex)) { table.CurrentCell = null; refresh(); return; }
                     }
+                    choose();
                     refresh();
                 }));
-            };
-            table.CellClick += (sender, e) =>
-            {
-                if (e.RowIndex < 0 || e.RowIndex >= serverGrid.Rows.Count) return;
-                serverGrid.ClearSelection(); serverGrid.Rows[e.RowIndex].Selected = true;
             };
             table.KeyDown += async (sender, e) =>
             {

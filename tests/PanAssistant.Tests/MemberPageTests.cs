@@ -111,26 +111,41 @@ namespace PanAssistant.Tests
         [Fact]
         public void AnAddressTypedIntoTheBlankRowIsSavedWhileTheMonitorWritesItsCells()
         {
+            string cache = Path.Combine(dataDirectory, "servers-desk_138.txt");
             using (var form = new MainForm())
             {
                 object scope = ShowPage(form, "desk_138");
-                Commit(scope, 0, "http://127.0.0.1:7001");
+                Commit(scope, 0, "http://127.0.0.1:7001 http://127.0.0.1:7003 http://127.0.0.1:7004");
                 var table = Table(scope);
-                table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
-                // The route monitor's passes write the response and state of the row in use, before
-                // and during the edit.
+                // The route monitor's passes write the response and state of the row in use. Down
+                // chooses the row below it, which such a write leaves current, so F2 edits it once
+                // its captcha has loaded (an edit is refused meanwhile).
                 DataGridViewRow monitored = Get<DataGridView>(scope, "serverGrid").Rows[0];
+                MainWindowTests.Call(table, "ProcessDataGridViewKey", new KeyEventArgs(Keys.Down));
+                monitored.Cells[1].Value = "10ms";
+                var watch = Stopwatch.StartNew();
+                while (Get<bool>(scope, "captchaLoading") && watch.Elapsed < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(5); }
+                MainWindowTests.Call(table, "ProcessDataGridViewKey", new KeyEventArgs(Keys.F2));
+                table.EditingControl.Text = "http://127.0.0.1:7000";
+                MainWindowTests.Call(table, "ProcessDataGridViewKey", new KeyEventArgs(Keys.Enter));
+                watch.Restart();
+                while (Addresses(scope)[1] != "http://127.0.0.1:7000" && watch.Elapsed < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(5); }
+                Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7000", "http://127.0.0.1:7004" }, File.ReadAllLines(cache));
+                // Writes before and during the edit of the blank row leave it to the edit.
+                table.CurrentCell = table.Rows[table.NewRowIndex].Cells[0];
                 monitored.Cells[1].Value = "15ms";
                 table.BeginEdit(true);
                 table.EditingControl.Text = "http://127.0.0.1:7002";
                 monitored.Cells[1].Value = "12ms"; monitored.Cells[2].Value = "在线";
                 table.EndEdit();
-                var watch = Stopwatch.StartNew();
-                while (Addresses(scope).Count < 2 && watch.Elapsed < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(5); }
-                Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7002" }, Addresses(scope));
+                watch.Restart();
+                while (Addresses(scope).Count < 4 && watch.Elapsed < TimeSpan.FromSeconds(10)) { Application.DoEvents(); Thread.Sleep(5); }
+                Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7000", "http://127.0.0.1:7004", "http://127.0.0.1:7002" }, Addresses(scope));
                 Assert.Equal("12ms", Convert.ToString(table.Rows[0].Cells[1].Value));
+                // The added address is the current row.
+                Assert.Equal(3, table.CurrentCell.RowIndex);
             }
-            Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7002" }, File.ReadAllLines(Path.Combine(dataDirectory, "servers-desk_138.txt")));
+            Assert.Equal(new[] { "http://127.0.0.1:7001", "http://127.0.0.1:7000", "http://127.0.0.1:7004", "http://127.0.0.1:7002" }, File.ReadAllLines(cache));
         }
 
         [Fact]
