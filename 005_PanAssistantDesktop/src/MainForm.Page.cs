@@ -143,8 +143,9 @@ namespace PanAssistantDesktop
                     if (e.RowIndex >= serverGrid.Rows.Count || text != Convert.ToString(serverGrid.Rows[e.RowIndex].Cells[0].Value))
                     {
                         editors[e.RowIndex].Text = text;
-                        // A committed address leaves the blank row: the refresh shows the row the page selected.
-                        if (commit(e.RowIndex)) { table.CurrentCell = null; refresh(); return; }
+                        // A committed address leaves the blank row and no row is chosen: the refresh
+                        // shows the row the page selected.
+                        if (commit(e.RowIndex)) table.CurrentCell = null;
                     }
                     choose();
                     refresh();
