@@ -95,6 +95,7 @@ namespace PanAssistantDesktop
             table.Columns.Add("response", "响应");
             table.Columns.Add("status", "状态");
             table.Columns[0].FillWeight = 200; table.Columns[1].ReadOnly = true; table.Columns[2].ReadOnly = true;
+            foreach (DataGridViewColumn column in table.Columns) column.SortMode = DataGridViewColumnSortMode.NotSortable;
             bool refreshing = false;
             // A cell being edited (and the new row its edit started) is left alone: the edit's end
             // catches the table up. A current blank row stays current, unless it is the only row
