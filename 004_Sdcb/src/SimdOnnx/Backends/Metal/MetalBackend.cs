@@ -193,8 +193,8 @@ sealed class MtlBatch : IDisposable
 
     public void Clear()
     {
-        // GPU work must end before the graphs taken in Add are released.
-        WaitAll();
+        // GPU work must end before the graphs taken in Add are released; results are discarded.
+        try { WaitAll(); } catch { }
         foreach (var u in _units) u.G.Release();
         _units.Clear(); _waveStart.Clear(); _waveStart.Add(0);
         _total = 0; _inTotal = _outTotal = 0;
@@ -315,10 +315,12 @@ sealed class MtlBatch : IDisposable
 
     public void WaitAll()
     {
+        Exception first = null;
         for (int i = 0; i < _cmds.Count; i++)
             if (_cmds[i] != 0)
-                try { Wait(i); } catch { }
+                try { Wait(i); } catch (Exception ex) { first ??= ex; }
         _cmds.Clear();
+        if (first != null) throw first;
     }
 
     public void Dispose() { Clear(); _arena.Dispose(); }
