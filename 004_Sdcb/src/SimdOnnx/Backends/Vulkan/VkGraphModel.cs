@@ -1238,10 +1238,10 @@ internal sealed class VkGraphModel : IDisposable
         {
             // Runs in place on the output and only when the main kernel did not already apply the
             // activation.
-            case GemmP gq when gq.Act is ActivationKind.HardSwish or ActivationKind.Swish && !epilogueConsumed:
+            case GemmP gq when gq.Act is ActivationKind.HardSwish or ActivationKind.Swish or ActivationKind.Sigmoid && !epilogueConsumed:
                 output.Add(Disp("unary",
                     [Bind(n.Out[0]), Bind(n.Out[0])],
-                    PcOf((uint)OutCount(), gq.Act == ActivationKind.HardSwish ? 5u : 6u),
+                    PcOf((uint)OutCount(), gq.Act == ActivationKind.HardSwish ? 5u : gq.Act == ActivationKind.Swish ? 6u : 1u),
                     G((uint)OutCount()))); break;
             case ConvP cg when cg.Act == ActivationKind.Swish && !epilogueConsumed:
                 output.Add(Disp("unary", [Bind(n.Out[0]), Bind(n.Out[0])],
