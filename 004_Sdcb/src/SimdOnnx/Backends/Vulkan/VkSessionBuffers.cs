@@ -26,7 +26,7 @@ internal sealed class VkSessionBuffers : IDisposable
         {
             Arena?.Free();
             ArenaBytes = Math.Max(arena, ArenaBytes + ArenaBytes / 2); // grow by at least 1.5×
-            Arena = _dev.NewStorageBuffer(ArenaBytes, deviceLocal: false);
+            Arena = _dev.NewStorageBuffer(ArenaBytes, deviceLocal: true);
             Generation++;
         }
         if (inBytes > InBytes)
