@@ -440,7 +440,7 @@ internal sealed class VkUnitRunner : IDisposable
         // 20,000,000 gives 78125 groups, so gx = 65535 and gy = 2. The grid then overshoots, and n
         // is pushed as the only constant.
         uint gx = Math.Min(groups, gxMax);
-        uint gy = (groups + gx - 1) / gx;
+        uint gy = gx == 0 ? 0 : (groups + gx - 1) / gx;
         vkCmdBindPipeline(cmd, 1, pipe.Pipeline);
         Bind(cmd, pipe, [(src, srcOff, srcBytes), (dst, dstOff, dstBytes)]);
         vkCmdPushConstants(cmd, pipe.Layout, VkShaderStageFlags.Compute, 0, 4, &n);
