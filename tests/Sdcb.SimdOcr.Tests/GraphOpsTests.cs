@@ -97,6 +97,17 @@ public class GraphOpsTests
                 Node("Concat", ["p", "s"], ["y"], Int("axis", 1)),
             ], "x", [1, 4, 8, 8], "y", W("wa", 8, 4, 1, 1), Floats("scales", [4], [1, 1, 2, 2]), W("ws", 8, 4, 3, 3), W("bs", 8), W("wh", 2, 8, 1, 1), W("bh", 2)),
             [1, 4, 8, 8]),
+        // GELU written with the halving first, whose Erf output is also read after the chain.
+        "gelu halving first+shared erf" => (Build(
+            [
+                Node("Div", ["x", "sqrt2"], ["d"]),
+                Node("Erf", ["d"], ["e"]),
+                Node("Add", ["e", "one"], ["a"]),
+                Node("Mul", ["a", "half"], ["h"]),
+                Node("Mul", ["x", "h"], ["g"]),
+                Node("Add", ["g", "e"], ["y"]),
+            ], "x", [1, 4, 3, 5], "y", Floats("sqrt2", [], [MathF.Sqrt(2f)]), Floats("one", [], [1f]), Floats("half", [], [0.5f])),
+            [1, 4, 3, 5]),
         _ => throw new ArgumentOutOfRangeException(nameof(name)),
     };
 
@@ -108,6 +119,7 @@ public class GraphOpsTests
     [InlineData("pad+slice+concat+resize+avgpool")]
     [InlineData("resize+skip+head")]
     [InlineData("resize+skip conv+head")]
+    [InlineData("gelu halving first+shared erf")]
     public void OpsMatchReferenceRuntime(string name)
     {
         var (bytes, shape) = Case(name);

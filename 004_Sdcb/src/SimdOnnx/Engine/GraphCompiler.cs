@@ -1518,7 +1518,9 @@ internal static class GraphCompiler
                 int half = mh.In[0] == a.Out[0] ? mh.In[1] : mh.In[0];
                 int src = mx.In[0] == mh.Out[0] ? mx.In[1] : mx.In[0];
                 // Checks the constants and that the last Mul multiplies by the original x.
-                if (!IsScalarConst(values, one, 1f) || !IsScalarConst(values, half, 0.5f) || src != d.In[0]) continue;
+                if (!IsScalarConst(values, one, 1f) || !IsScalarConst(values, half, 0.5f) || src != d.In[0]
+                    || !SoleUse(nodes, d.Out[0], i + 1) || !SoleUse(nodes, e.Out[0], i + 2)
+                    || !SoleUse(nodes, a.Out[0], i + 3) || !SoleUse(nodes, mh.Out[0], i + 4)) continue;
                 values[mx.Out[0]].Shape = values[d.In[0]].Shape;
                 nodes[i] = new ExecNode { Op = ExecOp.Gelu, In = new[] { d.In[0] }, Out = mx.Out, P = null, SrcNode = d.SrcNode, Name = d.Name };
                 nodes.RemoveRange(i + 1, 4);
