@@ -583,7 +583,7 @@ internal static class Avx2Kernels
                 int lo = t * stride, hi = Math.Min(n, lo + stride);
                 int i = lo;
                 for (; i + 8 <= hi; i += 8) { Vector256<float> v = EwCore(Ld(ap + i), Ld(bp + i), op); ApplyAct(ref v, act); St(dp + i, v); }
-                for (; i < hi; i++) { float v = EwScalar(ap[i], bp[i], op); dp[i] = act == ActivationKind.Relu ? MathF.Max(v, 0f) : v; }
+                for (; i < hi; i++) { float v = EwScalar(ap[i], bp[i], op); dp[i] = Nhwc.ActS(v, act); }
             });
         }
     }
@@ -607,7 +607,7 @@ internal static class Avx2Kernels
                     v = rev ? EwCore(vs, v, op) : EwCore(v, vs, op);
                     ApplyAct(ref v, act); St(dp + i, v);
                 }
-                for (; i < hi; i++) { float v = rev ? EwScalar(s, sp[i], op) : EwScalar(sp[i], s, op); dp[i] = act == ActivationKind.Relu ? MathF.Max(v, 0f) : v; }
+                for (; i < hi; i++) { float v = rev ? EwScalar(s, sp[i], op) : EwScalar(sp[i], s, op); dp[i] = Nhwc.ActS(v, act); }
             });
         }
     }
