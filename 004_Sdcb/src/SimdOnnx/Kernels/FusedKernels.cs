@@ -320,6 +320,9 @@ internal static class FusedKernels
             }
             start = e;
         }
+        // Channels past the last group end are copied unshifted.
+        if (start < c)
+            src.Slice(start * len, (c - start) * len).CopyTo(dst.Slice(start * len, (c - start) * len));
     }
 
     /// <summary>
