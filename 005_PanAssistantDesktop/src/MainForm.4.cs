@@ -37,7 +37,7 @@ namespace PanAssistantDesktop
                         // Only the base ids "desk_138"/"desk_166" or a suffix from 2 to 99 are
                         // accepted, the same range NextAssistantLineId hands out; "desk_138_1" or
                         // "desk_138_100" is dropped.
-                        bool validId = Regex.IsMatch(id, "^desk_(138|166)(_[2-9][0-9]?)?$");
+                        bool validId = Regex.IsMatch(id, "^desk_(138|166)(_([2-9]|[1-9][0-9]))?$");
                         bool validProvider = IsSgwinProvider(provider) || Is166Platform(provider);
                         if (!validId || !validProvider)
                             continue;

@@ -52,11 +52,12 @@ namespace PanAssistant.Tests
         public void LinesFileWithCustomLineGivesItsButtonAndKeepsTheDefaults()
         {
             File.WriteAllText(Path.Combine(dataDirectory, "assistant-lines.xml"),
-                "<AssistantLines><Line Id=\"desk_138_2\" Provider=\"SGWIN信用\" Note=\"备用盘\" /></AssistantLines>");
+                "<AssistantLines><Line Id=\"desk_138_2\" Provider=\"SGWIN信用\" Note=\"备用盘\" /><Line Id=\"desk_166_12\" Provider=\"166平台\" Note=\"第十二线\" /></AssistantLines>");
             using (var form = new MainForm())
             {
                 var tags = All(form).OfType<Button>().Select(button => Convert.ToString(button.Tag)).ToList();
                 Assert.Contains("desk_138_2", tags);
+                Assert.Contains("desk_166_12", tags);
                 Assert.Contains("desk_138", tags);
                 Assert.Contains("desk_166", tags);
             }
