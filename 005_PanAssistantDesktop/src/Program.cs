@@ -189,8 +189,9 @@ namespace PanAssistantDesktop
                 if (!automaticVerificationEnabled) return;
                 // The pending verification is stopped before the early return. Typing back the
                 // already-verified password (compared after trimming, case-sensitive) cancels any
-                // queued check and leaves the current connection state alone.
-                passwordVerificationTimer.Stop(); if (apiKey != null && string.Equals(apiKey.Text, settingsApiKey.Text.Trim(), StringComparison.Ordinal)) return;
+                // queued check and leaves the current connection state alone, unless an earlier edit
+                // paused the heartbeat, in which case verification is queued again to resume it.
+                passwordVerificationTimer.Stop(); if (apiKey != null && string.Equals(apiKey.Text, settingsApiKey.Text.Trim(), StringComparison.Ordinal)) { if (!platformHeartbeatTimer.Enabled) passwordVerificationTimer.Start(); return; }
                 // Any other edit pauses the test-order and heartbeat timers until the new password
                 // is verified. An empty box only shows a prompt and never starts verification.
                 testOrderTimer.Stop(); platformHeartbeatTimer.Stop(); settingsConnectionState.Text = string.IsNullOrWhiteSpace(settingsApiKey.Text) ? "请输入打盘密码" : "等待自动验证..."; settingsConnectionState.ForeColor = UiWarning;

@@ -73,6 +73,22 @@ namespace Room.Tests
         }
 
         [Fact]
+        public void TypingBackTheVerifiedKeyAfterAnEditQueuesTheVerificationAgain()
+        {
+            string key = (string)backend.CreateRoom()["room_key"];
+            TextBox box = Field<TextBox>("settingsApiKey");
+            box.Text = key;
+            Verify();
+            typeof(MainForm).GetField("automaticVerificationEnabled", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(form, true);
+
+            box.Text = key + "x";
+            Assert.False(Field<System.Windows.Forms.Timer>("platformHeartbeatTimer").Enabled);
+            box.Text = key;
+
+            Assert.True(Field<System.Windows.Forms.Timer>("passwordVerificationTimer").Enabled);
+        }
+
+        [Fact]
         public void VerifyWithAKeyWithoutItsPrefixShowsTheKeyMessage()
         {
             Field<TextBox>("settingsApiKey").Text = ((string)backend.CreateRoom()["room_key"]).Substring(3);
