@@ -16,53 +16,53 @@ namespace PanAssistantDesktop
     {
         private sealed partial class ao
         {
-            internal void vr(string eventName, string details)
+            internal void RecordOutage(string eventName, string details)
             {
                 if (Is166Platform(platform) || IsSgwinPlatform(platform)) ux.LogMemberOutage(routeLine, eventName, details);
             }
 
-            internal AssistantRoute vs()
+            internal AssistantRoute CurrentRoute()
             {
                 return new AssistantRoute { RouteLine = routeLine, Provider = profile.Provider, Note = profile.Note, Account = accountLoggedIn ? sessionUsername : user.Text.Trim(), Connected = ux.IsAssistantRouteConnected(routeLine), Page = page, Tabs = gameTabs, TargetBaseUrl = loginBaseUrl };
             }
 
-            internal UpstreamSubmissionResult vt(RoomOrder roomOrder)
+            internal UpstreamSubmissionResult Submit138Order(RoomOrder roomOrder)
             {
-                string b3 = loginBaseUrl; CookieContainer b4 = loginCookies;
-                if (!accountLoggedIn || string.IsNullOrWhiteSpace(b3) || b4 == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
+                string baseUrl = loginBaseUrl; CookieContainer cookies = loginCookies;
+                if (!accountLoggedIn || string.IsNullOrWhiteSpace(baseUrl) || cookies == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
                 AssistantRoute route = ux.assistantRoutes[routeLine]();
-                return upstream138Submitter.Submit(roomOrder, route, b3, b4, lotteryCatalog);
+                return upstream138Submitter.Submit(roomOrder, route, baseUrl, cookies, lotteryCatalog);
             }
 
-            internal IDictionary<string, UpstreamSubmissionResult> vu(IList<RoomOrder> roomOrders)
+            internal IDictionary<string, UpstreamSubmissionResult> Submit138Orders(IList<RoomOrder> roomOrders)
             {
-                string b3 = loginBaseUrl; CookieContainer b4 = loginCookies;
-                if (!accountLoggedIn || string.IsNullOrWhiteSpace(b3) || b4 == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
+                string baseUrl = loginBaseUrl; CookieContainer cookies = loginCookies;
+                if (!accountLoggedIn || string.IsNullOrWhiteSpace(baseUrl) || cookies == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
                 AssistantRoute route = ux.assistantRoutes[routeLine]();
-                return upstream138Submitter.SubmitBatch(roomOrders, route, b3, b4, lotteryCatalog);
+                return upstream138Submitter.SubmitBatch(roomOrders, route, baseUrl, cookies, lotteryCatalog);
             }
 
-            internal UpstreamSubmissionResult vv(RoomOrder roomOrder)
+            internal UpstreamSubmissionResult Submit166Order(RoomOrder roomOrder)
             {
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginCookies == null) throw new InvalidOperationException("166账户尚未登录");
                 return upstream166Submitter.Submit(roomOrder, ux.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
             }
 
-            internal IDictionary<string, UpstreamSubmissionResult> vw(IList<RoomOrder> roomOrders)
+            internal IDictionary<string, UpstreamSubmissionResult> Submit166Orders(IList<RoomOrder> roomOrders)
             {
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginCookies == null) throw new InvalidOperationException("166账户尚未登录");
                 return upstream166Submitter.SubmitBatch(roomOrders, ux.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
             }
 
-            internal IList<UpstreamSettlementUpdate> vy()
+            internal IList<UpstreamSettlementUpdate> Poll138Settlements()
             {
                 return upstream138Submitter.PollSettlements(loginBaseUrl, loginCookies);
             }
 
-            internal string wa() {
+            internal string SelectedServer() {
                 return serverGrid.SelectedRows.Count > 0 ? Convert.ToString(serverGrid.SelectedRows[0].Cells[0].Value) : serverGrid.Rows.Count > 0 ? Convert.ToString(serverGrid.Rows[0].Cells[0].Value) : "";
             }
-            internal bool wc(int index) {
+            internal bool CommitServerAddress(int index) {
                 // The single '|' evaluates both sides; an editor refresh in progress also rejects
                 // the commit so programmatic text changes are not saved back as edits.
                 if (index < 0 || index >= serverAddressEditors.Count | refreshingServerEditor) return false;
@@ -159,7 +159,7 @@ namespace PanAssistantDesktop
                 refreshServerEditor();
                 return true;
             }
-            internal void wd(int index)
+            internal void ClearServerAddress(int index)
             {
                 // Only rows that exist in both the editors and the grid can be deleted.
                 if (index < 0 || index >= serverAddressEditors.Count || index >= serverGrid.Rows.Count) return;
@@ -181,9 +181,9 @@ namespace PanAssistantDesktop
             /// Captcha is reloaded only for a user selection change on a visible page while logged
             /// out; programmatic switches set switchingRoute and are skipped.
             /// </summary>
-            internal async void we(object sender, EventArgs e) { if (!switchingRoute && page.Visible && serverGrid.SelectedRows.Count > 0 && !accountLoggedIn) await loadLoginCaptcha(true); }
-            internal async void wg(object sender, EventArgs e) { await pasteServerAddresses(); }
-            internal void wh(object sender, EventArgs e)
+            internal async void ServerSelectionChanged(object sender, EventArgs e) { if (!switchingRoute && page.Visible && serverGrid.SelectedRows.Count > 0 && !accountLoggedIn) await loadLoginCaptcha(true); }
+            internal async void PasteAddressesClick(object sender, EventArgs e) { await pasteServerAddresses(); }
+            internal void DeleteAddressClick(object sender, EventArgs e)
             {
                 DataGridView visible = servers.Controls.OfType<DataGridView>().FirstOrDefault(grid => grid.Name == "referenceServerTable");
                 // When the reference table is shown its current cell gives the row; otherwise the
@@ -198,12 +198,12 @@ namespace PanAssistantDesktop
             /// Both Ctrl+V and Shift+Insert are taken over and suppressed so the default paste does
             /// not also run.
             /// </summary>
-            internal async void wi(object sender, KeyEventArgs e) { if (e.Control && e.KeyCode == Keys.V || e.Shift && e.KeyCode == Keys.Insert) { e.Handled = true; e.SuppressKeyPress = true; await pasteServerAddresses(); } }
-            internal void wj(object sender, MouseEventArgs e) { if (serverGrid.Enabled) serverGrid.Focus(); }
+            internal async void ServerGridPasteKeyDown(object sender, KeyEventArgs e) { if (e.Control && e.KeyCode == Keys.V || e.Shift && e.KeyCode == Keys.Insert) { e.Handled = true; e.SuppressKeyPress = true; await pasteServerAddresses(); } }
+            internal void ServerGridMouseDown(object sender, MouseEventArgs e) { if (serverGrid.Enabled) serverGrid.Focus(); }
             internal async void wk(object sender, EventArgs e) { await pasteServerAddresses(); }
 
-            internal void wm(object sender, EventArgs e) { serverMenu.Dispose(); serverAddressTips.Dispose(); }
-            internal void wn()
+            internal void DisposeServerMenu(object sender, EventArgs e) { serverMenu.Dispose(); serverAddressTips.Dispose(); }
+            internal void CountSessionLoss()
             {
                 // The policy decides on suspension from the loss time; once suspended, automatic
                 // login is switched off and today's scheduled login is marked as used so it does
@@ -218,7 +218,7 @@ namespace PanAssistantDesktop
                 }
                 accountStatus.Text = "会话已失效 · 等待冷却后重连";
             }
-            internal void wp()
+            internal void Capture138Protocol()
             {
                 try
                 {
@@ -232,13 +232,13 @@ namespace PanAssistantDesktop
                     if (!page.IsDisposed) page.BeginInvoke(new MethodInvoker(delegate { ux.Log("138线上玩法协议采集失败：" + captureError.Message); }));
                 }
             }
-            internal void wr(object sender, EventArgs e) { loginButton.ForeColor = loginButton.Text == "登出" ? UiDanger : UiText; }
+            internal void LoginButtonTextChanged(object sender, EventArgs e) { loginButton.ForeColor = loginButton.Text == "登出" ? UiDanger : UiText; }
             /// <summary>
             /// The password field is handed to SaveMemberProfile; the session credentials are then
             /// updated so later reconnects use the saved values.
             /// </summary>
-            internal void ws(object sender, EventArgs e) { ux.SaveMemberProfile(routeLine, user.Text.Trim(), selectedServer(), password.Text, autoLogin.Checked, autoLoginTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture)); sessionUsername = user.Text.Trim(); sessionPassword = password.Text; ux.Log(profile.Note + " 登录设置已保存（密码使用当前 Windows 用户加密）"); MessageBox.Show("设置、账号和加密后的密码已保存到当前 Windows 用户配置。", profile.Note, MessageBoxButtons.OK, MessageBoxIcon.Information); }
-            internal void wt(object sender, EventArgs e) { if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginInProgress) { MessageBox.Show(ux, "请先在助手登录当前盘口，再点击网页浏览；无需在网页再次登录。", "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+            internal void SaveSettingsClick(object sender, EventArgs e) { ux.SaveMemberProfile(routeLine, user.Text.Trim(), selectedServer(), password.Text, autoLogin.Checked, autoLoginTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture)); sessionUsername = user.Text.Trim(); sessionPassword = password.Text; ux.Log(profile.Note + " 登录设置已保存（密码使用当前 Windows 用户加密）"); MessageBox.Show("设置、账号和加密后的密码已保存到当前 Windows 用户配置。", profile.Note, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            internal void BrowseClick(object sender, EventArgs e) { if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginInProgress) { MessageBox.Show(ux, "请先在助手登录当前盘口，再点击网页浏览；无需在网页再次登录。", "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // Only one browser per page: an existing one is restored and brought forward
                 // instead of opening a second.
                 if (sharedSessionBrowser != null && !sharedSessionBrowser.IsDisposed) { if (sharedSessionBrowser.WindowState == FormWindowState.Minimized) sharedSessionBrowser.WindowState = FormWindowState.Normal; sharedSessionBrowser.Show(); sharedSessionBrowser.Activate(); return; }
@@ -262,15 +262,15 @@ namespace PanAssistantDesktop
             /// before Task.Run, so the background odds refresh works on a consistent snapshot even
             /// if the login state changes meanwhile.
             /// </summary>
-            internal async void ww(object sender, EventArgs e) { if (upstream166Submitter == null || ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || page.IsDisposed) return; string preparedBase = loginBaseUrl; CookieContainer preparedCookies = loginCookies; AssistantRoute preparedRoute = ux.assistantRoutes[routeLine](); Dictionary<string, string> preparedCatalog = new Dictionary<string, string>(lotteryCatalog, StringComparer.OrdinalIgnoreCase); await Task.Run(() => upstream166Submitter.RefreshPreparedOdds(preparedRoute, preparedBase, preparedCookies, preparedCatalog)); }
-            internal async void wy(object sender, EventArgs e) { await refreshAccountStatus(false); }
+            internal async void OddsPreparationTick(object sender, EventArgs e) { if (upstream166Submitter == null || ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || page.IsDisposed) return; string preparedBase = loginBaseUrl; CookieContainer preparedCookies = loginCookies; AssistantRoute preparedRoute = ux.assistantRoutes[routeLine](); Dictionary<string, string> preparedCatalog = new Dictionary<string, string>(lotteryCatalog, StringComparer.OrdinalIgnoreCase); await Task.Run(() => upstream166Submitter.RefreshPreparedOdds(preparedRoute, preparedBase, preparedCookies, preparedCatalog)); }
+            internal async void AccountRefreshTick(object sender, EventArgs e) { await refreshAccountStatus(false); }
             /// <summary>
             /// The button is restored in finally so a failed refresh does not leave it disabled;
             /// the disposal check covers the page closing during the await.
             /// </summary>
-            internal async void wz(object sender, EventArgs e) { if (!accountLoggedIn) { accountStatus.Text = "请先登录，再刷新账户信息"; return; } if (ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || manualRouteSwitchInProgress) { accountStatus.Text = "当前线路正在处理，请稍后刷新"; return; } manualRefreshButton.Enabled = false; manualRefreshButton.Text = "刷新中…"; try { await refreshAccountStatus(true); } finally { if (!manualRefreshButton.IsDisposed) { manualRefreshButton.Text = "手动刷新"; manualRefreshButton.Enabled = true; } } }
-            internal void xa(object sender, EventArgs e) { ux.ShowAssistantHistory(routeLine); }
-            internal void xc(object sender, EventArgs e) {
+            internal async void ManualRefreshClick(object sender, EventArgs e) { if (!accountLoggedIn) { accountStatus.Text = "请先登录，再刷新账户信息"; return; } if (ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || manualRouteSwitchInProgress) { accountStatus.Text = "当前线路正在处理，请稍后刷新"; return; } manualRefreshButton.Enabled = false; manualRefreshButton.Text = "刷新中…"; try { await refreshAccountStatus(true); } finally { if (!manualRefreshButton.IsDisposed) { manualRefreshButton.Text = "手动刷新"; manualRefreshButton.Enabled = true; } } }
+            internal void HistoryClick(object sender, EventArgs e) { ux.ShowAssistantHistory(routeLine); }
+            internal void PageDisposed(object sender, EventArgs e) {
                 // An outage still open when the page closes is logged with its duration so far,
                 // marked as ended by page close.
                 if (routeFailureStartedAt.HasValue) recordOutage("route-outage-still-open", "host=" + (routeFailureHost ?? String.Empty) + "; durationMs=" + ((long)(DateTime.Now - routeFailureStartedAt.Value).TotalMilliseconds).ToString() + "; confirmed=" + routeOutageConfirmed.ToString() + "; reason=" + (routeFailureReason ?? String.Empty) + "; endedBy=page-close");
@@ -284,12 +284,12 @@ namespace PanAssistantDesktop
                 // no usable session.
                 sessionUsername = ""; sessionPassword = ""; password.Clear(); loginCookies = new CookieContainer();
             }
-            internal void xd(object sender, EventArgs e) { pasteAddressButton.PerformClick(); }
+            internal void PasteShortcut(object sender, EventArgs e) { pasteAddressButton.PerformClick(); }
             /// <summary>
             /// Editing is allowed unless logged in and the row is the server in use; rows past the
             /// grid end are always editable.
             /// </summary>
-            internal bool xe(int index) { return !accountLoggedIn || index >= serverGrid.Rows.Count || !AssistantOrderPresentation.SameServer(Convert.ToString(serverGrid.Rows[index].Cells[0].Value), loginBaseUrl); }
+            internal bool IsServerRowEditable(int index) { return !accountLoggedIn || index >= serverGrid.Rows.Count || !AssistantOrderPresentation.SameServer(Convert.ToString(serverGrid.Rows[index].Cells[0].Value), loginBaseUrl); }
         }
     }
 }

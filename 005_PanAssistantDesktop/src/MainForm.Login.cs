@@ -78,7 +78,7 @@ namespace PanAssistantDesktop
                     if (lastAuthCheckFailed && lossCountedGeneration != accountLease.Generation)
                     {
                         lossCountedGeneration = accountLease.Generation;
-                        wn();
+                        CountSessionLoss();
                         delay = Math.Max(delay, ReconnectCooldownMilliseconds);
                     }
                     if (reconnectPolicy.Suspended) { autoReconnectPending = false; return false; }

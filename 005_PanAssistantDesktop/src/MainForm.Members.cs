@@ -704,7 +704,7 @@ namespace PanAssistantDesktop
                 }
                 catch { }
             };
-            recordOutage = vr;
+            recordOutage = RecordOutage;
             recordDiagnostic("page-start",
                 "savedPassword=" + (!string.IsNullOrEmpty(savedPassword)) +
                 "; autoLogin=" + autoLoginEnabled +
@@ -724,7 +724,7 @@ namespace PanAssistantDesktop
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
             ux.SetAssistantRouteConnectionState(routeLine, false);
-            ux.assistantRoutes[routeLine] = vs;
+            ux.assistantRoutes[routeLine] = CurrentRoute;
             ux.assistantRouteScopes[routeLine] = this;
             // The single-order submitter passes the larger of the lease generation and the
             // authorization generation. A re-authorization that did not bump the main generation
@@ -762,12 +762,12 @@ namespace PanAssistantDesktop
 
             // Placeholder delegates replace the null defaults, so later calls through them are
             // no-ops instead of null dereferences.
-            selectedServer = wa;
+            selectedServer = SelectedServer;
             loadLoginCaptcha = LoadLoginCaptchaAsync;
-            commitServerAddress = wc;
-            clearServerAddress = wd;
+            commitServerAddress = CommitServerAddress;
+            clearServerAddress = ClearServerAddress;
             resetServerAddressEditorMarkers = ResetServerAddressEditorMarkers;
-            serverGrid.SelectionChanged += we;
+            serverGrid.SelectionChanged += ServerSelectionChanged;
             serverGrid.SelectionChanged += (sender, e) =>
             {
                 if (refreshServerEditor != null) refreshServerEditor();
@@ -777,7 +777,7 @@ namespace PanAssistantDesktop
             {
                 if (pasteServerAddresses != null) await pasteServerAddresses();
             };
-            deleteAddressButton.Click += wh;
+            deleteAddressButton.Click += DeleteAddressClick;
             serverGrid.KeyDown += (sender, e) =>
             {
                 if (e.Control && e.KeyCode == Keys.V)
@@ -854,9 +854,9 @@ namespace PanAssistantDesktop
                     ux.BeginInvoke((Action)(() => ScheduleAccountRefresh(0)));
             };
             login.Controls.Add(loginButton);
-            loginButton.TextChanged += wr;
-            login.Controls.Add(ux.SmallButton("保存设置", 94, 174, ws));
-            login.Controls.Add(ux.SmallButton("网页浏览", 176, 174, wt));
+            loginButton.TextChanged += LoginButtonTextChanged;
+            login.Controls.Add(ux.SmallButton("保存设置", 94, 174, SaveSettingsClick));
+            login.Controls.Add(ux.SmallButton("网页浏览", 176, 174, BrowseClick));
             switchServerAddress = SwitchServerRowAsync;
             monitorTimer =
                 new System.Windows.Forms.Timer { Interval = 5000 };
@@ -864,7 +864,7 @@ namespace PanAssistantDesktop
             accountRefreshTimer = new System.Windows.Forms.Timer { Interval = 5000 };
             refreshAccountStatus = RefreshLoginAccountAsync;
             monitorTimer.Tick += (sender, e) => MonitorRoute();
-            oddsPreparationTimer.Tick += ww;
+            oddsPreparationTimer.Tick += OddsPreparationTick;
             accountRefreshTimer.Tick += (sender, e) =>
             {
                 if (refreshAccountStatus != null)
@@ -878,7 +878,7 @@ namespace PanAssistantDesktop
                 Location = new Point(12, 147),
                 AccessibleName = "手动刷新当前线路账户信息"
             };
-            manualRefreshButton.Click += wz;
+            manualRefreshButton.Click += ManualRefreshClick;
             account.Controls.Add(manualRefreshButton);
             Button assistantHistoryButton = new Button
             {
@@ -886,7 +886,7 @@ namespace PanAssistantDesktop
                 Size = new Size(82, 27), Location = new Point(104, 147),
                 AccessibleName = "按统计日期查看本机传输报表和明细"
             };
-            assistantHistoryButton.Click += xa;
+            assistantHistoryButton.Click += HistoryClick;
             account.Controls.Add(assistantHistoryButton);
             account.Controls.Add(new Label
             {
@@ -898,8 +898,8 @@ namespace PanAssistantDesktop
             authWatchdogTimer =
                 new System.Windows.Forms.Timer { Interval = 15000 };
             authWatchdogTimer.Tick += (sender, e) => PollSessionWatchdog();
-            page.Disposed += xc;
-            page.Disposed += wm;
+            page.Disposed += PageDisposed;
+            page.Disposed += DisposeServerMenu;
             // Every page timer stops when the page is disposed, so ticks do not reach disposed
             // controls.
             page.Disposed += (sender, e) =>

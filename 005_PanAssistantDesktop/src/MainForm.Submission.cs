@@ -16,22 +16,22 @@ namespace PanAssistantDesktop
         {
             internal UpstreamSubmissionResult SubmitRoomOrderUpstream(RoomOrder order, int generation)
             {
-                return SubmitThroughLine(new[] { order }, generation, upstream138Submitter, orders => new Dictionary<string, UpstreamSubmissionResult> { { order.Id ?? "", vt(order) } }).Values.First();
+                return SubmitThroughLine(new[] { order }, generation, upstream138Submitter, orders => new Dictionary<string, UpstreamSubmissionResult> { { order.Id ?? "", Submit138Order(order) } }).Values.First();
             }
 
             internal IDictionary<string, UpstreamSubmissionResult> SubmitRoomOrdersUpstreamBatch(IList<RoomOrder> orders, int generation)
             {
-                return SubmitThroughLine(orders, generation, upstream138Submitter, vu);
+                return SubmitThroughLine(orders, generation, upstream138Submitter, Submit138Orders);
             }
 
             internal UpstreamSubmissionResult SubmitRoomOrder166Upstream(RoomOrder order, int generation)
             {
-                return SubmitThroughLine(new[] { order }, generation, upstream166Submitter, orders => new Dictionary<string, UpstreamSubmissionResult> { { order.Id ?? "", vv(order) } }).Values.First();
+                return SubmitThroughLine(new[] { order }, generation, upstream166Submitter, orders => new Dictionary<string, UpstreamSubmissionResult> { { order.Id ?? "", Submit166Order(order) } }).Values.First();
             }
 
             internal IDictionary<string, UpstreamSubmissionResult> SubmitRoomOrders166UpstreamBatch(IList<RoomOrder> orders, int generation)
             {
-                return SubmitThroughLine(orders, generation, upstream166Submitter, vw);
+                return SubmitThroughLine(orders, generation, upstream166Submitter, Submit166Orders);
             }
 
             /// <summary>
@@ -50,7 +50,7 @@ namespace PanAssistantDesktop
                     catch (InvalidOperationException exception) { refusal = exception.Message; }
                 }
                 recordDiagnostic("submission-refused", "orders=" + orders.Count.ToString() + "; reason=" + refusal);
-                return submitter.Refuse(orders, vs(), refusal);
+                return submitter.Refuse(orders, CurrentRoute(), refusal);
             }
 
             /// <summary>
@@ -60,9 +60,9 @@ namespace PanAssistantDesktop
             internal async Task PollAssistantUpstreamSettlementsAsync(string settledLine, int generation)
             {
                 if (upstream138Submitter == null || !accountLoggedIn || generation != accountLease.Generation || page.IsDisposed) return;
-                IList<UpstreamSettlementUpdate> updates = await Task.Run(() => vy());
+                IList<UpstreamSettlementUpdate> updates = await Task.Run(() => Poll138Settlements());
                 if (updates.Count == 0) return;
-                AssistantRoute route = vs();
+                AssistantRoute route = CurrentRoute();
                 UpstreamOrderEvent[] events = updates.Select(update => new UpstreamOrderEvent
                 {
                     RequestId = update.OrderId, OrderKey = update.IdempotencyKey, RouteLine = settledLine,

@@ -187,7 +187,7 @@ namespace Submission.Tests
             List<RoomOrder> first = Receive(Order("desk_166", "加拿大28", "大", 10m));
             Assert.True(Submit(first)[first[0].Id].Success);
             // The page's odds timer calls this every second.
-            Call(Get<Upstream166Submitter>(page, "upstream166Submitter"), "RefreshPreparedOdds", Call(page, "vs"), Get<string>(page, "loginBaseUrl"), Get<CookieContainer>(page, "loginCookies"), Get<Dictionary<string, string>>(page, "lotteryCatalog"));
+            Call(Get<Upstream166Submitter>(page, "upstream166Submitter"), "RefreshPreparedOdds", Call(page, "CurrentRoute"), Get<string>(page, "loginBaseUrl"), Get<CookieContainer>(page, "loginCookies"), Get<Dictionary<string, string>>(page, "lotteryCatalog"));
             List<RoomOrder> second = Receive(Order("desk_166", "加拿大28", "13", 20m));
 
             UpstreamSubmissionResult result = Submit(second)[second[0].Id];

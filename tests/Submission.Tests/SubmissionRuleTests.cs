@@ -87,7 +87,7 @@ namespace Submission.Tests
 
         private IDictionary<string, UpstreamSubmissionResult> Send(params RoomOrder[] orders)
         {
-            return submitter.SubmitBatch(orders, (AssistantRoute)Call(page, "vs"), Get<string>(page, "loginBaseUrl"), Get<CookieContainer>(page, "loginCookies"), Get<Dictionary<string, string>>(page, "lotteryCatalog"));
+            return submitter.SubmitBatch(orders, (AssistantRoute)Call(page, "CurrentRoute"), Get<string>(page, "loginBaseUrl"), Get<CookieContainer>(page, "loginCookies"), Get<Dictionary<string, string>>(page, "lotteryCatalog"));
         }
 
         private int OpenBets()
@@ -107,14 +107,14 @@ namespace Submission.Tests
             Assert.Equal(first.UpstreamOrderId, again.UpstreamOrderId);
             // A package whose send got no answer stays unknown.
             RoomOrder lost = Order("J-2");
-            string key = UpstreamSubmissionPlanner.Create(lost, (AssistantRoute)Call(page, "vs"), true).IdempotencyKey;
+            string key = UpstreamSubmissionPlanner.Create(lost, (AssistantRoute)Call(page, "CurrentRoute"), true).IdempotencyKey;
             File.AppendAllText(ledger, "{\"idempotency_key\":\"" + key + "\",\"state\":\"SENDING\",\"order_id\":\"J-2\",\"route_line\":\"desk_138\",\"bet_at\":\"" + DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd HH:mm:ss") + "\"}\n");
             var fresh = new Upstream138Submitter(ledger);
-            Assert.Equal("UNKNOWN", fresh.SubmitBatch(new[] { lost }, (AssistantRoute)Call(page, "vs"), Get<string>(page, "loginBaseUrl"), cookies, Get<Dictionary<string, string>>(page, "lotteryCatalog"))["J-2"].State);
+            Assert.Equal("UNKNOWN", fresh.SubmitBatch(new[] { lost }, (AssistantRoute)Call(page, "CurrentRoute"), Get<string>(page, "loginBaseUrl"), cookies, Get<Dictionary<string, string>>(page, "lotteryCatalog"))["J-2"].State);
             // The same room order twice in one batch is one bet.
             Assert.Single(Send(Order("J-3"), Order("J-3")));
             // Refusing a line's orders keeps an accepted one accepted.
-            Assert.True(submitter.Refuse(new[] { accepted }, (AssistantRoute)Call(page, "vs"), "登录会话已更换")["J-1"].Success);
+            Assert.True(submitter.Refuse(new[] { accepted }, (AssistantRoute)Call(page, "CurrentRoute"), "登录会话已更换")["J-1"].Success);
 
             Assert.Equal(2, OpenBets());
             Assert.Equal(980m, Balance138(cookies));
