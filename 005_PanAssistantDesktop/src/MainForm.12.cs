@@ -14,23 +14,23 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             internal void RecordOutage(string eventName, string details)
             {
-                if (Is166Platform(platform) || IsSgwinPlatform(platform)) ux.LogMemberOutage(routeLine, eventName, details);
+                if (Is166Platform(platform) || IsSgwinPlatform(platform)) owner.LogMemberOutage(routeLine, eventName, details);
             }
 
             internal AssistantRoute CurrentRoute()
             {
-                return new AssistantRoute { RouteLine = routeLine, Provider = profile.Provider, Note = profile.Note, Account = accountLoggedIn ? sessionUsername : user.Text.Trim(), Connected = ux.IsAssistantRouteConnected(routeLine), Page = page, Tabs = gameTabs, TargetBaseUrl = loginBaseUrl };
+                return new AssistantRoute { RouteLine = routeLine, Provider = profile.Provider, Note = profile.Note, Account = accountLoggedIn ? sessionUsername : user.Text.Trim(), Connected = owner.IsAssistantRouteConnected(routeLine), Page = page, Tabs = gameTabs, TargetBaseUrl = loginBaseUrl };
             }
 
             internal UpstreamSubmissionResult Submit138Order(RoomOrder roomOrder)
             {
                 string baseUrl = loginBaseUrl; CookieContainer cookies = loginCookies;
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(baseUrl) || cookies == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
-                AssistantRoute route = ux.assistantRoutes[routeLine]();
+                AssistantRoute route = owner.assistantRoutes[routeLine]();
                 return upstream138Submitter.Submit(roomOrder, route, baseUrl, cookies, lotteryCatalog);
             }
 
@@ -38,20 +38,20 @@ namespace PanAssistantDesktop
             {
                 string baseUrl = loginBaseUrl; CookieContainer cookies = loginCookies;
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(baseUrl) || cookies == null) throw new InvalidOperationException(profile.Note + " 尚未登录；请先登录SGWIN信用账户");
-                AssistantRoute route = ux.assistantRoutes[routeLine]();
+                AssistantRoute route = owner.assistantRoutes[routeLine]();
                 return upstream138Submitter.SubmitBatch(roomOrders, route, baseUrl, cookies, lotteryCatalog);
             }
 
             internal UpstreamSubmissionResult Submit166Order(RoomOrder roomOrder)
             {
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginCookies == null) throw new InvalidOperationException("166账户尚未登录");
-                return upstream166Submitter.Submit(roomOrder, ux.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
+                return upstream166Submitter.Submit(roomOrder, owner.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
             }
 
             internal IDictionary<string, UpstreamSubmissionResult> Submit166Orders(IList<RoomOrder> roomOrders)
             {
                 if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginCookies == null) throw new InvalidOperationException("166账户尚未登录");
-                return upstream166Submitter.SubmitBatch(roomOrders, ux.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
+                return upstream166Submitter.SubmitBatch(roomOrders, owner.assistantRoutes[routeLine](), loginBaseUrl, loginCookies, lotteryCatalog);
             }
 
             internal IList<UpstreamSettlementUpdate> Poll138Settlements()
@@ -95,7 +95,7 @@ namespace PanAssistantDesktop
                     // switchingRoute is raised so grid selection events fired by the bulk change
                     // do not start a captcha load or other route handling; the finally always
                     // lowers it.
-                    try { switchingRoute = true; if (accountLoggedIn) ux.ImportServerUrls(routeLine, serverGrid, text, false); else ux.ReplaceServerUrls(routeLine, serverGrid, text, true); }
+                    try { switchingRoute = true; if (accountLoggedIn) owner.ImportServerUrls(routeLine, serverGrid, text, false); else owner.ReplaceServerUrls(routeLine, serverGrid, text, true); }
                     catch (Exception ex) {
                         serverAddressDirty[index] = true; serverAddressInvalid[index] = true; serverAddressError[index] = "批量粘贴失败";
                         serverStateLabels[index].Text = "批量粘贴失败"; serverStateLabels[index].ForeColor = UiDanger;
@@ -152,7 +152,7 @@ namespace PanAssistantDesktop
                 finally { switchingRoute = false; }
                 // The cache is written from the grid after the change, so the grid order is what
                 // persists.
-                ux.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
+                owner.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
                 // A duplicate removal shifts rows, so all markers are reset; otherwise only this
                 // editor's markers are cleared.
                 if (duplicateIndex >= 0) resetServerAddressEditorMarkers(); else { serverAddressDirty[index] = false; serverAddressInvalid[index] = false; serverAddressError[index] = ""; }
@@ -174,7 +174,7 @@ namespace PanAssistantDesktop
                     // new last row when the last one was removed.
                     if (serverGrid.Rows.Count > 0) { int next = Math.Min(index, serverGrid.Rows.Count - 1); serverGrid.ClearSelection(); serverGrid.Rows[next].Selected = true; serverGrid.CurrentCell = serverGrid.Rows[next].Cells[0]; }
                 } finally { switchingRoute = false; }
-                ux.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
+                owner.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
                 resetServerAddressEditorMarkers(); forceRefreshServerEditor = true; try { refreshServerEditor(); } finally { forceRefreshServerEditor = false; }
             }
             /// <summary>
@@ -222,14 +222,14 @@ namespace PanAssistantDesktop
             {
                 try
                 {
-                    UpstreamProtocolCaptureResult capture = UpstreamProtocolInspector.Capture138(loginBaseUrl, loginCookies, Path.Combine(ux.DataDirectory, "protocol-captures"));
+                    UpstreamProtocolCaptureResult capture = UpstreamProtocolInspector.Capture138(loginBaseUrl, loginCookies, Path.Combine(owner.DataDirectory, "protocol-captures"));
                     // The capture runs off the UI thread, so logging is marshalled back with
                     // BeginInvoke, and skipped once the page has been disposed.
-                    if (!page.IsDisposed) page.BeginInvoke(new MethodInvoker(delegate { ux.Log("138线上玩法协议已采集：" + capture.Folder); }));
+                    if (!page.IsDisposed) page.BeginInvoke(new MethodInvoker(delegate { owner.Log("138线上玩法协议已采集：" + capture.Folder); }));
                 }
                 catch (Exception captureError)
                 {
-                    if (!page.IsDisposed) page.BeginInvoke(new MethodInvoker(delegate { ux.Log("138线上玩法协议采集失败：" + captureError.Message); }));
+                    if (!page.IsDisposed) page.BeginInvoke(new MethodInvoker(delegate { owner.Log("138线上玩法协议采集失败：" + captureError.Message); }));
                 }
             }
             internal void LoginButtonTextChanged(object sender, EventArgs e) { loginButton.ForeColor = loginButton.Text == "登出" ? UiDanger : UiText; }
@@ -237,8 +237,8 @@ namespace PanAssistantDesktop
             /// The password field is handed to SaveMemberProfile; the session credentials are then
             /// updated so later reconnects use the saved values.
             /// </summary>
-            internal void SaveSettingsClick(object sender, EventArgs e) { ux.SaveMemberProfile(routeLine, user.Text.Trim(), selectedServer(), password.Text, autoLogin.Checked, autoLoginTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture)); sessionUsername = user.Text.Trim(); sessionPassword = password.Text; ux.Log(profile.Note + " 登录设置已保存（密码使用当前 Windows 用户加密）"); MessageBox.Show("设置、账号和加密后的密码已保存到当前 Windows 用户配置。", profile.Note, MessageBoxButtons.OK, MessageBoxIcon.Information); }
-            internal void BrowseClick(object sender, EventArgs e) { if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginInProgress) { MessageBox.Show(ux, "请先在助手登录当前盘口，再点击网页浏览；无需在网页再次登录。", "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
+            internal void SaveSettingsClick(object sender, EventArgs e) { owner.SaveMemberProfile(routeLine, user.Text.Trim(), selectedServer(), password.Text, autoLogin.Checked, autoLoginTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture)); sessionUsername = user.Text.Trim(); sessionPassword = password.Text; owner.Log(profile.Note + " 登录设置已保存（密码使用当前 Windows 用户加密）"); MessageBox.Show("设置、账号和加密后的密码已保存到当前 Windows 用户配置。", profile.Note, MessageBoxButtons.OK, MessageBoxIcon.Information); }
+            internal void BrowseClick(object sender, EventArgs e) { if (!accountLoggedIn || string.IsNullOrWhiteSpace(loginBaseUrl) || loginInProgress) { MessageBox.Show(owner, "请先在助手登录当前盘口，再点击网页浏览；无需在网页再次登录。", "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Information); return; }
                 // Only one browser per page: an existing one is restored and brought forward
                 // instead of opening a second.
                 if (sharedSessionBrowser != null && !sharedSessionBrowser.IsDisposed) { if (sharedSessionBrowser.WindowState == FormWindowState.Minimized) sharedSessionBrowser.WindowState = FormWindowState.Normal; sharedSessionBrowser.Show(); sharedSessionBrowser.Activate(); return; }
@@ -253,23 +253,23 @@ namespace PanAssistantDesktop
                     // Loaded by reflection from the application folder; a missing file or type
                     // throws, which the catch below reports.
                     Type browserType = Assembly.LoadFrom(assemblyPath).GetType("PanAssistantNavigation.SessionBrowser", true);
-                    sharedSessionBrowser = (Form)browserType.GetMethod("Open").Invoke(null, new object[] { ux, routeLine, sessionAddress, browserAccount, IsSgwinPlatform(platform), sessionCookies, isCurrentSession });
-                    ux.Log(profile.Note + " 网页浏览已复用助手当前登录，没有发起第二次登录");
-                } catch (Exception ex) { Exception browserError = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex; MessageBox.Show(ux, "无法打开盘口浏览：" + browserError.Message, "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Error); }
+                    sharedSessionBrowser = (Form)browserType.GetMethod("Open").Invoke(null, new object[] { owner, routeLine, sessionAddress, browserAccount, IsSgwinPlatform(platform), sessionCookies, isCurrentSession });
+                    owner.Log(profile.Note + " 网页浏览已复用助手当前登录，没有发起第二次登录");
+                } catch (Exception ex) { Exception browserError = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex; MessageBox.Show(owner, "无法打开盘口浏览：" + browserError.Message, "网页浏览", MessageBoxButtons.OK, MessageBoxIcon.Error); }
             }
             /// <summary>
             /// Base, cookies, route and a copy of the lottery catalog are captured on the UI thread
             /// before Task.Run, so the background odds refresh works on a consistent snapshot even
             /// if the login state changes meanwhile.
             /// </summary>
-            internal async void OddsPreparationTick(object sender, EventArgs e) { if (upstream166Submitter == null || ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || page.IsDisposed) return; string preparedBase = loginBaseUrl; CookieContainer preparedCookies = loginCookies; AssistantRoute preparedRoute = ux.assistantRoutes[routeLine](); Dictionary<string, string> preparedCatalog = new Dictionary<string, string>(lotteryCatalog, StringComparer.OrdinalIgnoreCase); await Task.Run(() => upstream166Submitter.RefreshPreparedOdds(preparedRoute, preparedBase, preparedCookies, preparedCatalog)); }
+            internal async void OddsPreparationTick(object sender, EventArgs e) { if (upstream166Submitter == null || owner.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || page.IsDisposed) return; string preparedBase = loginBaseUrl; CookieContainer preparedCookies = loginCookies; AssistantRoute preparedRoute = owner.assistantRoutes[routeLine](); Dictionary<string, string> preparedCatalog = new Dictionary<string, string>(lotteryCatalog, StringComparer.OrdinalIgnoreCase); await Task.Run(() => upstream166Submitter.RefreshPreparedOdds(preparedRoute, preparedBase, preparedCookies, preparedCatalog)); }
             internal async void AccountRefreshTick(object sender, EventArgs e) { await refreshAccountStatus(false); }
             /// <summary>
             /// The button is restored in finally so a failed refresh does not leave it disabled;
             /// the disposal check covers the page closing during the await.
             /// </summary>
-            internal async void ManualRefreshClick(object sender, EventArgs e) { if (!accountLoggedIn) { accountStatus.Text = "请先登录，再刷新账户信息"; return; } if (ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || manualRouteSwitchInProgress) { accountStatus.Text = "当前线路正在处理，请稍后刷新"; return; } manualRefreshButton.Enabled = false; manualRefreshButton.Text = "刷新中…"; try { await refreshAccountStatus(true); } finally { if (!manualRefreshButton.IsDisposed) { manualRefreshButton.Text = "手动刷新"; manualRefreshButton.Enabled = true; } } }
-            internal void HistoryClick(object sender, EventArgs e) { ux.ShowAssistantHistory(routeLine); }
+            internal async void ManualRefreshClick(object sender, EventArgs e) { if (!accountLoggedIn) { accountStatus.Text = "请先登录，再刷新账户信息"; return; } if (owner.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || manualRouteSwitchInProgress) { accountStatus.Text = "当前线路正在处理，请稍后刷新"; return; } manualRefreshButton.Enabled = false; manualRefreshButton.Text = "刷新中…"; try { await refreshAccountStatus(true); } finally { if (!manualRefreshButton.IsDisposed) { manualRefreshButton.Text = "手动刷新"; manualRefreshButton.Enabled = true; } } }
+            internal void HistoryClick(object sender, EventArgs e) { owner.ShowAssistantHistory(routeLine); }
             internal void PageDisposed(object sender, EventArgs e) {
                 // An outage still open when the page closes is logged with its duration so far,
                 // marked as ended by page close.
@@ -277,8 +277,8 @@ namespace PanAssistantDesktop
                 if (authFailureStartedAt.HasValue) recordOutage("auth-outage-still-open", "durationMs=" + ((long)(DateTime.Now - authFailureStartedAt.Value).TotalMilliseconds).ToString() + "; confirmed=" + authOutageConfirmed.ToString() + "; reason=" + (authFailureReason ?? String.Empty) + "; endedBy=page-close");
                 // The route is removed from every shared registry before its timers are disposed,
                 // so other code stops calling into this page.
-                ux.assistantRoutes.Remove(routeLine); ux.assistantRouteSubmitters.Remove(routeLine); ux.assistantRouteBatchSubmitters.Remove(routeLine); ux.assistantRouteAccountRefreshers.Remove(routeLine); ux.assistantRouteSettlementPollers.Remove(routeLine); ux.assistantRouteGameTabs.Remove(routeLine); ux.assistantRouteDetectedGames.Remove(routeLine); ux.assistantRouteOrderStatus.Remove(routeLine); ux.assistantRouteConnectionStates.Remove(routeLine); ux.RequestAssistantPresenceReport();
-                ux.assistantRouteScopes.Remove(routeLine); ux.assistantRouteBetListings.Remove(routeLine);
+                owner.assistantRoutes.Remove(routeLine); owner.assistantRouteSubmitters.Remove(routeLine); owner.assistantRouteBatchSubmitters.Remove(routeLine); owner.assistantRouteAccountRefreshers.Remove(routeLine); owner.assistantRouteSettlementPollers.Remove(routeLine); owner.assistantRouteGameTabs.Remove(routeLine); owner.assistantRouteDetectedGames.Remove(routeLine); owner.assistantRouteOrderStatus.Remove(routeLine); owner.assistantRouteConnectionStates.Remove(routeLine); owner.RequestAssistantPresenceReport();
+                owner.assistantRouteScopes.Remove(routeLine); owner.assistantRouteBetListings.Remove(routeLine);
                 monitorTimer.Stop(); monitorTimer.Dispose(); accountRefreshTimer.Stop(); accountRefreshTimer.Dispose(); oddsPreparationTimer.Stop(); oddsPreparationTimer.Dispose(); authWatchdogTimer.Stop(); authWatchdogTimer.Dispose(); if (sharedSessionBrowser != null && !sharedSessionBrowser.IsDisposed) sharedSessionBrowser.Close(); accountLease.Dispose();
                 // Credentials are wiped and the cookie container replaced so the closed page holds
                 // no usable session.

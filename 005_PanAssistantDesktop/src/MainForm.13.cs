@@ -7,7 +7,7 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
         /// <summary>
         /// Switches an already signed-in session to the backup address in the given grid row by
@@ -57,10 +57,10 @@ namespace PanAssistantDesktop
                 accountStatus.Text = "正在验证备用网址 · 当前线路继续工作";
                 // The cookie check runs off the UI thread so the current route keeps working while
                 // it runs.
-                var result = await Task.Run(() => ux.TryReuseAuthenticatedSession(target, originalAccount, originalCookies, IsSgwinPlatform(platform), originalBase));
+                var result = await Task.Run(() => owner.TryReuseAuthenticatedSession(target, originalAccount, originalCookies, IsSgwinPlatform(platform), originalBase));
                 // Wait for a pending submission to settle before switching (10s upper bound).
                 var drainDeadline = DateTime.UtcNow.AddSeconds(10);
-                while (result.Success && ux.upstreamSubmissionInProgress &&
+                while (result.Success && owner.upstreamSubmissionInProgress &&
                     DateTime.UtcNow < drainDeadline && !page.IsDisposed)
                     await Task.Delay(100);
                 // Discard the result if the session changed while the check was running.
@@ -68,9 +68,9 @@ namespace PanAssistantDesktop
                     loginBaseUrl != originalBase || sessionUsername != originalAccount) return;
                 // A submission still pending after the ten second wait also counts as a failure,
                 // so the route never changes under an order in flight.
-                if (!result.Success || ux.upstreamSubmissionInProgress)
+                if (!result.Success || owner.upstreamSubmissionInProgress)
                 {
-                    var reason = ux.upstreamSubmissionInProgress
+                    var reason = owner.upstreamSubmissionInProgress
                         ? "注单正在提交，请稍后再试"
                         : result.Reason;
                     serverGrid.Rows[index].Cells[2].Value = "未切换";
@@ -107,19 +107,19 @@ namespace PanAssistantDesktop
                 failoverStartedAt = routeFailureStartedAt = authFailureStartedAt = null;
                 routeFailureReason = routeFailureHost = authFailureReason = "";
                 authOutageConfirmed = routeOutageConfirmed = false;
-                ux.SetAssistantRouteConnectionState(routeLine, true);
+                owner.SetAssistantRouteConnectionState(routeLine, true);
                 onlineSignal.Text = "● 在线";
                 onlineSignal.ForeColor = UiSuccess;
                 accountStatus.Text = "已切换 · 当前登录继续有效";
                 accountStatus.ForeColor = UiSuccess;
-                ux.connectionLabel.Text = platform + " 已手动切换线路";
+                owner.connectionLabel.Text = platform + " 已手动切换线路";
                 recordDiagnostic("manual-route-switch-complete",
                     "from=" + SafeEndpoint(originalBase) + "; to=" + SafeEndpoint(loginBaseUrl) + "; sessionReuse=true");
                 // The new address is saved to the profile only after a successful switch, so a
                 // failed check leaves the stored route unchanged.
-                ux.SaveMemberProfile(routeLine, sessionUsername, loginBaseUrl, sessionPassword,
+                owner.SaveMemberProfile(routeLine, sessionUsername, loginBaseUrl, sessionPassword,
                     autoLogin.Checked, autoLoginTime.Value.ToString("HH:mm", CultureInfo.InvariantCulture));
-                ux.Log(platform + " 已切换到 " + SafeEndpoint(loginBaseUrl) + "，沿用原登录，无需再次登录");
+                owner.Log(platform + " 已切换到 " + SafeEndpoint(loginBaseUrl) + "，沿用原登录，无需再次登录");
             }
             catch (Exception exception)
             {

@@ -10,7 +10,7 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             /// <summary>
             /// Runs one health check of the selected line. The method is async void, so callers

@@ -9,7 +9,7 @@ namespace PanAssistantDesktop
 {
     public sealed partial class MainForm : Form
     {
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             /// <summary>
             /// "导航识别": opens the navigation window for the chosen site choice; the login
@@ -50,15 +50,15 @@ namespace PanAssistantDesktop
                     // is; one saved navigation page per line and site choice.
                     string assemblyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "PanAssistant.Navigation.dll");
                     Type browserType = Assembly.LoadFrom(assemblyPath).GetType("PanAssistantNavigation.NavigationBrowser", true);
-                    urls = (string[])browserType.GetMethod("Show").Invoke(null, new object[] { ux, ux.DataDirectory, routeLine + "_site" + (siteIndex + 1), defaultUrl ?? "" });
+                    urls = (string[])browserType.GetMethod("Show").Invoke(null, new object[] { owner, owner.DataDirectory, routeLine + "_site" + (siteIndex + 1), defaultUrl ?? "" });
                 }
-                catch (Exception ex) { Exception browserError = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex; MessageBox.Show(ux, "无法打开导航识别：" + browserError.Message, "导航识别", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+                catch (Exception ex) { Exception browserError = ex is TargetInvocationException && ex.InnerException != null ? ex.InnerException : ex; MessageBox.Show(owner, "无法打开导航识别：" + browserError.Message, "导航识别", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
                 if (urls.Length == 0 || page.IsDisposed) return;
                 // The chosen address comes first; a paste takes at most 50 addresses.
                 string text = string.Join("\n", urls.Take(50));
                 // Filled in as a bulk paste is: added beside the active server while logged in,
                 // otherwise the list is replaced and the chosen address selected.
-                try { switchingRoute = true; if (accountLoggedIn) ux.ImportServerUrls(routeLine, serverGrid, text, false); else ux.ReplaceServerUrls(routeLine, serverGrid, text, true); }
+                try { switchingRoute = true; if (accountLoggedIn) owner.ImportServerUrls(routeLine, serverGrid, text, false); else owner.ReplaceServerUrls(routeLine, serverGrid, text, true); }
                 catch (Exception ex) { accountStatus.Text = ex.Message; accountStatus.ForeColor = UiWarning; return; }
                 finally { switchingRoute = false; }
                 resetServerAddressEditorMarkers();
@@ -66,7 +66,7 @@ namespace PanAssistantDesktop
                 try { refreshServerEditor(); }
                 finally { forceRefreshServerEditor = false; }
                 accountStatus.Text = "已将导航识别的网址填入服务器列表"; accountStatus.ForeColor = UiText;
-                ux.Log(profile.Note + " 导航识别：已填入 " + Math.Min(urls.Length, 50) + " 条登录网址");
+                owner.Log(profile.Note + " 导航识别：已填入 " + Math.Min(urls.Length, 50) + " 条登录网址");
                 if (!accountLoggedIn && page.Visible) await loadLoginCaptcha(true);
             }
         }

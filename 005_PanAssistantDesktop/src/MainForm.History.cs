@@ -15,7 +15,7 @@ namespace PanAssistantDesktop
     public sealed partial class MainForm : Form
     {
         /// <summary>The member page of each open line, for the reads its history window makes through the page's login.</summary>
-        private readonly Dictionary<string, ao> assistantRouteScopes = new Dictionary<string, ao>(StringComparer.OrdinalIgnoreCase);
+        private readonly Dictionary<string, MemberPageScope> assistantRouteScopes = new Dictionary<string, MemberPageScope>(StringComparer.OrdinalIgnoreCase);
         /// <summary>The platform's bets of each line as read last, cut into pages on request.</summary>
         private readonly Dictionary<string, List<LineBet>> assistantRouteBetListings = new Dictionary<string, List<LineBet>>(StringComparer.OrdinalIgnoreCase);
 
@@ -174,7 +174,7 @@ namespace PanAssistantDesktop
         /// <summary>Reads the line's bets from its platform through the page's login and returns one page of them.</summary>
         private async Task<LineBetListing> FetchLineBetListing(string routeLine, int pageIndex, int pageSize)
         {
-            ao scope;
+            MemberPageScope scope;
             if (!assistantRouteScopes.TryGetValue(routeLine, out scope) || !scope.accountLoggedIn
                 || string.IsNullOrWhiteSpace(scope.loginBaseUrl) || scope.loginCookies == null)
                 throw new InvalidOperationException("线路尚未登录，无法读取盘口注单");

@@ -12,7 +12,7 @@ namespace PanAssistantDesktop {
         private sealed class ServerAddressSlot {
             public int slotIndex;
             public TextBox addressBox;
-            public ao owner;
+            public MemberPageScope owner;
 
             internal async void switchServerAddressClicked(object sender,EventArgs e) {
                 if(owner.switchServerAddress != null) await owner.switchServerAddress(slotIndex);
@@ -50,7 +50,7 @@ namespace PanAssistantDesktop {
                     // The route switching flag is held during the bulk replace and is always
                     // cleared, even if the replace throws.
                     owner.switchingRoute=true;
-                    try { owner.ux.ReplaceServerUrls(owner.routeLine,owner.serverGrid,clipboardText,!owner.accountLoggedIn); }
+                    try { owner.owner.ReplaceServerUrls(owner.routeLine,owner.serverGrid,clipboardText,!owner.accountLoggedIn); }
                     finally { owner.switchingRoute=false; }
                     owner.resetServerAddressEditorMarkers();
                     // Forces a full editor rebuild so every slot shows the pasted list, not only
@@ -59,9 +59,9 @@ namespace PanAssistantDesktop {
                     try { owner.refreshServerEditor(); }
                     finally { owner.forceRefreshServerEditor=false; }
                     owner.accountStatus.Text="已批量粘贴并填入服务器地址";owner.accountStatus.ForeColor=UiText;
-                    owner.ux.Log(owner.platform+" 批量粘贴服务器网址：已填入 "+owner.serverGrid.Rows.Count.ToString(CultureInfo.InvariantCulture)+" 条");
+                    owner.owner.Log(owner.platform+" 批量粘贴服务器网址：已填入 "+owner.serverGrid.Rows.Count.ToString(CultureInfo.InvariantCulture)+" 条");
                     if(!owner.accountLoggedIn && owner.page.Visible) await owner.loadLoginCaptcha(true);
-                } catch(Exception ex) { e.Handled=true;e.SuppressKeyPress=true;owner.ux.ShowMemberLoginMessage(owner.page,ex.Message,"粘贴服务器网址",MessageBoxIcon.Warning); }
+                } catch(Exception ex) { e.Handled=true;e.SuppressKeyPress=true;owner.owner.ShowMemberLoginMessage(owner.page,ex.Message,"粘贴服务器网址",MessageBoxIcon.Warning); }
             }
 
             internal async void commitServerAddressOnLeave(object sender,EventArgs e) {

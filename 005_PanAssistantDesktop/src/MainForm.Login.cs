@@ -24,7 +24,7 @@ namespace PanAssistantDesktop
             base.Dispose(disposing);
         }
 
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             /// <summary>Fresh captchas one login may use when the platform refuses the code read from one.</summary>
             private const int CaptchaAttempts = 3;
@@ -144,7 +144,7 @@ namespace PanAssistantDesktop
                     baseUrl = captchaBaseUrl; cookies = captchaCookies;
                     string code = loginCaptchaCode, mfa = mfaCode.Text.Trim(), server = baseUrl;
                     loginCaptchaCode = "";
-                    try { result = await Task.Run(() => ux.LoginUpstream(platform, server, account, secret, code, mfa, cookies)); }
+                    try { result = await Task.Run(() => owner.LoginUpstream(platform, server, account, secret, code, mfa, cookies)); }
                     catch (Exception ex)
                     {
                         recordDiagnostic("login-error", "mode=" + mode + "; host=" + SafeEndpoint(baseUrl) + "; reason=request-failed; exception=" + DescribeNetworkFailure(ex));
@@ -166,7 +166,7 @@ namespace PanAssistantDesktop
                 AccountSnapshot snapshot = null;
                 string snapshotBase = baseUrl, loginJson = result.RawJson;
                 CookieContainer snapshotCookies = cookies;
-                try { snapshot = await Task.Run(() => ux.RecognizeAccountInfo(snapshotBase, account, loginJson, snapshotCookies, IsSgwinPlatform(platform))); }
+                try { snapshot = await Task.Run(() => owner.RecognizeAccountInfo(snapshotBase, account, loginJson, snapshotCookies, IsSgwinPlatform(platform))); }
                 catch (Exception ex) { recordDiagnostic("login-display-error", "host=" + SafeEndpoint(baseUrl) + "; reason=" + ex.Message); }
                 if (page.IsDisposed) { accountLease.Release(); return false; }
                 int generation = accountLease.BeginLogin();
@@ -194,8 +194,8 @@ namespace PanAssistantDesktop
                     try
                     {
                         applyAccountSnapshot(snapshot);
-                        ux.UpdateGameTabs(routeLine, gameTabs, snapshot.AvailableGames, snapshot.CurrentGame);
-                        if (snapshot.AvailableGames.Count > 0) ux.UpdateFollowRulesFromDetectedGames(platform, snapshot.AvailableGames);
+                        owner.UpdateGameTabs(routeLine, gameTabs, snapshot.AvailableGames, snapshot.CurrentGame);
+                        if (snapshot.AvailableGames.Count > 0) owner.UpdateFollowRulesFromDetectedGames(platform, snapshot.AvailableGames);
                         if (snapshot.LotteryCodes.Count > 0) lotteryCatalog = snapshot.LotteryCodes;
                     }
                     catch (Exception ex) { recordDiagnostic("login-display-error", "host=" + SafeEndpoint(baseUrl) + "; reason=" + ex.Message); }
@@ -205,9 +205,9 @@ namespace PanAssistantDesktop
                 onlineSignal.Text = "● 在线";
                 onlineSignal.ForeColor = UiSuccess;
                 lastProbeConnected = true;
-                ux.SetAssistantRouteConnectionState(routeLine, true);
+                owner.SetAssistantRouteConnectionState(routeLine, true);
                 recordDiagnostic("login-success", "mode=" + mode + "; host=" + SafeEndpoint(baseUrl) + "; account=" + account + "; attempts=" + attempt.ToString(CultureInfo.InvariantCulture) + "; generation=" + generation.ToString(CultureInfo.InvariantCulture));
-                ux.Log(profile.Note + " 登录成功：" + account + " · " + SafeEndpoint(baseUrl));
+                owner.Log(profile.Note + " 登录成功：" + account + " · " + SafeEndpoint(baseUrl));
                 // The refresh and the watchdog were started in step with the route monitor, whose
                 // pass makes them skip every tick they share with it; restarted here they run off
                 // its beat (the watchdog first, so it keeps the ticks it shares with the refresh).
@@ -233,8 +233,8 @@ namespace PanAssistantDesktop
                 accountStatus.ForeColor = UiText;
                 onlineSignal.Text = "● 待检测";
                 onlineSignal.ForeColor = UiWarning;
-                ux.SetAssistantRouteConnectionState(routeLine, false);
-                ux.Log(profile.Note + " 已退出登录");
+                owner.SetAssistantRouteConnectionState(routeLine, false);
+                owner.Log(profile.Note + " 已退出登录");
             }
 
             /// <summary>Null when a captcha was read; else "no-server", "source", "component" or "unread", with accountStatus saying why.</summary>
@@ -252,9 +252,9 @@ namespace PanAssistantDesktop
                 byte[] image;
                 try
                 {
-                    baseUrl = await Task.Run(() => ux.InitializeUpstreamLoginSession(server, cookies));
+                    baseUrl = await Task.Run(() => owner.InitializeUpstreamLoginSession(server, cookies));
                     string origin = baseUrl;
-                    image = await Task.Run(() => ux.DownloadUpstreamCaptcha(platform, origin, cookies));
+                    image = await Task.Run(() => owner.DownloadUpstreamCaptcha(platform, origin, cookies));
                 }
                 catch (Exception ex)
                 {
@@ -302,8 +302,8 @@ namespace PanAssistantDesktop
             private void ShowLoginFailure(bool automatic, string message)
             {
                 SetLoginStatus(message);
-                ux.Log(profile.Note + " 登录失败：" + message);
-                if (!automatic && ux.Visible) ux.ShowMemberLoginMessage(page, message, profile.Note + " 登录", MessageBoxIcon.Warning);
+                owner.Log(profile.Note + " 登录失败：" + message);
+                if (!automatic && owner.Visible) owner.ShowMemberLoginMessage(page, message, profile.Note + " 登录", MessageBoxIcon.Warning);
             }
 
             /// <summary>

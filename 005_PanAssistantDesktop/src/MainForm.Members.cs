@@ -102,10 +102,10 @@ namespace PanAssistantDesktop
 
         private void BuildMemberPage(TabPage page, AssistantLineProfile profile)
         {
-            new ao { ux = this, page = page, profile = profile }.BuildMemberPage();
+            new MemberPageScope { owner = this, page = page, profile = profile }.BuildMemberPage();
         }
 
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
         internal void BuildMemberPage()
         {
@@ -116,44 +116,44 @@ namespace PanAssistantDesktop
             loadLoginCaptcha = null;
             string savedAccount, savedPassword, savedAutoLoginTime;
             bool autoLoginEnabled;
-            ux.LoadMemberProfile(
+            owner.LoadMemberProfile(
                 routeLine, out savedAccount, out preferredServer, out savedPassword,
                 out autoLoginEnabled, out savedAutoLoginTime);
 
-            Panel container = new Panel { Dock = DockStyle.Fill, BackColor = ux.chrome };
+            Panel container = new Panel { Dock = DockStyle.Fill, BackColor = owner.chrome };
             page.Controls.Add(container);
 
             TableLayoutPanel top = new TableLayoutPanel
             {
                 Dock = DockStyle.Top, Height = 210, ColumnCount = 3, RowCount = 1,
-                BackColor = ux.chrome
+                BackColor = owner.chrome
             };
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 27));
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36.5F));
             top.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 36.5F));
             container.Controls.Add(top);
 
-            GroupBox account = ux.Group("账号信息");
+            GroupBox account = owner.Group("账号信息");
             top.Controls.Add(account, 0, 0);
-            accountUserValue = ux.AddInfoPair(account, "用户名：", "", 14, 30);
-            Label accountTurnoverValue = ux.AddInfoPair(account, "流　水：", "0", 14, 58);
-            Label accountBalanceValue = ux.AddInfoPair(account, "余　额：", "", 14, 86);
-            Label accountBetValue = ux.AddInfoPair(account, Is166Platform(platform) ? "未结金额：" : "下注金额：", "0", 165, 30);
-            Label accountWinValue = ux.AddInfoPair(account, "输赢金额：", "0", 165, 58);
-            Label accountCountValue = ux.AddInfoPair(account, "注单笔数：", "0", 165, 86);
+            accountUserValue = owner.AddInfoPair(account, "用户名：", "", 14, 30);
+            Label accountTurnoverValue = owner.AddInfoPair(account, "流　水：", "0", 14, 58);
+            Label accountBalanceValue = owner.AddInfoPair(account, "余　额：", "", 14, 86);
+            Label accountBetValue = owner.AddInfoPair(account, Is166Platform(platform) ? "未结金额：" : "下注金额：", "0", 165, 30);
+            Label accountWinValue = owner.AddInfoPair(account, "输赢金额：", "0", 165, 58);
+            Label accountCountValue = owner.AddInfoPair(account, "注单笔数：", "0", 165, 86);
             // On 166 routes these fields start as "-" until the upstream report fills them. Their
             // tooltips note that they cover the whole account for today.
             if (Is166Platform(platform))
             {
                 accountTurnoverValue.Text = accountBetValue.Text = accountWinValue.Text
                     = accountCountValue.Text = "-";
-                ux.settingsCapabilityTips.SetToolTip(accountTurnoverValue,
+                owner.settingsCapabilityTips.SetToolTip(accountTurnoverValue,
                     "今日投注总金额，读取上游账户报表；包含该账户所有彩种");
-                ux.settingsCapabilityTips.SetToolTip(accountBetValue,
+                owner.settingsCapabilityTips.SetToolTip(accountBetValue,
                     "当前未结算投注金额，结算后减少或归零");
-                ux.settingsCapabilityTips.SetToolTip(accountWinValue,
+                owner.settingsCapabilityTips.SetToolTip(accountWinValue,
                     "上游账户今日已结算输赢");
-                ux.settingsCapabilityTips.SetToolTip(accountCountValue,
+                owner.settingsCapabilityTips.SetToolTip(accountCountValue,
                     "上游账户报表今日注单总笔数，不是房间接收批次数");
             }
             accountStatus = new Label
@@ -218,7 +218,7 @@ namespace PanAssistantDesktop
                 Visible = false
             };
             account.Controls.Add(orderStatus);
-            ux.assistantRouteOrderStatus[routeLine] = orderStatus;
+            owner.assistantRouteOrderStatus[routeLine] = orderStatus;
 
             gameTabs = new AssistantBlueTabs
             {
@@ -229,9 +229,9 @@ namespace PanAssistantDesktop
             };
             container.Controls.Add(gameTabs);
             gameTabs.BringToFront();
-            ux.assistantRouteGameTabs[routeLine] = gameTabs;
+            owner.assistantRouteGameTabs[routeLine] = gameTabs;
 
-            servers = ux.Group("盘口服务器地址 · 未登录");
+            servers = owner.Group("盘口服务器地址 · 未登录");
             // The order status line moves down to 150 while the account status is visible, and
             // sits at 120 otherwise.
             accountStatus.TextChanged += (s, e) => orderStatus.Location = new Point(
@@ -283,13 +283,13 @@ namespace PanAssistantDesktop
             servers.Controls.Add(serverGrid);
             Panel serverPanel = new Panel
             {
-                Dock = DockStyle.Fill, AutoScroll = true, BackColor = ux.panelBlue
+                Dock = DockStyle.Fill, AutoScroll = true, BackColor = owner.panelBlue
             };
             TableLayoutPanel serverEditor = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
                 ColumnCount = 3, RowCount = 51,
-                Padding = new Padding(5, 1, 5, 0), BackColor = ux.panelBlue,
+                Padding = new Padding(5, 1, 5, 0), BackColor = owner.panelBlue,
                 Height = 142
             };
             serverEditor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -449,21 +449,21 @@ namespace PanAssistantDesktop
                 TextBox addressBox = new TextBox
                 {
                     Dock = DockStyle.Fill, Margin = new Padding(1, 2, 3, 2),
-                    Font = new Font(ux.Font.FontFamily, 8.5F), BorderStyle = BorderStyle.FixedSingle,
+                    Font = new Font(owner.Font.FontFamily, 8.5F), BorderStyle = BorderStyle.FixedSingle,
                     ShortcutsEnabled = true, Tag = slotIndex
                 };
                 Label stateLabel = new Label
                 {
                     Dock = DockStyle.Fill, Margin = new Padding(0, 2, 1, 2),
                     TextAlign = ContentAlignment.MiddleLeft, AutoEllipsis = true,
-                    Font = new Font(ux.Font.FontFamily, 8F)
+                    Font = new Font(owner.Font.FontFamily, 8F)
                 };
                 Button switchButton = new Button
                 {
                     Text = "切换", Dock = DockStyle.Fill,
                     Margin = new Padding(1, 1, 1, 1), FlatStyle = FlatStyle.Flat,
                     BackColor = Color.FromArgb(227, 240, 252), ForeColor = UiText,
-                    Font = new Font(ux.Font.FontFamily, 8F),
+                    Font = new Font(owner.Font.FontFamily, 8F),
                     Tag = "server-switch-" + slotIndex,
                     AccessibleName = "切换服务器 " + (slotIndex + 1)
                 };
@@ -521,7 +521,7 @@ namespace PanAssistantDesktop
             {
                 Dock = DockStyle.Bottom,
                 Height = 31,
-                BackColor = ux.panelBlue
+                BackColor = owner.panelBlue
             };
             speedButton = new Button { Text = "测速", Size = new Size(50, 26), Location = new Point(5, 2) };
             Button refreshServerButton = new Button { Text = "获取网址", Size = new Size(82, 26), Location = new Point(60, 2) };
@@ -540,7 +540,7 @@ namespace PanAssistantDesktop
             {
                 Name = "routeOnlineSignal", Text = "● 待检测", AutoSize = true,
                 Location = new Point(287, 8), ForeColor = UiWarning,
-                Font = new Font(ux.Font, FontStyle.Bold)
+                Font = new Font(owner.Font, FontStyle.Bold)
             };
             monitoring = false; loginInProgress = false; captchaLoading = false;
                  speedTesting = false;
@@ -573,16 +573,16 @@ namespace PanAssistantDesktop
                     ? UiWarning : Color.FromArgb(15, 157, 88);
                 if (refreshServerEditor != null) refreshServerEditor();
             };
-            ux.clockTimer.Tick += refreshActiveServer;
+            owner.clockTimer.Tick += refreshActiveServer;
             page.Disposed += (sender, e) =>
             {
-                ux.clockTimer.Tick -= refreshActiveServer;
+                owner.clockTimer.Tick -= refreshActiveServer;
             };
             refreshServerEditor();
 
-            GroupBox login = ux.Group("登录");
+            GroupBox login = owner.Group("登录");
             top.Controls.Add(login, 2, 0);
-            login.Controls.Add(ux.FieldLabel("站点选择：", 12, 28));
+            login.Controls.Add(owner.FieldLabel("站点选择：", 12, 28));
             site = new ComboBox
             {
                 Location = new Point(82, 24), Width = 190,
@@ -591,8 +591,8 @@ namespace PanAssistantDesktop
             site.Items.AddRange(new object[] { "站点1", "站点2", "站点3", "站点4" });
             site.SelectedIndex = 0;
             login.Controls.Add(site);
-            login.Controls.Add(ux.SmallButton("导航识别", 280, 23,
-                (s, e) => ux.BeginInvoke((Action)(() =>
+            login.Controls.Add(owner.SmallButton("导航识别", 280, 23,
+                (s, e) => owner.BeginInvoke((Action)(() =>
                     StartSiteObservation(site.SelectedIndex, false)))));
             refreshServerButton.Click += (sender, e) =>
             {
@@ -628,18 +628,18 @@ namespace PanAssistantDesktop
                     speedButton.Text = "测速"; speedButton.Enabled = true;
                 }
             };
-            login.Controls.Add(ux.FieldLabel("用 户 名：", 12, 57));
-            user = ux.TextField(string.IsNullOrWhiteSpace(savedAccount)
+            login.Controls.Add(owner.FieldLabel("用 户 名：", 12, 57));
+            user = owner.TextField(string.IsNullOrWhiteSpace(savedAccount)
                 ? (Is166Platform(platform) ? "member01" : "") : savedAccount, 82, 53, 275, false); login.Controls.Add(user);
-            login.Controls.Add(ux.FieldLabel("密　　码：", 12, 86));
+            login.Controls.Add(owner.FieldLabel("密　　码：", 12, 86));
             // A one-time password from the environment is used only when none is saved. The
             // variable is then cleared, so later pages do not read it again.
-            password = ux.TextField(string.IsNullOrEmpty(savedPassword)
+            password = owner.TextField(string.IsNullOrEmpty(savedPassword)
                 ? (Environment.GetEnvironmentVariable("PAN_ASSISTANT_ONCE_PASSWORD") ?? "")
                 : savedPassword, 82, 82, 275, true);
             Environment.SetEnvironmentVariable("PAN_ASSISTANT_ONCE_PASSWORD", null);
             login.Controls.Add(password);
-            login.Controls.Add(ux.FieldLabel("自动登录：", 12, 116));
+            login.Controls.Add(owner.FieldLabel("自动登录：", 12, 116));
             autoLogin = new CheckBox
             { Text = "启用", AutoSize = true, Location = new Point(82, 117), Checked = autoLoginEnabled };
             login.Controls.Add(autoLogin);
@@ -652,8 +652,8 @@ namespace PanAssistantDesktop
                     savedAutoLoginTime, new TimeSpan(7, 0, 0)))
             };
             login.Controls.Add(autoLoginTime);
-            login.Controls.Add(ux.FieldLabel("二次码：", 12, 154));
-            mfaCode = ux.TextField("", 82, 150, 86, false); login.Controls.Add(mfaCode);
+            login.Controls.Add(owner.FieldLabel("二次码：", 12, 154));
+            mfaCode = owner.TextField("", 82, 150, 86, false); login.Controls.Add(mfaCode);
             DateTime lastCredentialEditUtc = DateTime.MinValue;
             monitorTimer = null;
             // Editing credentials restarts the monitor timer, but only while no account refresh is
@@ -693,13 +693,13 @@ namespace PanAssistantDesktop
             authOutageConfirmed = false;
             // Diagnostics and outage logging swallow every exception, so logging can never break
             // the page.
-            diagnostics = new Diagnostics(ux.DataDirectory, routeLine);
+            diagnostics = new Diagnostics(owner.DataDirectory, routeLine);
             recordDiagnostic = (eventType, detail) =>
             {
                 try
                 {
-                    Directory.CreateDirectory(ux.DataDirectory);
-                    Diagnostics.Record(ux.DataDirectory,
+                    Directory.CreateDirectory(owner.DataDirectory);
+                    Diagnostics.Record(owner.DataDirectory,
                         eventType, routeLine, detail);
                 }
                 catch { }
@@ -715,27 +715,27 @@ namespace PanAssistantDesktop
             // order ever reaches the 138 account and no 138 order reaches 166.
             upstream138Submitter = IsSgwinProvider(profile.Provider)
                 ? new Upstream138Submitter(Path.Combine(
-                    ux.DataDirectory, "upstream-submissions-" +
+                    owner.DataDirectory, "upstream-submissions-" +
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
             upstream166Submitter = Is166Platform(profile.Provider)
                 ? new Upstream166Submitter(Path.Combine(
-                    ux.DataDirectory, "upstream-166-submissions-" +
+                    owner.DataDirectory, "upstream-166-submissions-" +
                     Regex.Replace(routeLine, "[^A-Za-z0-9._-]", "_") + ".jsonl"))
                 : null;
-            ux.SetAssistantRouteConnectionState(routeLine, false);
-            ux.assistantRoutes[routeLine] = CurrentRoute;
-            ux.assistantRouteScopes[routeLine] = this;
+            owner.SetAssistantRouteConnectionState(routeLine, false);
+            owner.assistantRoutes[routeLine] = CurrentRoute;
+            owner.assistantRouteScopes[routeLine] = this;
             // The single-order submitter passes the larger of the lease generation and the
             // authorization generation. A re-authorization that did not bump the main generation
             // still counts as current for single orders. Batches and settlement polls pass only
             // Generation.
             if (upstream138Submitter != null)
-                ux.assistantRouteSubmitters[routeLine] = order =>
+                owner.assistantRouteSubmitters[routeLine] = order =>
                     SubmitRoomOrderUpstream(order, Math.Max(
                         accountLease.Generation, accountLease.AuthorizationGeneration));
             if (upstream138Submitter != null)
-                ux.assistantRouteBatchSubmitters[routeLine] = orders =>
+                owner.assistantRouteBatchSubmitters[routeLine] = orders =>
                     SubmitRoomOrdersUpstreamBatch(orders,
                         accountLease.Generation);
             // This block runs after the 138 block, so if both submitters exist the 166 delegates
@@ -743,18 +743,18 @@ namespace PanAssistantDesktop
             // named from the sanitized route line.
             if (upstream166Submitter != null)
             {
-                ux.assistantRouteSubmitters[routeLine] = order =>
+                owner.assistantRouteSubmitters[routeLine] = order =>
                     SubmitRoomOrder166Upstream(order, accountLease.Generation);
-                ux.assistantRouteBatchSubmitters[routeLine] = orders =>
+                owner.assistantRouteBatchSubmitters[routeLine] = orders =>
                     SubmitRoomOrders166UpstreamBatch(orders, accountLease.Generation);
             }
             if (upstream138Submitter != null)
-                ux.assistantRouteSettlementPollers[routeLine] = () =>
+                owner.assistantRouteSettlementPollers[routeLine] = () =>
                     PollAssistantUpstreamSettlementsAsync(routeLine, accountLease.Generation);
             // The account is refreshed only after a successful result. Any other result returns
             // an already completed task, so callers can always await it.
             if (upstream138Submitter != null || upstream166Submitter != null)
-                ux.assistantRouteAccountRefreshers[routeLine] = result =>
+                owner.assistantRouteAccountRefreshers[routeLine] = result =>
                     result != null && result.Success
                         ? RefreshAccountAfterSubmission(
                             accountLease.Generation, accountLease.AuthorizationGeneration)
@@ -845,18 +845,18 @@ namespace PanAssistantDesktop
             loginButton = null;
             schedule166Reconnect = () => ScheduleAccountRefresh(0);
             performLogin = _ => ScheduleAccountRefresh(0);
-            loginButton = ux.SmallButton("登录", 12, 174, (s, e) => { loginRequested = true; ScheduleAccountRefresh(0); });
+            loginButton = owner.SmallButton("登录", 12, 174, (s, e) => { loginRequested = true; ScheduleAccountRefresh(0); });
             // Whenever the button text returns to "登录", an account refresh is queued
             // asynchronously on the UI thread, provided the form handle exists.
             loginButton.TextChanged += (s, e) =>
             {
-                if (loginButton.Text == "登录" && ux.IsHandleCreated)
-                    ux.BeginInvoke((Action)(() => ScheduleAccountRefresh(0)));
+                if (loginButton.Text == "登录" && owner.IsHandleCreated)
+                    owner.BeginInvoke((Action)(() => ScheduleAccountRefresh(0)));
             };
             login.Controls.Add(loginButton);
             loginButton.TextChanged += LoginButtonTextChanged;
-            login.Controls.Add(ux.SmallButton("保存设置", 94, 174, SaveSettingsClick));
-            login.Controls.Add(ux.SmallButton("网页浏览", 176, 174, BrowseClick));
+            login.Controls.Add(owner.SmallButton("保存设置", 94, 174, SaveSettingsClick));
+            login.Controls.Add(owner.SmallButton("网页浏览", 176, 174, BrowseClick));
             switchServerAddress = SwitchServerRowAsync;
             monitorTimer =
                 new System.Windows.Forms.Timer { Interval = 5000 };
@@ -904,7 +904,7 @@ namespace PanAssistantDesktop
             // controls.
             page.Disposed += (sender, e) =>
             {
-                ux.clockTimer.Tick -= refreshActiveServer;
+                owner.clockTimer.Tick -= refreshActiveServer;
                 if (monitorTimer != null) monitorTimer.Stop();
                 if (accountRefreshTimer != null) accountRefreshTimer.Stop();
                 oddsPreparationTimer.Stop();
@@ -914,14 +914,14 @@ namespace PanAssistantDesktop
             accountRefreshTimer.Start();
             oddsPreparationTimer.Start();
             authWatchdogTimer.Start();
-            Button importRouteButton = ux.SmallButton("导入线路", 202, 116,
+            Button importRouteButton = owner.SmallButton("导入线路", 202, 116,
                 (s, e) => { if (pasteServerAddresses != null) pasteServerAddresses(); });
             importRouteButton.Size = new Size(80, 27);
             login.Controls.Add(importRouteButton);
-            ux.LayoutReferenceLogin(login, user, password, site, autoLogin, autoLoginTime, mfaCode);
+            owner.LayoutReferenceLogin(login, user, password, site, autoLogin, autoLoginTime, mfaCode);
             // The reference table is attached last, after every delegate it receives has been
             // assigned. Slot clear requests always report success.
-            refreshServerTable = ux.AddReferenceServerTable(
+            refreshServerTable = owner.AddReferenceServerTable(
                 servers, serverPanel, serverGrid, serverAddressEditors,
                 serverStateLabels, serverSwitchButtons, commitServerAddress,
                 switchServerAddress, pasteServerAddresses,
@@ -931,7 +931,7 @@ namespace PanAssistantDesktop
                     return true;
                 });
             refreshServerEditor();
-            ux.UpdateGameTabs(routeLine, gameTabs, new List<string>(), "-");
+            owner.UpdateGameTabs(routeLine, gameTabs, new List<string>(), "-");
         }
         }
     }

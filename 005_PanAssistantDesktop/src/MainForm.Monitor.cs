@@ -16,7 +16,7 @@ namespace PanAssistantDesktop
         /// </summary>
         private sealed class RouteProbe
         {
-            internal ao Scope;
+            internal MemberPageScope Scope;
             internal string currentServer, probeError, switchFromBase, switchAccount;
             internal CookieContainer switchFromCookies;
             internal List<string> candidates;
@@ -75,7 +75,7 @@ namespace PanAssistantDesktop
 
             internal SessionReuseResult TryReuseSession()
             {
-                return Probe.Scope.ux.TryReuseAuthenticatedSession(Probe.candidates[position], Probe.switchAccount, Probe.switchFromCookies, IsSgwinPlatform(Probe.Scope.platform), Probe.switchFromBase);
+                return Probe.Scope.owner.TryReuseAuthenticatedSession(Probe.candidates[position], Probe.switchAccount, Probe.switchFromCookies, IsSgwinPlatform(Probe.Scope.platform), Probe.switchFromBase);
             }
         }
     }

@@ -171,20 +171,20 @@ namespace PanAssistantDesktop
             return refresh;
         }
 
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             internal Diagnostics diagnostics;
             /// <summary>The page's server monitor and data store are this scope under the names its callers use.</summary>
-            internal ao serverMonitor { get { return this; } }
-            internal ao DataStore { get { return this; } }
+            internal MemberPageScope serverMonitor { get { return this; } }
+            internal MemberPageScope DataStore { get { return this; } }
             internal string ActiveBaseUrl { get { return accountLoggedIn ? loginBaseUrl : null; } }
             internal DateTime? RouteFailureStartedAt() { return routeFailureStartedAt; }
             internal bool AllowSameAddressReplay() { return !accountLoggedIn; }
             internal void DeleteCachedServer(int index) { clearServerAddress(index); }
-            internal List<string> GetRouteServerAddresses(string route) { return ux.LoadServerCache(route); }
+            internal List<string> GetRouteServerAddresses(string route) { return owner.LoadServerCache(route); }
             internal string GetRouteActiveBaseUrl(string route) { return ActiveBaseUrl ?? preferredServer; }
-            internal List<string> LoadServerCache(string route) { return ux.LoadServerCache(route); }
-            internal void SaveServerCache(IEnumerable<string> servers) { ux.SaveServerCache(routeLine, servers); }
+            internal List<string> LoadServerCache(string route) { return owner.LoadServerCache(route); }
+            internal void SaveServerCache(IEnumerable<string> servers) { owner.SaveServerCache(routeLine, servers); }
             internal void RefreshSiteAccess(int siteIndex) { StartSiteObservation(siteIndex, true); }
 
             internal void ResetServerAddressEditorMarkers()
@@ -202,16 +202,16 @@ namespace PanAssistantDesktop
                     string text = Clipboard.ContainsText() ? Clipboard.GetText() : "";
                     switchingRoute = true;
                     int count;
-                    try { count = accountLoggedIn ? ux.ImportServerUrls(routeLine, serverGrid, text, false) : ux.ReplaceServerUrls(routeLine, serverGrid, text, true); }
+                    try { count = accountLoggedIn ? owner.ImportServerUrls(routeLine, serverGrid, text, false) : owner.ReplaceServerUrls(routeLine, serverGrid, text, true); }
                     finally { switchingRoute = false; }
                     resetServerAddressEditorMarkers();
                     forceRefreshServerEditor = true;
                     try { refreshServerEditor(); } finally { forceRefreshServerEditor = false; }
                     accountStatus.Text = "已粘贴服务器网址 " + count.ToString(CultureInfo.InvariantCulture) + " 条"; accountStatus.ForeColor = UiText;
-                    ux.Log(profile.Note + " 粘贴服务器网址：" + count.ToString(CultureInfo.InvariantCulture) + " 条");
+                    owner.Log(profile.Note + " 粘贴服务器网址：" + count.ToString(CultureInfo.InvariantCulture) + " 条");
                     if (!accountLoggedIn && page.Visible && loadLoginCaptcha != null) await loadLoginCaptcha(true);
                 }
-                catch (Exception ex) { ux.ShowMemberLoginMessage(page, ex.Message, "粘贴服务器网址", MessageBoxIcon.Warning); }
+                catch (Exception ex) { owner.ShowMemberLoginMessage(page, ex.Message, "粘贴服务器网址", MessageBoxIcon.Warning); }
             }
 
             /// <summary>Measures each address of the list (time to the first answer), shows it in the table and keeps the list cached.</summary>
@@ -230,7 +230,7 @@ namespace PanAssistantDesktop
                         row.Cells[2].Value = latency >= 0 ? "可用" : "不可用";
                         recordDiagnostic("speed-test", "host=" + SafeEndpoint(server) + "; latencyMs=" + latency.ToString(CultureInfo.InvariantCulture));
                     }
-                    ux.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
+                    owner.SaveServerCache(routeLine, serverGrid.Rows.Cast<DataGridViewRow>().Select(row => Convert.ToString(row.Cells[0].Value)));
                 }
                 finally { speedTesting = false; }
             }

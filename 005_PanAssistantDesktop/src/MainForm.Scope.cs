@@ -12,10 +12,9 @@ namespace PanAssistantDesktop
         /// The state of one line's member page, built by BuildMemberPage and shared by its
         /// handlers, timers and address slots.
         /// </summary>
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
-            internal MainForm ux;
-            internal MainForm owner { get { return ux; } }
+            internal MainForm owner;
             internal TabPage page;
             internal AssistantLineProfile profile;
             internal string routeLine, platform, loginBaseUrl, preferredServer, loginCaptchaCode, sessionUsername, sessionPassword;

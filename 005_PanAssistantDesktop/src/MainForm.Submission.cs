@@ -12,7 +12,7 @@ namespace PanAssistantDesktop
     {
         private sealed class Capture166Result { public bool Succeeded; public string Message; }
 
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             internal UpstreamSubmissionResult SubmitRoomOrderUpstream(RoomOrder order, int generation)
             {
@@ -75,13 +75,13 @@ namespace PanAssistantDesktop
                 }).ToArray();
                 foreach (UpstreamSettlementUpdate update in updates)
                 {
-                    ux.Log(update.OrderId + "：上游注单 " + update.UpstreamOrderId + " 已结算 " + update.Status + "，派彩 " + (update.Payout ?? 0m).ToString("0.##"));
-                    ux.AddTimeline("UPSTREAM_SETTLED", update.OrderId + " · " + update.Status);
+                    owner.Log(update.OrderId + "：上游注单 " + update.UpstreamOrderId + " 已结算 " + update.Status + "，派彩 " + (update.Payout ?? 0m).ToString("0.##"));
+                    owner.AddTimeline("UPSTREAM_SETTLED", update.OrderId + " · " + update.Status);
                 }
-                RoomBridgeClient client = ux.roomBridge;
-                if (client == null) { ux.Log(profile.Note + " 结算未能回传房间：房间未连接"); return; }
+                RoomBridgeClient client = owner.roomBridge;
+                if (client == null) { owner.Log(profile.Note + " 结算未能回传房间：房间未连接"); return; }
                 try { await Task.Run(() => client.ReportUpstreamEvents(events)); }
-                catch (Exception exception) { ux.Log(profile.Note + " 结算回传房间失败：" + exception.Message); }
+                catch (Exception exception) { owner.Log(profile.Note + " 结算回传房间失败：" + exception.Message); }
             }
 
             /// <summary>
@@ -105,7 +105,7 @@ namespace PanAssistantDesktop
                 string captureBase = loginBaseUrl;
                 CookieContainer captureCookies = loginCookies;
                 List<string> codes = lotteryCatalog.Values.Distinct(StringComparer.OrdinalIgnoreCase).ToList();
-                string folder = Path.Combine(ux.DataDirectory, "protocol-captures");
+                string folder = Path.Combine(owner.DataDirectory, "protocol-captures");
                 return Task.Run(() =>
                 {
                     try { return new Capture166Result { Succeeded = true, Message = "166接口已采集（只读）：" + UpstreamProtocolInspector.Capture166(captureBase, captureCookies, codes, folder).Folder }; }

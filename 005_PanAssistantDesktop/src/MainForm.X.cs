@@ -8,13 +8,13 @@ using System.Windows.Forms;
 
 namespace PanAssistantDesktop {
     public sealed partial class MainForm : Form {
-        private sealed partial class ao
+        private sealed partial class MemberPageScope
         {
             internal async Task RefreshLoginAccountAsync(bool manual) {
                 // Returns without doing anything while any other session activity is running, or
                 // when no login is active. This keeps the refresh, the watchdog and login from
                 // changing the shared auth counters at the same time.
-                if(ux.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || String.IsNullOrWhiteSpace(loginBaseUrl) || page.IsDisposed) return;
+                if(owner.upstreamSubmissionInProgress || monitoring || accountRefreshInProgress || authWatchdogInProgress || loginInProgress || !accountLoggedIn || String.IsNullOrWhiteSpace(loginBaseUrl) || page.IsDisposed) return;
                 accountRefreshInProgress = true;
                 // These values are captured before the await. The check after the snapshot
                 // compares them with the live fields to tell whether the session changed
@@ -26,7 +26,7 @@ namespace PanAssistantDesktop {
                     bool is138Platform=IsSgwinPlatform(platform);
                     bool is166Platform=Is166Platform(platform);
                     AccountSnapshot snapshot=await Task.Run(delegate {
-                        return ux.RecognizeAccountInfo(refreshBaseUrl, refreshUsername, "", refreshCookies, is138Platform);
+                        return owner.RecognizeAccountInfo(refreshBaseUrl, refreshUsername, "", refreshCookies, is138Platform);
                     });
                     // The await lets a login, logout or server switch run in between, so a
                     // snapshot taken against an older URL or cookie set is dropped rather than
@@ -110,9 +110,9 @@ namespace PanAssistantDesktop {
                         lastAuthCheckFailed=true;accountLoggedIn=false;autoReconnectPending=autoLogin.Checked || reconnectEnabled;
                         site.Enabled=true;serverGrid.Enabled=true;loginButton.Text="登录";onlineSignal.Text="● 登录失效";onlineSignal.ForeColor=UiDanger;
                         accountStatus.Text="登录状态已失效";accountStatus.ForeColor=UiWarning;
-                        ux.SetAssistantRouteConnectionState(routeLine,false);
+                        owner.SetAssistantRouteConnectionState(routeLine,false);
                         if(is166Platform) schedule166Reconnect();
-                        ux.Log(platform+" 账户会话已失效，等待恢复策略处理");return;
+                        owner.Log(platform+" 账户会话已失效，等待恢复策略处理");return;
                     }
                     if(lastAuthCheckFailed) {
                         recordDiagnostic("auth-check-recovered", "host="+SafeEndpoint(refreshBaseUrl)+"; accountMatched=true");
@@ -133,17 +133,17 @@ namespace PanAssistantDesktop {
                     // not applied, so the details shown on screen are kept.
                     if(is166Platform && !snapshot.Authenticated && !snapshot.HasStructuredDetails) return;
                     applyAccountSnapshot(snapshot);
-                    ux.UpdateGameTabs(routeLine, gameTabs, snapshot.AvailableGames, snapshot.CurrentGame);
+                    owner.UpdateGameTabs(routeLine, gameTabs, snapshot.AvailableGames, snapshot.CurrentGame);
                     // A null code list leaves the previous catalogue in place.
                     lotteryCatalog=snapshot.LotteryCodes ?? lotteryCatalog;
                     Func<Task> settlementPoller;
                     // Settlement polling runs only on automatic refreshes. Its failure is logged
                     // on its own, so it does not count as a refresh failure.
-                    if(!manual && ux.assistantRouteSettlementPollers.TryGetValue(routeLine,out settlementPoller)) {
-                        try {await settlementPoller();} catch(Exception ex) {ux.Log(profile.Note+" 结算轮询失败："+ex.Message);}
+                    if(!manual && owner.assistantRouteSettlementPollers.TryGetValue(routeLine,out settlementPoller)) {
+                        try {await settlementPoller();} catch(Exception ex) {owner.Log(profile.Note+" 结算轮询失败："+ex.Message);}
                     }
                 } catch(Exception ex) {
-                    ux.Log(platform+" 账户信息刷新失败："+ex.Message);
+                    owner.Log(platform+" 账户信息刷新失败："+ex.Message);
                 } finally { accountRefreshInProgress=false; }
             }
 
@@ -157,7 +157,7 @@ namespace PanAssistantDesktop {
                 string watchdogBaseUrl=loginBaseUrl;
                 System.Net.CookieContainer watchdogCookies=loginCookies;
                 try {
-                    SessionWatchdogResult first=await Task.Run(delegate { return ux.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
+                    SessionWatchdogResult first=await Task.Run(delegate { return owner.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
                     if(page.IsDisposed || !accountLoggedIn || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
                     if(!first.Reachable) {
                         if(!authWatchdogNetworkUncertain) recordDiagnostic("auth-watchdog-indeterminate", "host="+SafeEndpoint(watchdogBaseUrl)+"; evidence="+first.Evidence);
@@ -175,7 +175,7 @@ namespace PanAssistantDesktop {
                     // This also returns if a login started during the delay, so the second probe
                     // does not race it.
                     if(page.IsDisposed || !accountLoggedIn || loginInProgress || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
-                    SessionWatchdogResult second=await Task.Run(delegate { return ux.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
+                    SessionWatchdogResult second=await Task.Run(delegate { return owner.Probe166SessionEndpoint(watchdogBaseUrl,"/Home/Index",watchdogCookies); });
                     if(page.IsDisposed || !accountLoggedIn || !String.Equals(loginBaseUrl,watchdogBaseUrl,StringComparison.OrdinalIgnoreCase) || !ReferenceEquals(loginCookies,watchdogCookies)) return;
                     // If the second probe is unreachable or not rejected, the first result is
                     // treated as a false alarm.
@@ -194,9 +194,9 @@ namespace PanAssistantDesktop {
                     accountLoggedIn=false;autoReconnectPending=autoLogin.Checked || reconnectEnabled;
                     site.Enabled=true;serverGrid.Enabled=true;loginButton.Text="登录";onlineSignal.Text="● 登录失效";onlineSignal.ForeColor=UiDanger;
                     accountStatus.Text="登录状态已失效 · 正在快速恢复";accountStatus.ForeColor=UiWarning;
-                    ux.SetAssistantRouteConnectionState(routeLine,false);
+                    owner.SetAssistantRouteConnectionState(routeLine,false);
                     schedule166Reconnect();
-                    ux.Log(platform+" 登录复核确认会话失效，已进入冷却重连；反复失效会停止自动登录");
+                    owner.Log(platform+" 登录复核确认会话失效，已进入冷却重连；反复失效会停止自动登录");
                     // Logs in again right away only if reconnect is armed and stored credentials
                     // exist.
                     if(autoReconnectPending && !String.IsNullOrWhiteSpace(sessionUsername) && !String.IsNullOrEmpty(sessionPassword)) await performLogin(true);

@@ -137,9 +137,9 @@ namespace History.Tests
                 string baseUrl = standIns.Base138[0];
                 var cookies = standIns.Login(true, baseUrl);
                 for (int bet = 0; bet < 6; bet++) standIns.Admin(baseUrl, "/__admin/bet?account=alpha&lottery=JSSC&amount=10");
-                Type scopeType = typeof(MainForm).GetNestedType("ao", BindingFlags.NonPublic);
+                Type scopeType = typeof(MainForm).GetNestedType("MemberPageScope", BindingFlags.NonPublic);
                 object scope = Activator.CreateInstance(scopeType, true);
-                foreach (var field in new Dictionary<string, object> { ["ux"] = main, ["routeLine"] = Line, ["platform"] = "SGWIN信用", ["loginBaseUrl"] = baseUrl, ["loginCookies"] = cookies, ["accountLoggedIn"] = true })
+                foreach (var field in new Dictionary<string, object> { ["owner"] = main, ["routeLine"] = Line, ["platform"] = "SGWIN信用", ["loginBaseUrl"] = baseUrl, ["loginCookies"] = cookies, ["accountLoggedIn"] = true })
                     scopeType.GetField(field.Key, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public).SetValue(scope, field.Value);
                 Registry("assistantRouteScopes")[Line] = scope;
                 using (AssistantHistoryForm form = Open())
