@@ -165,25 +165,25 @@ namespace PanAssistantDesktop
                         }
                     }
                     // ProbeCandidateServers fills candidateErrors. The loop below indexes it in
-                    // parallel with speeds and candidates.
+                    // parallel with latencies and candidates.
                     probe.candidateErrors = null;
-                    probe.speeds = await Task.Run<int[]>(probe.ProbeCandidateServers);
+                    probe.latencies = await Task.Run<int[]>(probe.ProbeCandidateServers);
                     List<string> summary = new List<string>();
                     int best = -1;
                     int bestLatency = int.MaxValue;
-                    for (int i = 0; i < probe.speeds.Length; i++)
+                    for (int i = 0; i < probe.latencies.Length; i++)
                     {
                         int rowIndex = candidateRows[i];
-                        serverGrid.Rows[rowIndex].Cells[1].Value = probe.speeds[i] < 0 ? ProbeFailureText(probe.candidateErrors[i]) : probe.speeds[i] + "ms";
+                        serverGrid.Rows[rowIndex].Cells[1].Value = probe.latencies[i] < 0 ? ProbeFailureText(probe.candidateErrors[i]) : probe.latencies[i] + "ms";
                         serverGrid.Rows[rowIndex].Cells[1].ToolTipText = probe.candidateErrors[i];
-                        serverGrid.Rows[rowIndex].Cells[2].Value = probe.speeds[i] < 0 ? "离线" : "可用";
-                        summary.Add(SafeEndpoint(probe.candidates[i]) + "=" + (probe.speeds[i] < 0 ? "fail" : probe.speeds[i].ToString(CultureInfo.InvariantCulture) + "ms"));
+                        serverGrid.Rows[rowIndex].Cells[2].Value = probe.latencies[i] < 0 ? "离线" : "可用";
+                        summary.Add(SafeEndpoint(probe.candidates[i]) + "=" + (probe.latencies[i] < 0 ? "fail" : probe.latencies[i].ToString(CultureInfo.InvariantCulture) + "ms"));
                         // Picks the lowest non-negative latency. Negative means the probe failed.
                         // With equal latencies the earlier row wins because the comparison is
                         // strict.
-                        if (probe.speeds[i] >= 0 && probe.speeds[i] < bestLatency)
+                        if (probe.latencies[i] >= 0 && probe.latencies[i] < bestLatency)
                         {
-                            bestLatency = probe.speeds[i];
+                            bestLatency = probe.latencies[i];
                             best = i;
                         }
                     }
@@ -223,7 +223,7 @@ namespace PanAssistantDesktop
                     {
                         // Tries session reuse on reachable candidates in order of latency, fastest
                         // first. The first that succeeds replaces the latency-based choice.
-                        foreach (int position in Enumerable.Range(0, probe.speeds.Length).Where(probe.IsReachableCandidate).OrderBy(probe.CandidateLatency))
+                        foreach (int position in Enumerable.Range(0, probe.latencies.Length).Where(probe.IsReachableCandidate).OrderBy(probe.CandidateLatency))
                         {
                             SessionReuseAttempt attempt = new SessionReuseAttempt();
                             attempt.Probe = probe;
@@ -241,7 +241,7 @@ namespace PanAssistantDesktop
                                 best = attempt.position;
                                 targetRow = candidateRows[attempt.position];
                                 target = attempt.Probe.candidates[attempt.position];
-                                bestLatency = attempt.Probe.speeds[attempt.position];
+                                bestLatency = attempt.Probe.latencies[attempt.position];
                                 break;
                             }
                         }

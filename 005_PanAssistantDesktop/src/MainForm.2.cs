@@ -255,7 +255,7 @@ public sealed partial class MainForm : Form
 
     private void BuildLogsTab()
     {
-        Panel bar = new Panel { Dock = DockStyle.Top, Height = 45, BackColor = panelBlue };
+        Panel bar = new Panel { Dock = DockStyle.Top, Height = 45, BackColor = panelGray };
         Button export = new Button { Text = "导出日志", Size = new Size(90, 28), Location = new Point(12, 8) };
         export.Click += delegate { ExportLogs(); };
         Button clear = new Button { Text = "清空", Size = new Size(70, 28), Location = new Point(110, 8) };

@@ -822,7 +822,7 @@ namespace PanAssistantDesktop
                 Text = title,
                 Dock = DockStyle.Fill,
                 Margin = new Padding(6),
-                BackColor = panelBlue,
+                BackColor = panelGray,
                 ForeColor = UiText
             };
         }
@@ -835,7 +835,7 @@ namespace PanAssistantDesktop
                 Width = 742,
                 Height = height,
                 Margin = new Padding(8, 0, 8, 4),
-                BackColor = panelBlue,
+                BackColor = panelGray,
                 ForeColor = UiText
             };
         }

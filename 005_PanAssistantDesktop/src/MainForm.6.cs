@@ -273,10 +273,10 @@ namespace PanAssistantDesktop
                     string finalUrl;
                     string html = HttpGetText(baseUrl.TrimEnd('/') + path, cookies, out finalUrl);
                     snapshot.AuthenticationResponseCount++;
-                    Uri requestedUrl;
+                    Uri finalUri;
                     // Any final path containing "login" counts as a redirect to login, for example
                     // /login or /member/relogin.
-                    if (Uri.TryCreate(finalUrl, UriKind.Absolute, out requestedUrl) && requestedUrl.AbsolutePath.IndexOf("login", StringComparison.OrdinalIgnoreCase) >= 0) snapshot.LoginRedirectDetected = true;
+                    if (Uri.TryCreate(finalUrl, UriKind.Absolute, out finalUri) && finalUri.AbsolutePath.IndexOf("login", StringComparison.OrdinalIgnoreCase) >= 0) snapshot.LoginRedirectDetected = true;
                     bool accountMatched = ApplyExactAccountFields(snapshot, html, fallbackUsername, true);
                     snapshot.AuthenticationDiagnostics.Add(path + " -> " + SafeEndpoint(finalUrl) + "; accountMatched=" + accountMatched.ToString());
                 }

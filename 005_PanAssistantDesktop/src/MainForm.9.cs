@@ -147,7 +147,7 @@ namespace PanAssistantDesktop
                     Color activeColor = memberPage ? MemberTabActive : Color.White;
                     Color inactiveColor = memberPage ? MemberTabInactive : Color.FromArgb(214, 229, 245);
                     using (SolidBrush background = new SolidBrush(selected ? activeColor : inactiveColor)) e.Graphics.FillRectangle(background, e.Bounds);
-                    using (Pen border = new Pen(memberPage ? MemberBorder : borderBlue)) e.Graphics.DrawRectangle(border, e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
+                    using (Pen border = new Pen(memberPage ? MemberBorder : borderGray)) e.Graphics.DrawRectangle(border, e.Bounds.X, e.Bounds.Y, e.Bounds.Width - 1, e.Bounds.Height - 1);
                     TextRenderer.DrawText(e.Graphics, tabs.TabPages[e.Index].Text, Font, e.Bounds, textColor, TextFormatFlags.HorizontalCenter | TextFormatFlags.VerticalCenter);
                 };
                 tabs.Disposed += delegate { themedGameTabs.Remove(tabs); };

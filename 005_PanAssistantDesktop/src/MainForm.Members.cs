@@ -283,13 +283,13 @@ namespace PanAssistantDesktop
             servers.Controls.Add(serverGrid);
             Panel serverPanel = new Panel
             {
-                Dock = DockStyle.Fill, AutoScroll = true, BackColor = owner.panelBlue
+                Dock = DockStyle.Fill, AutoScroll = true, BackColor = owner.panelGray
             };
             TableLayoutPanel serverEditor = new TableLayoutPanel
             {
                 Dock = DockStyle.Top,
                 ColumnCount = 3, RowCount = 51,
-                Padding = new Padding(5, 1, 5, 0), BackColor = owner.panelBlue,
+                Padding = new Padding(5, 1, 5, 0), BackColor = owner.panelGray,
                 Height = 142
             };
             serverEditor.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100));
@@ -337,7 +337,7 @@ namespace PanAssistantDesktop
                     // exception message is surfaced, so the editor still renders.
                     try
                     {
-                        var savedAddresses = DataStore.GetRouteServerAddresses(routeLine);
+                        var savedAddresses = GetRouteServerAddresses(routeLine);
                         var rows = new List<AssistantAccessPresentation.ServerTableRow>();
                         for (int row = 0; row < serverGrid.Rows.Count; row++)
                         {
@@ -365,8 +365,8 @@ namespace PanAssistantDesktop
                                 Initialized = true,
                             },
                             rows, savedAddresses,
-                            preferredServer, serverMonitor.RouteFailureStartedAt(),
-                            serverMonitor.AllowSameAddressReplay(), manualRouteSwitchInProgress,
+                            preferredServer, RouteFailureStartedAt(),
+                            AllowSameAddressReplay(), manualRouteSwitchInProgress,
                             DateTime.Now);
                     }
                     catch (Exception ex)
@@ -521,7 +521,7 @@ namespace PanAssistantDesktop
             {
                 Dock = DockStyle.Bottom,
                 Height = 31,
-                BackColor = owner.panelBlue
+                BackColor = owner.panelGray
             };
             speedButton = new Button { Text = "测速", Size = new Size(50, 26), Location = new Point(5, 2) };
             Button refreshServerButton = new Button { Text = "获取网址", Size = new Size(82, 26), Location = new Point(60, 2) };
@@ -562,7 +562,7 @@ namespace PanAssistantDesktop
             EventHandler refreshActiveServer = (sender, e) =>
             {
                 // An empty key means no active server, and the signal is hidden.
-                var active = serverMonitor.ActiveBaseUrl;
+                var active = ActiveBaseUrl;
                 var key = active;
                 if (key == lastActiveServerKey) return;
                 lastActiveServerKey = key;
@@ -602,17 +602,17 @@ namespace PanAssistantDesktop
                 int pickIndex = site.SelectedIndex;
                 if (pickIndex >= 0 && pickIndex < 4)
                 {
-                    var activeUrl = serverMonitor.ActiveBaseUrl;
+                    var activeUrl = ActiveBaseUrl;
                     if (string.IsNullOrWhiteSpace(activeUrl))
                         activeUrl = selectedServer();
                     if (string.IsNullOrWhiteSpace(activeUrl))
-                        activeUrl = DataStore.GetRouteActiveBaseUrl(routeLine);
+                        activeUrl = GetRouteActiveBaseUrl(routeLine);
                     if (!string.IsNullOrWhiteSpace(activeUrl))
                         RefreshRouteAccess(routeLine, activeUrl, speedButton,
                             refreshServerButton, pickIndex,
                             serverGrid, refreshServerTable);
                     else
-                        serverMonitor.RefreshSiteAccess(pickIndex);
+                        RefreshSiteAccess(pickIndex);
                 }
             };
             speedButton.Click += async (senderSpeed, eSpeed) =>
@@ -661,7 +661,7 @@ namespace PanAssistantDesktop
             EventHandler markCredentialEdited = (s, e) =>
             {
                 lastCredentialEditUtc = DateTime.UtcNow;
-                if (!accountRefreshInProgress && !string.IsNullOrWhiteSpace(serverMonitor.ActiveBaseUrl))
+                if (!accountRefreshInProgress && !string.IsNullOrWhiteSpace(ActiveBaseUrl))
                     monitorTimer.Start();
             };
             user.TextChanged += markCredentialEdited;
@@ -799,7 +799,7 @@ namespace PanAssistantDesktop
                     {
                         string removed = Convert.ToString(
                             serverGrid.Rows[index].Cells[0].Value ?? "");
-                        serverMonitor.DeleteCachedServer(index);
+                        DeleteCachedServer(index);
                         SaveServerCache(LoadServerCache(routeLine));
                         refreshServerTable();
                     }

@@ -21,7 +21,7 @@ namespace PanAssistantDesktop
             internal CookieContainer switchFromCookies;
             internal List<string> candidates;
             internal string[] candidateErrors;
-            internal int[] speeds;
+            internal int[] latencies;
 
             internal int ProbeCurrentServer()
             {
@@ -40,9 +40,9 @@ namespace PanAssistantDesktop
                 return latencies;
             }
 
-            internal bool IsReachableCandidate(int position) { return speeds[position] >= 0; }
+            internal bool IsReachableCandidate(int position) { return latencies[position] >= 0; }
 
-            internal int CandidateLatency(int position) { return speeds[position]; }
+            internal int CandidateLatency(int position) { return latencies[position]; }
 
             private static int Probe(string server, out string error)
             {

@@ -174,9 +174,6 @@ namespace PanAssistantDesktop
         private sealed partial class MemberPageScope
         {
             internal Diagnostics diagnostics;
-            /// <summary>The page's server monitor and data store are this scope under the names its callers use.</summary>
-            internal MemberPageScope serverMonitor { get { return this; } }
-            internal MemberPageScope DataStore { get { return this; } }
             internal string ActiveBaseUrl { get { return accountLoggedIn ? loginBaseUrl : null; } }
             internal DateTime? RouteFailureStartedAt() { return routeFailureStartedAt; }
             internal bool AllowSameAddressReplay() { return !accountLoggedIn; }

@@ -117,8 +117,8 @@ namespace PanAssistantDesktop
 
         private readonly Color chrome = Color.FromArgb(237, 237, 237);
         private readonly Color chromeDark = Color.FromArgb(198, 198, 198);
-        private readonly Color panelBlue = Color.FromArgb(240, 240, 240);
-        private readonly Color borderBlue = Color.FromArgb(153, 153, 153);
+        private readonly Color panelGray = Color.FromArgb(240, 240, 240);
+        private readonly Color borderGray = Color.FromArgb(153, 153, 153);
         private readonly Color activeYellow = Color.FromArgb(255, 241, 164);
         private readonly Stopwatch runtime = Stopwatch.StartNew();
         private readonly System.Windows.Forms.Timer clockTimer = new System.Windows.Forms.Timer();

@@ -25,7 +25,7 @@ namespace PanAssistantDesktop
             header.Controls.Add(title); header.Controls.Add(runtimeLabel); header.Controls.Add(onlineIdentityLabel);
 
             var ribbon = new Panel { Dock = DockStyle.Top, Height = 102, BackColor = chrome, Padding = new Padding(8, 4, 8, 4) };
-            ribbon.Paint += (sender, evt) => { using (var pen = new Pen(borderBlue)) evt.Graphics.DrawLine(pen, 0, ribbon.Height - 1, ribbon.Width, ribbon.Height - 1); };
+            ribbon.Paint += (sender, evt) => { using (var pen = new Pen(borderGray)) evt.Graphics.DrawLine(pen, 0, ribbon.Height - 1, ribbon.Width, ribbon.Height - 1); };
             var lineGroup = new GroupBox { Text = "线路账户", Dock = DockStyle.Fill, ForeColor = UiText };
             assistantLinePanel = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.LeftToRight, WrapContents = true, AutoScroll = true, Padding = new Padding(6, 2, 4, 2) };
             lineGroup.Controls.Add(assistantLinePanel);
@@ -167,7 +167,7 @@ namespace PanAssistantDesktop
         {
             var host = new Panel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = chrome };
             settingsTab.Controls.Add(host);
-            var content = new Panel { Name = "settingsContent", Dock = DockStyle.Top, Height = 910, BackColor = panelBlue };
+            var content = new Panel { Name = "settingsContent", Dock = DockStyle.Top, Height = 910, BackColor = panelGray };
             host.Controls.Add(content);
             var banner = new Label { Name = "settingsBanner", Text = "平台接入与打盘参数设置", Height = 56, Dock = DockStyle.Top, TextAlign = ContentAlignment.MiddleCenter, BackColor = Color.FromArgb(116, 203, 239), ForeColor = Color.White, Font = new Font(Font.FontFamily, 17f, FontStyle.Bold) };
             var body = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoScroll = false, Padding = new Padding(0, 8, 0, 0), Font = new Font(Font.FontFamily, 10f) };

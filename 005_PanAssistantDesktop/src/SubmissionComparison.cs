@@ -34,9 +34,7 @@ namespace PanAssistantDesktop
 
         private T Measure<T>(string phase, Func<T> action, long scheduled)
         {
-            // This local shadows the field of the same name. Here it is the start offset of the
-            // phase, not the wall-clock start.
-            long started = clock.ElapsedMilliseconds;
+            long phaseStarted = clock.ElapsedMilliseconds;
             string error = "";
             // A failing phase is still recorded, with the exception type name, and the exception
             // is rethrown unchanged.
@@ -49,10 +47,10 @@ namespace PanAssistantDesktop
                 {
                     phase,
                     scheduledMs = scheduled,
-                    startedMs = started,
+                    startedMs = phaseStarted,
                     endedMs = ended,
-                    queueMs = started - scheduled,
-                    durationMs = ended - started,
+                    queueMs = phaseStarted - scheduled,
+                    durationMs = ended - phaseStarted,
                     error
                 });
             }
