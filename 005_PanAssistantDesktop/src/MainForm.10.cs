@@ -236,9 +236,9 @@ namespace PanAssistantDesktop
                 // The dialog is owned by whichever list window is showing: history first, then
                 // daily failures, then this form.
                 dialog.ShowDialog(assistantHistoryWindow != null && !assistantHistoryWindow.IsDisposed && assistantHistoryWindow.Visible
-                    ? (IWin32Window)assistantHistoryWindow
+                    ? assistantHistoryWindow
                     : (dailyFailuresWindow != null && !dailyFailuresWindow.IsDisposed && dailyFailuresWindow.Visible
-                        ? (IWin32Window)dailyFailuresWindow : this));
+                        ? dailyFailuresWindow : this));
             }
         }
 

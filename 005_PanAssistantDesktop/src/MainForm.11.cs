@@ -224,7 +224,7 @@ namespace PanAssistantDesktop
         /// </summary>
         private static readonly HashSet<DataGridView> referenceHeaderGrids = new HashSet<DataGridView>();
 
-#region Auto-split methods
+#region Daily failure read result
 
         /// <summary>
         /// Entries always starts as an empty list. Unreadable counts the failure entries that could

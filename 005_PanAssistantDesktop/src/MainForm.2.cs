@@ -178,11 +178,11 @@ public sealed partial class MainForm : Form
                 // The test-order timer is stopped and roomBridge is cleared before the new
                 // address, room and key are written. The heartbeat check then runs against the
                 // pasted connection only.
-                RoomConnection c = RoomConnection.Parse(Clipboard.GetText()); testOrderTimer.Stop();
-                roomBridge = null; platformUrl.Text = settingsProxyAddress.Text = c.Address; agentId.Text = c.Room;
+                RoomConnection connection = RoomConnection.Parse(Clipboard.GetText()); testOrderTimer.Stop();
+                roomBridge = null; platformUrl.Text = settingsProxyAddress.Text = connection.Address; agentId.Text = connection.Room;
                 // Pasting a configuration always un-pauses receiving and resets the pause button
                 // text to match.
-                apiKey.Text = settingsApiKey.Text = c.Key; roomPaused = false; roomPauseButton.Text = "暂停接收";
+                apiKey.Text = settingsApiKey.Text = connection.Key; roomPaused = false; roomPauseButton.Text = "暂停接收";
                 await CheckPlatformHeartbeat(true);
             }
             catch (Exception ex) { MessageBox.Show(ex.Message, "房间连接", MessageBoxButtons.OK, MessageBoxIcon.Warning); }
@@ -202,11 +202,11 @@ public sealed partial class MainForm : Form
         {
             // The report link is built from the current field values and validated first. An
             // invalid connection shows a message instead of opening a browser.
-            try { RoomConnection c = new RoomConnection { Address = platformUrl.Text.Trim(), Room = agentId.Text.Trim(), Key = apiKey.Text }; c.Validate();
+            try { RoomConnection connection = new RoomConnection { Address = platformUrl.Text.Trim(), Room = agentId.Text.Trim(), Key = apiKey.Text }; connection.Validate();
                 // Only the path and query are replaced, so the scheme, host and port of the room
                 // address are kept.
-                ProcessStartInfo i = new ProcessStartInfo(new UriBuilder(c.Address) { Path = "/Agent/index.php", Query = "m=pan-report" }.Uri.AbsoluteUri); i.UseShellExecute = true;
-                Process.Start(i);
+                ProcessStartInfo startInfo = new ProcessStartInfo(new UriBuilder(connection.Address) { Path = "/Agent/index.php", Query = "m=pan-report" }.Uri.AbsoluteUri); startInfo.UseShellExecute = true;
+                Process.Start(startInfo);
             } catch (Exception ex) { MessageBox.Show(ex.Message, "房间连接"); }
         };
         roomBridgeStatus = new Label { Text = "未连接房间", AutoSize = true, Margin = new Padding(12, 7, 0, 0) };

@@ -439,10 +439,9 @@ namespace PanAssistantDesktop
                     {
                         row.Cells[5].Style.ForeColor = rowColor;
                     }
-                    Color detailColor = rowColor;
-                    if (row.Cells[6].Style.ForeColor != detailColor)
+                    if (row.Cells[6].Style.ForeColor != rowColor)
                     {
-                        row.Cells[6].Style.ForeColor = detailColor;
+                        row.Cells[6].Style.ForeColor = rowColor;
                     }
                     // An ItemCount of 0 or less is shown as one item.
                     row.Cells[6].ToolTipText = (record.ItemCount <= 0 ? 1 : record.ItemCount) + "注 · 合计 " + record.TransferAmount.ToString("0.##", CultureInfo.InvariantCulture) + Environment.NewLine + (record.Message ?? detail);

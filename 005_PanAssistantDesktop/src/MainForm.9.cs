@@ -70,8 +70,7 @@ namespace PanAssistantDesktop
                 if (themedComboBoxes.Add(combo)) {
                     combo.Disposed += delegate { themedComboBoxes.Remove(combo); };
                     combo.DrawItem += delegate(object sender, DrawItemEventArgs e) {
-                        Color selectionColor = MemberSelection;
-                        using (SolidBrush background = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? selectionColor : Color.White))
+                        using (SolidBrush background = new SolidBrush((e.State & DrawItemState.Selected) != 0 ? MemberSelection : Color.White))
                             e.Graphics.FillRectangle(background, e.Bounds);
                         if (e.Index >= 0 && e.Index < combo.Items.Count)
                             TextRenderer.DrawText(e.Graphics, combo.GetItemText(combo.Items[e.Index]), combo.Font, e.Bounds, textColor, TextFormatFlags.VerticalCenter);

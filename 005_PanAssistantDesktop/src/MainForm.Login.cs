@@ -253,8 +253,7 @@ namespace PanAssistantDesktop
                 try
                 {
                     baseUrl = await Task.Run(() => owner.InitializeUpstreamLoginSession(server, cookies));
-                    string origin = baseUrl;
-                    image = await Task.Run(() => owner.DownloadUpstreamCaptcha(platform, origin, cookies));
+                    image = await Task.Run(() => owner.DownloadUpstreamCaptcha(platform, baseUrl, cookies));
                 }
                 catch (Exception ex)
                 {
@@ -262,7 +261,7 @@ namespace PanAssistantDesktop
                     SetLoginStatus("验证码获取失败：" + ProbeFailureText(DescribeNetworkFailure(ex)));
                     return "source";
                 }
-                // The stand-ins and platforms draw 4 to 6 digits, so no length is imposed.
+                // The platforms draw 4 to 6 digits, so no length is imposed.
                 OcrRecognitionReport report = await Task.Run(() => captchaRecognizer.Value.RecognizeWithDiagnostics(image, 0, true));
                 if (!string.IsNullOrEmpty(report.ErrorDescription))
                 {

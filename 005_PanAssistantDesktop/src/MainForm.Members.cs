@@ -563,9 +563,8 @@ namespace PanAssistantDesktop
             {
                 // An empty key means no active server, and the signal is hidden.
                 var active = ActiveBaseUrl;
-                var key = active;
-                if (key == lastActiveServerKey) return;
-                lastActiveServerKey = key;
+                if (active == lastActiveServerKey) return;
+                lastActiveServerKey = active;
                 onlineSignal.Visible = !string.IsNullOrWhiteSpace(active);
                 onlineSignal.Text = string.IsNullOrWhiteSpace(active)
                     ? "● 待检测" : "● " + active;

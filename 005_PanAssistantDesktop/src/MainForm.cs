@@ -237,7 +237,7 @@ namespace PanAssistantDesktop
             // The business day must be known before LoadRoomHistory, which runs on the next line.
             assistantBusinessDay = AssistantBusinessDay(DateTimeOffset.UtcNow);
             LoadRoomHistory();
-            agentId.TextChanged += (a, b) =>
+            agentId.TextChanged += (sender, e) =>
             {
                 if (settingsUiReady)
                 {
@@ -250,7 +250,7 @@ namespace PanAssistantDesktop
             InitializeAssistantUpdates();
 
             clockTimer.Interval = 1000;
-            clockTimer.Tick += (a, b) =>
+            clockTimer.Tick += (sender, e) =>
             {
                 runtimeLabel.Text = "运行时间：" + FormatRuntime(runtime.Elapsed);
                 // Every second the business day is recomputed, so crossing the day boundary is
@@ -264,9 +264,9 @@ namespace PanAssistantDesktop
             platformHeartbeatTimer.Interval = 15000;
             // The heartbeat runs every 15 seconds once started. Its handler is async void, so a
             // tick can start while an earlier check is still awaiting.
-            platformHeartbeatTimer.Tick += async (a, b) => await CheckPlatformHeartbeat(false);
+            platformHeartbeatTimer.Tick += async (sender, e) => await CheckPlatformHeartbeat(false);
             assistantPresenceTimer.Interval = 150;
-            assistantPresenceTimer.Tick += async (a, b) =>
+            assistantPresenceTimer.Tick += async (sender, e) =>
             {
                 // The timer is stopped before the await, so it works as a one-shot debounce.
                 // Requests made within 150 ms merge into one report, and a slow report is not
@@ -277,11 +277,11 @@ namespace PanAssistantDesktop
             assistantPresenceKeepaliveTimer.Interval = 5000;
             // Every 5 seconds a presence report is requested through the debounce timer, not sent
             // directly.
-            assistantPresenceKeepaliveTimer.Tick += (a, b) => RequestAssistantPresenceReport();
+            assistantPresenceKeepaliveTimer.Tick += (sender, e) => RequestAssistantPresenceReport();
             assistantPresenceKeepaliveTimer.Start();
             testOrderTimer.Interval = 1000;
-            testOrderTimer.Tick += async (a, b) => await PollIsolatedTestOrder();
-            passwordVerificationTimer.Tick += async (a, b) =>
+            testOrderTimer.Tick += async (sender, e) => await PollIsolatedTestOrder();
+            passwordVerificationTimer.Tick += async (sender, e) =>
             {
                 // The timer returns here without stopping while a heartbeat or test-order check is
                 // running. It then tries again every 900 ms until the check ends, so a password
@@ -291,7 +291,7 @@ namespace PanAssistantDesktop
                 // With an empty key the timer stops and nothing is verified.
                 if (!string.IsNullOrWhiteSpace(settingsApiKey.Text)) await CheckPlatformHeartbeat(false);
             };
-            Shown += async (a, b) =>
+            Shown += async (sender, e) =>
             {
                 // Automatic verification is enabled only once the window is visible, so the checks
                 // and message boxes it triggers never fire during construction.
@@ -314,7 +314,7 @@ namespace PanAssistantDesktop
             };
             // These timers and secondary windows are released when the form is disposed. Windows
             // that were never opened are still null and are skipped.
-            Disposed += (a, b) =>
+            Disposed += (sender, e) =>
             {
                 passwordVerificationTimer.Dispose();
                 assistantPresenceTimer.Dispose();

@@ -60,7 +60,7 @@ namespace PanAssistantDesktop
                 if (workerRunning) return;
                 workerRunning = true;
             }
-            Task.Run(new Action(PlayPending));
+            Task.Run(PlayPending);
         }
 
         /// <summary>
