@@ -182,7 +182,7 @@ namespace PanAssistantDesktop
                 // time there is shifted by eight hours and marked Unspecified, so it compares with
                 // the local-format times parsed below.
                 if (legacy != null && legacy.BetAt.Kind == DateTimeKind.Utc)
-                    legacy.BetAt = DateTime.SpecifyKind(legacy.BetAt.AddHours(8), DateTimeKind.Unspecified);
+                    legacy.BetAt = DateTime.SpecifyKind(legacy.BetAt.Add(BeijingOffset), DateTimeKind.Unspecified);
                 return legacy;
             }
             // Missing keys read as an empty string. A failed bet_at or stake parse leaves

@@ -368,7 +368,7 @@ namespace PanAssistantDesktop
                 {
                     // The report day is the calendar day at UTC+8. For example, 2024-01-01 17:00
                     // UTC becomes 2024-01-02.
-                    string day = DateTime.UtcNow.AddHours(8).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+                    string day = DateTime.UtcNow.Add(BeijingOffset).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
                     Account166Totals totals = Account166Statistics.Refresh(
                         DataDirectory,
                         baseUrl,
@@ -387,7 +387,7 @@ namespace PanAssistantDesktop
                     // A DateTime.MinValue ReportAt means no report has been stored yet. Otherwise
                     // stale totals are kept and labelled. ReportAt is shown shifted by 8 hours,
                     // matching the report day.
-                    snapshot.StatisticsStatus = !totals.Fresh ? (totals.ReportAt == DateTime.MinValue ? "部分统计待同步" : "同步暂不可用，保留上次统计") : "统计更新 " + totals.ReportAt.AddHours(8).ToString("HH:mm:ss");
+                    snapshot.StatisticsStatus = !totals.Fresh ? (totals.ReportAt == DateTime.MinValue ? "部分统计待同步" : "同步暂不可用，保留上次统计") : "统计更新 " + totals.ReportAt.Add(BeijingOffset).ToString("HH:mm:ss");
                 }
             }
             // Here details exist only if the account was matched or a balance was read.
@@ -490,11 +490,11 @@ namespace PanAssistantDesktop
             // marked as authenticated.
             if (!string.IsNullOrWhiteSpace(username) && string.Equals(username, fallbackUsername, StringComparison.OrdinalIgnoreCase)) { snapshot.Username = username; snapshot.Authenticated = true; }
             bool accountMatched = !string.IsNullOrWhiteSpace(username) && string.Equals(username, fallbackUsername, StringComparison.OrdinalIgnoreCase);
-            string balance = ExactLabeledValue(text, is138 ? new[] { "快开彩额度", "快開彩額度", "高频彩额度", "高頻彩額度" } : new[] { "高频彩额度", "高頻彩額度" }, "-?[0-9,]+(?:\\.[0-9]+)?");
+            string balance = ExactLabeledValue(text, is138 ? new[] { "快开彩额度", "快開彩額度", "高频彩额度", "高頻彩額度" } : new[] { "高频彩额度", "高頻彩額度" }, AmountPattern);
             if (!string.IsNullOrWhiteSpace(balance)) snapshot.Balance = NormalizeNumber(balance);
-            string bet = ExactLabeledValue(text, new[] { "未结算金额", "未結算金額", "未结金额", "未結金額" }, "-?[0-9,]+(?:\\.[0-9]+)?");
+            string bet = ExactLabeledValue(text, new[] { "未结算金额", "未結算金額", "未结金额", "未結金額" }, AmountPattern);
             if (!string.IsNullOrWhiteSpace(bet)) snapshot.BetAmount = NormalizeNumber(bet);
-            string turnover = ExactLabeledValue(text, new[] { "流水", "有效投注", "有效投注额", "有效投注額", "总投注金额", "總投注金額", "累计投注", "累計投注" }, "-?[0-9,]+(?:\\.[0-9]+)?");
+            string turnover = ExactLabeledValue(text, new[] { "流水", "有效投注", "有效投注额", "有效投注額", "总投注金额", "總投注金額", "累计投注", "累計投注" }, AmountPattern);
             if (!string.IsNullOrWhiteSpace(turnover)) snapshot.Turnover = NormalizeNumber(turnover);
 
             string game = ExactGameName(text);
