@@ -7,7 +7,7 @@ using RobotTool.Ocr.Worker;
 // {"image":"<base64>","expectedLength":4,"digitsOnly":true}, and reads one OcrRecognitionReport
 // per line on standard output, {"stage":..,"code":..,"rejectionReason":..,"errorDescription":..,
 // "diagnostics":[..]}, until it closes standard input. Non-ASCII text is escaped as \uXXXX.
-var json = new JsonSerializerOptions(JsonSerializerDefaults.Web);
+var jsonOptions = new JsonSerializerOptions(JsonSerializerDefaults.Web);
 var answers = new StreamWriter(Console.OpenStandardOutput(), new UTF8Encoding(false)) { AutoFlush = true };
 // Anything else that writes to the console goes to standard error, so only answers reach stdout.
 Console.SetOut(Console.Error);
@@ -21,7 +21,7 @@ while ((line = requests.ReadLine()) != null)
     OcrRecognitionReport report;
     try
     {
-        var request = JsonSerializer.Deserialize<OcrRequest>(line, json) ?? throw new InvalidDataException("The request is null.");
+        var request = JsonSerializer.Deserialize<OcrRequest>(line, jsonOptions) ?? throw new InvalidDataException("The request is null.");
         report = recognizer.RecognizeWithDiagnostics(request.Image, request.ExpectedLength, request.DigitsOnly);
     }
     catch (Exception error)
@@ -29,7 +29,7 @@ while ((line = requests.ReadLine()) != null)
         report = new OcrRecognitionReport { ErrorDescription = OcrExceptionDiagnostics.Describe(error) };
         report.Record("REQUEST", error.GetType().Name + ": " + error.Message.Replace('\n', ' ').Replace('\r', ' '));
     }
-    answers.WriteLine(JsonSerializer.Serialize(report, json));
+    answers.WriteLine(JsonSerializer.Serialize(report, jsonOptions));
 }
 
 internal sealed record OcrRequest(byte[] Image, int ExpectedLength, bool DigitsOnly);

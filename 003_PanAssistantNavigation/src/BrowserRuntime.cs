@@ -46,7 +46,7 @@ namespace PanAssistantNavigation
                 var path = Path.Combine(directory, "MicrosoftEdgeWebView2RuntimeInstallerX86.exe");
                 status("正在从 Microsoft 下载 WebView2，请稍候…");
                 ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
-                using (var client = new RuntimeDownloadClient())
+                using (var client = new WebClient())
                 {
                     client.DownloadProgressChanged += delegate(object sender, DownloadProgressChangedEventArgs e)
                     { status("正在下载浏览器组件：" + e.ProgressPercentage + "%"); };

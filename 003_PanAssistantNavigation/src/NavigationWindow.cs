@@ -210,7 +210,7 @@ namespace PanAssistantNavigation {
             opening = true; open.Enabled = false; scanTimer.Stop(); entryGeneration++;
             try {
                 if (!await BrowserRuntime.EnsureAsync(this, delegate(string message) { if (!closing && !IsDisposed) status.Text = message; })) {
-                    if (!closing) status.Text = "未安装浏览器组件；再次点击打开可重试。官方下载：https://developer.microsoft.com/microsoft-edge/webview2/";
+                    if (!closing) status.Text = "未安装浏览器组件；再次点击打开可重试。官方下载：" + BrowserRuntime.HelpUrl;
                     return;
                 }
                 if (closing || IsDisposed) return;

@@ -56,8 +56,8 @@ void Serve(HttpListenerContext context)
             Send(response, 200, "application/json; charset=utf-8", json);
             return;
         }
-        int packages = path.LastIndexOf("/packages/", StringComparison.Ordinal);
-        string name = packages < 0 ? "" : path[(packages + "/packages/".Length)..];
+        int packagesAt = path.LastIndexOf("/packages/", StringComparison.Ordinal);
+        string name = packagesAt < 0 ? "" : path[(packagesAt + "/packages/".Length)..];
         string package = Path.Combine(folder, name);
         if (packageName.IsMatch(name) && File.Exists(package))
         {

@@ -62,14 +62,14 @@ internal static unsafe class Vk
 
     /// <summary>Throws for a failed result: <see cref="VkDeviceLostException"/> for a lost device,
     /// otherwise e.g. "Vulkan vkCreateInstance failed: ErrorIncompatibleDriver".</summary>
-    public static void Check(VkResult r, string what)
+    public static void Check(VkResult result, string what)
     {
-        if (r < 0) throw Failure(r, what);
+        if (result < 0) throw Failure(result, what);
     }
 
-    internal static Exception Failure(VkResult r, string what) => r == VkResult.ErrorDeviceLost
+    internal static Exception Failure(VkResult result, string what) => result == VkResult.ErrorDeviceLost
         ? new VkDeviceLostException(what)
-        : new InvalidOperationException($"Vulkan {what} failed: {r}");
+        : new InvalidOperationException($"Vulkan {what} failed: {result}");
 
     // No driver: each entry point fails as the loader does when no device can be created.
     static Exception NoDriver([CallerMemberName] string what = "") => Failure(VkResult.ErrorIncompatibleDriver, what);
