@@ -185,7 +185,7 @@ internal sealed class VkImageSession : IDisposable
         uint bpp = (uint)Bpp;
         uint swap = _opt.Swap(_fmt);
         Vk.Check(Vk.vkResetCommandBuffer(_cmd, 0), "vkResetCommandBuffer");
-        var bi = new Vk.VkCommandBufferBeginInfo { SType = 42 /* COMMAND_BUFFER_BEGIN_INFO */ };
+        var bi = new Vk.VkCommandBufferBeginInfo { SType = Vk.VK_STRUCTURE_TYPE_COMMAND_BUFFER_BEGIN_INFO };
         Vk.Check(Vk.vkBeginCommandBuffer(_cmd, &bi), "vkBeginCommandBuffer");
         var prePipe = _pre;
         var preBinds = new (VkBuffer, ulong, ulong)[] { (_src, 0, _src.Size), (_arena, Off(p.InputValue), Bytes(p.InputValue)), (_lut, 0, _lut.Size) };
@@ -221,7 +221,7 @@ internal sealed class VkImageSession : IDisposable
 
     private unsafe void Dispatch(VkPipeline pipe, ReadOnlySpan<(VkBuffer Buf, ulong Offset, ulong Size)> binds, byte[] pc, uint gx, uint gy, uint gz)
     {
-        Vk.vkCmdBindPipeline(_cmd, 1, pipe.Pipeline);
+        Vk.vkCmdBindPipeline(_cmd, Vk.VK_PIPELINE_BIND_POINT_COMPUTE, pipe.Pipeline);
         if (_dev.PushDescriptors)
         {
             // Each write points into infos, so infos must stay live until the push below.
@@ -232,8 +232,8 @@ internal sealed class VkImageSession : IDisposable
                 infos[i] = new Vk.VkDescriptorBufferInfo { Buffer = binds[i].Buf.Buffer, Offset = binds[i].Offset, Range = binds[i].Size };
                 writes[i] = new Vk.VkWriteDescriptorSet
                 {
-                    SType = 35, DstBinding = (uint)i, DescriptorCount = 1,
-                    DescriptorType = 7 /* STORAGE_BUFFER */, PBufferInfo = infos + i,
+                    SType = Vk.VK_STRUCTURE_TYPE_WRITE_DESCRIPTOR_SET, DstBinding = (uint)i, DescriptorCount = 1,
+                    DescriptorType = Vk.VK_DESCRIPTOR_TYPE_STORAGE_BUFFER, PBufferInfo = infos + i,
                 };
             }
             _dev.CmdPushDescriptors(_cmd, pipe.Layout, writes, (uint)binds.Length);
@@ -243,7 +243,7 @@ internal sealed class VkImageSession : IDisposable
             // Taken from the pool sized in Record, one set per dispatch.
             var set = _dev.AllocateDescriptorSet(_descPool, pipe.SetLayout);
             for (int i = 0; i < binds.Length; i++) _dev.BindBuffer(set, (uint)i, binds[i].Buf, binds[i].Offset, binds[i].Size);
-            Vk.vkCmdBindDescriptorSets(_cmd, 1, pipe.Layout, 0, 1, &set, 0, null);
+            Vk.vkCmdBindDescriptorSets(_cmd, Vk.VK_PIPELINE_BIND_POINT_COMPUTE, pipe.Layout, 0, 1, &set, 0, null);
         }
         if (pc.Length != 0) fixed (byte* p = pc) Vk.vkCmdPushConstants(_cmd, pipe.Layout, Vk.VK_SHADER_STAGE_COMPUTE_BIT, 0, (uint)pc.Length, p);
         Vk.vkCmdDispatch(_cmd, gx, gy, gz);

@@ -247,9 +247,9 @@ internal sealed class VkInferenceSession : IDisposable
         {
             _dev.CmdComputeBarrier(_cmd);
             RecordCvt(_cmd, "f16to32", Arena, _outOff, OutputBytes, _stageOut, 0, StageOutBytes, (uint)_outFloats);
-            // shader write -> host read (0x2000 = HOST_READ access, 0x4000 = HOST pipeline stage)
-            Vk.VkMemoryBarrier b2 = new() { SType = Vk.VK_STRUCTURE_TYPE_MEMORY_BARRIER, SrcAccessMask = Vk.VK_ACCESS_2_SHADER_WRITE_BIT, DstAccessMask = 0x2000u };
-            Vk.vkCmdPipelineBarrier(_cmd, Vk.VK_PIPELINE_STAGE_2_COMPUTE_SHADER_BIT, 0x4000u, 0, 1, &b2, 0, null, 0, null);
+            // shader write -> host read
+            Vk.VkMemoryBarrier b2 = new() { SType = Vk.VK_STRUCTURE_TYPE_MEMORY_BARRIER, SrcAccessMask = Vk.VK_ACCESS_2_SHADER_WRITE_BIT, DstAccessMask = Vk.VkAccessFlags.HostRead };
+            Vk.vkCmdPipelineBarrier(_cmd, Vk.VK_PIPELINE_STAGE_2_COMPUTE_SHADER_BIT, Vk.VkPipelineStageFlags.Host, 0, 1, &b2, 0, null, 0, null);
         }
         else
         {

@@ -288,7 +288,7 @@ internal sealed class VkUnitRunner : IDisposable
         }
         vkUpdateDescriptorSets(_dev.Device, (uint)binds.Length, writes, 0, null);
         // Bind point 1 is the compute bind point.
-        vkCmdBindDescriptorSets(cmd, 1, pipe.Layout, 0, 1, &set, 0, null);
+        vkCmdBindDescriptorSets(cmd, VK_PIPELINE_BIND_POINT_COMPUTE, pipe.Layout, 0, 1, &set, 0, null);
     }
 
     private unsafe void Record(nint cmd, int first, int end)
@@ -347,7 +347,7 @@ internal sealed class VkUnitRunner : IDisposable
                 // A zero-sized grid is skipped entirely, binding included.
                 if (d.Gx == 0 || d.Gy == 0 || d.Gz == 0)
                     continue;
-                vkCmdBindPipeline(cmd, 1, d.Pipe.Pipeline);
+                vkCmdBindPipeline(cmd, VK_PIPELINE_BIND_POINT_COMPUTE, d.Pipe.Pipeline);
                 if (bindBuf.Length < d.Binds.Length) bindBuf = new (VkBuffer, ulong, ulong)[d.Binds.Length];
                 for (int i = 0; i < d.Binds.Length; i++)
                     bindBuf[i] = Resolve(un, d.Binds[i]);
@@ -441,7 +441,7 @@ internal sealed class VkUnitRunner : IDisposable
         // is pushed as the only constant.
         uint gx = Math.Min(groups, gxMax);
         uint gy = gx == 0 ? 0 : (groups + gx - 1) / gx;
-        vkCmdBindPipeline(cmd, 1, pipe.Pipeline);
+        vkCmdBindPipeline(cmd, VK_PIPELINE_BIND_POINT_COMPUTE, pipe.Pipeline);
         Bind(cmd, pipe, [(src, srcOff, srcBytes), (dst, dstOff, dstBytes)]);
         vkCmdPushConstants(cmd, pipe.Layout, VkShaderStageFlags.Compute, 0, 4, &n);
         if (gx > 0) vkCmdDispatch(cmd, gx, gy, 1);
