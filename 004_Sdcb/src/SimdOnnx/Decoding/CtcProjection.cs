@@ -13,7 +13,7 @@ internal sealed class CtcProjection
     /// Threshold on output columns. Packing happens only at or above this width, and only when
     /// inner is at least 64.
     /// </summary>
-    private const int PackedBelow = 1024;
+    private const int MinPackedColumns = 1024;
 
     public CtcProjection(float[] weights, float[] bias, int inner, int columns)
     {
@@ -124,7 +124,7 @@ internal sealed class CtcProjection
     /// </summary>
     private static float[]? Pack(float[] w, int inner, int columns)
     {
-        if (inner < 64 || columns < PackedBelow)
+        if (inner < 64 || columns < MinPackedColumns)
         {
             return null;
         }

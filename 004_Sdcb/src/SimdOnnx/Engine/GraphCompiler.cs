@@ -211,7 +211,7 @@ internal static class GraphCompiler
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
         private static ExecPlan FuseAndPlan(OnnxModel model, List<ExecNode> nodes, List<CValue> values, List<int> bufSize, int[] inputValues, int outputValue, CompileOptions opt)
         {
-            string Arh(int v)
+            string Describe(int v)
             {
                 if (v < 0) return "-";
                 int[]? layout = values[v].Layout;
@@ -246,17 +246,17 @@ internal static class GraphCompiler
             {
                 for (int di = 0; di < nodes.Count; di++)
                 {
-                    ExecNode dn0 = nodes[di];
-                    string d = dn0.P switch
+                    ExecNode node = nodes[di];
+                    string d = node.P switch
                     {
                         TransposeP t => " perm=[" + string.Join(',', t.Perm) + "]",
-                        ConvP c => $" k={c.Kernel[0]}x{c.Kernel[1]} s={c.Strides[0]} g={c.Group} add={Arh(c.AddValue)} act={c.Act}" + (c.Pool is { } q ? " +maxpool" + (q.FuseRelu ? "+relu" : "") : ""),
+                        ConvP c => $" k={c.Kernel[0]}x{c.Kernel[1]} s={c.Strides[0]} g={c.Group} add={Describe(c.AddValue)} act={c.Act}" + (c.Pool is { } q ? " +maxpool" + (q.FuseRelu ? "+relu" : "") : ""),
                         GemmP pm => $" act={pm.Act}",
                         ConcatP a2 => $" axis={a2.Axis}",
                         EwP e2 => $" {e2.Op} act={e2.Act}",
-                        _ => dn0.Ext is { } x ? $" {x.Name} {dn0.P}" : "",
+                        _ => node.Ext is { } x ? $" {x.Name} {node.P}" : "",
                     };
-                    Console.Error.WriteLine($"  #{di,-3} {dn0.Op,-14} {string.Join(' ', dn0.In.Select(Arh))} -> {string.Join(' ', dn0.Out.Select(Arh))}{d}");
+                    Console.Error.WriteLine($"  #{di,-3} {node.Op,-14} {string.Join(' ', node.In.Select(Describe))} -> {string.Join(' ', node.Out.Select(Describe))}{d}");
                 }
             }
             if (Env.Flag("DUMP") == "1")

@@ -63,7 +63,7 @@ internal sealed class LayoutPlanner
         }
 
         // Unless the caller takes the physical output, hand it over in declaration order.
-        lp.L(outputValue);
+        lp.LayoutOf(outputValue);
         if (!physicalOut)
         {
             var cv = values[outputValue];
@@ -84,11 +84,11 @@ internal sealed class LayoutPlanner
     }
 
     /// <summary>The layout of <paramref name="v"/>, resolved lazily: initializers are identity, a
-    /// dissolved Transpose's result is <c>Transposed(L(src), perm)</c> over its source's buffer, and
+    /// dissolved Transpose's result is <c>Transposed(LayoutOf(src), perm)</c> over its source's buffer, and
     /// any other alias is a reshaped view of its source — relaying the source out to declaration order
     /// first when the view can't be expressed otherwise.</summary>
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
-    public int[] L(int v)
+    public int[] LayoutOf(int v)
     {
         var cv = _values[v];
         if (cv.Layout is { } decided) return decided;
@@ -98,11 +98,11 @@ internal sealed class LayoutPlanner
         if (cv.AliasOf < 0) throw new InvalidOperationException(
             $"layout: value '{cv.Name}' (v{v}) consumed before its producer was planned.");
         var srcV = cv.AliasOf;
-        var srcL = L(srcV);
+        var srcL = LayoutOf(srcV);
         // A dissolved Transpose's result is just a perm of its source's layout.
         if (_perm.TryGetValue(v, out var perm)) { cv.Buf = _values[srcV].Buf; return cv.Layout = Layout.Transposed(srcL, perm); }
-        var relooked = Layout.Reshaped(_values[srcV].Shape, srcL, cv.Shape);
-        if (relooked is null)
+        var viewLayout = Layout.Reshaped(_values[srcV].Shape, srcL, cv.Shape);
+        if (viewLayout is null)
         {
             // Not a view of the source's layout: relay the source out to declaration order and reshape that.
             var id = Layout.Identity(_values[srcV].Shape.Length);
@@ -110,11 +110,11 @@ internal sealed class LayoutPlanner
             // the source's.
             srcV = Relayout(srcV, id);
             cv.AliasOf = srcV;
-            relooked = Layout.Reshaped(_values[srcV].Shape, id, cv.Shape) ?? throw new InvalidOperationException("identity reshape must be a view");
+            viewLayout = Layout.Reshaped(_values[srcV].Shape, id, cv.Shape) ?? throw new InvalidOperationException("identity reshape must be a view");
         }
         // A view owns no bytes. It takes the buffer of whatever it finally aliases.
         cv.Buf = _values[srcV].Buf;
-        return cv.Layout = relooked;
+        return cv.Layout = viewLayout;
     }
 
     /// <summary>Physically relayout <paramref name="v"/> into <paramref name="target"/>: a Transpose
@@ -125,7 +125,7 @@ internal sealed class LayoutPlanner
         var key = (v, Layout.Str(target));
         if (_relayout.TryGetValue(key, out var existing)) return existing;
         var cv = _values[v];
-        var from = L(v);
+        var from = LayoutOf(v);
         int buf = _bufSize.Count;
         // An element count past int range throws here instead of wrapping into a wrong buffer
         // size.
@@ -149,7 +149,7 @@ internal sealed class LayoutPlanner
     /// otherwise its relayout into <paramref name="target"/>.</summary>
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     public int Need(int v, int[] target)
-        => Layout.Equivalent(_values[v].Shape, L(v), target) ? v : Relayout(v, target);
+        => Layout.Equivalent(_values[v].Shape, LayoutOf(v), target) ? v : Relayout(v, target);
 
     /// <see cref="Need(int, int[])"/> for `n.In[k]`.
     public void Need(ExecNode n, int k, int[] target) => n.In[k] = Need(n.In[k], target);
@@ -181,13 +181,13 @@ internal sealed class LayoutPlanner
                     // Dissolve: the result becomes a *view* of the producer's physical data,
                     // its layout the transposed layout of that source; the node itself is dropped.
                     int src = n.In[0], res = n.Out[0];
-                    L(src);                                   // source's layout is final (topo order)
+                    LayoutOf(src);                                   // source's layout is final (topo order)
                     _values[res].AliasOf = src;
                     _values[res].Layout = null;             // resolved lazily off the source
-                    // The perm must be recorded before L(res), which looks it up to build the
+                    // The perm must be recorded before LayoutOf(res), which looks it up to build the
                     // view.
                     _perm[res] = ((TransposeP)n.P).Perm;
-                    L(res);                                 // eager so a bad perm fails at its transpose
+                    LayoutOf(res);                                 // eager so a bad perm fails at its transpose
                     _drop = true; _dissolved++;
                     break;
                 }
@@ -226,7 +226,7 @@ internal sealed class LayoutPlanner
                 SetOut(n, Layout.Nhwc);
                 break;
             case ExecOp.Attention:                      // inputs keep their layouts; output layout from its parameters
-                foreach (var ia in n.In) L(ia);
+                foreach (var ia in n.In) LayoutOf(ia);
                 // A null OutLayout means declaration order.
                 SetOut(n, ((AttentionP)n.P).OutLayout ?? Layout.Identity(_values[n.Out[0]].Shape.Length));
                 break;
@@ -241,10 +241,10 @@ internal sealed class LayoutPlanner
                     int src = n.In[0], outRank = _values[n.Out[0]].Shape.Length;
                     // When ranks differ, no permuted layout can carry over, so the input is made
                     // identity and the output is identity too.
-                    if (!LastInnermost(_values[src].Shape, L(src)) || _values[src].Shape.Length != _values[n.Out[0]].Shape.Length)
+                    if (!LastInnermost(_values[src].Shape, LayoutOf(src)) || _values[src].Shape.Length != _values[n.Out[0]].Shape.Length)
                         Need(n, 0, Layout.Identity(_values[src].Shape.Length));
                     // In[0] is read again because Need may have replaced it with a relayout copy.
-                    SetOut(n, _values[src].Shape.Length == outRank ? L(n.In[0]) : Layout.Identity(outRank));
+                    SetOut(n, _values[src].Shape.Length == outRank ? LayoutOf(n.In[0]) : Layout.Identity(outRank));
                 }
                 break;
             case ExecOp.MatMul:
@@ -260,9 +260,9 @@ internal sealed class LayoutPlanner
                     // Reference operand: prefer an activation with the output's own shape, in
                     // NHWC, then any activation with the output's shape; identity otherwise.
                     int refIdx = Array.FindIndex(n.In, v => _values[v].IsActivation
-                        && _values[v].Shape.SequenceEqual(os) && rank == 4 && Layout.Equivalent(os, L(v), Layout.Nhwc));
+                        && _values[v].Shape.SequenceEqual(os) && rank == 4 && Layout.Equivalent(os, LayoutOf(v), Layout.Nhwc));
                     if (refIdx < 0) refIdx = Array.FindIndex(n.In, v => _values[v].IsActivation && _values[v].Shape.SequenceEqual(os));
-                    var refL = refIdx >= 0 ? L(n.In[refIdx]) : Layout.Identity(rank);
+                    var refL = refIdx >= 0 ? LayoutOf(n.In[refIdx]) : Layout.Identity(rank);
                     for (int k = 0; k < n.In.Length; k++)
                     {
                         var op = _values[n.In[k]];
@@ -283,11 +283,11 @@ internal sealed class LayoutPlanner
             case ExecOp.Relu: case ExecOp.Sigmoid: case ExecOp.Erf: case ExecOp.Gelu:
             case ExecOp.Copy: case ExecOp.HardSigmoid: case ExecOp.Sqrt: case ExecOp.HardSwish:
             case ExecOp.Swish: case ExecOp.LeakyRelu: case ExecOp.Tanh: case ExecOp.Clip:
-                SetOut(n, L(n.In[0]));
+                SetOut(n, LayoutOf(n.In[0]));
                 break;
             case ExecOp.Slice:
                 {
-                    var l = L(n.In[0]);
+                    var l = LayoutOf(n.In[0]);
                     int rank = l.Length;
                     var s = (SliceP)n.P!;
                     // Negative axes are normalized first, then replaced by their physical slot.
@@ -301,9 +301,9 @@ internal sealed class LayoutPlanner
                 {
                     // If any rank-4 input is already NHWC, NHWC becomes the target so only the
                     // others are copied. Otherwise the first input's layout is the target.
-                    var target = L(n.In[0]);
+                    var target = LayoutOf(n.In[0]);
                     foreach (var v in n.In)
-                        if (_values[v].Shape.Length == 4 && Layout.Equivalent(_values[v].Shape, L(v), Layout.Nhwc)) { target = Layout.Nhwc; break; }
+                        if (_values[v].Shape.Length == 4 && Layout.Equivalent(_values[v].Shape, LayoutOf(v), Layout.Nhwc)) { target = Layout.Nhwc; break; }
                     Need(n, 0, target);
                     for (int k = 1; k < n.In.Length; k++) Need(n, k, target);
                     var c = (ConcatP)n.P!;

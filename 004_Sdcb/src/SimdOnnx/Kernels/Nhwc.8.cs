@@ -187,7 +187,7 @@ internal static partial class Nhwc
             Pk = UsePacked;
             Sse = UseSse;
             // Tiles per chunk: a multiple of the kernel's row block, sized to the per-ISA scratch budget.
-            int rows = Avx512 ? Tile5 : Pk ? 4 : 6;
+            int rows = Avx512 ? Avx512Tile : Pk ? 4 : 6;
             int budget = Avx512 ? 16384 : UseNeon ? 4096 : Sse ? 32768 : 65536;
             // Example with rows 6, budget 32768 and ic 64: 32768 / 2304 = 14, rounded down to 12.
             // The result is kept between one row block and 60.

@@ -13,7 +13,7 @@ namespace Sdcb.SimdOnnx.Kernels;
 
 internal static partial class Nhwc
 {
-    internal const int Tile5 = 10, Ob = 16, Tile = 6;
+    internal const int Avx512Tile = 10, Ob = 16, Tile = 6;
     [ThreadStatic] private static float[]? t_padRow;
     [ThreadStatic] internal static float[]? t_band, t_runs;
 
@@ -147,18 +147,18 @@ internal static partial class Nhwc
         // Each 16-lane block stores its weights as [tap][channel][16]. A 3×3 kernel with ic=32
         // therefore takes 9·32·16 = 4608 floats per block.
         long wStep16 = (long)kArea * ic * Ob;
-        // tap pointers: Tile5 output columns per kernel tap
-        float** ptrs = stackalloc float*[Nhwc.Tile5 * kArea];
-        float* part = stackalloc float[Nhwc.Tile5 * 2 * Ob];
+        // tap pointers: Avx512Tile output columns per kernel tap
+        float** ptrs = stackalloc float*[Nhwc.Avx512Tile * kArea];
+        float* part = stackalloc float[Nhwc.Avx512Tile * 2 * Ob];
         float* wb = a.W + blk * wStep16;
         float* bb = a.Bias + blk * Ob;
         // The last block may be partial: oc=40 with blk=2 gives 8 live lanes. Bias and weights are
         // still read as full 16-lane slabs, so the plan must hold whole blocks.
         int lanes0 = Math.Min(Ob, oc - blk * Ob), lanes1 = nblk == 2 ? Math.Min(Ob, oc - (blk + 1) * Ob) : 0;
         int* rm = a.Rm, cm = a.Cm;
-        for (int x0 = 0; x0 < ow; x0 += Nhwc.Tile5)
+        for (int x0 = 0; x0 < ow; x0 += Nhwc.Avx512Tile)
         {
-            int tile = Math.Min(Nhwc.Tile5, ow - x0);
+            int tile = Math.Min(Nhwc.Avx512Tile, ow - x0);
             // If every column in the tile reads kw consecutive in-range source columns, one
             // pointer per kernel row covers kw·ic contiguous floats. This matches the row-major
             // tap order of the weights.
@@ -166,8 +166,8 @@ internal static partial class Nhwc
             // Columns past the tile repeat the last valid column so the 10-row kernel always reads
             // real memory, and the epilogue drops those rows. A padding row points at padVec,
             // which must hold at least kw·ic floats here.
-            if(contig){for(int i=0; i<kh; i++){int rsrc=rm[y*kh+i]; for(int r=0; r<Nhwc.Tile5; r++) ptrs[i*Nhwc.Tile5+r]=rsrc>=0?a.Src+((long)rsrc*a.Iw+cm[(x0+System.Math.Min(r,tile-1))*kw])*ic:a.PadVec;} Tile512(ptrs, nblk, kh, kw * ic, wb, wStep16, bb, part);}
-            else {for(int k=0; k<kArea; k++){int rsrc=rm[y*kh+k/kw]; for(int r=0; r<Nhwc.Tile5; r++) {int csrc=cm[(x0+Math.Min(r,tile-1))*kw+k%kw]; ptrs[k*Nhwc.Tile5+r]=rsrc>=0&&csrc>=0?a.Src+((long)rsrc*a.Iw+csrc)*ic:a.PadVec; }} Tile512(ptrs, nblk, kArea, ic, wb, wStep16, bb, part);}
+            if(contig){for(int i=0; i<kh; i++){int rsrc=rm[y*kh+i]; for(int r=0; r<Nhwc.Avx512Tile; r++) ptrs[i*Nhwc.Avx512Tile+r]=rsrc>=0?a.Src+((long)rsrc*a.Iw+cm[(x0+System.Math.Min(r,tile-1))*kw])*ic:a.PadVec;} Tile512(ptrs, nblk, kh, kw * ic, wb, wStep16, bb, part);}
+            else {for(int k=0; k<kArea; k++){int rsrc=rm[y*kh+k/kw]; for(int r=0; r<Nhwc.Avx512Tile; r++) {int csrc=cm[(x0+Math.Min(r,tile-1))*kw+k%kw]; ptrs[k*Nhwc.Avx512Tile+r]=rsrc>=0&&csrc>=0?a.Src+((long)rsrc*a.Iw+csrc)*ic:a.PadVec; }} Tile512(ptrs, nblk, kArea, ic, wb, wStep16, bb, part);}
             long outOff = (long)x0 * oc + blk * Ob;
             // Only the first tile rows of part are written out.
             Epilogue512(part, tile, nblk, orow + outOff, arow != null ? arow + outOff : null, oc, lanes0, lanes1, a.Act);
@@ -175,7 +175,7 @@ internal static partial class Nhwc
     }
     internal unsafe static void Gemm512(System.ReadOnlySpan<float> a, int m, int k, System.Span<float> dst, int n, NhwcConvPlan kp, ActivationKind act)
     {
-        int nb = kp.Blocks, np = (nb + 1) / 2, tiles = (m + Nhwc.Tile5 - 1) / Nhwc.Tile5;
+        int nb = kp.Blocks, np = (nb + 1) / 2, tiles = (m + Nhwc.Avx512Tile - 1) / Nhwc.Avx512Tile;
         // Each shard covers 8 tiles, which is 80 rows. For example, m=200 gives 20 tiles and 3
         // shards.
         int shards = (tiles + 8 - 1) / 8;
@@ -188,16 +188,16 @@ internal static partial class Nhwc
             {
                 // pi is the first, even-numbered block of the pair this task handles.
                 int sh = t / np, pi = t % np * 2, nblk = Math.Min(2, nb - pi);
-                float** ptrs = stackalloc float*[Nhwc.Tile5];
-                float* part = stackalloc float[Nhwc.Tile5 * 2 * Ob];
+                float** ptrs = stackalloc float*[Nhwc.Avx512Tile];
+                float* part = stackalloc float[Nhwc.Avx512Tile * 2 * Ob];
                 float* wb = wp + (long)pi * wStep16, bb = bp + pi * Ob;
                 int lanes0 = Math.Min(Ob, n - pi * Ob), lanes1 = nblk == 2 ? Math.Min(Ob, n - (pi + 1) * Ob) : 0;
                 for (int ti = sh * 8, te = Math.Min(tiles, ti + 8); ti < te; ti++)
                 {
-                    int r0 = ti * Nhwc.Tile5, mt = Math.Min(Nhwc.Tile5, m - r0);
+                    int r0 = ti * Nhwc.Avx512Tile, mt = Math.Min(Nhwc.Avx512Tile, m - r0);
                     // Rows past m repeat the last valid row so reads stay in bounds. The epilogue
                     // writes only mt rows.
-                    for (int r = 0; r < Nhwc.Tile5; r++) ptrs[r] = ap + (long)(r0 + Math.Min(r, mt - 1)) * k;
+                    for (int r = 0; r < Nhwc.Avx512Tile; r++) ptrs[r] = ap + (long)(r0 + Math.Min(r, mt - 1)) * k;
                     Tile512(ptrs, nblk, 1, k, wb, wStep16, bb, part);
                     Epilogue512(part, mt, nblk, dp + (long)r0 * n + pi * Ob, null, n, lanes0, lanes1, act);
                 }
@@ -206,7 +206,7 @@ internal static partial class Nhwc
     }
 
     /// <summary>
-    /// Accumulators start from the bias. ptrs is laid out as [tap][Tile5]. ds is the float stride
+    /// Accumulators start from the bias. ptrs is laid out as [tap][Avx512Tile]. ds is the float stride
     /// between output rows in dst.
     /// </summary>
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -218,7 +218,7 @@ internal static partial class Nhwc
         Vector512<float> b1=a1,c1=a1,d1=a1,e1=a1,f1=a1,g1=a1,h1=a1,i1=a1,j1=a1;
         for (int i = 0; i < taps; i++)
         {
-            float** pp = ptrs + i * Tile5;
+            float** pp = ptrs + i * Avx512Tile;
             float* p0 = (float*)pp[0], p1 = (float*)pp[1], p2 = (float*)pp[2], p3 = (float*)pp[3], p4 = (float*)pp[4], p5 = (float*)pp[5], p6 = (float*)pp[6], p7 = (float*)pp[7], p8 = (float*)pp[8], p9 = (float*)pp[9];
             float* wkp = wb + (long)i * ic * Ob;
             float* wkp1 = wkp + wStep;                      // second 16-lane slab (+k·ic·Ob)
@@ -255,7 +255,7 @@ internal static partial class Nhwc
         Vector512<float> a = Avx512F.LoadVector512(bb), b=a, c=a, d=a, e=a, f=a, g=a, h=a, i=a, j=a;
         for (int k = 0; k < taps; k++)
         {
-            float** pp = ptrs + k * Tile5;
+            float** pp = ptrs + k * Avx512Tile;
             float* p0 = (float*)pp[0], p1 = (float*)pp[1], p2 = (float*)pp[2], p3 = (float*)pp[3], p4 = (float*)pp[4], p5 = (float*)pp[5], p6 = (float*)pp[6], p7 = (float*)pp[7], p8 = (float*)pp[8], p9 = (float*)pp[9];
             float* wkp = wb + (long)k * ic * Ob;
             for (int ch = 0; ch < ic; ch++, wkp += Ob)

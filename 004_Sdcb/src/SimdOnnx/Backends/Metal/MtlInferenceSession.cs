@@ -22,8 +22,8 @@ internal sealed class MtlInferenceSession : IDisposable
     /// <summary>This run's arena: the worker's shared buffer (grown to max seen) or the member's own.</summary>
     internal MtlBuffer Arena => _pool is not null ? _pool.Ensure(_arenaBytes) : _ownArena!;
 
-    float[] _inHost => _pool is not null ? _pool.HostIn(_inFloats) : _ownIn!;
-    float[] _outHost => _pool is not null ? _pool.HostOut(_outFloats) : _ownOut!;
+    float[] InHost => _pool is not null ? _pool.HostIn(_inFloats) : _ownIn!;
+    float[] OutHost => _pool is not null ? _pool.HostOut(_outFloats) : _ownOut!;
     internal int Es => _graph.Es;
 
     /// <summary>per-dispatch GPU ms with the kernel name — filled by DebugProfile, else null.</summary>
@@ -81,10 +81,10 @@ internal sealed class MtlInferenceSession : IDisposable
 
     public int InputCount => _inSub.Length;
     public Span<float> GetInput(int index)
-        => _inHost.AsSpan(checked((int) _inSub[index]), checked((int) _plan.Values[_plan.Inputs[index]].ElementCount));
+        => InHost.AsSpan(checked((int) _inSub[index]), checked((int) _plan.Values[_plan.Inputs[index]].ElementCount));
 
     public int[] GetInputShape(int index) => _plan.Values[_plan.Inputs[index]].Shape;
-    public ReadOnlySpan<float> Output => _outHost.AsSpan(0, _outFloats);
+    public ReadOnlySpan<float> Output => OutHost.AsSpan(0, _outFloats);
 
     internal ulong InputOffset => _inOff;
     internal ulong OutputOffset => _outOff;
@@ -266,7 +266,7 @@ internal sealed class MtlInferenceSession : IDisposable
     }
 
     internal unsafe void DebugUploadInput()
-        => ToStorage(_inHost.AsSpan(0, _inFloats), (byte*) Arena.Contents + _inOff);
+        => ToStorage(InHost.AsSpan(0, _inFloats), (byte*) Arena.Contents + _inOff);
 
     public unsafe void Run()
     {
@@ -276,7 +276,7 @@ internal sealed class MtlInferenceSession : IDisposable
         var arena = Arena; // the worker's grown shared buffer, or this member's own
         // Order matters: inputs must be in the arena before the command buffer is committed, and
         // outputs are read only after the wait.
-        ToStorage(_inHost.AsSpan(0, _inFloats), (byte*) arena.Contents + _inOff);
+        ToStorage(InHost.AsSpan(0, _inFloats), (byte*) arena.Contents + _inOff);
         long upload = prof ? Stopwatch.GetTimestamp() : 0;
         using (var pool = AutoReleasePool.Create())
         {
@@ -287,7 +287,7 @@ internal sealed class MtlInferenceSession : IDisposable
             long record = prof ? Stopwatch.GetTimestamp() : 0;
             enc.CommitAndWait();
             long gpu = prof ? Stopwatch.GetTimestamp() : 0;
-            FromStorage((byte*) arena.Contents + _outOff, _outHost.AsSpan(0, _outFloats));
+            FromStorage((byte*) arena.Contents + _outOff, OutHost.AsSpan(0, _outFloats));
             if (prof)
             {
                 EngineProfile.AddOp("MtlToStorage", upload - t0);

@@ -965,15 +965,15 @@ internal sealed class VkGraphModel : IDisposable
             case ExecOp.Transpose:
             {   // General transpose in the 6-D frame.
                 var p = (TransposeP)n.P;
-                var ostR = PadR(InPhys(0));
-                var ipsR = StridesR(PadR(OutPhys()));
-                var osrR = StridesR(ostR);
+                var inShapeR = PadR(InPhys(0));
+                var outStridesR = StridesR(PadR(OutPhys()));
+                var inStridesR = StridesR(inShapeR);
                 var permR = PermuteToR(p.Perm, InPhys(0).Length);
                 // pl[1..5] hold the output's outer strides (the innermost is 1). pl[6..11] hold
                 // input strides reordered so output axis d reads input axis Perm[d].
                 var pl = new uint[12]; pl[0] = (uint)OutCount();
-                for (int d = 0; d < 5; d++) pl[1 + d] = (uint)ipsR[d];
-                for (int d = 0; d < 6; d++) pl[6 + d] = (uint)osrR[permR[d]];
+                for (int d = 0; d < 5; d++) pl[1 + d] = (uint)outStridesR[d];
+                for (int d = 0; d < 6; d++) pl[6 + d] = (uint)inStridesR[permR[d]];
                 var (tgx, tgy) = G2((uint)OutCount());
                 output.Add(Disp("transpose", [Bind(n.In[0]), Bind(n.Out[0])], PcOf(pl), tgx, tgy));
                 break;
@@ -982,13 +982,13 @@ internal sealed class VkGraphModel : IDisposable
             {   // Strided copy: out[o] = in[start + o*step] per axis.
                 var p = (SliceP)n.P;
                 var inR = PadR(InPhys(0));
-                var ipsR = StridesR(PadR(OutPhys()));
-                var osrR = StridesR(inR);
+                var outStridesR = StridesR(PadR(OutPhys()));
+                var inStridesR = StridesR(inR);
                 // Layout: [0] count, [1..5] output strides, [6..11] starts (default 0), [12..17]
                 // steps (default 1), [18..23] input strides.
                 var pl = new uint[24]; pl[0] = (uint)OutCount();
-                for (int i = 0; i < 5; i++) pl[1 + i] = (uint)ipsR[i];
-                for (int i = 0; i < 6; i++) { pl[12 + i] = 1; pl[18 + i] = (uint)osrR[i]; }
+                for (int i = 0; i < 5; i++) pl[1 + i] = (uint)outStridesR[i];
+                for (int i = 0; i < 6; i++) { pl[12 + i] = 1; pl[18 + i] = (uint)inStridesR[i]; }
                 int off = 6 - InPhys(0).Length;
                 // Axes are shifted by 6 minus the rank to land in the right-aligned frame.
                 for (int k = 0; k < p.Axes.Length; k++) { pl[6 + p.Axes[k] + off] = (uint)p.Starts[k]; pl[12 + p.Axes[k] + off] = (uint)p.Steps[k]; }
