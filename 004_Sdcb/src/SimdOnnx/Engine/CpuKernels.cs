@@ -44,11 +44,11 @@ internal static class CpuKernels
                     var wgm = v[n.In[1]].Floats;
                     if (wgm == null)
                         break;                                    // run-time weights: keep the generic kernel
-                    var that = v[n.In[1]].Shape;
+                    var weightShape = v[n.In[1]].Shape;
                     // With TransB the weight is [N,K], otherwise [K,N]. For example, TransB with
                     // shape [10,64] gives K=64 and N=10.
-                    var gk = gp.TransB ? that[1] : that[0];
-                    var gn = gp.TransB ? that[0] : that[1];
+                    var gk = gp.TransB ? weightShape[1] : weightShape[0];
+                    var gn = gp.TransB ? weightShape[0] : weightShape[1];
                     float[]? gb = gp.BiasValue >= 0 ? v[gp.BiasValue].Floats : null;
                     // KernelPlan is written once: if another thread already set it, the first pack
                     // is kept.

@@ -84,14 +84,14 @@ internal sealed unsafe class CpuSession : IDisposable
         if (plan.BufOffset[plan.Values[plan.InputValue].Buf] != 0)
             throw new InvalidOperationException("Plan input is not at arena offset 0.");
         // A sibling plan may need more arena than the plan Reshape sized for.
-        var need2 = Math.Max(System.Math.Max((long)plan.ArenaFloats, _volume) * 4, 64);
-        if (need2 > _arenaBytes)
-            Grow(need2);
+        var need = Math.Max(System.Math.Max((long)plan.ArenaFloats, _volume) * 4, 64);
+        if (need > _arenaBytes)
+            Grow(need);
         // Grow clears _bound, so no cached session keeps the freed pointer; only this new one is
         // added.
-        var s2 = new InferenceSession(plan, _arena);
-        _bound = [.. _bound, (v, s2)];
-        return s2;
+        var session = new InferenceSession(plan, _arena);
+        _bound = [.. _bound, (v, session)];
+        return session;
     }
     private void Grow(long bytes)
     {

@@ -23,23 +23,23 @@ internal sealed class FuseUpHeadPass : GraphPass
         var values = ctx.Values;
         for (int i = 0; i < nodes.Count; i++)
         {
-            var skipNode = nodes[i];
+            var headConv = nodes[i];
             // Only a plain 1x1 conv qualifies: group 1, stride 1, no padding or dilation, and no
             // activation or fused add already on it.
-            if (skipNode.Op != ExecOp.Conv || skipNode.P is not ConvP cv || cv.Group != 1 || cv.Act != ActivationKind.None ||
+            if (headConv.Op != ExecOp.Conv || headConv.P is not ConvP cv || cv.Group != 1 || cv.Act != ActivationKind.None ||
                 cv.AddValue >= 0 || cv.Kernel[0] != 1 || cv.Kernel[1] != 1 ||
                 cv.Strides.Any(s => s != 1) || cv.Pads.Any(p => p != 0) || cv.Dilations.Any(d => d != 1))
                 continue;
-            var w2 = values[skipNode.In[1]];
+            var headWeight = values[headConv.In[1]];
             // The weight must be constant; OC ≤ 8 and C ≤ 128.
-            if (w2.Floats == null || w2.Shape.Length != 4 || w2.Shape[0] > 8 || w2.Shape[1] > 128
-                || w2.Shape[1] % 4 != 0) continue;   // the K stride is a C%4==0 contract (Common re-checks after planning)
+            if (headWeight.Floats == null || headWeight.Shape.Length != 4 || headWeight.Shape[0] > 8 || headWeight.Shape[1] > 128
+                || headWeight.Shape[1] % 4 != 0) continue;   // the K stride is a C%4==0 contract (Common re-checks after planning)
             // A bias that is not constant cannot be passed as a fused constant.
             if (cv.BiasValue >= 0 && values[cv.BiasValue].Floats is null) continue;
-            int y2 = skipNode.In[0];
-            int add = ctx.Producer(y2);
+            int headIn = headConv.In[0];
+            int add = ctx.Producer(headIn);
             // The Add is removed below, so its output must feed only this conv.
-            if (add < 0 || ctx.Uses(y2) != 1 || values[y2].Shape.Length != 4) continue;
+            if (add < 0 || ctx.Uses(headIn) != 1 || values[headIn].Shape.Length != 4) continue;
 
             var addNode = nodes[add];
             (ExecNode resize, int mainOut, ExecNode? skipRelu)? m = MatchResizeAdd(addNode);
@@ -47,7 +47,7 @@ internal sealed class FuseUpHeadPass : GraphPass
             var (resize, mainSrc, skipRelu) = m.Value;
             // `post` is the optional activation after the conv.
             ExecNode? post = null;
-            int y = skipNode.Out[0];
+            int y = headConv.Out[0];
             // The trailing activation is absorbed only when the conv output has no other reader
             // and the activation output owns a buffer.
             if (ctx.Uses(y) == 1)
@@ -59,8 +59,8 @@ internal sealed class FuseUpHeadPass : GraphPass
                 Op = ExecOp.Ext,
                 Ext = UpHeadOp.Instance,
                 In = cv.BiasValue >= 0
-                    ? new[] { resize.In[0], mainSrc, skipNode.In[1], cv.BiasValue }
-                    : new[] { resize.In[0], mainSrc, skipNode.In[1] },
+                    ? new[] { resize.In[0], mainSrc, headConv.In[1], cv.BiasValue }
+                    : new[] { resize.In[0], mainSrc, headConv.In[1] },
                 Out = new[] { post != null ? post.Out[0] : y },
                 P = new UpHeadP
                 {
@@ -69,8 +69,8 @@ internal sealed class FuseUpHeadPass : GraphPass
                     SkipRelu = skipRelu != null,
                     Act = post is null ? ActivationKind.None : post.Op == ExecOp.Sigmoid ? ActivationKind.Sigmoid : ActivationKind.Relu,
                 },
-                SrcNode = skipNode.SrcNode,
-                Name = skipNode.Name + ".uphead",
+                SrcNode = headConv.SrcNode,
+                Name = headConv.Name + ".uphead",
             };
             // The fused node takes the conv's slot, which comes after the producers of all its
             // inputs.

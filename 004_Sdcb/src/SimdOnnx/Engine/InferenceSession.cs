@@ -534,15 +534,15 @@ internal sealed class InferenceSession : IDisposable
     // lacks); the input's own PhysShape when the output has no layout.
     private int[] PhysAligned(int v, int outV)
     {
-        var layout = _plan.Values[v];
+        var inValue = _plan.Values[v];
         var outLayout = _plan.Values[outV].Layout;
-        if (outLayout == null) return layout.PhysShape;
+        if (outLayout == null) return inValue.PhysShape;
         // The input is right-aligned against the output rank, and axes it lacks become 1. A bias
         // of shape [C,1,1] with an output layout of [0,2,3,1] gives off = 1 and the result
         // [1,1,1,C].
-        int off = outLayout.Length - layout.Shape.Length;
+        int off = outLayout.Length - inValue.Shape.Length;
         var p = new int[outLayout.Length];
-        for (int j = 0; j < outLayout.Length; j++) p[j] = outLayout[j] - off >= 0 ? layout.Shape[outLayout[j] - off] : 1;
+        for (int j = 0; j < outLayout.Length; j++) p[j] = outLayout[j] - off >= 0 ? inValue.Shape[outLayout[j] - off] : 1;
         return p;
     }
 

@@ -228,8 +228,8 @@ sealed class GpuOcrSession : IOcrSession, IBatchedCtcSession {
             batch.Clear();
             // From six units on, the batch goes out as three waves: the first quarter, up to
             // the half, and the rest.
-            int b = count >= 6 ? (count + 3) / 4 : count;
-            int d = count >= 6 ? (count + 1) / 2 : count;
+            int firstWaveEnd = count >= 6 ? (count + 3) / 4 : count;
+            int secondWaveEnd = count >= 6 ? (count + 1) / 2 : count;
             int pasted = 0;
             for (int u = 0; u < count; u++) {
                 long volume = 1;
@@ -254,7 +254,7 @@ sealed class GpuOcrSession : IOcrSession, IBatchedCtcSession {
                 // 9600 values land at 0 and 4800, and pasted ends at 14400. An overflow throws
                 // and, through the catch, sends the session to the CPU.
                 pasted = checked(pasted + (int)echoed);
-                if (u + 1 == b || u + 1 == d) batch.EndWave();
+                if (u + 1 == firstWaveEnd || u + 1 == secondWaveEnd) batch.EndWave();
             }
             first[count] = batch.Count;
             for (int u = 0; u < count; u++) {
@@ -347,8 +347,8 @@ sealed class GpuOcrSession : IOcrSession, IBatchedCtcSession {
             batch.Clear();
             // From six units on, the batch goes out as three waves: the first quarter, up to
             // the half, and the rest. Smaller batches stay one wave.
-            int b = count >= 6 ? (count + 3) / 4 : count;
-            int d = count >= 6 ? (count + 1) / 2 : count;
+            int firstWaveEnd = count >= 6 ? (count + 3) / 4 : count;
+            int secondWaveEnd = count >= 6 ? (count + 1) / 2 : count;
             int pasted = 0;
             for (int i = 0; i < count; i++) {
                 long volume = 1;
@@ -366,7 +366,7 @@ sealed class GpuOcrSession : IOcrSession, IBatchedCtcSession {
                 units[i] = (int)echoed;
                 offsets[i] = pasted;
                 pasted = checked(pasted + (int)echoed);
-                if (i + 1 == b || i + 1 == d) batch.EndWave();
+                if (i + 1 == firstWaveEnd || i + 1 == secondWaveEnd) batch.EndWave();
             }
             for (int i = 0; i < count; i++) {
                 var whole = _unitInput.AsSpan((int)end[i], (int)(end[i + 1] - end[i]));
