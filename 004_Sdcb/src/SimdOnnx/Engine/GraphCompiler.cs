@@ -141,11 +141,11 @@ internal static class GraphCompiler
             foreach (OnnxTensorData t in g.Initializers)
             {
                 int[] dims = t.DimsArray();
-                // ONNX element type 1 is FLOAT. Every other type is stored as int64 values with
+                // Every element type other than FLOAT is stored as int64 values with
                 // its type code kept.
-                if (t.DataType == 1)
+                if (t.DataType == OnnxDataType.Float)
                 {
-                    AddValue(new CValue { Name = t.Name, Shape = dims, DType = 1, Floats = t.AsFloats() });
+                    AddValue(new CValue { Name = t.Name, Shape = dims, DType = OnnxDataType.Float, Floats = t.AsFloats() });
                 }
                 else
                 {
@@ -173,7 +173,7 @@ internal static class GraphCompiler
                 int size = 1;
                 foreach (int d in shape) size *= d;
                 int buf = NewBuf(size);
-                _inputValues.Add(AddValue(new CValue { Name = runtimeInputs[k].Name, Shape = shape, DType = 1, Buf = buf }));
+                _inputValues.Add(AddValue(new CValue { Name = runtimeInputs[k].Name, Shape = shape, DType = OnnxDataType.Float, Buf = buf }));
             }
             // The first runtime input is the primary one.
             _inputValue = _inputValues[0];
@@ -1294,7 +1294,7 @@ internal static class GraphCompiler
                         () => { float[] s = (float[])bc.Clone(); if (prior != null) for (int c = 0; c < ch; c++) s[c] += prior[c]; return s; });
                     // Added straight to the list, since this static pass has no name map.
                     int bias = values.Count;
-                    values.Add(new CValue { Name = values[bv].Name + "__bias", Shape = new[] { ch }, DType = 1, Floats = sum });
+                    values.Add(new CValue { Name = values[bv].Name + "__bias", Shape = new[] { ch }, DType = OnnxDataType.Float, Floats = sum });
                     // The Add's own activation moves onto the producer.
                     if (prod.P is ConvP c0) { c0.BiasValue = bias; c0.Act = ew.Act; }
                     else if (prod.P is GemmP g0) { g0.BiasValue = bias; g0.Act = ew.Act; }
@@ -1767,23 +1767,23 @@ internal static class GraphCompiler
                 start = Math.Clamp(start, 0, rank);
                 end = Math.Clamp(end, 0, rank);
                 long[] dims = x.Shape.AsSpan(start, end - start).ToArray().Select(d => (long)d).ToArray();
-                AddValue(new CValue { Name = n.Outputs[0], Shape = new[] { dims.Length }, DType = 7, Ints = dims });
+                AddValue(new CValue { Name = n.Outputs[0], Shape = new[] { dims.Length }, DType = OnnxDataType.Int64, Ints = dims });
                 return;
             }
             if (op == "Size")
             {
                 CValue x = V(Input(0, n));
                 // Size folds to a rank-0 int64 constant.
-                AddValue(new CValue { Name = n.Outputs[0], Shape = Array.Empty<int>(), DType = 7, Ints = new[] { x.ElementCount } });
+                AddValue(new CValue { Name = n.Outputs[0], Shape = Array.Empty<int>(), DType = OnnxDataType.Int64, Ints = new[] { x.ElementCount } });
                 return;
             }
             if (op == "Constant")
             {
                 OnnxTensorData? t = n.Attr("value")?.Tensor;
                 if (t is null) throw new NotSupportedException("Constant without tensor value.");
-                if (t.DataType == 1)
+                if (t.DataType == OnnxDataType.Float)
                 {
-                    AddValue(new CValue { Name = n.Outputs[0], Shape = t.DimsArray(), DType = 1, Floats = t.AsFloats() });
+                    AddValue(new CValue { Name = n.Outputs[0], Shape = t.DimsArray(), DType = OnnxDataType.Float, Floats = t.AsFloats() });
                     return;
                 }
                 AddValue(new CValue { Name = n.Outputs[0], Shape = t.DimsArray(), DType = t.DataType, Ints = t.AsInt64s() });
@@ -1853,7 +1853,7 @@ internal static class GraphCompiler
         {
             string op = n.OpType;
             CValue In(int i) => V(Input(i, n));
-            void Out(long[] data, int[] shape) => AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = 7, Ints = data });
+            void Out(long[] data, int[] shape) => AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = OnnxDataType.Int64, Ints = data });
 
             switch (op)
             {
@@ -1986,7 +1986,7 @@ internal static class GraphCompiler
                     // int64 values.
                     if ((int)n.IntAttr("to", 0) == 1)
                     {
-                        AddValue(new CValue { Name = n.Outputs[0], Shape = x.Shape, DType = 1, Floats = _m.Intern(n.Outputs[0] + "__cast", x.Ints.Select(v => (float)v).ToArray()) });
+                        AddValue(new CValue { Name = n.Outputs[0], Shape = x.Shape, DType = OnnxDataType.Float, Floats = _m.Intern(n.Outputs[0] + "__cast", x.Ints.Select(v => (float)v).ToArray()) });
                         return;
                     }
                     Out(x.Ints, x.Shape);
@@ -2004,7 +2004,7 @@ internal static class GraphCompiler
             int size = 1;
             // checked makes an element count beyond int.MaxValue throw OverflowException.
             foreach (int d in shape) size = checked(size * d);
-            return new CValue { Name = name, Shape = shape, DType = 1, Buf = NewBuf(size) };
+            return new CValue { Name = name, Shape = shape, DType = OnnxDataType.Float, Buf = NewBuf(size) };
         }
 
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -2013,7 +2013,7 @@ internal static class GraphCompiler
             CValue x = V(Input(0, n));
             // A view only when the input has a buffer. A constant passes its data through without
             // AliasOf.
-            AddValue(new CValue { Name = n.Outputs[0], Shape = x.Shape, DType = 1, Buf = x.Buf, Floats = x.Floats, Ints = x.Ints, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
+            AddValue(new CValue { Name = n.Outputs[0], Shape = x.Shape, DType = OnnxDataType.Float, Buf = x.Buf, Floats = x.Floats, Ints = x.Ints, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
         }
 
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -2167,7 +2167,7 @@ internal static class GraphCompiler
                 }
                 int gap = Emit(ExecOp.GlobalAvgPool, new[] { Input(0, n) }, ActivationValue(n.Outputs[0] + "__gap", new[] { x.Shape[0], x.Shape[1], 1, 1 }), null, n);
                 // With keepdims 0 the pooled [N,C,1,1] buffer is exposed as an [N,C] view.
-                AddValue(new CValue { Name = n.Outputs[0], Shape = new[] { x.Shape[0], x.Shape[1] }, DType = 1, Buf = V(gap).Buf, AliasOf = gap });
+                AddValue(new CValue { Name = n.Outputs[0], Shape = new[] { x.Shape[0], x.Shape[1] }, DType = OnnxDataType.Float, Buf = V(gap).Buf, AliasOf = gap });
                 return;
             }
             // Any other ReduceMean must reduce only the last axis.
@@ -2211,8 +2211,8 @@ internal static class GraphCompiler
             int[] cs = new int[rank - 1];
             Array.Fill(cs, 1);
             cs[0] = c;
-            int mulV = AddValue(new CValue { Name = n.Name + "__bn_scale", Shape = cs, DType = 1, Floats = _m.Intern(n.Name + "__bn_scale", mul) });
-            int addV = AddValue(new CValue { Name = n.Name + "__bn_shift", Shape = cs, DType = 1, Floats = _m.Intern(n.Name + "__bn_shift", add) });
+            int mulV = AddValue(new CValue { Name = n.Name + "__bn_scale", Shape = cs, DType = OnnxDataType.Float, Floats = _m.Intern(n.Name + "__bn_scale", mul) });
+            int addV = AddValue(new CValue { Name = n.Name + "__bn_shift", Shape = cs, DType = OnnxDataType.Float, Floats = _m.Intern(n.Name + "__bn_shift", add) });
             int scaled = Emit(ExecOp.Elementwise, new[] { Input(0, n), mulV }, ActivationValue(n.Outputs[0] + "__bn_scaled", x.Shape), new EwP { Op = EwOp.Mul }, n);
             Emit(ExecOp.Elementwise, new[] { scaled, addV }, ActivationValue(n.Outputs[0], x.Shape), new EwP { Op = EwOp.Add }, n);
         }
@@ -2368,7 +2368,7 @@ internal static class GraphCompiler
                 float[] cf = V(c).Floats ?? throw new NotSupportedException($"Gemm '{n.Name}': beta != 1 with a non-constant C.");
                 c = AddValue(new CValue
                 {
-                    Name = n.Name + "__gemm_beta_c", Shape = V(c).Shape, DType = 1,
+                    Name = n.Name + "__gemm_beta_c", Shape = V(c).Shape, DType = OnnxDataType.Float,
                     Floats = _m.Intern(n.Name + "__gemm_beta_c", cf.Select(v => v * beta).ToArray())
                 });
             }
@@ -2514,7 +2514,7 @@ internal static class GraphCompiler
             // checked makes an element count beyond int.MaxValue throw.
             int[] shape = ResolveReshape(x.Shape, spec, allowZero, checked((int)x.ElementCount));
             // Reshape is a view over the same buffer; no node is emitted.
-            AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = 1, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
+            AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = OnnxDataType.Float, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
         }
 
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -2534,7 +2534,7 @@ internal static class GraphCompiler
                 foreach (long a in axes.OrderByDescending(v => v)) dims.RemoveAt((int)(a < 0 ? a + dims.Count : a));
                 shape = dims.ToArray();
             }
-            AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = 1, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
+            AddValue(new CValue { Name = n.Outputs[0], Shape = shape, DType = OnnxDataType.Float, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
         }
 
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
@@ -2545,7 +2545,7 @@ internal static class GraphCompiler
             var dims = x.Shape.ToList();
             // Ascending order with axes counted against the growing shape.
             foreach (long a in axes.OrderBy(v => v)) dims.Insert((int)(a < 0 ? a + dims.Count + 1 : a), 1);
-            AddValue(new CValue { Name = n.Outputs[0], Shape = dims.ToArray(), DType = 1, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
+            AddValue(new CValue { Name = n.Outputs[0], Shape = dims.ToArray(), DType = OnnxDataType.Float, Buf = x.Buf, Floats = x.Floats, AliasOf = x.Buf >= 0 ? Input(0, n) : -1 });
         }
 
         [MethodImpl(MethodImplOptions.AggressiveOptimization)]
