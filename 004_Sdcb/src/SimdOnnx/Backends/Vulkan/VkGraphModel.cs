@@ -1328,9 +1328,9 @@ internal sealed class VkGraphModel : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     private static int[] PadR(int[] s)
     {            // right-align into the 6-D frame
-        if (s.Length > 6)
-            throw new NotSupportedException($"Vulkan: rank {s.Length} > {6}");
-        var r = new int[] { 1, 1, 1, 1, 1, 1 }; s.CopyTo(r, 6 - s.Length); return r;
+        if (s.Length > MaxRank)
+            throw new NotSupportedException($"Vulkan: rank {s.Length} > {MaxRank}");
+        var r = new int[] { 1, 1, 1, 1, 1, 1 }; s.CopyTo(r, MaxRank - s.Length); return r;
     }
     /// <summary>
     /// Row-major. Example: [1,1,2,3,4,5] gives [120,120,60,20,5,1].
@@ -1346,7 +1346,7 @@ internal sealed class VkGraphModel : IDisposable
     [MethodImpl(MethodImplOptions.AggressiveOptimization)]
     private static int[] PermuteToR(int[] perm, int rank)
     {
-        int pad = 6 - rank;
+        int pad = MaxRank - rank;
         var p = new int[] { 0, 1, 2, 3, 4, 5 };
         for (int d = 0; d < rank; d++) p[d + pad] = perm[d] + pad;
         return p;
