@@ -619,10 +619,7 @@ namespace PanAssistantDesktop
                 string message = errorResponse == null
                     ? ex.Message
                     : "服务器返回HTTP " + ((int)errorResponse.StatusCode).ToString() + " " + errorResponse.StatusDescription;
-                if (ex.Response != null)
-                {
-                    ex.Response.Close();
-                }
+                if (errorResponse != null) errorResponse.Close();
                 return new HeartbeatResult
                 {
                     Success = false,
